@@ -1,0 +1,8 @@
+namespace TemplateManager.BLL.Actions
+{
+    using Microsoft.SharePoint.Client;
+
+    public class SetWebTemplatesAction : SiteProvisioningAction
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace BusinessApp.AppService.V2.DomainLogic.Permission
+{
+    using System.Threading.Tasks;
+
+    public interface IIsCurrentUserAllowedToUpdateRoles
+    {
+        Task ValidateAsync(int siteId);
+    }
+}
