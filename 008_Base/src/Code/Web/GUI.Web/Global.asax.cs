@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Web;
+using System.Web.Http;
+using System.Web.Http.ExceptionHandling;
+using Autofac;
+using Briretro.BLL.Context;
+using Briretro.BLL.IoC;
+using Briretro.BLL.Managers;
+using Briretro.BLL.WebApiFilters;
+using Briretro.DAL.EF.DAL;
+using Briretro.DAL.UnitOfWork;
+
+namespace GUI.Web
+{
+    public class Global : HttpApplication
+    {
+        protected void Application_Start(object sender, EventArgs e)
+        {
+            GlobalConfiguration.Configure(Register);
+        }
+
+        /// <summary>
+        /// Builds the container and registers Web API: attribute routes, controllers from the container, the global filters and the exception logger.
+        /// </summary>
+        public static void Register(HttpConfiguration config)
+        {
+            Stubs.SqlServer.SqlServerStandIn.Register();
+            Directory.CreateDirectory((string)AppDomain.CurrentDomain.GetData("DataDirectory"));
+            MeldeviaContainer.CreateDatabaseIfMissing();
+            Ioc.Container = BuildContainer();
+            config.DependencyResolver = new IocDependencyResolver(Ioc.Container);
+            config.MapHttpAttributeRoutes();
+            config.Filters.Add(new LicenseCheckFilter());
+            config.Filters.Add(new ValidateTokenFilter());
+            config.Services.Add(typeof(IExceptionLogger), Ioc.Resolve<AzureInsightsTelemetryLogger>());
+        }
+
+        public static IContainer BuildContainer()
+        {
+            var builder = new ContainerBuilder();
+            var assembly = typeof(Global).Assembly;
+            builder.RegisterAssemblyTypes(assembly)
+                .Where(t => !typeof(Attribute).IsAssignableFrom(t) && !typeof(Exception).IsAssignableFrom(t))
+                .AsSelf()
+                .As(t => t.GetInterfaces().Where(i => i.Assembly == assembly));
+            builder.RegisterType<WebContextData>().As<IContextData>();
+            builder.RegisterType<UnitOfWork>().As<IUnitOfWork>().ExternallyOwned();
+            builder.RegisterType<AzureSaaSCacheManager>().As<ICacheManager>();
+            return builder.Build();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Briretro.BLL.Attributes
+{
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
+    public class DisableValidateTokenCheckAttribute : Attribute
+    {
+    }
+}

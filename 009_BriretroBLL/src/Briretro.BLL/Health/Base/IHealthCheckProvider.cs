@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Briretro.BLL.Health.Base
+{
+    public interface IHealthCheckProvider
+    {
+        Task<HealthCheckItemResult> GetHealthCheckAsync();
+    }
+}

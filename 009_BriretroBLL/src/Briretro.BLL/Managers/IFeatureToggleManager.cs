@@ -1,0 +1,8 @@
+namespace Briretro.BLL.Managers
+{
+    public interface IFeatureToggleManager
+    {
+        bool IsActive(string featureName);
+        bool IsInactive(string featureName);
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Briretro.BLL.Managers
+{
+    public interface ILogger
+    {
+        void Info(string message);
+        void Warn(string message);
+        void Error(string message);
+        void Error(string message, Exception exception);
+    }
+}

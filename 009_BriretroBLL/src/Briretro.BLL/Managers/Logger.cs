@@ -1,0 +1,28 @@
+using System;
+using System.Diagnostics;
+
+namespace Briretro.BLL.Managers
+{
+    public class Logger : ILogger
+    {
+        public void Info(string message)
+        {
+            Trace.TraceInformation(message);
+        }
+
+        public void Warn(string message)
+        {
+            Trace.TraceWarning(message);
+        }
+
+        public void Error(string message)
+        {
+            Trace.TraceError(message);
+        }
+
+        public void Error(string message, Exception exception)
+        {
+            Trace.TraceError(message + Environment.NewLine + exception);
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Web.Http.Controllers;
+using System.Web.Http.Filters;
+using Briretro.BLL.Attributes;
+using Briretro.BLL.Factories;
+
+namespace Briretro.BLL.WebApiFilters
+{
+    /// <summary>
+    /// Refuses every route without [DisableValidateTokenCheck] unless the SharePoint context factory accepts the request's token.
+    /// </summary>
+    public class ValidateTokenFilter : AuthorizationFilterAttribute
+    {
+        public override void OnAuthorization(HttpActionContext actionContext)
+        {
+            if (actionContext.ActionDescriptor.GetCustomAttributes<DisableValidateTokenCheckAttribute>().Any()
+                || actionContext.ControllerContext.ControllerDescriptor.GetCustomAttributes<DisableValidateTokenCheckAttribute>().Any())
+            {
+                return;
+            }
+            var factory = (ISharepointContextFactory)actionContext.Request.GetDependencyScope().GetService(typeof(ISharepointContextFactory));
+            if (factory == null || !factory.ValidateToken())
+            {
+                actionContext.Response = actionContext.Request.CreateErrorResponse(HttpStatusCode.Unauthorized, "The token is missing or not valid");
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Briretro.BLL.WebHooks.Events
+{
+    public abstract class WebHookEvent
+    {
+        public string EventName => GetType().Name;
+    }
+}

@@ -1,0 +1,47 @@
+using System.Data.Entity;
+using System.Data.Entity.ModelConfiguration.Conventions;
+using System.IO;
+using System.Linq;
+
+namespace Briretro.DAL.EF.DAL
+{
+    public class MeldeviaContainer : DbContext
+    {
+        static MeldeviaContainer()
+        {
+            Database.SetInitializer<MeldeviaContainer>(null);
+        }
+
+        public MeldeviaContainer()
+            : base("name=MeldeviaContainer")
+        {
+        }
+
+        public virtual DbSet<OmniaSetting> OmniaSetting { get; set; }
+        public virtual DbSet<MeldeviaConfiguration> MeldeviaConfiguration { get; set; }
+
+        protected override void OnModelCreating(DbModelBuilder modelBuilder)
+        {
+            modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
+        }
+
+        /// <summary>
+        /// Creates the tables from the schema script MeldeviaContainer.sql when the database is empty.
+        /// </summary>
+        public static void CreateDatabaseIfMissing()
+        {
+            using (var context = new MeldeviaContainer())
+            {
+                if (context.Database.SqlQuery<long>("SELECT COUNT(*) FROM sqlite_master").Single() > 0)
+                {
+                    return;
+                }
+                using (var script = typeof(MeldeviaContainer).Assembly.GetManifestResourceStream("Briretro.DAL.EF.DAL.MeldeviaContainer.sql"))
+                using (var reader = new StreamReader(script))
+                {
+                    context.Database.ExecuteSqlCommand(reader.ReadToEnd());
+                }
+            }
+        }
+    }
+}

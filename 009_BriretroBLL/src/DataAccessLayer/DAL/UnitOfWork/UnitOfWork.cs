@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Linq;
+using Briretro.DAL.EF.DAL;
+using Briretro.DAL.Repository;
+
+namespace Briretro.DAL.UnitOfWork
+{
+    public class UnitOfWork : IUnitOfWork
+    {
+        private readonly MeldeviaContainer _context = new MeldeviaContainer();
+
+        public IRepository<T> GetRepository<T>() where T : class
+        {
+            return new Repository<T>(_context);
+        }
+
+        public int SaveChanges()
+        {
+            return _context.SaveChanges();
+        }
+
+        public int SqlCommand(string sql, params object[] parameters)
+        {
+            return _context.Database.ExecuteSqlCommand(sql, ToConnectionParameters(parameters));
+        }
+
+        public IEnumerable<T> SqlQuery<T>(string sql, params object[] parameters)
+        {
+            return _context.Database.SqlQuery<T>(sql, ToConnectionParameters(parameters)).ToList();
+        }
+
+        public void Dispose()
+        {
+            _context.Dispose();
+        }
+
+        // Parameters are made again by the connection's own provider, whichever provider the caller built them for.
+        private object[] ToConnectionParameters(object[] parameters)
+        {
+            return parameters.Select(x =>
+            {
+                if (!(x is DbParameter parameter))
+                {
+                    return x;
+                }
+                var connectionParameter = _context.Database.Connection.CreateCommand().CreateParameter();
+                connectionParameter.ParameterName = parameter.ParameterName;
+                connectionParameter.Value = parameter.Value;
+                return connectionParameter;
+            }).ToArray();
+        }
+    }
+}

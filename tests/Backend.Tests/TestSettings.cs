@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using System.Configuration;
+using Briretro.BLL.Managers;
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// The site's settings with some values changed, for the error paths.
+    /// </summary>
+    public class TestSettings : IAppSettingsManager
+    {
+        private readonly Dictionary<string, string> _changed = new Dictionary<string, string>();
+
+        public TestSettings With(string key, string value)
+        {
+            _changed[key] = value;
+            return this;
+        }
+
+        public string AppUrl => GetAppSetting("AppUrl");
+        public string BlobUrl => GetAppSetting("BlobUrl");
+        public string ClientId => GetAppSetting("ClientId");
+
+        public string GetAppSetting(string key)
+        {
+            return _changed.TryGetValue(key, out var value) ? value : ConfigurationManager.AppSettings[key];
+        }
+    }
+}
