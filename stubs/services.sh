@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs and starts the local services that stand in for the outside ones, all on 127.0.0.1:
 #   Redis over TLS :6380 (password local-redis-password), Azurite blob :10000 and table :10002,
-#   licence-portal stand-in :8091 (always 403), https static files :8443 (root stubs/signin/www),
+#   licence-portal stand-in :8091 (always 403), the sign-in stand-in's files over https :8443 (.local/signin/www),
 #   and the site: nginx :8080 -> fastcgi-mono-server4 :9000 for 008_Base/src/Code/Web/GUI.Web/.
 # TLS certificates come from a local CA in .local/pki/ (made once, trusted by the system and by Mono).
 # State (pids, logs, data, generated configs) lives in .local/ at the repo root.
@@ -89,9 +89,10 @@ start() {
     run azurite-table 10002 azurite-table --tableHost 127.0.0.1 --tablePort 10002 --location "$S/azurite" \
         --disableTelemetry --loose --skipApiVersionCheck
     nginx_run licence-portal 8091 "include $R/stubs/licence-portal/licence-portal.conf;"
+    "$R/stubs/signin/signin.sh" setup >/dev/null
     nginx_run signin 8443 "server { listen 127.0.0.1:8443 ssl; ssl_certificate $PKI/server.crt;
         ssl_certificate_key $PKI/server.key; ssl_protocols TLSv1.2 TLSv1.3; default_type application/json;
-        root $R/stubs/signin/www; }"
+        root $R/.local/signin/www; }"
     nginx_run site 8080 "server { listen 127.0.0.1:8080; client_max_body_size 100m; location / {
         root $SITE; fastcgi_pass 127.0.0.1:9000; include /etc/nginx/fastcgi_params; fastcgi_read_timeout 300s;
         fastcgi_param PATH_INFO \"\"; fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name; } }"

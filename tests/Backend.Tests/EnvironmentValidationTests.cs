@@ -1,7 +1,3 @@
-using System;
-using System.Configuration;
-using System.IO;
-using System.Web;
 using Briretro.BLL.EnvironmentValidation;
 using Briretro.BLL.IoC;
 using Xunit;
@@ -28,28 +24,12 @@ namespace Backend.Tests
             Assert.StartsWith("Status: Invalid", license.Message);
         }
 
-        // Under Mono a request made by hand leaves the configuration unreadable in its application domain, so it runs in its own,
-        // with AppUrl read from the site's settings before the request starts.
         private static EnvironmentValidationStatus RunInRequest(string url)
         {
-            var domain = AppDomain.CreateDomain("request", null, AppDomain.CurrentDomain.SetupInformation);
-            try
+            using (new SignedInRequest(url))
             {
-                domain.SetData("url", url);
-                domain.DoCallBack(RunValidateAppUrl);
-                return (EnvironmentValidationStatus)domain.GetData("status");
+                return Ioc.Resolve<ValidateAppUrl>().Run(false).Status;
             }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
-        }
-
-        private static void RunValidateAppUrl()
-        {
-            var validation = new ValidateAppUrl(new TestSettings().With("AppUrl", ConfigurationManager.AppSettings["AppUrl"]));
-            HttpContext.Current = new HttpContext(new HttpRequest("", (string)AppDomain.CurrentDomain.GetData("url"), ""), new HttpResponse(TextWriter.Null));
-            AppDomain.CurrentDomain.SetData("status", validation.Run(false).Status);
         }
 
         [Theory]

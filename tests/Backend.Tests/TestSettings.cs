@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Configuration;
 using Briretro.BLL.Managers;
 
 namespace Backend.Tests
@@ -20,10 +19,11 @@ namespace Backend.Tests
         public string AppUrl => GetAppSetting("AppUrl");
         public string BlobUrl => GetAppSetting("BlobUrl");
         public string ClientId => GetAppSetting("ClientId");
+        public IEnumerable<string> AllowedFileSizes => new string[0];
 
         public string GetAppSetting(string key)
         {
-            return _changed.TryGetValue(key, out var value) ? value : ConfigurationManager.AppSettings[key];
+            return _changed.TryGetValue(key, out var value) ? value : new AppSettingsManager().GetAppSetting(key);
         }
     }
 }

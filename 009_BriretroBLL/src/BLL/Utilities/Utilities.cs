@@ -64,7 +64,7 @@ namespace Briretro.BLL.Utilities
             {
                 using (WebClient web = new WebClient())
                 {
-                    var openid = JsonConvert.DeserializeAnonymousType(web.DownloadString($"https://login.windows.net/{azureTenantname}/.well-known/openid-configuration"), new { issuer = "" });
+                    var openid = JsonConvert.DeserializeAnonymousType(web.DownloadString(string.Format(Ioc.Resolve<IAppSettingsManager>().GetAppSetting("AADInstance") ?? "https://login.windows.net/{0}", azureTenantname) + "/.well-known/openid-configuration"), new { issuer = "" });
                     tenant = openid.issuer.Substring(openid.issuer.TrimEnd("/".ToCharArray()).LastIndexOf("/")).Trim("/".ToCharArray());
                 }
             }

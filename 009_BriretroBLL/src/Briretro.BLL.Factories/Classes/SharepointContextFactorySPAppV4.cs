@@ -20,7 +20,6 @@ using Briretro.BLL.Factories.SharepointContextV4;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Utilities;
-using Briretro.BLL.SearchResolvers.Models;
 
 
 namespace Briretro.BLL.Factories
@@ -186,8 +185,6 @@ namespace Briretro.BLL.Factories
                     foreach (string key in spcontentArray)
                     {
                         spacontent = _cacheManager.Get(key ?? "")?.DeserializeValue<SharePointAcsSerializableContext>();
-                        if (spacontent != null)
-                            break;
                         if (spacontent?._contextTokenValidTo > DateTime.UtcNow)
                             break;
                         spacontent = null;
@@ -213,13 +210,13 @@ namespace Briretro.BLL.Factories
 
         private void SaveSpContext(SharePointAcsSerializableContext spContext)
         {
-            _cacheManager.AddOrUpdate(SPContextKey, spContext, TimeSpan.FromTicks(spContext._contextTokenValidTo.Value.Ticks));
+            _cacheManager.AddOrUpdate(SPContextKey, spContext, spContext._contextTokenValidTo.Value - DateTime.UtcNow);
         }
 
         private void SaveUserSpContextToken(SharePointAcsSerializableContext spContext)
         {
             _cacheManager.RemoveAll(SPContextKey + "*");
-            _cacheManager.AddOrUpdate(SPContextKey, spContext, TimeSpan.FromTicks(spContext._contextTokenValidTo.Value.Ticks));
+            _cacheManager.AddOrUpdate(SPContextKey, spContext, spContext._contextTokenValidTo.Value - DateTime.UtcNow);
         }
  
         public RedirectionStatus CheckRedirectionStatus(out Uri redirectUrl)

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Briretro.BLL.Context;
 using Briretro.BLL.IoC;
 using Briretro.BLL.WebHooks.Invoker;
-using Briretro.DAL.EF.DAL;
 
 namespace Briretro.BLL.Managers
 {
@@ -30,9 +29,9 @@ namespace Briretro.BLL.Managers
             _logger = logger;
         }
 
-        internal abstract void AddOrUpdateImplementation(string key, Cache cacheItem, TimeSpan cacheDuration);
-        public abstract Cache Get(string key);
-        public abstract Task<Cache> GetAsync(string key);
+        internal abstract void AddOrUpdateImplementation(string key, DAL.EF.DAL.Cache cacheItem, TimeSpan cacheDuration);
+        public abstract DAL.EF.DAL.Cache Get(string key);
+        public abstract Task<DAL.EF.DAL.Cache> GetAsync(string key);
         public abstract IEnumerable<string> GetAllKeys(string pattern);
         public abstract void Remove(string key);
         public abstract void RemoveAll(string pattern);
@@ -46,7 +45,7 @@ namespace Briretro.BLL.Managers
         public void AddOrUpdate(string key, object value, TimeSpan cacheDuration)
         {
             RemoveFromFirstLevel(key);
-            AddOrUpdateImplementation(key, new Cache(key, value), cacheDuration);
+            AddOrUpdateImplementation(key, new DAL.EF.DAL.Cache(key, value), cacheDuration);
         }
 
         public T ExecuteCached<T>(Func<T> func, CacheDuration.CacheTimeSpan cacheDuration, params string[] cacheMapFormat)

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Briretro.BLL.Managers
 {
     public interface IAppSettingsManager
@@ -5,6 +7,7 @@ namespace Briretro.BLL.Managers
         string AppUrl { get; }
         string BlobUrl { get; }
         string ClientId { get; }
+        IEnumerable<string> AllowedFileSizes { get; }
         string GetAppSetting(string key);
     }
 }

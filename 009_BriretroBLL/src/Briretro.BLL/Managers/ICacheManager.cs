@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Briretro.DAL.EF.DAL;
 
 namespace Briretro.BLL.Managers
 {
     public interface ICacheManager
     {
-        Cache Get(string key);
-        Task<Cache> GetAsync(string key);
+        DAL.EF.DAL.Cache Get(string key);
+        Task<DAL.EF.DAL.Cache> GetAsync(string key);
         IEnumerable<string> GetAllKeys(string pattern);
         void AddOrUpdate(string key, object value, TimeSpan cacheDuration);
         void Remove(string key);

@@ -8,5 +8,6 @@ namespace Briretro.BLL.Managers
         void Warn(string message);
         void Error(string message);
         void Error(string message, Exception exception);
+        void Error(string message, string details);
     }
 }

@@ -24,5 +24,10 @@ namespace Briretro.BLL.Managers
         {
             Trace.TraceError(message + Environment.NewLine + exception);
         }
+
+        public void Error(string message, string details)
+        {
+            Trace.TraceError(message + details);
+        }
     }
 }

@@ -8,6 +8,10 @@ namespace Briretro.BLL.Objects
         MeldeviaTenantAdmin,
         MeldeviaSiteAdmin,
         MeldeviaPageManagment,
-        MeldeviaCustomModuleManager
+        MeldeviaCustomModuleManager,
+        OrganizationOwner,
+        OrganizationContributor,
+        InstanceSuperAdmin,
+        Manager
     }
 }

@@ -6,6 +6,7 @@ using System.Web.Http;
 using System.Web.Http.ExceptionHandling;
 using Autofac;
 using Briretro.BLL.Context;
+using Briretro.BLL.Factories;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
 using Briretro.BLL.WebApiFilters;
@@ -34,6 +35,7 @@ namespace GUI.Web
             config.MapHttpAttributeRoutes();
             config.Filters.Add(new LicenseCheckFilter());
             config.Filters.Add(new ValidateTokenFilter());
+            config.Filters.Add(new EnsurePrincipalGroupsFilter());
             config.Services.Add(typeof(IExceptionLogger), Ioc.Resolve<AzureInsightsTelemetryLogger>());
         }
 
@@ -48,6 +50,7 @@ namespace GUI.Web
             builder.RegisterType<WebContextData>().As<IContextData>();
             builder.RegisterType<UnitOfWork>().As<IUnitOfWork>().ExternallyOwned();
             builder.RegisterType<AzureSaaSCacheManager>().As<ICacheManager>();
+            builder.RegisterType<SharepointContextFactoryAutoSelect>().As<ISharepointContextFactory>();
             return builder.Build();
         }
     }

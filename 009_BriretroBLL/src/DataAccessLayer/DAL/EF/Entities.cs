@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
 
 namespace Briretro.DAL.EF.DAL
 {
@@ -16,5 +18,32 @@ namespace Briretro.DAL.EF.DAL
         public string Xml { get; set; }
         public string Version { get; set; }
         public DateTime Created { get; set; }
+    }
+
+    public enum PrincipalType
+    {
+        User,
+        Group
+    }
+
+    public class Principal
+    {
+        public int PrincipalID { get; set; }
+        public string LoginName { get; set; }
+        public string DisplayName { get; set; }
+        public string Email { get; set; }
+        public string GroupId { get; set; }
+        public PrincipalType Type { get; set; }
+        public string LanguageTag { get; set; }
+        public virtual ICollection<Principal> Groups { get; set; } = new List<Principal>();
+        public virtual ICollection<Principal> Members { get; set; } = new List<Principal>();
+    }
+
+    public class PrincipalRole
+    {
+        [Key]
+        public int Id { get; set; }
+        public int PrincipalID { get; set; }
+        public string Role { get; set; }
     }
 }

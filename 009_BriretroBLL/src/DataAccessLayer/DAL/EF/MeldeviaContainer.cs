@@ -19,10 +19,14 @@ namespace Briretro.DAL.EF.DAL
 
         public virtual DbSet<OmniaSetting> OmniaSetting { get; set; }
         public virtual DbSet<MeldeviaConfiguration> MeldeviaConfiguration { get; set; }
+        public virtual DbSet<Principal> Principal { get; set; }
+        public virtual DbSet<PrincipalRole> PrincipalRole { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
+            modelBuilder.Entity<Principal>().HasMany(x => x.Groups).WithMany(x => x.Members)
+                .Map(x => x.ToTable("PrincipalGrouping").MapLeftKey("Members_PrincipalID").MapRightKey("Groups_PrincipalID"));
         }
 
         /// <summary>

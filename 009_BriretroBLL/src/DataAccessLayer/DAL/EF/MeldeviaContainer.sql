@@ -17,3 +17,27 @@ CREATE TABLE [MeldeviaConfiguration] (
     [Version] TEXT NOT NULL,
     [Created] DATETIME NOT NULL
 );
+
+CREATE TABLE [Principal] (
+    [PrincipalID] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [LoginName] TEXT NOT NULL UNIQUE,
+    [DisplayName] TEXT,
+    [Email] TEXT,
+    [GroupId] TEXT,
+    [Type] INTEGER NOT NULL,
+    [LanguageTag] TEXT
+);
+
+INSERT INTO [Principal] ([PrincipalID], [LoginName], [DisplayName], [Type]) VALUES (1, 'c:0(.s|true', 'Everyone', 1);
+
+CREATE TABLE [PrincipalGrouping] (
+    [Groups_PrincipalID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
+    [Members_PrincipalID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
+    PRIMARY KEY ([Groups_PrincipalID], [Members_PrincipalID])
+);
+
+CREATE TABLE [PrincipalRole] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [PrincipalID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
+    [Role] TEXT NOT NULL
+);

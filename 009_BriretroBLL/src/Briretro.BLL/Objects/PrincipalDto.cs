@@ -1,0 +1,15 @@
+using Briretro.DAL.EF.DAL;
+
+namespace Briretro.BLL.Objects
+{
+    public class PrincipalDto
+    {
+        public int PrincipalID { get; set; }
+        public string LoginName { get; set; }
+        public string DisplayName { get; set; }
+        public string Email { get; set; }
+        public string GroupId { get; set; }
+        public PrincipalType Type { get; set; }
+        public string LanguageTag { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Briretro.BLL.Objects
+{
+    public enum SiteRepositoryConfigType
+    {
+        None,
+        SiteCollections
+    }
+}

@@ -1,0 +1,53 @@
+// Stand-in for SharePoint Online CSOM, kept in memory: a site collection, its active features and its user custom
+// actions.
+using System;
+using Stubs.SharePoint;
+
+namespace Microsoft.SharePoint.Client
+{
+    public class Site : ClientObject
+    {
+        private Web _rootWeb;
+        private FeatureCollection _features;
+        private UserCustomActionCollection _userCustomActions;
+
+        internal Site(ClientRuntimeContext context, Func<SharePointState, object> resolve) : base(context, resolve)
+        {
+        }
+
+        public Guid Id
+        {
+            get { return Get((SiteData s) => s.Id); }
+        }
+
+        public string Url
+        {
+            get { return Get((SiteData s) => s.Url.TrimEnd('/')); }
+        }
+
+        public string ServerRelativeUrl
+        {
+            get { return Get((SiteData s) => s.RootWeb.ServerRelativeUrl); }
+        }
+
+        public Web RootWeb
+        {
+            get { return _rootWeb ?? (_rootWeb = new Web(Context, state => (Resolve(state) as SiteData)?.RootWeb)); }
+        }
+
+        /// <summary>The site collection scoped features that are active.</summary>
+        public FeatureCollection Features
+        {
+            get { return _features ?? (_features = new FeatureCollection(Context, state => (Resolve(state) as SiteData)?.Features)); }
+        }
+
+        public UserCustomActionCollection UserCustomActions
+        {
+            get
+            {
+                return _userCustomActions
+                    ?? (_userCustomActions = new UserCustomActionCollection(Context, state => (Resolve(state) as SiteData)?.UserCustomActions));
+            }
+        }
+    }
+}

@@ -1,0 +1,101 @@
+// Stand-in for SharePoint Online CSOM, kept in memory: a web (site), its users, active features and user custom
+// actions. Site users belong to the web's site collection; EnsureUser and CurrentUser add the user to them when
+// missing, as SharePoint does.
+using System;
+using Stubs.SharePoint;
+
+namespace Microsoft.SharePoint.Client
+{
+    public class Web : ClientObject
+    {
+        private FieldCollection _fields;
+        private User _currentUser;
+        private FeatureCollection _features;
+        private UserCustomActionCollection _userCustomActions;
+
+        internal Web(ClientRuntimeContext context, Func<SharePointState, object> resolve) : base(context, resolve)
+        {
+        }
+
+        public Guid Id
+        {
+            get { return Get((WebData w) => w.Id); }
+        }
+
+        public string Title
+        {
+            get { return Get((WebData w) => w.Title); }
+        }
+
+        public uint Language
+        {
+            get { return Get((WebData w) => w.Language); }
+        }
+
+        public string ServerRelativeUrl
+        {
+            get { return Get((WebData w) => w.ServerRelativeUrl); }
+        }
+
+        public string Url
+        {
+            get { return Get((SharePointState s, WebData w) => s.WebUrl(w)); }
+        }
+
+        public FieldCollection Fields
+        {
+            get { return _fields ?? (_fields = new FieldCollection(Context, state => (Resolve(state) as WebData)?.Fields)); }
+        }
+
+        /// <summary>The web scoped features that are active.</summary>
+        public FeatureCollection Features
+        {
+            get { return _features ?? (_features = new FeatureCollection(Context, state => (Resolve(state) as WebData)?.Features)); }
+        }
+
+        public UserCustomActionCollection UserCustomActions
+        {
+            get
+            {
+                return _userCustomActions
+                    ?? (_userCustomActions = new UserCustomActionCollection(Context, state => (Resolve(state) as WebData)?.UserCustomActions));
+            }
+        }
+
+        /// <summary>The request's caller as a user of this site collection.</summary>
+        public User CurrentUser
+        {
+            get
+            {
+                return _currentUser ?? (_currentUser = new User(Context, state => state.EnsureSiteUser(SiteOf(state), Context.Caller?.LoginName)));
+            }
+        }
+
+        /// <summary>Adds a tenant user (login name, upn or email) to the site collection's users when missing.</summary>
+        public User EnsureUser(string logonName)
+        {
+            User user = new User(Context, state => state.FindSiteUser(SiteOf(state), logonName));
+            Context.Enqueue(state =>
+            {
+                SiteData site = state.SiteOfWeb(Require<WebData>(state));
+                if (string.IsNullOrEmpty(logonName) || state.EnsureSiteUser(site, logonName) == null)
+                {
+                    throw new ServerException("The specified user " + logonName + " could not be found.", "Microsoft.SharePoint.SPException");
+                }
+            });
+            return user;
+        }
+
+        public User GetUserById(int userId)
+        {
+            User user = new User(Context, state => SiteOf(state)?.Users.Find(u => u.Id == userId));
+            return FailWhenMissing(user, "System.ArgumentException", "User cannot be found.");
+        }
+
+        private SiteData SiteOf(SharePointState state)
+        {
+            WebData web = Resolve(state) as WebData;
+            return web == null ? null : state.SiteOfWeb(web);
+        }
+    }
+}

@@ -1,0 +1,500 @@
+// Stand-in for SharePoint Online (CSOM), kept in memory: the tenant's data as plain classes, read from and
+// written to the JSON file named by the app setting "SharePointStateFile" (see SharePointStore).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+
+namespace Stubs.SharePoint
+{
+    /// <summary>
+    /// The whole in-memory SharePoint Online tenant. A test or a person seeds it by writing the JSON file; the
+    /// stand-in saves it back after each ExecuteQuery that changed something. Property names are camelCase
+    /// (reading ignores case); absent ids are filled in (new GUIDs) and absent lists are empty.
+    ///
+    /// Minimal example:
+    /// {
+    ///   "tenantId": "11111111-2222-3333-4444-555555555555",
+    ///   "domains": [ "contoso.onmicrosoft.com" ],
+    ///   "users": [
+    ///     { "upn": "anna@contoso.com", "displayName": "Anna Berg", "email": "anna@contoso.com",
+    ///       "pictureUrl": "https://contoso-my.sharepoint.com/User%20Photos/anna.jpg",
+    ///       "properties": { "Title": "Editor", "Department": "News", "WorkPhone": "+45 1234" } }
+    ///   ],
+    ///   "sites": [
+    ///     { "url": "https://contoso.sharepoint.com/sites/intranet",
+    ///       "users": [ { "id": 7, "loginName": "i:0#.f|membership|anna@contoso.com" } ],
+    ///       "features": [ "f6924d36-2fa8-4f0b-b16d-06b7250180fa" ],
+    ///       "userCustomActions": [ { "id": "...", "name": "Analytics", "location": "ScriptLink",
+    ///                                "scriptSrc": "~sitecollection/Scripts/analytics.js", "sequence": 100 } ],
+    ///       "rootWeb": { "title": "Intranet", "language": 1033, "features": [ "..." ], "userCustomActions": [ ... ],
+    ///         "fields": [ { "id": "...", "internalName": "MeldeviaTags", "title": "Tags",
+    ///                       "type": "TaxonomyFieldTypeMulti", "termSetId": "..." } ],
+    ///         "webs": [ { "title": "News", "serverRelativeUrl": "/sites/intranet/news", "language": 1030 } ] } }
+    ///   ],
+    ///   "termStore": { "id": "...", "name": "Taxonomy_abc", "defaultLanguage": 1033,
+    ///     "groups": [ { "id": "...", "name": "Meldevia Global",
+    ///       "termSets": [ { "id": "...", "name": "Tags",
+    ///         "terms": [ { "id": "...", "name": "Sport", "customProperties": { "color": "red" },
+    ///                      "terms": [ { "name": "Football", "isDeprecated": false, "isAvailableForTagging": true } ] } ] } ] } ] }
+    /// }
+    ///
+    /// - users: the tenant's people and their user profiles. loginName defaults to "i:0#.f|membership|" + upn.
+    /// - sites: site collections. A root web's serverRelativeUrl is the path of the site url; a sub-web names its own.
+    ///   users are the site's users (User Information List): id and loginName, title/email default to the profile's.
+    /// - features (on a site and on any web): the definition ids of the features active at that scope
+    ///   (FeatureCollection.Add/Remove). userCustomActions (on a site and on any web): id, name, title, description,
+    ///   location, scriptBlock, scriptSrc and sequence of each (UserCustomActionCollection.Add, Update, DeleteObject).
+    /// - termStore: the one term store (default site collection and keywords store). A term's path (PathOfTerm) is
+    ///   made from its parents; a group with "siteCollectionId" is that site collection's group.
+    /// </summary>
+    public class SharePointState
+    {
+        public const string UserLoginPrefix = "i:0#.f|membership|";
+        public const string AppLoginPrefix = "i:0i.t|ms.sp.ext|";
+
+        public Guid TenantId { get; set; }
+        public List<string> Domains { get; set; } = new List<string>();
+        public string MySiteHostUrl { get; set; }
+        public List<TenantUserData> Users { get; set; } = new List<TenantUserData>();
+        public List<SiteData> Sites { get; set; } = new List<SiteData>();
+        public TermStoreData TermStore { get; set; } = new TermStoreData();
+
+        /// <summary>Set by every write; the store saves the file when it is set.</summary>
+        [JsonIgnore]
+        internal bool Changed { get; set; }
+
+        /// <summary>Fills absent ids, lists and defaults. Returns true when something was filled in.</summary>
+        internal bool Normalize()
+        {
+            bool filled = false;
+            Domains = Domains ?? new List<string>();
+            Users = Users ?? new List<TenantUserData>();
+            Sites = Sites ?? new List<SiteData>();
+            TermStore = TermStore ?? new TermStoreData();
+            foreach (TenantUserData user in Users)
+            {
+                if (string.IsNullOrEmpty(user.LoginName) && !string.IsNullOrEmpty(user.Upn))
+                {
+                    user.LoginName = UserLoginPrefix + user.Upn;
+                    filled = true;
+                }
+                if (string.IsNullOrEmpty(user.Upn) && !string.IsNullOrEmpty(user.LoginName))
+                {
+                    user.Upn = user.LoginName.Substring(user.LoginName.LastIndexOf('|') + 1);
+                    filled = true;
+                }
+                user.Properties = user.Properties ?? new Dictionary<string, string>();
+            }
+            foreach (SiteData site in Sites)
+            {
+                filled |= FillId(site.Id, id => site.Id = id);
+                site.Users = site.Users ?? new List<SiteUserData>();
+                filled |= NormalizeFeaturesAndActions(site.Features, list => site.Features = list,
+                    site.UserCustomActions, list => site.UserCustomActions = list);
+                if (site.RootWeb == null)
+                {
+                    site.RootWeb = new WebData();
+                    filled = true;
+                }
+                if (string.IsNullOrEmpty(site.RootWeb.ServerRelativeUrl))
+                {
+                    site.RootWeb.ServerRelativeUrl = PathOf(site.Url);
+                    filled = true;
+                }
+                foreach (SiteUserData siteUser in site.Users)
+                {
+                    TenantUserData user = FindUser(siteUser.LoginName);
+                    if (user != null && (siteUser.Title == null || siteUser.Email == null))
+                    {
+                        siteUser.Title = siteUser.Title ?? user.DisplayName;
+                        siteUser.Email = siteUser.Email ?? user.Email;
+                        filled = true;
+                    }
+                }
+                foreach (WebData web in AllWebs(site.RootWeb))
+                {
+                    filled |= FillId(web.Id, id => web.Id = id);
+                    web.Fields = web.Fields ?? new List<FieldData>();
+                    web.Webs = web.Webs ?? new List<WebData>();
+                    filled |= NormalizeFeaturesAndActions(web.Features, list => web.Features = list,
+                        web.UserCustomActions, list => web.UserCustomActions = list);
+                    if (web.Language == 0)
+                    {
+                        web.Language = 1033;
+                        filled = true;
+                    }
+                    foreach (FieldData field in web.Fields)
+                    {
+                        filled |= FillId(field.Id, id => field.Id = id);
+                    }
+                }
+            }
+            TermStoreData store = TermStore;
+            filled |= FillId(store.Id, id => store.Id = id);
+            if (string.IsNullOrEmpty(store.Name))
+            {
+                store.Name = "Taxonomy_" + store.Id.ToString("N");
+                filled = true;
+            }
+            if (store.DefaultLanguage == 0)
+            {
+                store.DefaultLanguage = 1033;
+                filled = true;
+            }
+            store.Groups = store.Groups ?? new List<TermGroupData>();
+            foreach (TermGroupData group in store.Groups)
+            {
+                filled |= FillId(group.Id, id => group.Id = id);
+                group.TermSets = group.TermSets ?? new List<TermSetData>();
+                foreach (TermSetData set in group.TermSets)
+                {
+                    filled |= FillId(set.Id, id => set.Id = id);
+                    set.Terms = set.Terms ?? new List<TermData>();
+                    foreach (TermEntry entry in AllTerms(set))
+                    {
+                        filled |= FillId(entry.Term.Id, id => entry.Term.Id = id);
+                        entry.Term.Terms = entry.Term.Terms ?? new List<TermData>();
+                        entry.Term.CustomProperties = entry.Term.CustomProperties ?? new Dictionary<string, string>();
+                    }
+                }
+            }
+            return filled;
+        }
+
+        private static bool NormalizeFeaturesAndActions(List<Guid> features, Action<List<Guid>> setFeatures,
+            List<UserCustomActionData> actions, Action<List<UserCustomActionData>> setActions)
+        {
+            bool filled = false;
+            if (features == null)
+            {
+                setFeatures(new List<Guid>());
+            }
+            if (actions == null)
+            {
+                setActions(new List<UserCustomActionData>());
+                return false;
+            }
+            foreach (UserCustomActionData action in actions)
+            {
+                filled |= FillId(action.Id, id => action.Id = id);
+            }
+            return filled;
+        }
+
+        private static bool FillId(Guid id, Action<Guid> set)
+        {
+            if (id != Guid.Empty)
+            {
+                return false;
+            }
+            set(Guid.NewGuid());
+            return true;
+        }
+
+        #region Sites and webs
+
+        internal static string PathOf(string url)
+        {
+            Uri uri;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri))
+            {
+                return "/";
+            }
+            string path = Uri.UnescapeDataString(uri.AbsolutePath).TrimEnd('/');
+            return path.Length == 0 ? "/" : path;
+        }
+
+        private static bool SamePath(string a, string b)
+        {
+            return string.Equals((a ?? "").TrimEnd('/'), (b ?? "").TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>The site collection that holds the url (longest matching path on the same host), or null.</summary>
+        internal SiteData FindSite(string url)
+        {
+            Uri uri;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri))
+            {
+                return null;
+            }
+            string path = PathOf(url).TrimEnd('/');
+            return Sites
+                .Where(s => Uri.TryCreate(s.Url, UriKind.Absolute, out Uri siteUri)
+                    && string.Equals(siteUri.Authority, uri.Authority, StringComparison.OrdinalIgnoreCase))
+                .Select(s => new { Site = s, Path = PathOf(s.Url).TrimEnd('/') })
+                .Where(s => s.Path.Length == 0 || SamePath(s.Path, path) || path.StartsWith(s.Path + "/", StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(s => s.Path.Length)
+                .Select(s => s.Site)
+                .FirstOrDefault();
+        }
+
+        /// <summary>The web whose url is exactly the given url, or null.</summary>
+        internal WebData FindWeb(string url)
+        {
+            SiteData site = FindSite(url);
+            if (site == null)
+            {
+                return null;
+            }
+            string path = PathOf(url);
+            return AllWebs(site.RootWeb).FirstOrDefault(w => SamePath(w.ServerRelativeUrl, path));
+        }
+
+        internal static IEnumerable<WebData> AllWebs(WebData web)
+        {
+            if (web == null)
+            {
+                yield break;
+            }
+            yield return web;
+            foreach (WebData child in web.Webs ?? new List<WebData>())
+            {
+                foreach (WebData descendant in AllWebs(child))
+                {
+                    yield return descendant;
+                }
+            }
+        }
+
+        internal SiteData SiteOfWeb(WebData web)
+        {
+            return Sites.FirstOrDefault(s => AllWebs(s.RootWeb).Contains(web));
+        }
+
+        internal string WebUrl(WebData web)
+        {
+            Uri siteUri = new Uri(SiteOfWeb(web).Url);
+            string path = web.ServerRelativeUrl == "/" ? "" : web.ServerRelativeUrl;
+            return siteUri.Scheme + "://" + siteUri.Authority + path;
+        }
+
+        #endregion
+
+        #region Users
+
+        /// <summary>A tenant user by login name, upn or email (a claims prefix is ignored), or null.</summary>
+        internal TenantUserData FindUser(string name)
+        {
+            if (string.IsNullOrEmpty(name))
+            {
+                return null;
+            }
+            string bare = name.Substring(name.LastIndexOf('|') + 1);
+            return Users.FirstOrDefault(u => Same(u.LoginName, name))
+                ?? Users.FirstOrDefault(u => Same(u.Upn, bare) || Same(u.Email, bare));
+        }
+
+        internal SiteUserData FindSiteUser(SiteData site, string name)
+        {
+            if (site == null || string.IsNullOrEmpty(name))
+            {
+                return null;
+            }
+            string login = FindUser(name)?.LoginName ?? name;
+            return site.Users.FirstOrDefault(u => Same(u.LoginName, login));
+        }
+
+        /// <summary>
+        /// The site user for a tenant user (login name, upn or email) or an app principal login, added to the
+        /// site's users when missing. Null when no such user exists.
+        /// </summary>
+        internal SiteUserData EnsureSiteUser(SiteData site, string name)
+        {
+            SiteUserData siteUser = FindSiteUser(site, name);
+            if (siteUser != null || site == null || string.IsNullOrEmpty(name))
+            {
+                return siteUser;
+            }
+            TenantUserData user = FindUser(name);
+            if (user != null)
+            {
+                siteUser = new SiteUserData { LoginName = user.LoginName, Title = user.DisplayName, Email = user.Email };
+            }
+            else if (name.StartsWith(AppLoginPrefix, StringComparison.OrdinalIgnoreCase))
+            {
+                siteUser = new SiteUserData { LoginName = name, Title = "SharePoint App", Email = "" };
+            }
+            else
+            {
+                return null;
+            }
+            siteUser.Id = site.Users.Count == 0 ? 1 : site.Users.Max(u => u.Id) + 1;
+            site.Users.Add(siteUser);
+            Changed = true;
+            return siteUser;
+        }
+
+        internal string MySiteHost()
+        {
+            if (!string.IsNullOrEmpty(MySiteHostUrl))
+            {
+                return MySiteHostUrl.TrimEnd('/');
+            }
+            Uri uri;
+            if (Sites.Count == 0 || !Uri.TryCreate(Sites[0].Url, UriKind.Absolute, out uri))
+            {
+                return "";
+            }
+            string[] labels = uri.Host.Split('.');
+            if (labels.Length > 2)
+            {
+                labels[0] = labels[0] + "-my";
+            }
+            return uri.Scheme + "://" + string.Join(".", labels);
+        }
+
+        private static bool Same(string a, string b)
+        {
+            return !string.IsNullOrEmpty(a) && string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+        }
+
+        #endregion
+
+        #region Terms
+
+        internal IEnumerable<TermSetData> AllTermSets()
+        {
+            return TermStore.Groups.SelectMany(g => g.TermSets);
+        }
+
+        /// <summary>Every term of a term set, parents before children, with its path ("Parent;Child").</summary>
+        internal static IEnumerable<TermEntry> AllTerms(TermSetData set)
+        {
+            return AllTerms(set.Terms, null);
+        }
+
+        private static IEnumerable<TermEntry> AllTerms(List<TermData> terms, string parentPath)
+        {
+            foreach (TermData term in terms ?? new List<TermData>())
+            {
+                string path = parentPath == null ? term.Name : parentPath + ";" + term.Name;
+                yield return new TermEntry { Term = term, Path = path };
+                foreach (TermEntry child in AllTerms(term.Terms, path))
+                {
+                    yield return child;
+                }
+            }
+        }
+
+        internal TermEntry FindTerm(Guid id)
+        {
+            return AllTermSets().SelectMany(AllTerms).FirstOrDefault(e => e.Term.Id == id);
+        }
+
+        internal sealed class TermEntry
+        {
+            public TermData Term { get; set; }
+            public string Path { get; set; }
+        }
+
+        #endregion
+    }
+
+    public class TenantUserData
+    {
+        public string LoginName { get; set; }
+        public string Upn { get; set; }
+        public string DisplayName { get; set; }
+        public string Email { get; set; }
+        public string PictureUrl { get; set; }
+        /// <summary>Other user profile properties by name (Title, Department, WorkPhone, ...).</summary>
+        public Dictionary<string, string> Properties { get; set; } = new Dictionary<string, string>();
+    }
+
+    public class SiteData
+    {
+        public Guid Id { get; set; }
+        public string Url { get; set; }
+        public WebData RootWeb { get; set; }
+        public List<SiteUserData> Users { get; set; } = new List<SiteUserData>();
+        /// <summary>The definition ids of the site collection scoped features that are active.</summary>
+        public List<Guid> Features { get; set; } = new List<Guid>();
+        public List<UserCustomActionData> UserCustomActions { get; set; } = new List<UserCustomActionData>();
+    }
+
+    public class SiteUserData
+    {
+        public int Id { get; set; }
+        public string LoginName { get; set; }
+        public string Title { get; set; }
+        public string Email { get; set; }
+        public bool IsSiteAdmin { get; set; }
+    }
+
+    public class WebData
+    {
+        public Guid Id { get; set; }
+        public string Title { get; set; }
+        public uint Language { get; set; } = 1033;
+        public string ServerRelativeUrl { get; set; }
+        public List<FieldData> Fields { get; set; } = new List<FieldData>();
+        public List<WebData> Webs { get; set; } = new List<WebData>();
+        /// <summary>The definition ids of the web scoped features that are active.</summary>
+        public List<Guid> Features { get; set; } = new List<Guid>();
+        public List<UserCustomActionData> UserCustomActions { get; set; } = new List<UserCustomActionData>();
+    }
+
+    public class UserCustomActionData
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string Title { get; set; }
+        public string Description { get; set; }
+        /// <summary>Where the action shows, e.g. "ScriptLink".</summary>
+        public string Location { get; set; }
+        public string ScriptBlock { get; set; }
+        public string ScriptSrc { get; set; }
+        public int Sequence { get; set; }
+    }
+
+    public class FieldData
+    {
+        public Guid Id { get; set; }
+        public string InternalName { get; set; }
+        public string Title { get; set; }
+        /// <summary>The field type name, e.g. "Text", "TaxonomyFieldType", "TaxonomyFieldTypeMulti".</summary>
+        public string Type { get; set; }
+        public Guid? TermSetId { get; set; }
+        public Guid? SspId { get; set; }
+
+        internal bool IsTaxonomy
+        {
+            get { return Type != null && Type.StartsWith("TaxonomyFieldType", StringComparison.OrdinalIgnoreCase); }
+        }
+    }
+
+    public class TermStoreData
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public int DefaultLanguage { get; set; } = 1033;
+        public List<TermGroupData> Groups { get; set; } = new List<TermGroupData>();
+    }
+
+    public class TermGroupData
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        /// <summary>Set for a site collection's own group (TermStore.GetSiteCollectionGroup).</summary>
+        public Guid? SiteCollectionId { get; set; }
+        public List<TermSetData> TermSets { get; set; } = new List<TermSetData>();
+    }
+
+    public class TermSetData
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public List<TermData> Terms { get; set; } = new List<TermData>();
+    }
+
+    public class TermData
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public bool IsDeprecated { get; set; }
+        public bool IsAvailableForTagging { get; set; } = true;
+        public Dictionary<string, string> CustomProperties { get; set; } = new Dictionary<string, string>();
+        public List<TermData> Terms { get; set; } = new List<TermData>();
+    }
+}

@@ -1,0 +1,25 @@
+// Stand-in for SharePoint Online CSOM (taxonomy), kept in memory: a managed metadata field. Reached through
+// ClientContext.CastTo; a field that is not a taxonomy field gives ServerObjectIsNull = true.
+using System;
+using Stubs.SharePoint;
+
+namespace Microsoft.SharePoint.Client.Taxonomy
+{
+    public class TaxonomyField : Field
+    {
+        internal TaxonomyField(ClientRuntimeContext context, Func<SharePointState, object> resolve)
+            : base(context, state => resolve(state) is FieldData field && field.IsTaxonomy ? field : null)
+        {
+        }
+
+        public Guid TermSetId
+        {
+            get { return Get((FieldData f) => f.TermSetId ?? Guid.Empty); }
+        }
+
+        public Guid SspId
+        {
+            get { return Get((SharePointState s, FieldData f) => f.SspId ?? s.TermStore.Id); }
+        }
+    }
+}

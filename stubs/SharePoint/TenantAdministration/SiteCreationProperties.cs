@@ -1,0 +1,14 @@
+// Stand-in for SharePoint Online CSOM (tenant administration), kept in memory: the settings of a new site collection.
+namespace Microsoft.Online.SharePoint.TenantAdministration
+{
+    public class SiteCreationProperties
+    {
+        public string Url { get; set; }
+        public string Title { get; set; }
+        public string Owner { get; set; }
+        public string Template { get; set; }
+        public int TimeZoneId { get; set; }
+        public long StorageMaximumLevel { get; set; }
+        public double UserCodeMaximumLevel { get; set; }
+    }
+}
