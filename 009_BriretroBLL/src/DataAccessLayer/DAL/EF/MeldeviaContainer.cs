@@ -1,7 +1,6 @@
 using System.Data.Entity;
 using System.Data.Entity.ModelConfiguration.Conventions;
 using System.IO;
-using System.Linq;
 
 namespace Briretro.DAL.EF.DAL
 {
@@ -30,16 +29,12 @@ namespace Briretro.DAL.EF.DAL
         }
 
         /// <summary>
-        /// Creates the tables from the schema script MeldeviaContainer.sql when the database is empty.
+        /// Creates the database and the tables of the schema script MeldeviaContainer.sql that it does not have yet.
         /// </summary>
         public static void CreateDatabaseIfMissing()
         {
             using (var context = new MeldeviaContainer())
             {
-                if (context.Database.SqlQuery<long>("SELECT COUNT(*) FROM sqlite_master").Single() > 0)
-                {
-                    return;
-                }
                 using (var script = typeof(MeldeviaContainer).Assembly.GetManifestResourceStream("Briretro.DAL.EF.DAL.MeldeviaContainer.sql"))
                 using (var reader = new StreamReader(script))
                 {

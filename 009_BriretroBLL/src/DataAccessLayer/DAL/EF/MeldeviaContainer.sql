@@ -1,24 +1,24 @@
-CREATE TABLE [Settings] (
+CREATE TABLE IF NOT EXISTS [Settings] (
     [Key] TEXT NOT NULL,
     [Value] TEXT,
     [Date] DATETIMEOFFSET NOT NULL
 );
 
-CREATE TABLE [OmniaSetting] (
+CREATE TABLE IF NOT EXISTS [OmniaSetting] (
     [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
     [OmniaUrl] TEXT,
     [OmniaAdminUrl] TEXT,
     [ExtendedProperties] TEXT
 );
 
-CREATE TABLE [MeldeviaConfiguration] (
+CREATE TABLE IF NOT EXISTS [MeldeviaConfiguration] (
     [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
     [Xml] TEXT NOT NULL,
     [Version] TEXT NOT NULL,
     [Created] DATETIME NOT NULL
 );
 
-CREATE TABLE [Principal] (
+CREATE TABLE IF NOT EXISTS [Principal] (
     [PrincipalID] INTEGER PRIMARY KEY AUTOINCREMENT,
     [LoginName] TEXT NOT NULL UNIQUE,
     [DisplayName] TEXT,
@@ -28,15 +28,15 @@ CREATE TABLE [Principal] (
     [LanguageTag] TEXT
 );
 
-INSERT INTO [Principal] ([PrincipalID], [LoginName], [DisplayName], [Type]) VALUES (1, 'c:0(.s|true', 'Everyone', 1);
+INSERT OR IGNORE INTO [Principal] ([PrincipalID], [LoginName], [DisplayName], [Type]) VALUES (1, 'c:0(.s|true', 'Everyone', 1);
 
-CREATE TABLE [PrincipalGrouping] (
+CREATE TABLE IF NOT EXISTS [PrincipalGrouping] (
     [Groups_PrincipalID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
     [Members_PrincipalID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
     PRIMARY KEY ([Groups_PrincipalID], [Members_PrincipalID])
 );
 
-CREATE TABLE [PrincipalRole] (
+CREATE TABLE IF NOT EXISTS [PrincipalRole] (
     [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
     [PrincipalID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
     [Role] TEXT NOT NULL
