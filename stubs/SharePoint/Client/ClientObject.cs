@@ -14,6 +14,8 @@ namespace Microsoft.SharePoint.Client
     {
         private readonly Func<SharePointState, object> _resolve;
         private readonly HashSet<string> _loaded = new HashSet<string>(StringComparer.Ordinal);
+        /// <summary>The retrievals of the Loads run so far (RefreshLoad asks for them again).</summary>
+        private readonly List<LambdaExpression> _retrievals = new List<LambdaExpression>();
         private bool _loadedAll;
         private string _missingTypeName;
         private string _missingMessage;
@@ -109,9 +111,19 @@ namespace Microsoft.SharePoint.Client
             return lookup;
         }
 
-        /// <summary>Runs a queued Load: sets ServerObjectIsNull and records the loaded properties.</summary>
-        internal void LoadFrom(SharePointState state, LambdaExpression[] retrievals)
+        /// <summary>Loads again, at the next ExecuteQuery, the properties that earlier Loads asked for.</summary>
+        public void RefreshLoad()
         {
+            Context.Enqueue(state => LoadFrom(state, _retrievals.ToArray(), false));
+        }
+
+        /// <summary>Runs a queued Load: sets ServerObjectIsNull and records the loaded properties.</summary>
+        internal void LoadFrom(SharePointState state, LambdaExpression[] retrievals, bool remember = true)
+        {
+            if (remember)
+            {
+                _retrievals.AddRange(retrievals);
+            }
             object data = _missingTypeName != null ? Require<object>(state) : _resolve(state);
             ServerObjectIsNull = data == null;
             if (data == null)

@@ -1,4 +1,5 @@
-// Stand-in for SharePoint Online CSOM, kept in memory: an error the server reported for one of the operations.
+// Stand-in for SharePoint Online CSOM, kept in memory: an error the server reported for one of the operations,
+// and its "Access denied" kind.
 using System;
 
 namespace Microsoft.SharePoint.Client
@@ -14,5 +15,17 @@ namespace Microsoft.SharePoint.Client
         public string ServerErrorTypeName { get; }
 
         public int ServerErrorCode { get; }
+    }
+}
+
+namespace Microsoft.SharePoint.Client
+{
+    /// <summary>The server refused the caller (CSOM's "Access denied" error).</summary>
+    public class ServerUnauthorizedAccessException : ServerException
+    {
+        internal ServerUnauthorizedAccessException()
+            : base("Access denied. You do not have permission to perform this action or access this resource.", "System.UnauthorizedAccessException")
+        {
+        }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for SharePoint Online CSOM, kept in memory: a site collection, its active features and its user custom
-// actions.
+// Stand-in for SharePoint Online CSOM, kept in memory: a site collection, its owner, its active features and its
+// user custom actions.
 using System;
 using Stubs.SharePoint;
 
@@ -10,6 +10,7 @@ namespace Microsoft.SharePoint.Client
         private Web _rootWeb;
         private FeatureCollection _features;
         private UserCustomActionCollection _userCustomActions;
+        private User _owner;
 
         internal Site(ClientRuntimeContext context, Func<SharePointState, object> resolve) : base(context, resolve)
         {
@@ -33,6 +34,22 @@ namespace Microsoft.SharePoint.Client
         public Web RootWeb
         {
             get { return _rootWeb ?? (_rootWeb = new Web(Context, state => (Resolve(state) as SiteData)?.RootWeb)); }
+        }
+
+        /// <summary>
+        /// The primary site collection administrator: the site's "owner" in the state, else its first site admin,
+        /// else its first user; a request that reads it fails when the site has none of these.
+        /// </summary>
+        public User Owner
+        {
+            get
+            {
+                return _owner ?? (_owner = new User(Context, state =>
+                {
+                    SiteData site = Resolve(state) as SiteData;
+                    return site == null ? null : state.SiteOwner(site);
+                }));
+            }
         }
 
         /// <summary>The site collection scoped features that are active.</summary>

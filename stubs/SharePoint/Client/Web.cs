@@ -1,5 +1,5 @@
-// Stand-in for SharePoint Online CSOM, kept in memory: a web (site), its users, active features and user custom
-// actions. Site users belong to the web's site collection; EnsureUser and CurrentUser add the user to them when
+// Stand-in for SharePoint Online CSOM, kept in memory: a web (site), its users, regional settings, active features
+// and user custom actions. Site users belong to the web's site collection; EnsureUser and CurrentUser add the user to them when
 // missing, as SharePoint does.
 using System;
 using Stubs.SharePoint;
@@ -12,6 +12,7 @@ namespace Microsoft.SharePoint.Client
         private User _currentUser;
         private FeatureCollection _features;
         private UserCustomActionCollection _userCustomActions;
+        private RegionalSettings _regionalSettings;
 
         internal Web(ClientRuntimeContext context, Func<SharePointState, object> resolve) : base(context, resolve)
         {
@@ -40,6 +41,12 @@ namespace Microsoft.SharePoint.Client
         public string Url
         {
             get { return Get((SharePointState s, WebData w) => s.WebUrl(w)); }
+        }
+
+        /// <summary>The web's regional settings (its time zone).</summary>
+        public RegionalSettings RegionalSettings
+        {
+            get { return _regionalSettings ?? (_regionalSettings = new RegionalSettings(Context, Resolver)); }
         }
 
         public FieldCollection Fields

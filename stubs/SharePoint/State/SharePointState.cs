@@ -17,17 +17,21 @@ namespace Stubs.SharePoint
     ///   "tenantId": "11111111-2222-3333-4444-555555555555",
     ///   "domains": [ "contoso.onmicrosoft.com" ],
     ///   "users": [
-    ///     { "upn": "anna@contoso.com", "displayName": "Anna Berg", "email": "anna@contoso.com",
+    ///     { "upn": "anna@contoso.com", "displayName": "Anna Berg", "email": "anna@contoso.com", "isTenantAdmin": false,
     ///       "pictureUrl": "https://contoso-my.sharepoint.com/User%20Photos/anna.jpg",
     ///       "properties": { "Title": "Editor", "Department": "News", "WorkPhone": "+45 1234" } }
     ///   ],
     ///   "sites": [
-    ///     { "url": "https://contoso.sharepoint.com/sites/intranet",
+    ///     { "url": "https://contoso-admin.sharepoint.com/", "rootWeb": { "title": "SharePoint admin center" } },
+    ///     { "url": "https://contoso.sharepoint.com/", "owner": "anna@contoso.com" },
+    ///     { "url": "https://contoso.sharepoint.com/sites/intranet", "owner": "anna@contoso.com",
+    ///       "storageMaximumLevel": 1000,
     ///       "users": [ { "id": 7, "loginName": "i:0#.f|membership|anna@contoso.com" } ],
     ///       "features": [ "f6924d36-2fa8-4f0b-b16d-06b7250180fa" ],
     ///       "userCustomActions": [ { "id": "...", "name": "Analytics", "location": "ScriptLink",
     ///                                "scriptSrc": "~sitecollection/Scripts/analytics.js", "sequence": 100 } ],
-    ///       "rootWeb": { "title": "Intranet", "language": 1033, "features": [ "..." ], "userCustomActions": [ ... ],
+    ///       "rootWeb": { "title": "Intranet", "language": 1033, "timeZoneId": 3, "template": "STS#0",
+    ///         "features": [ "..." ], "userCustomActions": [ ... ],
     ///         "fields": [ { "id": "...", "internalName": "MeldeviaTags", "title": "Tags",
     ///                       "type": "TaxonomyFieldTypeMulti", "termSetId": "..." } ],
     ///         "webs": [ { "title": "News", "serverRelativeUrl": "/sites/intranet/news", "language": 1030 } ] } }
@@ -40,8 +44,18 @@ namespace Stubs.SharePoint
     /// }
     ///
     /// - users: the tenant's people and their user profiles. loginName defaults to "i:0#.f|membership|" + upn.
+    ///   isTenantAdmin (default false): the user is a SharePoint/global admin and may use Tenant (the admin API);
+    ///   app-only callers may always use it.
     /// - sites: site collections. A root web's serverRelativeUrl is the path of the site url; a sub-web names its own.
     ///   users are the site's users (User Information List): id and loginName, title/email default to the profile's.
+    ///   owner: the primary site collection administrator (a tenant user's upn, or login name); it is added to the
+    ///   site's users as a site admin. Site.Owner is that user; for a site without an owner, the first site admin
+    ///   among its users, else its first user (a site with neither fails the request that reads Site.Owner).
+    ///   storageMaximumLevel: the storage quota in MB (0: none set). A site whose host contains "-admin." is the
+    ///   tenant admin site (Tenant works only there); the tenant's root site is the one on that host less "-admin".
+    ///   Tenant.CreateSite adds a site here (url, owner, storageMaximumLevel, rootWeb title/language/timeZoneId/template).
+    /// - webs: timeZoneId is the SharePoint time zone id of the web's regional settings (default 13, Pacific Time,
+    ///   SharePoint's default); template is the web template it was made from ("STS#0"), absent for seeded webs.
     /// - features (on a site and on any web): the definition ids of the features active at that scope
     ///   (FeatureCollection.Add/Remove). userCustomActions (on a site and on any web): id, name, title, description,
     ///   location, scriptBlock, scriptSrc and sequence of each (UserCustomActionCollection.Add, Update, DeleteObject).
@@ -52,6 +66,8 @@ namespace Stubs.SharePoint
     {
         public const string UserLoginPrefix = "i:0#.f|membership|";
         public const string AppLoginPrefix = "i:0i.t|ms.sp.ext|";
+        /// <summary>SharePoint's default time zone of a new web: (UTC-08:00) Pacific Time (US and Canada).</summary>
+        public const int DefaultTimeZoneId = 13;
 
         public Guid TenantId { get; set; }
         public List<string> Domains { get; set; } = new List<string>();
@@ -102,6 +118,7 @@ namespace Stubs.SharePoint
                     site.RootWeb.ServerRelativeUrl = PathOf(site.Url);
                     filled = true;
                 }
+                filled |= EnsureOwnerIsSiteAdmin(site);
                 foreach (SiteUserData siteUser in site.Users)
                 {
                     TenantUserData user = FindUser(siteUser.LoginName);
@@ -122,6 +139,11 @@ namespace Stubs.SharePoint
                     if (web.Language == 0)
                     {
                         web.Language = 1033;
+                        filled = true;
+                    }
+                    if (web.TimeZoneId == 0)
+                    {
+                        web.TimeZoneId = DefaultTimeZoneId;
                         filled = true;
                     }
                     foreach (FieldData field in web.Fields)
@@ -325,6 +347,49 @@ namespace Stubs.SharePoint
             return siteUser;
         }
 
+        /// <summary>Makes a site's owner (when it is a tenant user) one of its users and a site admin.</summary>
+        private bool EnsureOwnerIsSiteAdmin(SiteData site)
+        {
+            if (string.IsNullOrEmpty(site.Owner) || FindUser(site.Owner) == null)
+            {
+                return false;
+            }
+            bool changed = Changed;
+            SiteUserData owner = EnsureSiteUser(site, site.Owner);
+            bool filled = Changed && !changed;
+            if (!owner.IsSiteAdmin)
+            {
+                owner.IsSiteAdmin = true;
+                filled = true;
+            }
+            return filled;
+        }
+
+        /// <summary>
+        /// The site collection's owner as a site user: its "owner" (added to its users when missing), else its
+        /// first site admin, else its first user. Throws a ServerException when it has none of these.
+        /// </summary>
+        internal SiteUserData SiteOwner(SiteData site)
+        {
+            if (!string.IsNullOrEmpty(site.Owner))
+            {
+                SiteUserData owner = FindSiteUser(site, site.Owner) ?? EnsureSiteUser(site, site.Owner);
+                if (owner == null)
+                {
+                    throw new Microsoft.SharePoint.Client.ServerException("The owner '" + site.Owner + "' of the site collection "
+                        + site.Url + " is not a user of the tenant (stand-in state: add it to \"users\").", "Microsoft.SharePoint.SPException");
+                }
+                return owner;
+            }
+            SiteUserData first = site.Users.FirstOrDefault(u => u.IsSiteAdmin) ?? site.Users.OrderBy(u => u.Id).FirstOrDefault();
+            if (first == null)
+            {
+                throw new Microsoft.SharePoint.Client.ServerException("The site collection " + site.Url + " has no owner "
+                    + "(stand-in state: give the site an \"owner\" or at least one of \"users\").", "Microsoft.SharePoint.SPException");
+            }
+            return first;
+        }
+
         internal string MySiteHost()
         {
             if (!string.IsNullOrEmpty(MySiteHostUrl))
@@ -398,6 +463,8 @@ namespace Stubs.SharePoint
         public string DisplayName { get; set; }
         public string Email { get; set; }
         public string PictureUrl { get; set; }
+        /// <summary>A SharePoint (or global) admin: may use the Tenant admin API.</summary>
+        public bool IsTenantAdmin { get; set; }
         /// <summary>Other user profile properties by name (Title, Department, WorkPhone, ...).</summary>
         public Dictionary<string, string> Properties { get; set; } = new Dictionary<string, string>();
     }
@@ -406,6 +473,10 @@ namespace Stubs.SharePoint
     {
         public Guid Id { get; set; }
         public string Url { get; set; }
+        /// <summary>The primary site collection administrator: a tenant user's upn (or login name).</summary>
+        public string Owner { get; set; }
+        /// <summary>The storage quota in MB (0: none set).</summary>
+        public long StorageMaximumLevel { get; set; }
         public WebData RootWeb { get; set; }
         public List<SiteUserData> Users { get; set; } = new List<SiteUserData>();
         /// <summary>The definition ids of the site collection scoped features that are active.</summary>
@@ -427,6 +498,10 @@ namespace Stubs.SharePoint
         public Guid Id { get; set; }
         public string Title { get; set; }
         public uint Language { get; set; } = 1033;
+        /// <summary>The SharePoint time zone id of the web's regional settings (13, Pacific Time, by default).</summary>
+        public int TimeZoneId { get; set; } = SharePointState.DefaultTimeZoneId;
+        /// <summary>The web template the web was made from, e.g. "STS#0" (absent for seeded webs).</summary>
+        public string Template { get; set; }
         public string ServerRelativeUrl { get; set; }
         public List<FieldData> Fields { get; set; } = new List<FieldData>();
         public List<WebData> Webs { get; set; } = new List<WebData>();

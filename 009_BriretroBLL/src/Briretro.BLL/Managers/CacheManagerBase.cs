@@ -6,7 +6,6 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using Briretro.BLL.Context;
 using Briretro.BLL.IoC;
-using Briretro.BLL.WebHooks.Invoker;
 
 namespace Briretro.BLL.Managers
 {

@@ -22,7 +22,7 @@ namespace Briretro.BLL.Managers
         public XDocument GetMeldeviaConfiguration(bool useCache = true, bool includeServerOnly = false)
         {
             var current = GetCurrent();
-            var configuration = current == null ? new XDocument(new XElement("Config")) : XDocument.Parse(current.Xml);
+            var configuration = current == null ? new XDocument(new XElement("Config", new XElement("Briretro"))) : XDocument.Parse(current.Xml);
             if (!includeServerOnly)
             {
                 configuration.Descendants().Where(x => (string)x.Attribute("serverOnly") == "true").Remove();

@@ -46,4 +46,12 @@ namespace Briretro.DAL.EF.DAL
         public int PrincipalID { get; set; }
         public string Role { get; set; }
     }
+
+    public class Version_Sitecollections
+    {
+        public int Id { get; set; }
+        public string Url { get; set; }
+        public string Status { get; set; }
+        public string Message { get; set; }
+    }
 }

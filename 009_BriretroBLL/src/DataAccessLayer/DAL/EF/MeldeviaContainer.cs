@@ -20,6 +20,7 @@ namespace Briretro.DAL.EF.DAL
         public virtual DbSet<MeldeviaConfiguration> MeldeviaConfiguration { get; set; }
         public virtual DbSet<Principal> Principal { get; set; }
         public virtual DbSet<PrincipalRole> PrincipalRole { get; set; }
+        public virtual DbSet<Version_Sitecollections> Version_Sitecollections { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {

@@ -41,3 +41,10 @@ CREATE TABLE IF NOT EXISTS [PrincipalRole] (
     [PrincipalID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
     [Role] TEXT NOT NULL
 );
+
+CREATE TABLE IF NOT EXISTS [Version_Sitecollections] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [Url] TEXT NOT NULL,
+    [Status] TEXT,
+    [Message] TEXT
+);

@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using Briretro.BLL.WebHooks.Events;
 
-namespace Briretro.BLL.WebHooks.Invoker
+namespace Briretro.BLL.Managers
 {
     public interface IWebHooksInvoker
     {
