@@ -1,0 +1,78 @@
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Table;
+
+namespace Briretro.BLL.Managers
+{
+    /// <summary>
+    /// Azure Table storage of the app setting "StorageConnectionString"; tables are made when first used.
+    /// </summary>
+    public class TableStorageManager : ITableStorageManager
+    {
+        private readonly IAppSettingsManager _appSettingsManager;
+
+        public TableStorageManager(IAppSettingsManager appSettingsManager)
+        {
+            _appSettingsManager = appSettingsManager;
+        }
+
+        public T GetEntityByPartitionKeyAndRowKey<T>(string partitionKey, string rowKey, string tableName) where T : ITableEntity, new()
+        {
+            return (T)GetTable(tableName).Execute(TableOperation.Retrieve<T>(partitionKey, rowKey)).Result;
+        }
+
+        public IEnumerable<T> GetEntitiesByPartitionKey<T>(string partitionKey, string tableName) where T : ITableEntity, new()
+        {
+            return Query<T>(tableName, PartitionKeyIs(partitionKey));
+        }
+
+        public IEnumerable<T> GetEntitiesByParitionKeyAndProperty<T>(string partitionKey, string propertyName, object value, string tableName) where T : ITableEntity, new()
+        {
+            var property = value is bool
+                ? TableQuery.GenerateFilterConditionForBool(propertyName, QueryComparisons.Equal, (bool)value)
+                : TableQuery.GenerateFilterCondition(propertyName, QueryComparisons.Equal, value.ToString());
+            return Query<T>(tableName, TableQuery.CombineFilters(PartitionKeyIs(partitionKey), TableOperators.And, property));
+        }
+
+        public void InsertOrUpdate(ITableEntity entity, string tableName)
+        {
+            GetTable(tableName).Execute(TableOperation.InsertOrReplace(entity));
+        }
+
+        public void DeleteEntity<T>(string partitionKey, string rowKey, string tableName) where T : ITableEntity, new()
+        {
+            var entity = GetEntityByPartitionKeyAndRowKey<T>(partitionKey, rowKey, tableName);
+            if (entity != null)
+            {
+                GetTable(tableName).Execute(TableOperation.Delete(entity));
+            }
+        }
+
+        public void DeleteEntitiesByPartitionKey<T>(string partitionKey, string tableName) where T : ITableEntity, new()
+        {
+            var table = GetTable(tableName);
+            foreach (var entity in GetEntitiesByPartitionKey<T>(partitionKey, tableName))
+            {
+                table.Execute(TableOperation.Delete(entity));
+            }
+        }
+
+        private static string PartitionKeyIs(string partitionKey)
+        {
+            return TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, partitionKey);
+        }
+
+        private IEnumerable<T> Query<T>(string tableName, string filter) where T : ITableEntity, new()
+        {
+            return GetTable(tableName).ExecuteQuery(new TableQuery<T>().Where(filter)).ToList();
+        }
+
+        private CloudTable GetTable(string tableName)
+        {
+            var table = CloudStorageAccount.Parse(_appSettingsManager.GetAppSetting("StorageConnectionString")).CreateCloudTableClient().GetTableReference(tableName);
+            table.CreateIfNotExists();
+            return table;
+        }
+    }
+}
