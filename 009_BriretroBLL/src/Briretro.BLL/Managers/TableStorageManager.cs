@@ -45,7 +45,7 @@ namespace Briretro.BLL.Managers
             var entity = GetEntityByPartitionKeyAndRowKey<T>(partitionKey, rowKey, tableName);
             if (entity != null)
             {
-                GetTable(tableName).Execute(TableOperation.Delete(entity));
+                Delete(GetTable(tableName), entity);
             }
         }
 
@@ -54,8 +54,15 @@ namespace Briretro.BLL.Managers
             var table = GetTable(tableName);
             foreach (var entity in GetEntitiesByPartitionKey<T>(partitionKey, tableName))
             {
-                table.Execute(TableOperation.Delete(entity));
+                Delete(table, entity);
             }
+        }
+
+        // Deletes whatever version the entity has now: the ETag read with it is not sent back.
+        private static void Delete(CloudTable table, ITableEntity entity)
+        {
+            entity.ETag = "*";
+            table.Execute(TableOperation.Delete(entity));
         }
 
         private static string PartitionKeyIs(string partitionKey)
