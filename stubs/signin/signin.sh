@@ -16,6 +16,8 @@
 #            --expires-in SECS    lifetime (default 3600); negative makes an expired token (validators allow 5 min of
 #                                 clock skew, so use e.g. -3600)
 #            --given-name G --family-name F   optional name claims
+#            --name N             the name claim (default: the user's displayName in the SharePoint state file
+#                                 $SHAREPOINT_STATE, else the site's App_Data/SharePoint.json, else the tests' one; else USER)
 #            --tenant-id GUID     iss/tid of another (foreign) tenant; metadata is not written for it
 #            --key FILE           sign with another RSA key (PEM); --foreign-key = .local/signin/foreign.key (made if missing)
 #            --kid KID            kid in the header (default: the JWK thumbprint of the signing key)
@@ -111,8 +113,18 @@ setup() {
     say "issuer $BASE_URL/$TENANT_ID/, keys $BASE_URL/$TENANT_ID/discovery/keys (kid $(thumbprint "$KEY")); files in $S/www/"
 }
 
+displayname() { # displayname UPN: the user's displayName in the SharePoint stand-in's state (the tenant's directory)
+    local f
+    for f in "${SHAREPOINT_STATE:-}" "$R/008_Base/src/Code/Web/GUI.Web/App_Data/SharePoint.json" "$R/tests/Backend.Tests/SharePoint.json"; do
+        [ -s "$f" ] || continue
+        node -e 'const u = (JSON.parse(require("fs").readFileSync(process.argv[1], "utf8")).users || [])
+            .find(x => (x.upn || "").toLowerCase() === process.argv[2].toLowerCase()); if (u && u.displayName) console.log(u.displayName)' \
+            "$f" "$1" 2>/dev/null && return
+    done
+}
+
 token() {
-    local user='' app='' aud=https://meldevia.sharepoint.localhost/ ttl=3600 given='' family='' tid=$TENANT_ID key=$KEY kid=''
+    local user='' app='' aud=https://meldevia.sharepoint.localhost/ ttl=3600 given='' family='' tid=$TENANT_ID key=$KEY kid='' name=''
     while [ $# -gt 0 ]; do
         case $1 in
         --app) app=${2:?}; shift 2 ;;
@@ -120,6 +132,7 @@ token() {
         --expires-in) ttl=${2:?}; shift 2 ;;
         --given-name) given=${2:?}; shift 2 ;;
         --family-name) family=${2:?}; shift 2 ;;
+        --name) name=${2:?}; shift 2 ;;
         --tenant-id) tid=${2:?}; shift 2 ;;
         --key) key=${2:?}; shift 2 ;;
         --foreign-key) newkey "$FOREIGN_KEY"; key=$FOREIGN_KEY; shift ;;
@@ -150,9 +163,10 @@ token() {
         claims+=",\"oid\":\"$oid\",\"roles\":[\"Sites.FullControl.All\"],\"sub\":\"$oid\",\"tid\":\"$tid\",\"ver\":\"1.0\""
     else
         oid=$(uuid5 "$tid" "user:${user,,}")
+        [ -n "$name" ] || name=$(displayname "$user")
         [ -z "$family" ] || claims+=",\"family_name\":$(json_str "$family")"
         [ -z "$given" ] || claims+=",\"given_name\":$(json_str "$given")"
-        claims+=",\"name\":$(json_str "$user"),\"oid\":\"$oid\",\"scp\":\"AllSites.FullControl User.Read\""
+        claims+=",\"name\":$(json_str "${name:-$user}"),\"oid\":\"$oid\",\"scp\":\"AllSites.FullControl User.Read\""
         claims+=",\"sub\":\"$(uuid5 "$tid" "sub:${user,,}")\",\"tid\":\"$tid\",\"unique_name\":$(json_str "$user")"
         claims+=",\"upn\":$(json_str "$user"),\"ver\":\"1.0\""
     fi

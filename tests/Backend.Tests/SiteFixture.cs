@@ -1,10 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Http;
+using Briretro.BLL.WebApiFilters;
 using GUI.Web;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Backend.Tests
@@ -29,10 +35,42 @@ namespace Backend.Tests
             var config = new HttpConfiguration();
             Global.Register(config);
             config.EnsureInitialized();
-            Client = new HttpClient(new HttpServer(config)) { BaseAddress = new Uri("http://127.0.0.1:8080/") };
+            Client = new HttpClient(new HostedRequest { InnerHandler = new HttpServer(config) }) { BaseAddress = new Uri("http://127.0.0.1:8080/") };
+            var licensed = new HttpConfiguration();
+            Global.Register(licensed);
+            licensed.Filters.Remove(licensed.Filters.Single(x => x.Instance is LicenseCheckFilter).Instance);
+            licensed.EnsureInitialized();
+            Licensed = new HttpClient(new HostedRequest { InnerHandler = new HttpServer(licensed) }) { BaseAddress = new Uri("http://127.0.0.1:8080/") };
         }
 
+        /// <summary>The site as a client reaches it.</summary>
         public HttpClient Client { get; }
+
+        /// <summary>The same configuration less only the licence filter: requests begin behind the licence check.</summary>
+        public HttpClient Licensed { get; }
+
+        /// <summary>Changes the SharePoint stand-in's state file (seeding sites, users, lists...); the stand-in reloads it.</summary>
+        public static void SeedSharePoint(Action<JObject> change)
+        {
+            var path = Path.Combine((string)AppDomain.CurrentDomain.GetData("DataDirectory"), "SharePoint.json");
+            var state = JObject.Parse(File.ReadAllText(path));
+            change(state);
+            File.WriteAllText(path, state.ToString());
+        }
+
+        /// <summary>Gives each request the HttpContext the host would make of it (URL and headers), as IIS does.</summary>
+        private class HostedRequest : DelegatingHandler
+        {
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                var headers = request.Headers.Concat(request.Content?.Headers ?? Enumerable.Empty<KeyValuePair<string, IEnumerable<string>>>())
+                    .Select(x => x.Key + ": " + string.Join(", ", x.Value)).ToArray();
+                using (new SignedInRequest(request.RequestUri.ToString(), headers))
+                {
+                    return await base.SendAsync(request, cancellationToken);
+                }
+            }
+        }
     }
 
     [CollectionDefinition("Site")]

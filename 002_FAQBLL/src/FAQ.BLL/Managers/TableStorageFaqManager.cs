@@ -78,9 +78,7 @@ namespace FAQ.BLL.Managers
                 }
                 else
                 {
-                    var existingFirstCategory = model.Categories[0];
-                    model.Categories.Add(existingFirstCategory);
-                    model.Categories[0]=rootCategory;
+                    model.Categories.Insert(0, rootCategory);
                 }
 
             }

@@ -12,6 +12,7 @@ using Briretro.BLL.Managers;
 using Briretro.BLL.WebApiFilters;
 using Briretro.DAL.EF.DAL;
 using Briretro.DAL.UnitOfWork;
+using Newtonsoft.Json.Serialization;
 
 namespace GUI.Web
 {
@@ -33,6 +34,7 @@ namespace GUI.Web
             Ioc.Container = BuildContainer();
             config.DependencyResolver = new IocDependencyResolver(Ioc.Container);
             config.MapHttpAttributeRoutes();
+            config.Formatters.JsonFormatter.SerializerSettings.ContractResolver = new DefaultContractResolver { IgnoreSerializableAttribute = true };
             config.Filters.Add(new LicenseCheckFilter());
             config.Filters.Add(new ValidateTokenFilter());
             config.Filters.Add(new EnsurePrincipalGroupsFilter());
