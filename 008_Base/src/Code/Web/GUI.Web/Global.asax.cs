@@ -12,6 +12,8 @@ using Briretro.BLL.Managers;
 using Briretro.BLL.WebApiFilters;
 using Briretro.DAL.EF.DAL;
 using Briretro.DAL.UnitOfWork;
+using BusinessApp.DAL.EF;
+using BusinessApp.DAL.UnitOfWork;
 using Newtonsoft.Json.Serialization;
 
 namespace GUI.Web
@@ -31,6 +33,7 @@ namespace GUI.Web
             Stubs.SqlServer.SqlServerStandIn.Register();
             Directory.CreateDirectory((string)AppDomain.CurrentDomain.GetData("DataDirectory"));
             MeldeviaContainer.CreateDatabaseIfMissing();
+            BusinessAppContainer.CreateDatabaseIfMissing();
             Ioc.Container = BuildContainer();
             config.DependencyResolver = new IocDependencyResolver(Ioc.Container);
             config.MapHttpAttributeRoutes();
@@ -51,6 +54,7 @@ namespace GUI.Web
                 .As(t => t.GetInterfaces().Where(i => i.Assembly == assembly));
             builder.RegisterType<WebContextData>().As<IContextData>();
             builder.RegisterType<UnitOfWork>().As<IUnitOfWork>().ExternallyOwned();
+            builder.RegisterType<BusinessAppUnitOfWork>().As<IBusinessAppUnitOfWork>().ExternallyOwned();
             builder.RegisterType<AzureSaaSCacheManager>().As<ICacheManager>();
             builder.RegisterType<SharepointContextFactoryAutoSelect>().As<ISharepointContextFactory>();
             return builder.Build();

@@ -1,10 +1,14 @@
+using System;
 using System.Linq;
+using System.Linq.Expressions;
 
 namespace Briretro.DAL.Repository
 {
     public interface IRepository<T> where T : class
     {
         IQueryable<T> Query();
+        IQueryable<T> Query(params Expression<Func<T, object>>[] includes);
+        T GetByKey(object key);
         void Add(T entity);
     }
 }

@@ -1,5 +1,7 @@
+using System;
 using System.Data.Entity;
 using System.Linq;
+using System.Linq.Expressions;
 
 namespace Briretro.DAL.Repository
 {
@@ -15,6 +17,16 @@ namespace Briretro.DAL.Repository
         public IQueryable<T> Query()
         {
             return _context.Set<T>();
+        }
+
+        public IQueryable<T> Query(params Expression<Func<T, object>>[] includes)
+        {
+            return includes.Aggregate(Query(), (query, include) => query.Include(include));
+        }
+
+        public T GetByKey(object key)
+        {
+            return _context.Set<T>().Find(key);
         }
 
         public void Add(T entity)
