@@ -1,0 +1,6 @@
+namespace BusinessApp.BLL.Util
+{
+    public enum AppType
+    {
+    }
+}

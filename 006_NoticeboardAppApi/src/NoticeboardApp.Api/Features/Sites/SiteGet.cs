@@ -1,0 +1,9 @@
+namespace BusinessApp.AppService.V2.Features.Sites
+{
+    public class SiteGet
+    {
+        public class Query
+        {
+        }
+    }
+}
