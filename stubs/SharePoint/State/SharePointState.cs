@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.Online.SharePoint.TenantAdministration;
 using Newtonsoft.Json;
 
 namespace Stubs.SharePoint
@@ -482,6 +483,8 @@ namespace Stubs.SharePoint
         /// <summary>The definition ids of the site collection scoped features that are active.</summary>
         public List<Guid> Features { get; set; } = new List<Guid>();
         public List<UserCustomActionData> UserCustomActions { get; set; } = new List<UserCustomActionData>();
+        /// <summary>Who the site's content may be shared with outside the tenant (SiteProperties.SharingCapability).</summary>
+        public SharingCapabilities SharingCapability { get; set; }
     }
 
     public class SiteUserData

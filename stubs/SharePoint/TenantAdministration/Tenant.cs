@@ -1,6 +1,6 @@
 // Stand-in for SharePoint Online CSOM (tenant administration), kept in memory: the tenant admin API on a context
 // for the tenant admin site (a site whose host contains "-admin."), for app-only callers and tenant admins.
-// CreateSite adds the site collection to the state at ExecuteQuery; its operation is complete at once.
+// CreateSite adds the site collection to the state at ExecuteQuery, RemoveSite deletes it; their operations are complete at once.
 using System;
 using System.Linq;
 using Microsoft.SharePoint.Client;
@@ -48,6 +48,38 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
                 operation.Complete(site.Url);
             });
             return operation;
+        }
+
+        /// <summary>The properties of the site collection at the url; the request fails when there is none.</summary>
+        public SiteProperties GetSitePropertiesByUrl(string url, bool includeDetail)
+        {
+            Func<SharePointState, object> admin = AdminSite(Context);
+            return FailWhenMissing(new SiteProperties(Context, state => admin(state) == null ? null : SiteCollection(state, url)),
+                "Microsoft.Online.SharePoint.Common.SpoNoSiteException", "Cannot get site " + url + ".");
+        }
+
+        /// <summary>Deletes the site collection at the url (at ExecuteQuery); the request fails when there is none.</summary>
+        public SpoOperation RemoveSite(string siteUrl)
+        {
+            SpoOperation operation = new SpoOperation(Context);
+            Context.Enqueue(state =>
+            {
+                Require<SiteData>(state);
+                SiteData site = SiteCollection(state, siteUrl);
+                if (site == null)
+                {
+                    throw new ServerException("Cannot get site " + siteUrl + ".", "Microsoft.Online.SharePoint.Common.SpoNoSiteException");
+                }
+                state.Sites.Remove(site);
+                state.Changed = true;
+                operation.Complete(site.Url);
+            });
+            return operation;
+        }
+
+        private static SiteData SiteCollection(SharePointState state, string url)
+        {
+            return state.Sites.FirstOrDefault(s => string.Equals(s.Url.TrimEnd('/'), url?.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>The admin site of the context, after checking the caller; null when the site does not exist.</summary>

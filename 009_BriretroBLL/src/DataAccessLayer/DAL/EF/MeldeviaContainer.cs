@@ -21,12 +21,17 @@ namespace Briretro.DAL.EF.DAL
         public virtual DbSet<Principal> Principal { get; set; }
         public virtual DbSet<PrincipalRole> PrincipalRole { get; set; }
         public virtual DbSet<Version_Sitecollections> Version_Sitecollections { get; set; }
+        public virtual DbSet<SiteRepository> SiteRepository { get; set; }
+        public virtual DbSet<SiteRepositoryWebSite> SiteRepositoryWebSite { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
             modelBuilder.Entity<Principal>().HasMany(x => x.Groups).WithMany(x => x.Members)
                 .Map(x => x.ToTable("PrincipalGrouping").MapLeftKey("Members_PrincipalID").MapRightKey("Groups_PrincipalID"));
+            modelBuilder.Entity<SiteRepository>().HasRequired(x => x.RepositoryConfig).WithMany().Map(x => x.MapKey("RepositoryConfigId"));
+            modelBuilder.Entity<RepositoryConfig>().HasMany(x => x.RoleDefinitions).WithRequired().Map(x => x.MapKey("RepositoryConfigId"));
+            modelBuilder.Entity<SiteRepositoryWebSite>().HasRequired(x => x.Repository).WithMany().Map(x => x.MapKey("RepositoryId"));
         }
 
         /// <summary>

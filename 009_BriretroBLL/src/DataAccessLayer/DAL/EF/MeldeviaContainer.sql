@@ -48,3 +48,35 @@ CREATE TABLE IF NOT EXISTS [Version_Sitecollections] (
     [Status] TEXT,
     [Message] TEXT
 );
+
+CREATE TABLE IF NOT EXISTS [RepositoryConfig] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [EnablePublishing] BIT NOT NULL DEFAULT 0,
+    [ExternalSharing] BIT,
+    [LCID] INTEGER NOT NULL DEFAULT 1033
+);
+
+CREATE TABLE IF NOT EXISTS [RepositoryRoleDefinition] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [RepositoryConfigId] INTEGER NOT NULL REFERENCES [RepositoryConfig] ([Id]),
+    [Name] TEXT NOT NULL,
+    [Description] TEXT,
+    [BasePermissions] TEXT
+);
+
+CREATE TABLE IF NOT EXISTS [SiteRepository] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [Url] TEXT NOT NULL,
+    [Type] INTEGER NOT NULL,
+    [Status] INTEGER NOT NULL,
+    [StatusLastChanged] DATETIME NOT NULL,
+    [RepositoryConfigId] INTEGER NOT NULL REFERENCES [RepositoryConfig] ([Id])
+);
+
+CREATE TABLE IF NOT EXISTS [SiteRepositoryWebSite] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [Url] TEXT NOT NULL,
+    [RepositoryId] INTEGER NOT NULL REFERENCES [SiteRepository] ([Id]),
+    [SharePointWebId] TEXT NOT NULL,
+    [LastChecked] DATETIME NOT NULL
+);

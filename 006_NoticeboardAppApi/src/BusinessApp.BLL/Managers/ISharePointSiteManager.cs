@@ -1,0 +1,7 @@
+namespace BusinessApp.BLL.Managers
+{
+    public interface ISharePointSiteManager
+    {
+        bool DoesSharePointSiteExist(string url);
+    }
+}
