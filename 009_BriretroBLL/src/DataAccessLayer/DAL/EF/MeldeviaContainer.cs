@@ -21,12 +21,29 @@ namespace Briretro.DAL.EF.DAL
         public virtual DbSet<Principal> Principal { get; set; }
         public virtual DbSet<PrincipalRole> PrincipalRole { get; set; }
         public virtual DbSet<Version_Sitecollections> Version_Sitecollections { get; set; }
+        public virtual DbSet<PL_Category> PL_Category { get; set; }
+        public virtual DbSet<PL_Link> PL_Link { get; set; }
+        public virtual DbSet<PL_LinkViewer> PL_LinkViewers { get; set; }
+        public virtual DbSet<PL_View> PL_View { get; set; }
+        public virtual DbSet<PL_LinkOrder> PL_LinkOrder { get; set; }
+        public virtual DbSet<PL_UserCategory> PL_UserCategory { get; set; }
+        public virtual DbSet<PL_ViewLinkDenied> PL_ViewLinkDenied { get; set; }
+        public virtual DbSet<PL_CategoryOrder> PL_CategoryOrder { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
             modelBuilder.Entity<Principal>().HasMany(x => x.Groups).WithMany(x => x.Members)
                 .Map(x => x.ToTable("PrincipalGrouping").MapLeftKey("Members_PrincipalID").MapRightKey("Groups_PrincipalID"));
+            modelBuilder.Entity<PL_Category>().HasMany(x => x.PL_Link).WithOptional().HasForeignKey(x => x.CategoryID);
+            modelBuilder.Entity<PL_LinkViewer>().HasKey(x => new { x.LinkID, x.PrincipalID });
+            modelBuilder.Entity<PL_ViewLinkDenied>().HasKey(x => new { x.PrincipalID, x.ViewID, x.LinkID });
+            modelBuilder.Entity<PL_CategoryOrder>().HasKey(x => new { x.ViewID, x.PrincipalID });
+            modelBuilder.Entity<PL_Link>().HasMany(x => x.PL_View).WithMany()
+                .Map(x => x.ToTable("PL_ViewLink").MapLeftKey("LinkID").MapRightKey("ViewID"));
+            modelBuilder.Entity<PL_LinkOrder>().HasMany(x => x.PL_ViewLink).WithMany()
+                .Map(x => x.ToTable("PL_LinkOrderLink").MapLeftKey("LinkOrderId").MapRightKey("LinkID"));
+            modelBuilder.Entity<PL_UserCategory>().HasMany(x => x.PL_LinkOrder).WithRequired().HasForeignKey(x => x.UserCategoryId);
         }
 
         /// <summary>

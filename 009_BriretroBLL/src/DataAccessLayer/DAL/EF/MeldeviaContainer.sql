@@ -48,3 +48,79 @@ CREATE TABLE IF NOT EXISTS [Version_Sitecollections] (
     [Status] TEXT,
     [Message] TEXT
 );
+
+CREATE TABLE IF NOT EXISTS [PL_Category] (
+    [CategoryID] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [Name] TEXT,
+    [IsSystemCategory] BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS [PL_Link] (
+    [LinkID] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [CategoryID] INTEGER REFERENCES [PL_Category] ([CategoryID]),
+    [Name] TEXT,
+    [Type] INTEGER NOT NULL,
+    [Url] TEXT,
+    [Description] TEXT,
+    [ImageUrl] TEXT,
+    [OpenInNewWindow] BIT NOT NULL DEFAULT 0,
+    [PrincipalID] INTEGER,
+    [BackgroundColor] TEXT,
+    [FontColor] TEXT,
+    [IconName] TEXT,
+    [IsRound] BIT NOT NULL DEFAULT 0,
+    [UseIcon] BIT NOT NULL DEFAULT 0,
+    [IsSystemLink] BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS [PL_LinkViewer] (
+    [LinkID] INTEGER NOT NULL REFERENCES [PL_Link] ([LinkID]),
+    [PrincipalID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
+    PRIMARY KEY ([LinkID], [PrincipalID])
+);
+
+CREATE TABLE IF NOT EXISTS [PL_View] (
+    [ViewID] UNIQUEIDENTIFIER PRIMARY KEY,
+    [AllowPersonalLinks] BIT NOT NULL DEFAULT 0,
+    [AllowUserSortPredefLinks] BIT NOT NULL DEFAULT 0,
+    [AllowUserDeletePredefLinks] BIT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS [PL_ViewLink] (
+    [LinkID] INTEGER NOT NULL REFERENCES [PL_Link] ([LinkID]) ON DELETE CASCADE,
+    [ViewID] UNIQUEIDENTIFIER NOT NULL REFERENCES [PL_View] ([ViewID]),
+    PRIMARY KEY ([LinkID], [ViewID])
+);
+
+CREATE TABLE IF NOT EXISTS [PL_ViewLinkDenied] (
+    [PrincipalID] INTEGER NOT NULL,
+    [ViewID] UNIQUEIDENTIFIER NOT NULL,
+    [LinkID] INTEGER NOT NULL REFERENCES [PL_Link] ([LinkID]) ON DELETE CASCADE,
+    PRIMARY KEY ([PrincipalID], [ViewID], [LinkID])
+);
+
+CREATE TABLE IF NOT EXISTS [PL_UserCategory] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [Name] TEXT,
+    [ViewId] UNIQUEIDENTIFIER NOT NULL REFERENCES [PL_View] ([ViewID])
+);
+
+CREATE TABLE IF NOT EXISTS [PL_LinkOrder] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [ViewID] UNIQUEIDENTIFIER NOT NULL,
+    [PrincipalID] INTEGER NOT NULL,
+    [UserCategoryId] INTEGER NOT NULL REFERENCES [PL_UserCategory] ([Id]),
+    [Order] TEXT
+);
+
+-- The links whose ids a link order holds.
+CREATE VIEW IF NOT EXISTS [PL_LinkOrderLink] AS
+    SELECT o.[Id] AS [LinkOrderId], l.[LinkID] AS [LinkID] FROM [PL_LinkOrder] o
+    JOIN [PL_Link] l ON ',' || REPLACE(o.[Order], ' ', '') || ',' LIKE '%,' || l.[LinkID] || ',%';
+
+CREATE TABLE IF NOT EXISTS [PL_CategoryOrder] (
+    [ViewID] UNIQUEIDENTIFIER NOT NULL,
+    [PrincipalID] INTEGER NOT NULL,
+    [Order] TEXT,
+    PRIMARY KEY ([ViewID], [PrincipalID])
+);

@@ -683,8 +683,14 @@ namespace PersonalLink.BLL.Managers.Implementation
 
         private PL_UserCategory getOrAddDefaultCategory(IUnitOfWork uow, PL_View view)
         {
-            return uow.GetRepository<PL_UserCategory>().Query()
+            var category = uow.GetRepository<PL_UserCategory>().Query()
                       .SingleOrDefault(uc => uc.Name == uncategorizedCategoryName && uc.ViewId == view.ViewID);
+            if (category == null)
+            {
+                category = uow.GetRepository<PL_UserCategory>().Add(new PL_UserCategory { Name = uncategorizedCategoryName, ViewId = view.ViewID });
+                uow.SaveChanges();
+            }
+            return category;
         }
         #endregion 
     }
