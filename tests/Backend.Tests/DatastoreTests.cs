@@ -1,9 +1,13 @@
 using System;
-using Briretro.BLL.Controllers;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
 using Briretro.BLL.Datastore;
 using Briretro.BLL.Factories;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
+using Briretro.BLL.Objects;
 using Briretro.DAL.EF.DAL;
 using Briretro.DAL.UnitOfWork;
 using Microsoft.SharePoint.Client;
@@ -14,8 +18,25 @@ namespace Backend.Tests
     [Collection("Site")]
     public class DatastoreTests
     {
+        private readonly SiteFixture _site;
+
         public DatastoreTests(SiteFixture site)
         {
+            _site = site;
+        }
+
+        private static string AdminToken()
+        {
+            using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
+            {
+                var megan = Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = "i:0#.f|membership|megan@meldevia.onmicrosoft.com", Type = PrincipalType.User });
+                if (!unitOfWork.GetRepository<PrincipalRole>().Query().Any(x => x.PrincipalID == megan.PrincipalID && x.Role == "Admin_Sitecollections_Admin"))
+                {
+                    unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = megan.PrincipalID, Role = nameof(MeldeviaRole.Admin_Sitecollections_Admin) });
+                    unitOfWork.SaveChanges();
+                }
+            }
+            return SignedInRequest.Token("megan@meldevia.onmicrosoft.com");
         }
 
         private static string SiteTitle(string url)
@@ -29,7 +50,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void Default_datastore_and_the_datastore_route_create_the_site_and_save_its_url()
+        public async Task Default_datastore_and_the_datastore_route_create_the_site_and_save_its_url()
         {
             using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
             {
@@ -41,7 +62,9 @@ namespace Backend.Tests
             Assert.Equal("MeldeviaData", SiteTitle("https://meldevia.sharepoint.localhost/sites/MeldeviaData"));
             Assert.Equal("https://meldevia.sharepoint.localhost/sites/MeldeviaData", Ioc.Resolve<IDatastoreConfiguration>().GetSavedUrl());
 
-            Ioc.Resolve<DatastoreController>().Create("https://meldevia.sharepoint.localhost/sites/MeldeviaData2", "megan@meldevia.onmicrosoft.com");
+            var created = await _site.Send(HttpMethod.Post, "api/meldevia/365/datastore/create?url=https://meldevia.sharepoint.localhost/sites/MeldeviaData2&ownerLogin=megan@meldevia.onmicrosoft.com", AdminToken());
+
+            Assert.Equal(HttpStatusCode.NoContent, created.Status);
 
             Assert.Equal("MeldeviaData", SiteTitle("https://meldevia.sharepoint.localhost/sites/MeldeviaData2"));
             Assert.Equal("https://meldevia.sharepoint.localhost/sites/MeldeviaData2", Ioc.Resolve<IDatastoreConfiguration>().GetSavedUrl());
@@ -51,9 +74,11 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void Datastore_url_must_be_http()
+        public async Task Datastore_url_must_be_http()
         {
-            Assert.Throws<ArgumentOutOfRangeException>(() => Ioc.Resolve<DatastoreController>().Create("meldevia.sharepoint.localhost/sites/x"));
+            var refused = await _site.Send(HttpMethod.Post, "api/meldevia/365/datastore/create?url=meldevia.sharepoint.localhost/sites/x", AdminToken());
+
+            Assert.Equal("System.ArgumentOutOfRangeException", (string)refused.Body["ExceptionType"]);
         }
     }
 }

@@ -1,15 +1,14 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Web.Http.Results;
-using Briretro.BLL.Factories;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
 using Briretro.DAL.EF.DAL;
 using Briretro.DAL.UnitOfWork;
-using FAQ.BLL.Controllers;
-using FAQ.BLL.Models.dto;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Backend.Tests
@@ -17,77 +16,87 @@ namespace Backend.Tests
     [Collection("Site")]
     public class FaqTests
     {
+        private readonly SiteFixture _site;
+
         public FaqTests(SiteFixture site)
         {
+            _site = site;
         }
 
-        private static T Content<T>(System.Web.Http.IHttpActionResult result)
+        private static string OwnerToken()
         {
-            return ((OkNegotiatedContentResult<T>)result).Content;
-        }
-
-        private static SignedInRequest SignInAsOwner()
-        {
-            var request = new SignedInRequest("https://meldevia.sharepoint.localhost/", "Authorization: Bearer " + SignedInRequest.Token("adele@meldevia.onmicrosoft.com"));
-            Assert.True(Ioc.Resolve<ISharepointContextFactory>().ValidateToken());
-            var adele = Ioc.Resolve<IPrincipalManager>().GetCurrentPrincipal();
             using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
             {
+                var adele = Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = "i:0#.f|membership|adele@meldevia.onmicrosoft.com", Type = PrincipalType.User });
                 if (!unitOfWork.GetRepository<PrincipalRole>().Query().Any(x => x.PrincipalID == adele.PrincipalID && x.Role == "OrganizationOwner"))
                 {
                     unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = adele.PrincipalID, Role = nameof(MeldeviaRole.OrganizationOwner) });
                     unitOfWork.SaveChanges();
                 }
             }
-            return request;
+            return SignedInRequest.Token("adele@meldevia.onmicrosoft.com");
         }
 
-        private static SetDto NewSet(string title, bool isGlobal)
+        private Task<(HttpStatusCode Status, JToken Body)> Send(HttpMethod method, string route, string token, object body = null)
         {
-            return new SetDto
+            return _site.Send(method, "api/meldevia/faq/" + route, token, body);
+        }
+
+        private static object NewSet(string title, bool isGlobal, params string[] categories)
+        {
+            return new
             {
                 Title = title,
                 IsGlobal = isGlobal,
-                Categories = new List<CategoryDto>
+                Categories = categories.Select(c => new
                 {
-                    new CategoryDto { Title = "Travel", Questions = new List<QuestionDto> { new QuestionDto { Question = "Who books?", Answer = "You", ModernIcon = new IconDto { Name = "Airplane" } } } }
-                }
+                    Title = c,
+                    Questions = new[]
+                    {
+                        new { Question = "Who helps with " + c + "?", Answer = "The " + c + " desk", ModernIcon = new { Name = "Help" } },
+                        new { Question = "Where is " + c + "?", Answer = "Floor 2", ModernIcon = new { Name = "Map" } }
+                    }
+                })
             };
         }
 
         [Fact]
-        public void Sets_and_views_are_kept_in_table_storage()
+        public async Task Sets_and_views_are_created_read_listed_and_deleted_as_json()
         {
-            using (SignInAsOwner())
-            {
-                var controller = Ioc.Resolve<SetController>();
-                var global = Content<SetDto>(controller.AddSet(NewSet("Global " + Guid.NewGuid(), true)));
-                var view = new ViewDto { WebpartId = Guid.NewGuid().ToString(), PageUrl = "https://meldevia.sharepoint.localhost/faq.aspx", FaqSet = NewSet("Local " + Guid.NewGuid(), false) };
-                Content<ViewDto>(controller.AddView(view));
+            var token = OwnerToken();
+            var global = await Send(HttpMethod.Post, "sets", token, NewSet("Onboarding " + Guid.NewGuid(), true, "IT", "HR"));
+            Assert.Equal(HttpStatusCode.OK, global.Status);
+            var id = (string)global.Body["Id"];
 
-                var saved = Content<ViewDto>(controller.GetView(new Guid(view.WebpartId)));
-                Assert.Equal(new[] { "root", "Travel" }, saved.FaqSet.Categories.Select(x => x.Title));
-                Assert.Equal("Airplane", saved.FaqSet.Categories[1].Questions.Single().ModernIcon.Name);
-                var globalOnly = Content<List<SetDto>>(controller.GetSetsGlobalOnly());
-                Assert.Contains(globalOnly, x => x.Id == global.Id);
-                Assert.DoesNotContain(globalOnly, x => x.Id == saved.FaqSet.Id);
+            var stored = (await Send(HttpMethod.Get, "sets/global", token)).Body.Single(x => (string)x["Id"] == id);
+            Assert.Equal(new[] { "root", "IT", "HR" }, stored["Categories"].Select(x => (string)x["Title"]));
+            Assert.Equal(new[] { "Who helps with HR?", "Where is HR?" }, stored["Categories"][2]["Questions"].Select(x => (string)x["Question"]));
 
-                controller.MakeGlobal(saved.FaqSet.Id);
-                Assert.Contains(Content<List<SetDto>>(controller.GetSetsGlobalOnly()), x => x.Id == saved.FaqSet.Id);
-                controller.DeleteSet(global.Id);
-                Assert.DoesNotContain(Content<List<SetDto>>(controller.GetAllSetsIncludingWebpartSpecific()), x => x.Id == global.Id);
-            }
+            var webpartId = Guid.NewGuid().ToString();
+            var view = new { WebpartId = webpartId, PageUrl = "https://meldevia.sharepoint.localhost/faq.aspx", FaqSet = NewSet("Local " + webpartId, false, "Travel") };
+            Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Post, "view", token, view)).Status);
+            var saved = (await Send(HttpMethod.Get, "view/" + webpartId, token)).Body;
+            Assert.Equal("Local " + webpartId, (string)saved["FaqSet"]["Title"]);
+            Assert.Equal("Map", (string)saved["FaqSet"]["Categories"][1]["Questions"][1]["ModernIcon"]["Name"]);
+
+            var all = (await Send(HttpMethod.Get, "sets", token)).Body.Select(x => (string)x["Id"]).ToList();
+            Assert.Contains(id, all);
+            Assert.Contains((string)saved["FaqSet"]["Id"], all);
+            Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Delete, "sets/" + id, token)).Status);
+            Assert.DoesNotContain((await Send(HttpMethod.Get, "sets", token)).Body, x => (string)x["Id"] == id);
         }
 
         [Fact]
-        public void Only_organization_owners_add_global_sets()
+        public async Task Mistakes_answer_as_written()
         {
-            using (new SignedInRequest("https://meldevia.sharepoint.localhost/", "Authorization: Bearer " + SignedInRequest.Token("megan@meldevia.onmicrosoft.com")))
-            {
-                Assert.True(Ioc.Resolve<ISharepointContextFactory>().ValidateToken());
+            var token = OwnerToken();
+            var set = (await Send(HttpMethod.Post, "sets", token, NewSet("Local " + Guid.NewGuid(), false, "IT"))).Body;
+            set["IsGlobal"] = true;
 
-                Assert.IsType<UnauthorizedResult>(Ioc.Resolve<SetController>().AddSet(NewSet("Global", true)));
-            }
+            Assert.Equal(HttpStatusCode.InternalServerError, (await Send(HttpMethod.Put, "sets", token, set)).Status);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Send(HttpMethod.Post, "sets", SignedInRequest.Token("megan@meldevia.onmicrosoft.com"), NewSet("Global", true, "IT"))).Status);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Send(HttpMethod.Get, "view/not-a-guid", token)).Status);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Send(HttpMethod.Get, "sets/global", null)).Status);
         }
     }
 }

@@ -1,7 +1,10 @@
+using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Threading.Tasks;
-using Briretro.BLL.Controllers;
 using Briretro.BLL.IoC;
+using Briretro.BLL.Managers;
+using Briretro.BLL.Objects;
 using Briretro.DAL.EF.DAL;
 using Briretro.DAL.UnitOfWork;
 using Newtonsoft.Json.Linq;
@@ -28,14 +31,28 @@ namespace Backend.Tests
             Assert.Contains("licence is not valid: Invalid", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["Message"]);
         }
 
-        [Fact]
-        public void Omnia_routes_report_the_portal_refusal()
+        private static string AdminToken()
         {
-            var controller = Ioc.Resolve<OmniaController>();
+            using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
+            {
+                var adele = Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = "i:0#.f|membership|adele@meldevia.onmicrosoft.com", Type = PrincipalType.User });
+                if (!unitOfWork.GetRepository<PrincipalRole>().Query().Any(x => x.PrincipalID == adele.PrincipalID && x.Role == "Admin_Global_Admin"))
+                {
+                    unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = adele.PrincipalID, Role = nameof(MeldeviaRole.Admin_Global_Admin) });
+                    unitOfWork.SaveChanges();
+                }
+            }
+            return SignedInRequest.Token("adele@meldevia.onmicrosoft.com");
+        }
 
-            Assert.Contains("consent link", Assert.ThrowsAny<System.Exception>(() => controller.GetConsentLink()).Message);
-            Assert.Contains("Omnia installation failed", Assert.ThrowsAny<System.Exception>(() => controller.Install(Briretro.BLL.Objects.Omnia.HostingRegions.WestEurope)).Message);
-            Assert.Contains("progress", Assert.ThrowsAny<System.Exception>(() => controller.GetInstallationProgress()).Message);
+        [Fact]
+        public async Task Omnia_routes_report_the_portal_refusal()
+        {
+            var token = AdminToken();
+
+            Assert.Contains("consent link", (string)(await _site.Send(HttpMethod.Get, "api/meldevia/365/omnia/consent", token)).Body["ExceptionMessage"]);
+            Assert.Contains("Omnia installation failed", (string)(await _site.Send(HttpMethod.Post, "api/meldevia/365/omnia/install?region=WestEurope", token)).Body["ExceptionMessage"]);
+            Assert.Contains("progress", (string)(await _site.Send(HttpMethod.Get, "api/meldevia/365/omnia/install/progress", token)).Body["ExceptionMessage"]);
         }
 
         [Fact]
@@ -47,9 +64,8 @@ namespace Backend.Tests
                 unitOfWork.SaveChanges();
             }
 
-            var result = await Ioc.Resolve<OmniaController>().GetTenantInfo();
+            var tenant = (await _site.Send(HttpMethod.Get, "api/meldevia/365/omnia/tenant", AdminToken())).Body;
 
-            var tenant = JObject.FromObject(((System.Web.Http.Results.OkNegotiatedContentResult<Briretro.BLL.Objects.Omnia.SimpleOmniaTenantDto>)result).Content);
             Assert.Equal("https://omnia.localhost/admin", (string)tenant["AdminUrl"]);
             Assert.Equal("https://omnia.localhost/setup", (string)tenant["SetupWizardUrl"]);
         }

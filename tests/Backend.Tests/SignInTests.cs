@@ -1,6 +1,6 @@
 using System.Linq;
-using System.Web.Http.Results;
-using Briretro.BLL.Controllers;
+using System.Net.Http;
+using System.Threading.Tasks;
 using Briretro.BLL.Factories;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
@@ -17,8 +17,11 @@ namespace Backend.Tests
     {
         private const string Site = "https://meldevia.sharepoint.localhost/";
 
+        private readonly SiteFixture _site;
+
         public SignInTests(SiteFixture site)
         {
+            _site = site;
         }
 
         private static SignedInRequest RequestOf(string tokenArguments, params string[] headers)
@@ -34,7 +37,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void Context_route_gives_settings_roles_and_language_of_the_signed_in_user()
+        public async Task Context_route_gives_settings_roles_and_language_of_the_signed_in_user()
         {
             using (RequestOf("adele@meldevia.onmicrosoft.com"))
             {
@@ -46,13 +49,14 @@ namespace Backend.Tests
                     unitOfWork.SaveChanges();
                 }
 
-                var context = ((OkNegotiatedContentResult<MeldeviaContextDTO>)Ioc.Resolve<ContextController>().Context()).Content;
-
-                Assert.Equal(Site, context.TenantUrl);
-                Assert.Contains("Admin_Global_Admin", context.ServerContext.AllMeldeviaRoles);
-                Assert.Equal(new[] { "Modules_Global_Any" }, context.ServerContext.RolesForCurrentUser);
-                Assert.Equal("en-us", context.ServerContext.CurrentUserLanguage);
             }
+
+            var context = (await _site.Send(HttpMethod.Get, "api/meldevia/365/context?SPHostUrl=" + Site, SignedInRequest.Token("adele@meldevia.onmicrosoft.com"))).Body;
+
+            Assert.Equal(Site, (string)context["TenantUrl"]);
+            Assert.Contains("Admin_Global_Admin", context["ServerContext"]["AllMeldeviaRoles"].Values<string>());
+            Assert.Equal(new[] { "Modules_Global_Any" }, context["ServerContext"]["RolesForCurrentUser"].Values<string>());
+            Assert.Equal("en-us", (string)context["ServerContext"]["CurrentUserLanguage"]);
         }
 
         [Theory]

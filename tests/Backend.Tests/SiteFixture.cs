@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
@@ -49,6 +51,23 @@ namespace Backend.Tests
         /// <summary>The same configuration less only the licence filter: requests begin behind the licence check.</summary>
         public HttpClient Licensed { get; }
 
+        /// <summary>Sends a request behind the licence check (Licensed) with the user's or app's token, a JSON body when given.</summary>
+        public async Task<(HttpStatusCode Status, JToken Body)> Send(HttpMethod method, string url, string token = null, object body = null)
+        {
+            var request = new HttpRequestMessage(method, url);
+            if (token != null)
+            {
+                request.Headers.Add("Authorization", "Bearer " + token);
+            }
+            if (body != null)
+            {
+                request.Content = new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+            }
+            var response = await Licensed.SendAsync(request);
+            var text = response.Content == null ? "" : await response.Content.ReadAsStringAsync();
+            return (response.StatusCode, text.Length == 0 ? null : JToken.Parse(text));
+        }
+
         /// <summary>Changes the SharePoint stand-in's state file (seeding sites, users, lists...); the stand-in reloads it.</summary>
         public static void SeedSharePoint(Action<JObject> change)
         {
@@ -65,6 +84,7 @@ namespace Backend.Tests
             {
                 var headers = request.Headers.Concat(request.Content?.Headers ?? Enumerable.Empty<KeyValuePair<string, IEnumerable<string>>>())
                     .Select(x => x.Key + ": " + string.Join(", ", x.Value)).ToArray();
+                request.Properties["MS_IsLocal"] = new Lazy<bool>(() => true);
                 using (new SignedInRequest(request.RequestUri.ToString(), headers))
                 {
                     return await base.SendAsync(request, cancellationToken);
