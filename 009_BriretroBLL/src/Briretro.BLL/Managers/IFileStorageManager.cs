@@ -1,0 +1,9 @@
+using Briretro.BLL.Objects;
+
+namespace Briretro.BLL.Managers
+{
+    public interface IFileStorageManager
+    {
+        StorageFile GetFile(string path);
+    }
+}

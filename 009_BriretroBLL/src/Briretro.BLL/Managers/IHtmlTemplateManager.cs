@@ -1,0 +1,7 @@
+namespace Briretro.BLL.Managers
+{
+    public interface IHtmlTemplateManager
+    {
+        string GetTemplatesFileContent(bool useCache);
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace Briretro.BLL.Managers
+{
+    public interface IWebResourceManager
+    {
+        string GetTranslations();
+        IEnumerable<string> GetPartnerSources();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Briretro.BLL.Objects
+{
+    public class StorageFile
+    {
+        public byte[] Content { get; set; }
+    }
+}
