@@ -15,8 +15,14 @@ namespace Backend.Tests
     public sealed class SignedInRequest : IDisposable
     {
         public SignedInRequest(string url, params string[] headers)
+            : this(TextWriter.Null, url, headers)
         {
-            var worker = new Worker(new Uri(url), headers.Select(x => x.Split(new[] { ": " }, 2, StringSplitOptions.None)).ToDictionary(x => x[0], x => x[1]));
+        }
+
+        /// <summary>The response body is written to output.</summary>
+        public SignedInRequest(TextWriter output, string url, params string[] headers)
+        {
+            var worker = new Worker(new Uri(url), headers.Select(x => x.Split(new[] { ": " }, 2, StringSplitOptions.None)).ToDictionary(x => x[0], x => x[1]), output);
             HttpContext.Current = new HttpContext(worker) { Handler = new DefaultHttpHandler() };
         }
 
@@ -48,8 +54,8 @@ namespace Backend.Tests
             private readonly Uri _url;
             private readonly Dictionary<string, string> _headers;
 
-            public Worker(Uri url, Dictionary<string, string> headers)
-                : base("/", AppDomain.CurrentDomain.BaseDirectory, url.AbsolutePath.TrimStart('/'), url.Query.TrimStart('?'), TextWriter.Null)
+            public Worker(Uri url, Dictionary<string, string> headers, TextWriter output)
+                : base("/", AppDomain.CurrentDomain.BaseDirectory, url.AbsolutePath.TrimStart('/'), url.Query.TrimStart('?'), output)
             {
                 _url = url;
                 _headers = headers;
@@ -58,6 +64,8 @@ namespace Backend.Tests
             public override string GetServerName() => _url.Host;
 
             public override int GetLocalPort() => _url.Port;
+
+            public override string MapPath(string virtualPath) => Path.Combine(GetAppPathTranslated(), virtualPath.TrimStart('/'));
 
             public override string GetKnownRequestHeader(int index)
             {
