@@ -15,6 +15,7 @@ using Briretro.DAL.EF.DAL;
 using Briretro.DAL.UnitOfWork;
 using GUI.Web.Base.Bundles;
 using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Blob;
 using Xunit;
 
 namespace Backend.Tests
@@ -27,9 +28,6 @@ namespace Backend.Tests
         public BundleTests(SiteFixture site)
         {
             _site = site;
-            // The site's root, as the host gives it: the test's folder.
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
         }
 
         private static string MapPath(string path)
@@ -117,7 +115,7 @@ namespace Backend.Tests
             Configure(new XElement("CustomJs", new XAttribute("configFilter", "/sites/")), new XElement("CustomJs", new XAttribute("configFilter", "/sites/hr/")),
                 new XElement("CustomStyling", new XAttribute("configFilter", "/sites/hr/")));
             var container = CloudStorageAccount.Parse("UseDevelopmentStorage=true").CreateCloudBlobClient().GetContainerReference(FileStorageManager.ContainerName);
-            container.CreateIfNotExists();
+            container.CreateIfNotExists(BlobContainerPublicAccessType.Blob);
             container.GetBlockBlobReference("CustomJavascript/customscripts" + HttpUtility.UrlEncode("/sites/") + ".js").UploadText("sites();");
             container.GetBlockBlobReference("CustomJavascript/customscripts" + HttpUtility.UrlEncode("/sites/hr/") + ".js").UploadText("hr();");
             container.GetBlockBlobReference("CustomStyles/customstyles" + HttpUtility.UrlEncode("/sites/hr/") + ".css").UploadText("h1 { color: red; }");

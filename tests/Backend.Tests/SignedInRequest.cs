@@ -14,6 +14,13 @@ namespace Backend.Tests
     /// </summary>
     public sealed class SignedInRequest : IDisposable
     {
+        static SignedInRequest()
+        {
+            // The application's root as the host gives it (HttpRuntime, MapPath): the test's folder.
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+        }
+
         public SignedInRequest(string url, params string[] headers)
             : this(TextWriter.Null, url, headers)
         {
