@@ -350,6 +350,7 @@ namespace CourseManagement.BLL.Managers
                         break;
                     case "Teacher":
                         BusinessApp.BLL.Objects.SiteRolePrincipalDto teacher = data.Teachers.FirstOrDefault();
+                        principalName = principalEmail = string.Empty;
                         if (teacher != null)
                         {
                             principalName = teacher.DisplayName;
@@ -368,6 +369,7 @@ namespace CourseManagement.BLL.Managers
                         break;
                     case "Organizor":
                         BusinessApp.BLL.Objects.SiteRolePrincipalDto organizor = data.Organizors.FirstOrDefault();
+                        principalName = principalEmail = string.Empty;
                         if (organizor != null)
                         {
                             string senderEmail = _appSettingsManager.GetAppSetting("SenderEmail");

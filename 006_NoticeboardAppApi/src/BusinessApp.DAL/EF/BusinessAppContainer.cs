@@ -24,6 +24,7 @@ namespace BusinessApp.DAL.EF
         public virtual DbSet<BA_SiteTypeMetadataDefinition> BA_SiteTypeMetadataDefinition { get; set; }
         public virtual DbSet<BA_Site> BA_Site { get; set; }
         public virtual DbSet<BA_SiteHistory> BA_SiteHistory { get; set; }
+        public virtual DbSet<Courses_InstanceConfiguration> Courses_InstanceConfiguration { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {

@@ -47,3 +47,20 @@ CREATE TABLE IF NOT EXISTS [BA_SiteHistory] (
     [CreatedById] INTEGER NOT NULL REFERENCES [BA_Principal] ([Id]),
     [Message] TEXT
 );
+
+CREATE TABLE IF NOT EXISTS [Courses_InstanceConfiguration] (
+    [Id] INTEGER PRIMARY KEY REFERENCES [BA_Instance] ([Id]),
+    [SignupTemplate] TEXT,
+    [DeregisterTemplate] TEXT,
+    [MessageToTeacherTemplate] TEXT,
+    [CourseCanceledTemplate] TEXT,
+    [ShareTemplate] TEXT,
+    [RegisterColleagureTemplate] TEXT,
+    [AddedToWaitinglistTemplate] TEXT,
+    [NoLongerOnWaitinglistTemplate] TEXT,
+    [MetadataChangedTemplate] TEXT,
+    [PrintParticipantsTemplate] TEXT,
+    [CalendarInviteTemplate] TEXT,
+    [CalendarCancelTemplate] TEXT,
+    [UserMovedFromWaitingListTemplate] TEXT
+);

@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Web.Hosting;
+using Briretro.BLL.Objects;
 using Newtonsoft.Json;
 
 namespace Briretro.BLL.Managers
@@ -25,6 +27,18 @@ namespace Briretro.BLL.Managers
                 .Where(x => x.Split('/').Contains("Templates"))
                 .OrderBy(x => x);
             return "var meldeviaTemplates = " + JsonConvert.SerializeObject(templates.ToDictionary(x => x, x => File.ReadAllText(Path.Combine(folder, x)))) + ";";
+        }
+
+        /// <summary>
+        /// The template files of a folder below ~/Modules/ (e.g. "CourseManagement/Templates/EmailTemplates/"), and of its
+        /// sub-folders when includeSubfolders, named by their file name; with their content when withContent.
+        /// </summary>
+        public IEnumerable<HtmlTemplate> GetTemplates(bool useCache, string folder, bool includeSubfolders, bool withContent)
+        {
+            var path = HostingEnvironment.MapPath(ModulesFolder + "/" + folder);
+            return !Directory.Exists(path) ? Enumerable.Empty<HtmlTemplate>() : Directory.EnumerateFiles(path, "*", includeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
+                .Select(x => new HtmlTemplate { Name = Path.GetFileName(x), Content = withContent ? File.ReadAllText(x) : null })
+                .ToList();
         }
     }
 }
