@@ -75,7 +75,11 @@ namespace Backend.Tests
             using (SignIn(out var adele))
             {
                 var viewId = Guid.NewGuid();
-                var links = NewView(viewId, true, false, null, null, NewGroup(), null);
+                var others = NewGroup();
+                var links = NewView(viewId, true, false, null, null, others, null);
+                var corporate = Ioc.Resolve<ILinkCategoryManager>().GetCorporateCategories().Single(x => x.Id == links[2].CategoryID);
+                Assert.Equal(new[] { "Link 0", "Link 2" }, corporate.Links.Select(x => x.Name).OrderBy(x => x));
+                Assert.Equal(others.PrincipalID, corporate.Links.Single(x => x.Id == links[2].LinkID).LinkViewers.Single().PrincipalID);
                 var mine = Ioc.Resolve<ILinkCategoryManager>().AddUserCategory(viewId, new CategoryDto { Name = "Mine" });
 
                 var admin = Ioc.Resolve<ILinkCategoryManager>().GetCategoriesForAdmin(viewId);
