@@ -111,6 +111,17 @@ namespace Microsoft.SharePoint.Client
             return lookup;
         }
 
+        /// <summary>
+        /// Makes a Load of an object reached by its url or id (a file, folder or item), or a method on it, fail the
+        /// request when the object is missing; a Load of its Exists alone does not fail.
+        /// </summary>
+        internal T FailLoadWhenMissing<T>(T lookup, string serverErrorTypeName, string message) where T : ClientObject
+        {
+            lookup._missingTypeName = serverErrorTypeName;
+            lookup._missingMessage = message;
+            return lookup;
+        }
+
         /// <summary>Loads again, at the next ExecuteQuery, the properties that earlier Loads asked for.</summary>
         public void RefreshLoad()
         {
@@ -124,7 +135,8 @@ namespace Microsoft.SharePoint.Client
             {
                 _retrievals.AddRange(retrievals);
             }
-            object data = _missingTypeName != null ? Require<object>(state) : _resolve(state);
+            bool onlyExists = retrievals.Length > 0 && retrievals.All(r => (r.Body as MemberExpression ?? (r.Body as UnaryExpression)?.Operand as MemberExpression)?.Member.Name == "Exists");
+            object data = _missingTypeName != null && !onlyExists ? Require<object>(state) : _resolve(state);
             ServerObjectIsNull = data == null;
             if (data == null)
             {

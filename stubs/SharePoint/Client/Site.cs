@@ -52,6 +52,12 @@ namespace Microsoft.SharePoint.Client
             }
         }
 
+        /// <summary>The gallery of the root web with the template type (e.g. 113, the web part gallery).</summary>
+        public List GetCatalog(int typeCatalog)
+        {
+            return RootWeb.GetCatalog(typeCatalog);
+        }
+
         /// <summary>The site collection scoped features that are active.</summary>
         public FeatureCollection Features
         {

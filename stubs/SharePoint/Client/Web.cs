@@ -13,6 +13,8 @@ namespace Microsoft.SharePoint.Client
         private FeatureCollection _features;
         private UserCustomActionCollection _userCustomActions;
         private RegionalSettings _regionalSettings;
+        private ListCollection _lists;
+        private Folder _rootFolder;
 
         internal Web(ClientRuntimeContext context, Func<SharePointState, object> resolve) : base(context, resolve)
         {
@@ -67,6 +69,43 @@ namespace Microsoft.SharePoint.Client
                 return _userCustomActions
                     ?? (_userCustomActions = new UserCustomActionCollection(Context, state => (Resolve(state) as WebData)?.UserCustomActions));
             }
+        }
+
+        public ListCollection Lists
+        {
+            get { return _lists ?? (_lists = new ListCollection(Context, state => (Resolve(state) as WebData)?.Lists)); }
+        }
+
+        public Folder RootFolder
+        {
+            get { return _rootFolder ?? (_rootFolder = new Folder(Context, state => Resolve(state) is WebData w ? state.FindFolder(state.SiteOfWeb(w), w.ServerRelativeUrl) : null)); }
+        }
+
+        /// <summary>The list whose root folder has the (absolute or server-relative) url; the request fails when there is none.</summary>
+        public List GetList(string strUrl)
+        {
+            List list = new List(Context, state => Resolve(state) is WebData w
+                ? w.Lists.Find(l => SharePointState.Below(SharePointState.ListUrl(w, l), SharePointState.ServerRelative(strUrl)) == "") : null);
+            return FailWhenMissing(list, "System.IO.FileNotFoundException", "File Not Found.");
+        }
+
+        /// <summary>The gallery of the web with the template type (e.g. 113, the web part gallery); the request fails when there is none.</summary>
+        public List GetCatalog(int typeCatalog)
+        {
+            List list = new List(Context, state => (Resolve(state) as WebData)?.Lists.Find(l => l.TemplateType == typeCatalog));
+            return FailWhenMissing(list, "System.ArgumentException", "Specified argument was out of the range of valid values.");
+        }
+
+        /// <summary>A file of the site collection; a Load of it (or a method) fails the request when there is none.</summary>
+        public File GetFileByServerRelativeUrl(string serverRelativeUrl)
+        {
+            return FileCollection.ByUrl(Context, serverRelativeUrl);
+        }
+
+        /// <summary>A folder of the site collection; a Load of it (or a method) fails the request when there is none.</summary>
+        public Folder GetFolderByServerRelativeUrl(string serverRelativeUrl)
+        {
+            return Folder.At(Context, serverRelativeUrl);
         }
 
         /// <summary>The request's caller as a user of this site collection.</summary>

@@ -59,10 +59,41 @@ namespace Stubs.SharePoint
     /// - features (on a site and on any web): the definition ids of the features active at that scope
     ///   (FeatureCollection.Add/Remove). userCustomActions (on a site and on any web): id, name, title, description,
     ///   location, scriptBlock, scriptSrc and sequence of each (UserCustomActionCollection.Add, Update, DeleteObject).
+    /// - lists (on any web), e.g.
+    ///     "lists": [ { "title": "Pages", "url": "Pages", "templateType": 850, "enableVersioning": true, "enableMinorVersions": true,
+    ///       "fields": [ { "internalName": "W365_ManualValidTo", "title": "Valid to", "type": "DateTime" } ],
+    ///       "contentTypes": [ { "id": "0x0101...00...", "name": "Page", "fieldLinks": [ { "id": "...", "name": "W365_ManualValidTo" } ] } ],
+    ///       "views": [ { "title": "All Items", "defaultView": true, "viewFields": [ "LinkTitle" ] } ],
+    ///       "items": [ { "id": 1, "type": "Folder", "name": "Channel1" },
+    ///                  { "id": 2, "folder": "Channel1", "values": { "Title": "Hello", "W365_HidePageContact": true,
+    ///                    "W365_ManualValidTo": "2030-01-01T00:00:00Z", "Author": { "lookupId": 7, "lookupValue": "Anna Berg", "email": "anna@contoso.com" } } },
+    ///                  { "id": 3, "name": "Home.aspx", "values": { "Title": "Home" },
+    ///                    "file": { "content": "PGh0bWw+", "majorVersion": 2, "minorVersion": 0, "checkOutType": "None",
+    ///                              "versions": [ { "id": 512, "versionLabel": "1.0", "created": "2024-01-01T00:00:00Z" } ] } } ] } ]
+    ///   url: the root folder's url relative to the web (default: the title; ListCollection.Add makes "Lists/" + title for a
+    ///   list that is not a library). templateType: the ListTemplateType number (100 list, 101 library, 113 web part gallery,
+    ///   116 master page gallery, 850 pages; Web.GetCatalog finds a gallery by it). fields: the list's columns; an item value
+    ///   may name only these or the built-in ones (Title, ContentTypeId, Author, Editor, Created, Modified, FileLeafRef, ...).
+    ///   items: plain items, folders ("type": "Folder", "name") and files (items with "file"; "name" is the file name); "folder" is
+    ///   the path of the item's folder below the list's root ("" the root). values by internal name: text, number, bool, date,
+    ///   a user or lookup as { lookupId, lookupValue, email } (FieldUserValue when it has email, else FieldLookupValue), arrays
+    ///   of these. file.content: the bytes in base64; versions: the earlier versions (kept when the list has versioning);
+    ///   checkOutType "Online" with checkedOutBy (a login name) when checked out. lastItemId: the last id given (filled in).
+    ///   A list's root folder's content type order is "uniqueContentTypeOrder". Role assignments: see below.
+    /// - folders (on any web): plain folders outside lists, by path relative to the web ("_catalogs/theme"); files: files
+    ///   outside lists, as list items with "file" ("folder" relative to the web). The folders of a web's root folder are these,
+    ///   and the first segments of its lists' urls. welcomePage: the root folder's welcome page. allProperties: the property bag.
+    /// - contentTypes (on any web): site content types, id ("0x0100..."), name, description, group, fieldLinks (id and name of
+    ///   the fields, required, hidden). A list's copy of a site content type has the id of it + "00" + a GUID.
+    /// - groups (on a site): id (shared with the site's users), title, description, onlyAllowMembersViewMembership, users
+    ///   (login names). roleDefinitions (on a site): id, name, description, roleTypeKind (Reader, Contributor, ...),
+    ///   basePermissions (PermissionKind names); SharePoint's six are filled in when none are given.
+    /// - hasUniqueRoleAssignments and roleAssignments (on a web, a list, an item): { principalId, roleDefinitionIds }; an
+    ///   object without unique role assignments inherits its parent's.
     /// - termStore: the one term store (default site collection and keywords store). A term's path (PathOfTerm) is
     ///   made from its parents; a group with "siteCollectionId" is that site collection's group.
     /// </summary>
-    public class SharePointState
+    public partial class SharePointState
     {
         public const string UserLoginPrefix = "i:0#.f|membership|";
         public const string AppLoginPrefix = "i:0i.t|ms.sp.ext|";
@@ -118,6 +149,7 @@ namespace Stubs.SharePoint
                     site.RootWeb.ServerRelativeUrl = PathOf(site.Url);
                     filled = true;
                 }
+                filled |= NormalizeSecurity(site);
                 filled |= EnsureOwnerIsSiteAdmin(site);
                 foreach (SiteUserData siteUser in site.Users)
                 {
@@ -150,6 +182,7 @@ namespace Stubs.SharePoint
                     {
                         filled |= FillId(field.Id, id => field.Id = id);
                     }
+                    filled |= NormalizeContent(web);
                 }
             }
             TermStoreData store = TermStore;
@@ -341,7 +374,7 @@ namespace Stubs.SharePoint
             {
                 return null;
             }
-            siteUser.Id = site.Users.Count == 0 ? 1 : site.Users.Max(u => u.Id) + 1;
+            siteUser.Id = NextPrincipalId(site);
             site.Users.Add(siteUser);
             Changed = true;
             return siteUser;
@@ -482,6 +515,9 @@ namespace Stubs.SharePoint
         /// <summary>The definition ids of the site collection scoped features that are active.</summary>
         public List<Guid> Features { get; set; } = new List<Guid>();
         public List<UserCustomActionData> UserCustomActions { get; set; } = new List<UserCustomActionData>();
+        public List<GroupData> Groups { get; set; } = new List<GroupData>();
+        /// <summary>The permission levels (the six of SharePoint when none are given).</summary>
+        public List<RoleDefinitionData> RoleDefinitions { get; set; } = new List<RoleDefinitionData>();
     }
 
     public class SiteUserData
@@ -508,6 +544,18 @@ namespace Stubs.SharePoint
         /// <summary>The definition ids of the web scoped features that are active.</summary>
         public List<Guid> Features { get; set; } = new List<Guid>();
         public List<UserCustomActionData> UserCustomActions { get; set; } = new List<UserCustomActionData>();
+        public List<ListData> Lists { get; set; } = new List<ListData>();
+        /// <summary>Folders outside lists, by path relative to the web (e.g. "_catalogs/theme").</summary>
+        public List<string> Folders { get; set; } = new List<string>();
+        /// <summary>Files outside lists ("folder" relative to the web).</summary>
+        public List<ListItemData> Files { get; set; } = new List<ListItemData>();
+        public List<ContentTypeData> ContentTypes { get; set; } = new List<ContentTypeData>();
+        /// <summary>The property bag.</summary>
+        public Dictionary<string, string> AllProperties { get; set; } = new Dictionary<string, string>();
+        /// <summary>The welcome page of the root folder, relative to it (e.g. "SitePages/Home.aspx").</summary>
+        public string WelcomePage { get; set; }
+        public bool HasUniqueRoleAssignments { get; set; }
+        public List<RoleAssignmentData> RoleAssignments { get; set; } = new List<RoleAssignmentData>();
     }
 
     public class UserCustomActionData
