@@ -1,6 +1,9 @@
 // Stand-in for SharePoint Online CSOM, kept in memory: a web's fields (site columns).
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using System.Xml.Linq;
 using Stubs.SharePoint;
 
 namespace Microsoft.SharePoint.Client
@@ -52,9 +55,65 @@ namespace Microsoft.SharePoint.Client
                 "Column '" + strName + "' does not exist. It may have been deleted by another user.");
         }
 
+        /// <summary>The field with the id; a Load of it fails the request when there is none.</summary>
+        public Field GetById(Guid id)
+        {
+            return FailLoadWhenMissing(new Field(Context, state => (Resolve(state) as List<FieldData>)?.Find(f => f.Id == id)),
+                "System.ArgumentException", "Invalid field name. {" + id + "}");
+        }
+
+        /// <summary>
+        /// Adds a field from its schema XML (ID, Name, StaticName, DisplayName, Type). As SharePoint does, the internal
+        /// name is the Name only with AddFieldInternalNameHint, else it is made from the DisplayName. The request fails
+        /// when the id or the internal name is taken. addToDefaultView adds a list's new column to its default view.
+        /// </summary>
+        public Field AddFieldAsXml(string schemaXml, bool addToDefaultView, AddFieldOptions options)
+        {
+            XElement schema = XElement.Parse(schemaXml);
+            Guid id = Guid.TryParse((string)schema.Attribute("ID"), out Guid given) ? given : Guid.NewGuid();
+            string title = (string)schema.Attribute("DisplayName") ?? (string)schema.Attribute("Name");
+            string internalName = (options & AddFieldOptions.AddFieldInternalNameHint) != 0
+                ? (string)schema.Attribute("Name") ?? (string)schema.Attribute("StaticName") ?? title
+                : XmlConvert.EncodeLocalName(title ?? "");
+            internalName = internalName.Length > 32 ? internalName.Substring(0, 32) : internalName;
+            Context.Enqueue(state =>
+            {
+                List<FieldData> fields = Resolve(state) as List<FieldData>;
+                if (fields == null)
+                {
+                    throw new ServerException("The object does not exist.", "Microsoft.SharePoint.Client.ResourceNotFoundException");
+                }
+                if (fields.Any(f => f.Id == id || string.Equals(f.InternalName, internalName, StringComparison.OrdinalIgnoreCase)))
+                {
+                    throw new ServerException("A duplicate field name \"" + internalName + "\" was found.", "Microsoft.SharePoint.SPException");
+                }
+                fields.Add(new FieldData { Id = id, InternalName = internalName, Title = title, Type = (string)schema.Attribute("Type") });
+                ViewData view = state.Sites.SelectMany(s => SharePointState.AllWebs(s.RootWeb)).SelectMany(w => w.Lists)
+                    .FirstOrDefault(l => l.Fields == fields)?.Views.FirstOrDefault(v => v.DefaultView);
+                if (addToDefaultView && view != null)
+                {
+                    view.ViewFields.Add(internalName);
+                }
+                state.Changed = true;
+            });
+            return new Field(Context, state => (Resolve(state) as List<FieldData>)?.Find(f => f.Id == id));
+        }
+
         private static Func<SharePointState, object> ByIdIn(Func<SharePointState, IEnumerable<object>> items, Guid id)
         {
             return state => (items(state) as List<FieldData>)?.Find(f => f.Id == id);
         }
+    }
+
+    [Flags]
+    public enum AddFieldOptions
+    {
+        DefaultValue = 0,
+        AddToDefaultContentType = 1,
+        AddToNoContentType = 2,
+        AddToAllContentTypes = 4,
+        AddFieldInternalNameHint = 8,
+        AddFieldToDefaultView = 16,
+        AddFieldCheckDisplayName = 32
     }
 }

@@ -13,6 +13,9 @@ namespace Microsoft.SharePoint.Client
         private Web _parentWeb;
         private Folder _rootFolder;
         private FieldCollection _fields;
+        private ContentTypeCollection _contentTypes;
+        private ViewCollection _views;
+        private RoleAssignmentCollection _roleAssignments;
 
         internal List(ClientRuntimeContext context, Func<SharePointState, object> resolve) : base(context, resolve)
         {
@@ -77,7 +80,7 @@ namespace Microsoft.SharePoint.Client
 
         public bool HasUniqueRoleAssignments
         {
-            get { return Get((ListData l) => l.HasUniqueRoleAssignments); }
+            get { return Get((SharePointState s, ListData l) => s.SecurableOf(l).HasUnique); }
         }
 
         public Web ParentWeb
@@ -94,6 +97,27 @@ namespace Microsoft.SharePoint.Client
         public FieldCollection Fields
         {
             get { return _fields ?? (_fields = new FieldCollection(Context, state => (Resolve(state) as ListData)?.Fields)); }
+        }
+
+        public ContentTypeCollection ContentTypes
+        {
+            get { return _contentTypes ?? (_contentTypes = new ContentTypeCollection(Context, state => (Resolve(state) as ListData)?.ContentTypes, Resolver)); }
+        }
+
+        public ViewCollection Views
+        {
+            get { return _views ?? (_views = new ViewCollection(Context, state => (Resolve(state) as ListData)?.Views)); }
+        }
+
+        public RoleAssignmentCollection RoleAssignments
+        {
+            get { return _roleAssignments ?? (_roleAssignments = new RoleAssignmentCollection(Context, state => Resolve(state) is ListData l ? state.SecurableOf(l) : null)); }
+        }
+
+        /// <summary>Gives the list its own role assignments (a copy of its web's when copyRoleAssignments).</summary>
+        public void BreakRoleInheritance(bool copyRoleAssignments, bool clearSubscopes)
+        {
+            Context.Enqueue(state => state.BreakRoleInheritance(state.SecurableOf(Require<ListData>(state)), copyRoleAssignments, clearSubscopes));
         }
 
         /// <summary>A new item (a folder when creationInformation says so), made at its first Update.</summary>
@@ -218,6 +242,21 @@ namespace Microsoft.SharePoint.Client
                 ViewFields = library ? new List<string> { "DocIcon", "LinkFilename", "Modified", "Editor" } : new List<string> { "LinkTitle" }
             });
             return list;
+        }
+
+        /// <summary>The lists SharePoint makes in a new site collection's root web: Documents, Site Pages and two galleries.</summary>
+        internal static List<ListData> StandardLists()
+        {
+            ListData webParts = NewList(Guid.NewGuid(), "Web Part Gallery", (int)ListTemplateType.WebPartCatalog, "_catalogs/wp");
+            webParts.Fields.Add(new FieldData { Id = Guid.NewGuid(), InternalName = "Group", Title = "Group", Type = "Choice" });
+            webParts.Fields.Add(new FieldData { Id = Guid.NewGuid(), InternalName = "QuickAddGroups", Title = "Quick Add Groups", Type = "MultiChoice" });
+            return new List<ListData>
+            {
+                NewList(Guid.NewGuid(), "Documents", (int)ListTemplateType.DocumentLibrary, "Shared Documents"),
+                NewList(Guid.NewGuid(), "Site Pages", (int)ListTemplateType.WebPageLibrary, "SitePages"),
+                webParts,
+                NewList(Guid.NewGuid(), "Master Page Gallery", (int)ListTemplateType.MasterPageCatalog, "_catalogs/masterpage")
+            };
         }
 
         /// <summary>Templates of document libraries and galleries (their items are files).</summary>

@@ -20,6 +20,7 @@ namespace Microsoft.SharePoint.Client
         private List _parentList;
         private Folder _folder;
         private File _file;
+        private RoleAssignmentCollection _roleAssignments;
 
         internal ListItem(ClientRuntimeContext context, Func<SharePointState, object> resolve) : base(context, resolve)
         {
@@ -74,6 +75,28 @@ namespace Microsoft.SharePoint.Client
         public File File
         {
             get { return _file ?? (_file = new File(Context, state => Resolve(state) is ItemEntry e && e.Item.File != null ? e : null)); }
+        }
+
+        public bool HasUniqueRoleAssignments
+        {
+            get { return Get((SharePointState s, ItemEntry e) => s.SecurableOf(e).HasUnique); }
+        }
+
+        public RoleAssignmentCollection RoleAssignments
+        {
+            get { return _roleAssignments ?? (_roleAssignments = new RoleAssignmentCollection(Context, state => Resolve(state) is ItemEntry e ? state.SecurableOf(e) : null)); }
+        }
+
+        /// <summary>Gives the item its own role assignments (a copy of its parent's when copyRoleAssignments).</summary>
+        public void BreakRoleInheritance(bool copyRoleAssignments, bool clearSubscopes)
+        {
+            Context.Enqueue(state => state.BreakRoleInheritance(state.SecurableOf(Require<ItemEntry>(state)), copyRoleAssignments, clearSubscopes));
+        }
+
+        /// <summary>Makes the item inherit its parent's role assignments again.</summary>
+        public void ResetRoleInheritance()
+        {
+            Context.Enqueue(state => state.ResetRoleInheritance(state.SecurableOf(Require<ItemEntry>(state))));
         }
 
         /// <summary>

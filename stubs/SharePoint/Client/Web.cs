@@ -2,6 +2,7 @@
 // and user custom actions. Site users belong to the web's site collection; EnsureUser and CurrentUser add the user to them when
 // missing, as SharePoint does.
 using System;
+using System.Collections.Generic;
 using Stubs.SharePoint;
 
 namespace Microsoft.SharePoint.Client
@@ -15,6 +16,12 @@ namespace Microsoft.SharePoint.Client
         private RegionalSettings _regionalSettings;
         private ListCollection _lists;
         private Folder _rootFolder;
+        private ContentTypeCollection _contentTypes;
+        private ContentTypeCollection _availableContentTypes;
+        private GroupCollection _siteGroups;
+        private RoleDefinitionCollection _roleDefinitions;
+        private RoleAssignmentCollection _roleAssignments;
+        private PropertyValues _allProperties;
 
         internal Web(ClientRuntimeContext context, Func<SharePointState, object> resolve) : base(context, resolve)
         {
@@ -79,6 +86,71 @@ namespace Microsoft.SharePoint.Client
         public Folder RootFolder
         {
             get { return _rootFolder ?? (_rootFolder = new Folder(Context, state => Resolve(state) is WebData w ? state.FindFolder(state.SiteOfWeb(w), w.ServerRelativeUrl) : null)); }
+        }
+
+        public ContentTypeCollection ContentTypes
+        {
+            get { return _contentTypes ?? (_contentTypes = new ContentTypeCollection(Context, state => (Resolve(state) as WebData)?.ContentTypes, Resolver)); }
+        }
+
+        /// <summary>The content types of the web and of the webs above it.</summary>
+        public ContentTypeCollection AvailableContentTypes
+        {
+            get
+            {
+                return _availableContentTypes ?? (_availableContentTypes = new ContentTypeCollection(Context,
+                    state => Resolve(state) is WebData w ? ContentTypeCollection.Available(state, w) : null, Resolver));
+            }
+        }
+
+        /// <summary>The groups of the site collection.</summary>
+        public GroupCollection SiteGroups
+        {
+            get { return _siteGroups ?? (_siteGroups = new GroupCollection(Context, SiteOf)); }
+        }
+
+        /// <summary>The permission levels of the site collection.</summary>
+        public RoleDefinitionCollection RoleDefinitions
+        {
+            get { return _roleDefinitions ?? (_roleDefinitions = new RoleDefinitionCollection(Context, SiteOf)); }
+        }
+
+        public RoleAssignmentCollection RoleAssignments
+        {
+            get { return _roleAssignments ?? (_roleAssignments = new RoleAssignmentCollection(Context, state => Resolve(state) is WebData w ? state.SecurableOf(w) : null)); }
+        }
+
+        /// <summary>Whether the web has its own role assignments (a root web always has).</summary>
+        public bool HasUniqueRoleAssignments
+        {
+            get { return Get((SharePointState s, WebData w) => s.SecurableOf(w).HasUnique); }
+        }
+
+        /// <summary>The property bag; values set are saved by Update.</summary>
+        public PropertyValues AllProperties
+        {
+            get { return _allProperties ?? (_allProperties = new PropertyValues(Context, state => (Resolve(state) as WebData)?.AllProperties)); }
+        }
+
+        /// <summary>Gives the web its own role assignments (a copy of its parent's when copyRoleAssignments).</summary>
+        public void BreakRoleInheritance(bool copyRoleAssignments, bool clearSubscopes)
+        {
+            Context.Enqueue(state => state.BreakRoleInheritance(state.SecurableOf(Require<WebData>(state)), copyRoleAssignments, clearSubscopes));
+        }
+
+        /// <summary>Saves the property bag values set so far.</summary>
+        public void Update()
+        {
+            List<KeyValuePair<string, object>> properties = _allProperties?.Changes() ?? new List<KeyValuePair<string, object>>();
+            Context.Enqueue(state =>
+            {
+                Require<WebData>(state);
+                if (properties.Count > 0)
+                {
+                    _allProperties.Save(state, properties);
+                }
+                state.Changed = true;
+            });
         }
 
         /// <summary>The list whose root folder has the (absolute or server-relative) url; the request fails when there is none.</summary>

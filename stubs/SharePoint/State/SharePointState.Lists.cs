@@ -303,6 +303,113 @@ namespace Stubs.SharePoint
         }
 
         #endregion
+
+        #region Role assignments
+
+        /// <summary>A web's (WebData), list's (ListData) or item's (ItemEntry) role assignments, its own and those in force.</summary>
+        internal Securable SecurableOf(object owner)
+        {
+            WebData web = owner as WebData;
+            ListData list = owner as ListData;
+            ItemEntry entry = owner as ItemEntry;
+            Securable securable = new Securable { Owner = owner };
+            object parent;
+            if (web != null)
+            {
+                securable.Site = SiteOfWeb(web);
+                securable.HasUnique = web == securable.Site.RootWeb || web.HasUniqueRoleAssignments;
+                securable.Own = web.RoleAssignments;
+                parent = AllWebs(securable.Site.RootWeb).FirstOrDefault(w => w.Webs.Contains(web));
+            }
+            else if (list != null)
+            {
+                parent = WebOfList(list);
+                securable.Site = SiteOfWeb((WebData)parent);
+                securable.HasUnique = list.HasUniqueRoleAssignments;
+                securable.Own = list.RoleAssignments;
+            }
+            else
+            {
+                securable.Site = SiteOfWeb(entry.Web);
+                securable.HasUnique = entry.Item.HasUniqueRoleAssignments;
+                securable.Own = entry.Item.RoleAssignments;
+                ItemEntry folder = FindFolder(securable.Site, entry.Url.Substring(0, entry.Url.LastIndexOf('/')));
+                parent = folder?.Item != null ? folder : (object)entry.List ?? entry.Web;
+            }
+            securable.Effective = securable.HasUnique ? securable.Own : SecurableOf(parent).Effective;
+            return securable;
+        }
+
+        /// <summary>Gives the object its own role assignments (a copy of those in force, or none); clearSubscopes makes what is below it inherit.</summary>
+        internal void BreakRoleInheritance(Securable securable, bool copyRoleAssignments, bool clearSubscopes)
+        {
+            if (!securable.HasUnique)
+            {
+                List<RoleAssignmentData> inherited = securable.Effective.Select(a => new RoleAssignmentData { PrincipalId = a.PrincipalId, RoleDefinitionIds = a.RoleDefinitionIds.ToList() }).ToList();
+                SetUnique(securable.Owner, true);
+                securable.Own.Clear();
+                if (copyRoleAssignments)
+                {
+                    securable.Own.AddRange(inherited);
+                }
+            }
+            if (clearSubscopes)
+            {
+                ItemEntry entry = securable.Owner as ItemEntry;
+                IEnumerable<ListData> lists = securable.Owner is WebData web ? web.Lists : new[] { securable.Owner as ListData ?? entry.List };
+                foreach (ListData list in lists)
+                {
+                    string path = entry == null ? null : PathIn(entry.Item);
+                    foreach (ListItemData item in list.Items.Where(i => path == null || Below(path, i.Folder) != null))
+                    {
+                        item.HasUniqueRoleAssignments = false;
+                        item.RoleAssignments.Clear();
+                    }
+                    if (entry == null && securable.Owner is WebData)
+                    {
+                        list.HasUniqueRoleAssignments = false;
+                        list.RoleAssignments.Clear();
+                    }
+                }
+            }
+            Changed = true;
+        }
+
+        internal void ResetRoleInheritance(Securable securable)
+        {
+            SetUnique(securable.Owner, false);
+            securable.Own.Clear();
+            Changed = true;
+        }
+
+        private static void SetUnique(object owner, bool unique)
+        {
+            if (owner is WebData web)
+            {
+                web.HasUniqueRoleAssignments = unique;
+            }
+            else if (owner is ListData list)
+            {
+                list.HasUniqueRoleAssignments = unique;
+            }
+            else
+            {
+                ((ItemEntry)owner).Item.HasUniqueRoleAssignments = unique;
+            }
+        }
+
+        #endregion
+    }
+
+    /// <summary>A web, list or item as a holder of role assignments.</summary>
+    internal sealed class Securable
+    {
+        public object Owner { get; set; }
+        public SiteData Site { get; set; }
+        public bool HasUnique { get; set; }
+        public List<RoleAssignmentData> Own { get; set; }
+        /// <summary>The role assignments in force: its own, or its parent's when it inherits.</summary>
+        public List<RoleAssignmentData> Effective { get; set; }
     }
 
     /// <summary>Where a folder, file or item is: its web, its list (null outside lists) and its item (null for a root or plain folder).</summary>

@@ -53,7 +53,9 @@ namespace Stubs.SharePoint
     ///   among its users, else its first user (a site with neither fails the request that reads Site.Owner).
     ///   storageMaximumLevel: the storage quota in MB (0: none set). A site whose host contains "-admin." is the
     ///   tenant admin site (Tenant works only there); the tenant's root site is the one on that host less "-admin".
-    ///   Tenant.CreateSite adds a site here (url, owner, storageMaximumLevel, rootWeb title/language/timeZoneId/template).
+    ///   Tenant.CreateSite adds a site here (url, owner, storageMaximumLevel, rootWeb title/language/timeZoneId/template, and the
+    ///   lists SharePoint makes: Documents, Site Pages, the web part gallery "_catalogs/wp" with its columns Group and
+    ///   QuickAddGroups, the master page gallery "_catalogs/masterpage").
     /// - webs: timeZoneId is the SharePoint time zone id of the web's regional settings (default 13, Pacific Time,
     ///   SharePoint's default); template is the web template it was made from ("STS#0"), absent for seeded webs.
     /// - features (on a site and on any web): the definition ids of the features active at that scope

@@ -133,7 +133,8 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
                     Language = properties.Lcid == 0 ? 1033 : properties.Lcid,
                     TimeZoneId = properties.TimeZoneId == 0 ? SharePointState.DefaultTimeZoneId : properties.TimeZoneId,
                     Template = string.IsNullOrEmpty(properties.Template) ? null : properties.Template,
-                    ServerRelativeUrl = path
+                    ServerRelativeUrl = path,
+                    Lists = ListCollection.StandardLists()
                 }
             };
             SiteUserData siteOwner = state.EnsureSiteUser(site, owner.LoginName);
