@@ -31,16 +31,6 @@ namespace Microsoft.SharePoint.Client
             get { return Get((ContentTypeData c) => c.Name); }
         }
 
-        public string Description
-        {
-            get { return Get((ContentTypeData c) => c.Description); }
-        }
-
-        public string Group
-        {
-            get { return Get((ContentTypeData c) => c.Group); }
-        }
-
         public FieldLinkCollection FieldLinks
         {
             get { return _fieldLinks ?? (_fieldLinks = new FieldLinkCollection(Context, this)); }
@@ -231,16 +221,6 @@ namespace Microsoft.SharePoint.Client
     {
         internal FieldLink(ClientRuntimeContext context, Func<SharePointState, object> resolve) : base(context, resolve)
         {
-        }
-
-        public Guid Id
-        {
-            get { return Get((FieldLinkData l) => l.Id); }
-        }
-
-        public string Name
-        {
-            get { return Get((FieldLinkData l) => l.Name); }
         }
 
         public bool Required

@@ -27,19 +27,9 @@ namespace Microsoft.SharePoint.Client
             get { return Context.Run(state => Resolve(state) != null); }
         }
 
-        public string Name
-        {
-            get { return Get((ItemEntry e) => e.Item.Name); }
-        }
-
         public string ServerRelativeUrl
         {
             get { return Get((ItemEntry e) => e.Url); }
-        }
-
-        public long Length
-        {
-            get { return Get((ItemEntry e) => (long)(e.Item.File.Content?.Length ?? 0)); }
         }
 
         public CheckOutType CheckOutType
@@ -64,16 +54,6 @@ namespace Microsoft.SharePoint.Client
         public int MinorVersion
         {
             get { return Get((ItemEntry e) => e.Item.File.MinorVersion); }
-        }
-
-        public string UIVersionLabel
-        {
-            get { return Get((ItemEntry e) => e.Item.File.MajorVersion + "." + e.Item.File.MinorVersion); }
-        }
-
-        public DateTime TimeCreated
-        {
-            get { return Get((ItemEntry e) => e.Item.File.TimeCreated); }
         }
 
         public DateTime TimeLastModified
@@ -323,11 +303,6 @@ namespace Microsoft.SharePoint.Client
         public DateTime Created
         {
             get { return Get((FileVersionData v) => v.Created); }
-        }
-
-        public string CheckInComment
-        {
-            get { return Get((FileVersionData v) => v.CheckInComment); }
         }
     }
 

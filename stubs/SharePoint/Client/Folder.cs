@@ -40,11 +40,6 @@ namespace Microsoft.SharePoint.Client
             get { return Get((ItemEntry e) => e.Url); }
         }
 
-        public int ItemCount
-        {
-            get { return Get((SharePointState state, ItemEntry e) => state.SubFolders(e).Count() + state.FilesIn(e).Count()); }
-        }
-
         /// <summary>The welcome page of a web's root folder, relative to it.</summary>
         public string WelcomePage
         {

@@ -15,11 +15,6 @@ namespace Microsoft.SharePoint.Client
         {
         }
 
-        public string Description
-        {
-            get { return Get((GroupData g) => g.Description); }
-        }
-
         public bool OnlyAllowMembersViewMembership
         {
             get { return _changes.Read(nameof(OnlyAllowMembersViewMembership), g => g.OnlyAllowMembersViewMembership, Get); }

@@ -28,19 +28,7 @@ namespace Microsoft.SharePoint.Client
 
         public string Title
         {
-            get { return Read(nameof(Title), l => l.Title); }
-            set { _changes.Set(nameof(Title), l => l.Title = value); }
-        }
-
-        public string Description
-        {
-            get { return Read(nameof(Description), l => l.Description); }
-            set { _changes.Set(nameof(Description), l => l.Description = value); }
-        }
-
-        public int BaseTemplate
-        {
-            get { return Get((ListData l) => l.TemplateType); }
+            get { return Get((ListData l) => l.Title); }
         }
 
         public bool Hidden
@@ -61,21 +49,10 @@ namespace Microsoft.SharePoint.Client
             set { _changes.Set(nameof(EnableFolderCreation), l => l.EnableFolderCreation = value); }
         }
 
-        public bool EnableVersioning
-        {
-            get { return Read(nameof(EnableVersioning), l => l.EnableVersioning); }
-            set { _changes.Set(nameof(EnableVersioning), l => l.EnableVersioning = value); }
-        }
-
         public bool EnableMinorVersions
         {
             get { return Read(nameof(EnableMinorVersions), l => l.EnableMinorVersions); }
             set { _changes.Set(nameof(EnableMinorVersions), l => l.EnableMinorVersions = value); }
-        }
-
-        public int ItemCount
-        {
-            get { return Get((ListData l) => l.Items.Count); }
         }
 
         public bool HasUniqueRoleAssignments
@@ -275,7 +252,6 @@ namespace Microsoft.SharePoint.Client
     public class ListCreationInformation
     {
         public string Title { get; set; }
-        public string Description { get; set; }
         /// <summary>The web-relative url of the list's root folder.</summary>
         public string Url { get; set; }
         public int TemplateType { get; set; }

@@ -201,7 +201,11 @@ namespace Microsoft.SharePoint.Client
                     return entry.Item.Type == FileSystemObjectType.Folder ? 1 : 0;
             }
             JToken token;
-            return entry.Item.Values.TryGetValue(fieldName, out token) ? ToValue(token) : null;
+            if (!entry.Item.Values.TryGetValue(fieldName, out token))
+            {
+                return null;
+            }
+            return fieldName == "ContentTypeId" && token.Type == JTokenType.String ? new ContentTypeId((string)token) : ToValue(token);
         }
 
         private static object ToValue(JToken token)

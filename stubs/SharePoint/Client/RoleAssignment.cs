@@ -16,11 +16,6 @@ namespace Microsoft.SharePoint.Client
             _securable = securable;
         }
 
-        public int PrincipalId
-        {
-            get { return Get((RoleAssignmentData a) => a.PrincipalId); }
-        }
-
         /// <summary>Removes the assignment; the request fails when the object inherits its role assignments.</summary>
         public void DeleteObject()
         {

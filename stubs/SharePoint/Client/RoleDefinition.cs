@@ -12,16 +12,6 @@ namespace Microsoft.SharePoint.Client
         internal RoleDefinition(ClientRuntimeContext context, Func<SharePointState, object> resolve) : base(context, resolve)
         {
         }
-
-        public int Id
-        {
-            get { return Get((RoleDefinitionData d) => d.Id); }
-        }
-
-        public string Name
-        {
-            get { return Get((RoleDefinitionData d) => d.Name); }
-        }
     }
 
     public class RoleDefinitionCollection : ClientObjectCollection<RoleDefinition>

@@ -16,16 +16,6 @@ namespace Microsoft.SharePoint.Client
         {
         }
 
-        public Guid Id
-        {
-            get { return Get((ViewData v) => v.Id); }
-        }
-
-        public string Title
-        {
-            get { return Get((ViewData v) => v.Title); }
-        }
-
         public string Toolbar
         {
             get { return _changes.Read(nameof(Toolbar), v => v.Toolbar, Get); }

@@ -426,7 +426,6 @@ namespace Stubs.SharePoint
     {
         public Guid Id { get; set; }
         public string Title { get; set; }
-        public string Description { get; set; }
         /// <summary>The url of the list's root folder, relative to its web, e.g. "Lists/News" or "Shared Documents".</summary>
         public string Url { get; set; }
         /// <summary>The ListTemplateType, e.g. 100 (custom list), 101 (document library), 113 (web part gallery).</summary>
