@@ -8,7 +8,11 @@ namespace Briretro.DAL.Repository
     {
         IQueryable<T> Query();
         IQueryable<T> Query(params Expression<Func<T, object>>[] includes);
-        T GetByKey(object key);
-        void Add(T entity);
+        T GetByKey(params object[] keys);
+        T Add(T entity);
+        void Update(T entity);
+        void AddOrUpdate(T entity);
+        void Delete(T entity);
+        void Delete(object key);
     }
 }
