@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using Briretro.BLL.Factories;
 using Briretro.DAL.EF.DAL;
 using Briretro.DAL.UnitOfWork;
@@ -31,8 +33,33 @@ namespace SiteRepositoryManager.BLL.Manager
             }
         }
 
+        /// <summary>
+        /// Creates on the site collection the role definitions of the repository's configuration that it does not have yet.
+        /// </summary>
         public void SyncRoleDefinitionsFromRepositoryToSharePoint(int repositoryId)
         {
+            var siteRepository = _uow.GetRepository<SiteRepository>().Query(x => x.RepositoryConfig.RoleDefinitions).First(x => x.Id == repositoryId);
+            using (var clientContext = _sharepointContextFactory.GetAppOnlyClientContext(siteRepository.Url))
+            {
+                foreach (var definition in siteRepository.RepositoryConfig.RoleDefinitions)
+                {
+                    try
+                    {
+                        clientContext.Load(clientContext.Web.RoleDefinitions.GetByName(definition.Name));
+                        clientContext.ExecuteQueryRetry();
+                    }
+                    catch (ServerException)
+                    {
+                        var permissions = new BasePermissions();
+                        foreach (var permission in (definition.BasePermissions ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                        {
+                            permissions.Set((PermissionKind)Enum.Parse(typeof(PermissionKind), permission.Trim()));
+                        }
+                        clientContext.Web.RoleDefinitions.Add(new RoleDefinitionCreationInformation { Name = definition.Name, Description = definition.Description, BasePermissions = permissions });
+                        clientContext.ExecuteQueryRetry();
+                    }
+                }
+            }
         }
 
         /// <summary>
