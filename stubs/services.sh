@@ -2,11 +2,12 @@
 # Installs and starts the local services that stand in for the outside ones, all on 127.0.0.1:
 #   Redis over TLS :6380 (password local-redis-password), Azurite blob :10000 and table :10002,
 #   licence-portal stand-in :8091 (always 403), the sign-in stand-in's files over https :8443 (.local/signin/www),
+#   slapd :3389 (Active Directory's place, seeded from stubs/ActiveDirectory/directory.ldif),
 #   and the site: nginx :8080 -> fastcgi-mono-server4 :9000 for 008_Base/src/Code/Web/GUI.Web/.
 # TLS certificates come from a local CA in .local/pki/ (made once, trusted by the system and by Mono).
 # State (pids, logs, data, generated configs) lives in .local/ at the repo root.
 # Usage: stubs/services.sh install   Debian packages, azurite (npm), local CA and its trust (root)
-#        stubs/services.sh start     Redis, Azurite, nginx (8091, 8443, 8080), each unless its port already listens
+#        stubs/services.sh start     Redis, Azurite, slapd, nginx (8091, 8443, 8080), each unless its port already listens
 #        stubs/services.sh site      as start, plus fastcgi-mono-server4 for the site on :9000
 #        stubs/services.sh stop [N]  stops what .local/started lists (after its first N lines), by pid
 set -euo pipefail
@@ -15,7 +16,8 @@ S=$R/.local
 PKI=$S/pki
 SITE=${SITE:-$R/008_Base/src/Code/Web/GUI.Web}
 CA_SYS=/usr/local/share/ca-certificates/meldevia-local-ca.crt
-PKGS="mono-devel mono-fastcgi-server4 nginx-light redis-server libsqlite3-dev openssl xxd ca-certificates-mono"
+PKGS="mono-devel mono-fastcgi-server4 nginx-light redis-server libsqlite3-dev openssl xxd ca-certificates-mono slapd ldap-utils"
+AD=$R/stubs/ActiveDirectory
 
 pki() { # local CA (kept once made: a replaced CA breaks Mono's store) + server cert, trusted by the system and Mono's btls store
     mkdir -p "$PKI" && cd "$PKI"
@@ -84,6 +86,18 @@ start() {
     run redis 6380 redis-server --bind 127.0.0.1 --port 0 --tls-port 6380 --tls-cert-file "$PKI/server.crt" \
         --tls-key-file "$PKI/server.key" --tls-auth-clients no --requirepass local-redis-password \
         --save '' --appendonly no --dir "$S/redis"
+    if ! up 3389; then # a new directory on each start: own config and data in .local/slapd/, seeded once it listens
+        rm -rf "$S/slapd" && mkdir -p "$S/slapd/data"
+        printf '%s\n' "include /etc/ldap/schema/core.schema" "include /etc/ldap/schema/cosine.schema" \
+            "include /etc/ldap/schema/inetorgperson.schema" "include $AD/ad.schema" "modulepath /usr/lib/ldap" \
+            "moduleload back_mdb" "moduleload memberof" "pidfile $S/slapd/slapd.pid" "defaultsearchbase dc=meldevia,dc=local" \
+            "database mdb" "suffix dc=meldevia,dc=local" "rootdn cn=admin,dc=meldevia,dc=local" "rootpw local-ldap-password" \
+            "directory $S/slapd/data" "overlay memberof" "memberof-group-oc group" >"$S/slapd/slapd.conf"
+        run slapd 3389 slapd -d 0 -h ldap://127.0.0.1:3389/ -f "$S/slapd/slapd.conf"
+        ldapadd -x -H ldap://127.0.0.1:3389/ -D cn=admin,dc=meldevia,dc=local -w local-ldap-password -f "$AD/directory.ldif" >/dev/null
+    else
+        echo "slapd: :3389 already listening, left as is"
+    fi
     run azurite-blob 10000 azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --location "$S/azurite" \
         --disableTelemetry --loose --skipApiVersionCheck
     run azurite-table 10002 azurite-table --tableHost 127.0.0.1 --tablePort 10002 --location "$S/azurite" \
@@ -105,6 +119,7 @@ install)
         dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q 'ok installed' || missing="$missing $p"
     done
     if [ -n "$missing" ]; then
+        echo "slapd slapd/no_configuration boolean true" | debconf-set-selections   # no system directory: start makes its own
         apt-get update
         DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends $missing
     fi

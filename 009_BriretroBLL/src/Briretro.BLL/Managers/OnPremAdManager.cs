@@ -166,7 +166,7 @@ namespace Briretro.BLL.Managers
       }
       else if (isTrustUserContextLookupActive)
       {
-        userPrincipalMapping.ForMember(dest => dest.PrincipalName, opt => opt.MapFrom(src => GetPrincipalName(src.Context.Name, src.SamAccountName)));
+        userMapping.ForMember(dest => dest.PrincipalName, opt => opt.MapFrom(src => GetPrincipalName(src.DistinguishedName, src.SAMAccountName, src.ObjectSid, src.MsDS_PrincipalName)));
       }
       else
       {

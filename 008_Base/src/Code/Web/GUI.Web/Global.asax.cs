@@ -53,6 +53,7 @@ namespace GUI.Web
             builder.RegisterType<UnitOfWork>().As<IUnitOfWork>().ExternallyOwned();
             builder.RegisterType<AzureSaaSCacheManager>().As<ICacheManager>();
             builder.RegisterType<SharepointContextFactoryAutoSelect>().As<ISharepointContextFactory>();
+            builder.RegisterType<OnPremAdManager>().As<IADManager>();
             return builder.Build();
         }
     }
