@@ -86,7 +86,9 @@ start() {
     run redis 6380 redis-server --bind 127.0.0.1 --port 0 --tls-port 6380 --tls-cert-file "$PKI/server.crt" \
         --tls-key-file "$PKI/server.key" --tls-auth-clients no --requirepass local-redis-password \
         --save '' --appendonly no --dir "$S/redis"
-    if ! up 3389; then # a new directory on each start: own config and data in .local/slapd/, seeded once it listens
+    # slapd in on-premises AD's place: a new directory on each start (config and data in .local/slapd/), seeded once it
+    # listens; a search from the empty base (LDAP://localhost:3389) covers the domain, as LDAP://DOMAIN does in AD.
+    if ! up 3389; then
         rm -rf "$S/slapd" && mkdir -p "$S/slapd/data"
         printf '%s\n' "include /etc/ldap/schema/core.schema" "include /etc/ldap/schema/cosine.schema" \
             "include /etc/ldap/schema/inetorgperson.schema" "include $AD/ad.schema" "modulepath /usr/lib/ldap" \

@@ -85,7 +85,7 @@ namespace System.DirectoryServices.AccountManagement
         /// <summary>The groups the principal is a direct member of.</summary>
         public IEnumerable<Principal> GetGroups()
         {
-            return Values("memberOf").Select(x => Context.Root.Child((string)x).Search("(objectClass=group)").FirstOrDefault())
+            return Entry.Properties["memberOf"].Select(x => Context.Root.Child((string)x).Search("(objectClass=group)").FirstOrDefault())
                 .Where(x => x != null).Select(x => Read(Context, x)).ToList();
         }
 
@@ -113,11 +113,6 @@ namespace System.DirectoryServices.AccountManagement
         }
 
         internal SearchResult Entry { get; private set; }
-
-        internal IEnumerable<object> Values(string name)
-        {
-            return Entry?.Properties[name] ?? Enumerable.Empty<object>();
-        }
 
         internal string QueryFilter()
         {

@@ -22,15 +22,12 @@ namespace System.DirectoryServices
 
         public DirectoryEntry(string path, string username, string password)
         {
-            Path = path;
             Username = username;
             Password = password;
             var serverAndDn = path.Substring(path.IndexOf("://", StringComparison.Ordinal) + 3).Split(new[] { '/' }, 2);
             Server = serverAndDn[0];
             DistinguishedName = serverAndDn.Length > 1 ? serverAndDn[1] : "";
         }
-
-        public string Path { get; }
 
         public string Name => DistinguishedName == "" ? Server : DistinguishedName.Split(',')[0];
 
@@ -142,8 +139,6 @@ namespace System.DirectoryServices
         {
             _entry = entry;
         }
-
-        public string Path => _entry.Path;
 
         public PropertyCollection Properties { get; } = new PropertyCollection();
 
