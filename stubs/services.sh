@@ -16,7 +16,7 @@ S=$R/.local
 PKI=$S/pki
 SITE=${SITE:-$R/008_Base/src/Code/Web/GUI.Web}
 CA_SYS=/usr/local/share/ca-certificates/meldevia-local-ca.crt
-PKGS="mono-devel mono-fastcgi-server4 nginx-light redis-server libsqlite3-dev openssl xxd ca-certificates-mono slapd ldap-utils"
+PKGS="mono-devel mono-fastcgi-server4 nginx-light redis-server libsqlite3-dev openssl xxd ca-certificates-mono slapd ldap-utils libmono-ldap4.0-cil"
 AD=$R/stubs/ActiveDirectory
 
 pki() { # local CA (kept once made: a replaced CA breaks Mono's store) + server cert, trusted by the system and Mono's btls store
