@@ -57,6 +57,7 @@ namespace GUI.Web
             builder.RegisterType<BusinessAppUnitOfWork>().As<IBusinessAppUnitOfWork>().ExternallyOwned();
             builder.RegisterType<AzureSaaSCacheManager>().As<ICacheManager>();
             builder.RegisterType<SharepointContextFactoryAutoSelect>().As<ISharepointContextFactory>();
+            builder.RegisterType<OnPremAdManager>().As<IADManager>();
             return builder.Build();
         }
     }
