@@ -29,7 +29,7 @@ namespace Briretro.BLL.EnvironmentValidation
         public EnvironmentValidationResult Run(bool isAnonymousContext)
         {
             // get current timerjob status
-            DateTimeOffset lastRun = _meldeviaTimerJobRepository.GetInformations().Max(x => x.Started);
+            DateTimeOffset lastRun = _meldeviaTimerJobRepository.GetInformations().Select(x => x.Started).DefaultIfEmpty(DateTimeOffset.MinValue).Max();
             
             if (lastRun == DateTimeOffset.MinValue)
                 return new EnvironmentValidationResult(EnvironmentValidationStatus.Failed, "Timerjobs has never run");

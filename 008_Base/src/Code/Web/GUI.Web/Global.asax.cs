@@ -1,14 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.ExceptionHandling;
 using Autofac;
+using Briretro.BLL.Configuration;
 using Briretro.BLL.Context;
 using Briretro.BLL.Factories;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
+using Briretro.BLL.Timerjobs;
 using Briretro.BLL.WebApiFilters;
 using Briretro.DAL.EF.DAL;
 using Briretro.DAL.UnitOfWork;
@@ -21,6 +24,22 @@ namespace GUI.Web
         protected void Application_Start(object sender, EventArgs e)
         {
             GlobalConfiguration.Configure(Register);
+            _timerJobRunner = Start(Ioc.Container);
+        }
+
+        private static MeldeviaTimerJobRunner _timerJobRunner;
+
+        /// <summary>
+        /// Starts the modules (ApplicationStart, then ApplicationReady) and the timer-job runner; returns the runner.
+        /// </summary>
+        public static MeldeviaTimerJobRunner Start(ILifetimeScope scope)
+        {
+            var modules = scope.Resolve<IEnumerable<IMeldeviaModule>>().ToList();
+            modules.ForEach(x => x.ApplicationStart());
+            var runner = scope.Resolve<MeldeviaTimerJobRunner>();
+            runner.Start();
+            modules.ForEach(x => x.ApplicationReady());
+            return runner;
         }
 
         /// <summary>

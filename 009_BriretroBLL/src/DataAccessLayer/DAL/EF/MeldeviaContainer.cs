@@ -21,6 +21,10 @@ namespace Briretro.DAL.EF.DAL
         public virtual DbSet<Principal> Principal { get; set; }
         public virtual DbSet<PrincipalRole> PrincipalRole { get; set; }
         public virtual DbSet<Version_Sitecollections> Version_Sitecollections { get; set; }
+        public virtual DbSet<Version_ModernSitecollections> Version_ModernSitecollections { get; set; }
+        public virtual DbSet<SitecollectionTaskQueue> SitecollectionTaskQueue { get; set; }
+        public virtual DbSet<MeldeviaWebApplication> MeldeviaWebApplication { get; set; }
+        public virtual DbSet<TimerJobInformation> TimerJobInformation { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {

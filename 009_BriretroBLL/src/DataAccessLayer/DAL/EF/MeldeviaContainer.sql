@@ -48,3 +48,34 @@ CREATE TABLE IF NOT EXISTS [Version_Sitecollections] (
     [Status] TEXT,
     [Message] TEXT
 );
+
+CREATE TABLE IF NOT EXISTS [Version_ModernSitecollections] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [Url] TEXT NOT NULL,
+    [SiteType] TEXT
+);
+
+CREATE TABLE IF NOT EXISTS [SitecollectionTaskQueue] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [SitecollectionID] INTEGER NOT NULL REFERENCES [Version_Sitecollections] ([Id]),
+    [Progress] INTEGER NOT NULL,
+    [Total] INTEGER NOT NULL,
+    [Message] TEXT,
+    [Queued] DATETIME NOT NULL,
+    [Started] DATETIME,
+    [Ended] DATETIME
+);
+
+CREATE TABLE IF NOT EXISTS [MeldeviaWebApplicationSet] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [SiteName] TEXT NOT NULL,
+    [Status] TEXT,
+    [Updated] DATETIME NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS [TimerJobInformation] (
+    [Name] TEXT PRIMARY KEY,
+    [Started] DATETIME NOT NULL,
+    [Ended] DATETIME,
+    [Message] TEXT
+);

@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Autofac;
+using Briretro.BLL;
+using Briretro.BLL.Configuration;
+using Briretro.BLL.EnvironmentValidation;
+using Briretro.BLL.IoC;
+using Briretro.BLL.Timerjobs;
+using GUI.Web;
+using Xunit;
+
+namespace Backend.Tests
+{
+    [Collection("Site")]
+    public class TimerJobTests
+    {
+        public TimerJobTests(SiteFixture site)
+        {
+        }
+
+        [Fact]
+        public void Start_starts_the_modules_and_runs_the_timer_jobs_which_the_validation_then_sees()
+        {
+            var validation = Ioc.Resolve<ValidateTimerjobsAreRunning>();
+            Assert.Equal("Timerjobs has never run", validation.Run(false).Message);
+            var module = new Module();
+
+            using (var scope = Ioc.Container.BeginLifetimeScope(x =>
+            {
+                x.RegisterInstance(module).As<IMeldeviaModule>();
+                x.RegisterType<Job>().AsSelf().As<IMeldeviaTimerJob>();
+                x.RegisterType<FailingJob>().AsSelf().As<IMeldeviaTimerJob>();
+            }))
+            using (Global.Start(scope))
+            {
+                Assert.True(SpinWait.SpinUntil(() => Ioc.Resolve<IMeldeviaTimerJobRepository>().GetInformations().Count(x => x.Ended != null) == 2, 20000));
+            }
+
+            Assert.Equal(new[] { "ApplicationStart", "ApplicationReady" }, module.Calls);
+            var informations = Ioc.Resolve<IMeldeviaTimerJobRepository>().GetInformations().ToDictionary(x => x.Name, x => x.Message);
+            Assert.Equal("Succeeded", informations["Test job"]);
+            Assert.Equal("Failed: job broke", informations["Failing test job"]);
+            Assert.Equal(EnvironmentValidationStatus.Success, validation.Run(false).Status);
+        }
+
+        private class Module : IMeldeviaModule
+        {
+            public List<string> Calls { get; } = new List<string>();
+            public void ApplicationStart() => Calls.Add("ApplicationStart");
+            public void ApplicationReady() => Calls.Add("ApplicationReady");
+        }
+
+        private class Job : IMeldeviaTimerJob
+        {
+            public virtual string Name => "Test job";
+            public int TimeoutAfterHoursDefaultValue => 1;
+            public int DefaultIntervalInMinutes => 1;
+            public virtual void Execute()
+            {
+            }
+        }
+
+        private class FailingJob : Job
+        {
+            public override string Name => "Failing test job";
+            public override void Execute() => throw new InvalidOperationException("job broke");
+        }
+    }
+}
