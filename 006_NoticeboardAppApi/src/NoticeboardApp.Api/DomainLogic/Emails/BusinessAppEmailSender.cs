@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Net.Configuration;
 using System.Net.Mail;
 using Briretro.BLL.Objects;
 using BusinessApp.Model;
@@ -24,17 +26,17 @@ namespace BusinessApp.AppService.V2.DomainLogic.Emails
 
         private static void Send(PrincipalDto to, string subject, string body)
         {
-            using (var client = new SmtpClient())
-            using (var mail = new MailMessage())
+            // Mono's SmtpClient takes only the network settings from the configuration: the delivery method is set here.
+            var settings = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+            using (var client = new SmtpClient { DeliveryMethod = settings.DeliveryMethod })
+            using (var mail = new MailMessage { Subject = subject, Body = body })
             {
-                if (client.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory && !Path.IsPathRooted(client.PickupDirectoryLocation))
+                if (client.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
                 {
-                    client.PickupDirectoryLocation = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, client.PickupDirectoryLocation));
+                    client.PickupDirectoryLocation = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings.SpecifiedPickupDirectory.PickupDirectoryLocation));
                     Directory.CreateDirectory(client.PickupDirectoryLocation);
                 }
                 mail.To.Add(new MailAddress(to.Email, to.DisplayName));
-                mail.Subject = subject;
-                mail.Body = body;
                 client.Send(mail);
             }
         }
