@@ -75,6 +75,8 @@ namespace Stubs.SharePoint
         public List<TenantUserData> Users { get; set; } = new List<TenantUserData>();
         public List<SiteData> Sites { get; set; } = new List<SiteData>();
         public TermStoreData TermStore { get; set; } = new TermStoreData();
+        /// <summary>The search configuration XML imported at the tenant (SearchConfigurationPortability).</summary>
+        public string SearchConfiguration { get; set; }
 
         /// <summary>Set by every write; the store saves the file when it is set.</summary>
         [JsonIgnore]
@@ -508,6 +510,8 @@ namespace Stubs.SharePoint
         /// <summary>The definition ids of the web scoped features that are active.</summary>
         public List<Guid> Features { get; set; } = new List<Guid>();
         public List<UserCustomActionData> UserCustomActions { get; set; } = new List<UserCustomActionData>();
+        /// <summary>The search configuration XML imported at the web (SearchConfigurationPortability).</summary>
+        public string SearchConfiguration { get; set; }
     }
 
     public class UserCustomActionData

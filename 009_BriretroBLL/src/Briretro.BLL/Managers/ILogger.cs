@@ -6,6 +6,7 @@ namespace Briretro.BLL.Managers
     {
         void Info(string message);
         void Warn(string message);
+        void Warn(string message, Exception exception);
         void Error(string message);
         void Error(string message, Exception exception);
         void Error(string message, string details);

@@ -15,6 +15,11 @@ namespace Briretro.BLL.Managers
             Trace.TraceWarning(message);
         }
 
+        public void Warn(string message, Exception exception)
+        {
+            Trace.TraceWarning(message + Environment.NewLine + exception);
+        }
+
         public void Error(string message)
         {
             Trace.TraceError(message);

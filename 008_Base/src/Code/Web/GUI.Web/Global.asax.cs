@@ -15,6 +15,8 @@ using Briretro.DAL.UnitOfWork;
 using BusinessApp.DAL.EF;
 using BusinessApp.DAL.UnitOfWork;
 using Newtonsoft.Json.Serialization;
+using Noticeboard.BLL.SharePointSync.Data.Database;
+using Noticeboard.IL;
 
 namespace GUI.Web
 {
@@ -57,6 +59,13 @@ namespace GUI.Web
             builder.RegisterType<BusinessAppUnitOfWork>().As<IBusinessAppUnitOfWork>().ExternallyOwned();
             builder.RegisterType<AzureSaaSCacheManager>().As<ICacheManager>();
             builder.RegisterType<SharepointContextFactoryAutoSelect>().As<ISharepointContextFactory>();
+            builder.RegisterType<BusinessAppIntegration>().SingleInstance();
+            builder.RegisterType<SyncDatabaseService>().As<ISyncDatabaseService>();
+            // The sync-state services and the service they decorate share one unit of work.
+            builder.Register(c => { var uow = c.Resolve<IUnitOfWork>(); return new SyncChannelsDatabaseService(uow, new SyncDatabaseService(uow)); })
+                .As<ISyncChannelsDatabaseService>();
+            builder.Register(c => { var uow = c.Resolve<IUnitOfWork>(); return new SyncNewsDatabaseService(uow, new SyncDatabaseService(uow), c.Resolve<IAppSettingsManager>(), c.Resolve<IConfigurationManager>()); })
+                .As<ISyncNewsDatabaseService>();
             return builder.Build();
         }
     }

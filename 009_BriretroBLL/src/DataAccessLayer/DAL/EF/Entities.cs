@@ -23,7 +23,8 @@ namespace Briretro.DAL.EF.DAL
     public enum PrincipalType
     {
         User,
-        Group
+        Group,
+        SharePointGroup
     }
 
     public class Principal

@@ -21,12 +21,26 @@ namespace Briretro.DAL.EF.DAL
         public virtual DbSet<Principal> Principal { get; set; }
         public virtual DbSet<PrincipalRole> PrincipalRole { get; set; }
         public virtual DbSet<Version_Sitecollections> Version_Sitecollections { get; set; }
+        public virtual DbSet<NB_Channel> NB_Channel { get; set; }
+        public virtual DbSet<NB_ChannelRights> NB_ChannelRights { get; set; }
+        public virtual DbSet<NB_ContentType> NB_ContentType { get; set; }
+        public virtual DbSet<NB_ChannelSet> NB_ChannelSet { get; set; }
+        public virtual DbSet<NB_View> NB_View { get; set; }
+        public virtual DbSet<NB_ChannelSetChannel> NB_ChannelSetChannel { get; set; }
+        public virtual DbSet<NB_ChannelSetMandatoryPrincipal> NB_ChannelSetMandatoryPrincipal { get; set; }
+        public virtual DbSet<NB_Item> NB_Item { get; set; }
+        public virtual DbSet<NB_SyncItem> NB_SyncItems { get; set; }
+        public virtual DbSet<Comment> Comment { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
             modelBuilder.Entity<Principal>().HasMany(x => x.Groups).WithMany(x => x.Members)
                 .Map(x => x.ToTable("PrincipalGrouping").MapLeftKey("Members_PrincipalID").MapRightKey("Groups_PrincipalID"));
+            modelBuilder.Entity<NB_Channel>().HasMany(x => x.NB_ContentType).WithMany()
+                .Map(x => x.ToTable("NB_ChannelNB_ContentType").MapLeftKey("NB_Channel_ChannelID").MapRightKey("NB_ContentType_ContentTypeID"));
+            modelBuilder.Entity<NB_Item>().HasMany(x => x.NB_Channel).WithMany()
+                .Map(x => x.ToTable("NB_ItemNB_Channel").MapLeftKey("NB_Item_ItemID").MapRightKey("NB_Channel_ChannelID"));
         }
 
         /// <summary>

@@ -48,3 +48,109 @@ CREATE TABLE IF NOT EXISTS [Version_Sitecollections] (
     [Status] TEXT,
     [Message] TEXT
 );
+
+CREATE TABLE IF NOT EXISTS [NB_Channel] (
+    [ChannelID] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [Name] TEXT NOT NULL,
+    [ParentID] INTEGER REFERENCES [NB_Channel] ([ChannelID]),
+    [BreakRightsInherit] BOOLEAN NOT NULL DEFAULT 0,
+    [CanContainItems] BOOLEAN NOT NULL DEFAULT 1,
+    [SortOrder] INTEGER NOT NULL DEFAULT 0,
+    [PermissionTarget] TEXT,
+    [PermissionTargetType] INTEGER NOT NULL DEFAULT 0,
+    [Modified] DATETIME NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS [NB_ChannelRights] (
+    [ChannelID] INTEGER NOT NULL REFERENCES [NB_Channel] ([ChannelID]) ON DELETE CASCADE,
+    [PrincipalID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
+    [Level] INTEGER NOT NULL,
+    PRIMARY KEY ([ChannelID], [PrincipalID])
+);
+
+CREATE TABLE IF NOT EXISTS [NB_ContentType] (
+    [ContentTypeID] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [Name] TEXT NOT NULL,
+    [IsActive] BOOLEAN NOT NULL
+);
+
+INSERT OR IGNORE INTO [NB_ContentType] ([ContentTypeID], [Name], [IsActive]) VALUES (1, 'News', 1);
+
+CREATE TABLE IF NOT EXISTS [NB_ChannelNB_ContentType] (
+    [NB_Channel_ChannelID] INTEGER NOT NULL REFERENCES [NB_Channel] ([ChannelID]) ON DELETE CASCADE,
+    [NB_ContentType_ContentTypeID] INTEGER NOT NULL REFERENCES [NB_ContentType] ([ContentTypeID]),
+    PRIMARY KEY ([NB_Channel_ChannelID], [NB_ContentType_ContentTypeID])
+);
+
+CREATE TABLE IF NOT EXISTS [NB_ChannelSet] (
+    [ChannelSetID] INTEGER PRIMARY KEY AUTOINCREMENT
+);
+
+CREATE TABLE IF NOT EXISTS [NB_View] (
+    [ViewID] GUID PRIMARY KEY,
+    [DeviceIdentifier] TEXT,
+    [ExtendedProperties] TEXT,
+    [ChannelSetID] INTEGER NOT NULL REFERENCES [NB_ChannelSet] ([ChannelSetID])
+);
+
+CREATE TABLE IF NOT EXISTS [NB_ChannelSetChannel] (
+    [ChannelSetID] INTEGER NOT NULL REFERENCES [NB_ChannelSet] ([ChannelSetID]),
+    [ChannelID] INTEGER NOT NULL REFERENCES [NB_Channel] ([ChannelID]) ON DELETE CASCADE,
+    [Visible] BOOLEAN NOT NULL,
+    PRIMARY KEY ([ChannelSetID], [ChannelID])
+);
+
+CREATE TABLE IF NOT EXISTS [NB_ChannelSetMandatoryPrincipal] (
+    [ChannelSetID] INTEGER NOT NULL REFERENCES [NB_ChannelSet] ([ChannelSetID]),
+    [ChannelID] INTEGER NOT NULL REFERENCES [NB_Channel] ([ChannelID]) ON DELETE CASCADE,
+    [PrincipalID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
+    PRIMARY KEY ([ChannelSetID], [ChannelID], [PrincipalID])
+);
+
+CREATE TABLE IF NOT EXISTS [NB_Item] (
+    [ItemID] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [Heading] TEXT,
+    [Content] TEXT,
+    [TranslatedValues] TEXT,
+    [NB_AuthorID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
+    [Created] DATETIME NOT NULL,
+    [Modified] DATETIME NOT NULL,
+    [Startdate] DATETIME NOT NULL,
+    [Enddate] DATETIME NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS [NB_ItemNB_Channel] (
+    [NB_Item_ItemID] INTEGER NOT NULL REFERENCES [NB_Item] ([ItemID]) ON DELETE CASCADE,
+    [NB_Channel_ChannelID] INTEGER NOT NULL REFERENCES [NB_Channel] ([ChannelID]) ON DELETE CASCADE,
+    PRIMARY KEY ([NB_Item_ItemID], [NB_Channel_ChannelID])
+);
+
+CREATE TABLE IF NOT EXISTS [NB_Tags] (
+    [TermId] GUID PRIMARY KEY,
+    [Labels] TEXT NOT NULL,
+    [TermSetId] GUID NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS [NB_Item_Tags] (
+    [NB_Item_ItemID] INTEGER NOT NULL REFERENCES [NB_Item] ([ItemID]) ON DELETE CASCADE,
+    [NB_Tags_TermId] GUID NOT NULL REFERENCES [NB_Tags] ([TermId]),
+    PRIMARY KEY ([NB_Item_ItemID], [NB_Tags_TermId])
+);
+
+CREATE TABLE IF NOT EXISTS [NB_SyncItems] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [ItemId] INTEGER NOT NULL,
+    [DestinationId] TEXT NOT NULL,
+    [SyncType] INTEGER NOT NULL,
+    [Synchronized] DATETIME NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS [Comment] (
+    [CommentID] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [Content] TEXT,
+    [TargetType] INTEGER NOT NULL,
+    [ComputedNB_ItemId] INTEGER REFERENCES [NB_Item] ([ItemID]) ON DELETE CASCADE,
+    [Status] INTEGER NOT NULL,
+    [DatePosted] DATETIME NOT NULL,
+    [DateModified] DATETIME
+);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 
@@ -10,5 +11,7 @@ namespace Briretro.DAL.Repository
         IQueryable<T> Query(params Expression<Func<T, object>>[] includes);
         T GetByKey(object key);
         void Add(T entity);
+        void Delete(T entity);
+        IEnumerable<T> SqlQuery(string sql, params object[] parameters);
     }
 }

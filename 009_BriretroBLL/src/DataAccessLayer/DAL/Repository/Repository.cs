@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
 using System.Linq.Expressions;
@@ -32,6 +33,19 @@ namespace Briretro.DAL.Repository
         public void Add(T entity)
         {
             _context.Set<T>().Add(entity);
+        }
+
+        public void Delete(T entity)
+        {
+            _context.Set<T>().Remove(entity);
+        }
+
+        /// <summary>
+        /// Runs the query at once; the entities it returns are tracked by the context.
+        /// </summary>
+        public IEnumerable<T> SqlQuery(string sql, params object[] parameters)
+        {
+            return _context.Set<T>().SqlQuery(sql, parameters).ToList();
         }
     }
 }

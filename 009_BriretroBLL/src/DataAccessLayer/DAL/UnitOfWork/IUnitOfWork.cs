@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using Briretro.DAL.Repository;
 
 namespace Briretro.DAL.UnitOfWork
@@ -10,5 +11,6 @@ namespace Briretro.DAL.UnitOfWork
         int SaveChanges();
         int SqlCommand(string sql, params object[] parameters);
         IEnumerable<T> SqlQuery<T>(string sql, params object[] parameters);
+        int SqlQuery(string sql, CommandType commandType);
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
 using System.Linq;
 using Briretro.DAL.EF.DAL;
@@ -28,6 +29,14 @@ namespace Briretro.DAL.UnitOfWork
         public IEnumerable<T> SqlQuery<T>(string sql, params object[] parameters)
         {
             return _context.Database.SqlQuery<T>(sql, ToConnectionParameters(parameters)).ToList();
+        }
+
+        /// <summary>
+        /// Runs a statement that returns no rows at once (the product passes CommandType.Text); returns the rows it changed.
+        /// </summary>
+        public int SqlQuery(string sql, CommandType commandType)
+        {
+            return _context.Database.ExecuteSqlCommand(sql);
         }
 
         public void Dispose()

@@ -33,10 +33,10 @@ namespace Noticeboard.BLL.SearchSite.Actions
         {
             using (var spContext = _contextFactory.GetAppOnlyClientContext(options.searchCenterUrl))
             {
-                var featureActivated = spContext.Web.EnsureProperty(s => s.Features).Any(f => f.DefinitionId == _featureId);
+                var featureActivated = spContext.Site.EnsureProperty(s => s.Features).Any(f => f.DefinitionId == _featureId);
                 if (featureActivated)
                 {
-                    spContext.Web.Features.Remove(_featureId, false);
+                    spContext.Site.Features.Remove(_featureId, false);
                     spContext.Web.Update();
                     spContext.ExecuteQueryRetry();
                 }

@@ -1,0 +1,9 @@
+namespace Noticeboard.BLL.SharePointSync.Data
+{
+    public enum StoredInSharePointResultAction
+    {
+        Success,
+        Error,
+        Deleted
+    }
+}

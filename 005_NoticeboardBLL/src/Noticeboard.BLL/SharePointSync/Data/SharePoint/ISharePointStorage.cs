@@ -1,0 +1,8 @@
+namespace Noticeboard.BLL.SharePointSync.Data.SharePoint
+{
+    public interface ISharePointStorage
+    {
+        void Remove(int destinationId);
+        void RemoveAll();
+    }
+}
