@@ -9,9 +9,12 @@ namespace Briretro.DAL.Repository
     {
         IQueryable<T> Query();
         IQueryable<T> Query(params Expression<Func<T, object>>[] includes);
-        T GetByKey(object key);
-        void Add(T entity);
+        T GetByKey(params object[] keys);
+        T Add(T entity);
+        void Update(T entity);
+        void AddOrUpdate(T entity);
         void Delete(T entity);
+        void Delete(object key);
         IEnumerable<T> SqlQuery(string sql, params object[] parameters);
     }
 }
