@@ -59,6 +59,7 @@ namespace GUI.Web
             builder.RegisterType<BusinessAppUnitOfWork>().As<IBusinessAppUnitOfWork>().ExternallyOwned();
             builder.RegisterType<AzureSaaSCacheManager>().As<ICacheManager>();
             builder.RegisterType<SharepointContextFactoryAutoSelect>().As<ISharepointContextFactory>();
+            builder.RegisterType<OnPremAdManager>().As<IADManager>();
             builder.RegisterType<BusinessAppIntegration>().SingleInstance();
             builder.RegisterType<SyncDatabaseService>().As<ISyncDatabaseService>();
             // The sync-state services and the service they decorate share one unit of work.
