@@ -31,7 +31,7 @@ namespace Noticeboard.BLL.SearchSite.Actions
                 foreach (string fileName in fileNames)
                 {
                     byte[] displayTemplateHtmlContent;
-                    displayTemplateHtmlContent = System.IO.File.ReadAllBytes(this._displayTemplatesLocation + "\\" + fileName);
+                    displayTemplateHtmlContent = System.IO.File.ReadAllBytes(Path.Combine(this._displayTemplatesLocation, fileName));
 
                     if (displayTemplateHtmlContent != null && displayTemplateHtmlContent.Length > 0)
                     {

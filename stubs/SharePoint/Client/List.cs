@@ -227,12 +227,18 @@ namespace Microsoft.SharePoint.Client
             ListData webParts = NewList(Guid.NewGuid(), "Web Part Gallery", (int)ListTemplateType.WebPartCatalog, "_catalogs/wp");
             webParts.Fields.Add(new FieldData { Id = Guid.NewGuid(), InternalName = "Group", Title = "Group", Type = "Choice" });
             webParts.Fields.Add(new FieldData { Id = Guid.NewGuid(), InternalName = "QuickAddGroups", Title = "Quick Add Groups", Type = "MultiChoice" });
+            // The master page gallery keeps drafts, and holds the folders of the search display templates.
+            ListData masterPages = NewList(Guid.NewGuid(), "Master Page Gallery", (int)ListTemplateType.MasterPageCatalog, "_catalogs/masterpage");
+            masterPages.EnableMinorVersions = true;
+            masterPages.Items.Add(new ListItemData { Id = 1, Type = FileSystemObjectType.Folder, Name = "Display Templates" });
+            masterPages.Items.Add(new ListItemData { Id = 2, Type = FileSystemObjectType.Folder, Folder = "Display Templates", Name = "Search" });
+            masterPages.LastItemId = 2;
             return new List<ListData>
             {
                 NewList(Guid.NewGuid(), "Documents", (int)ListTemplateType.DocumentLibrary, "Shared Documents"),
                 NewList(Guid.NewGuid(), "Site Pages", (int)ListTemplateType.WebPageLibrary, "SitePages"),
                 webParts,
-                NewList(Guid.NewGuid(), "Master Page Gallery", (int)ListTemplateType.MasterPageCatalog, "_catalogs/masterpage")
+                masterPages
             };
         }
 

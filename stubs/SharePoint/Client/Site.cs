@@ -1,6 +1,7 @@
 // Stand-in for SharePoint Online CSOM, kept in memory: a site collection, its owner, its active features and its
 // user custom actions.
 using System;
+using System.Linq;
 using Stubs.SharePoint;
 
 namespace Microsoft.SharePoint.Client
@@ -50,6 +51,16 @@ namespace Microsoft.SharePoint.Client
                     return site == null ? null : state.SiteOwner(site);
                 }));
             }
+        }
+
+        /// <summary>A web of the site collection by its url relative to the site (or server-relative); the request fails when there is none.</summary>
+        public Web OpenWeb(string strUrl)
+        {
+            Web web = new Web(Context, state => Resolve(state) is SiteData site
+                ? SharePointState.AllWebs(site.RootWeb).FirstOrDefault(w => string.Equals(SharePointState.Below(site.RootWeb.ServerRelativeUrl, w.ServerRelativeUrl), strUrl.Trim('/'), StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(w.ServerRelativeUrl.TrimEnd('/'), strUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+                : null);
+            return FailWhenMissing(web, "System.IO.FileNotFoundException", "File Not Found.");
         }
 
         /// <summary>The gallery of the root web with the template type (e.g. 113, the web part gallery).</summary>

@@ -22,6 +22,7 @@ namespace Microsoft.SharePoint.Client
         private RoleDefinitionCollection _roleDefinitions;
         private RoleAssignmentCollection _roleAssignments;
         private PropertyValues _allProperties;
+        private WebCollection _webs;
 
         internal Web(ClientRuntimeContext context, Func<SharePointState, object> resolve) : base(context, resolve)
         {
@@ -154,6 +155,12 @@ namespace Microsoft.SharePoint.Client
         }
 
         /// <summary>The list whose root folder has the (absolute or server-relative) url; the request fails when there is none.</summary>
+        /// <summary>The web's sub-webs.</summary>
+        public WebCollection Webs
+        {
+            get { return _webs ?? (_webs = new WebCollection(Context, state => Resolve(state) as WebData)); }
+        }
+
         public List GetList(string strUrl)
         {
             List list = new List(Context, state => Resolve(state) is WebData w

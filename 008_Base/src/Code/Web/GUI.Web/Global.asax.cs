@@ -4,6 +4,7 @@ using System.Linq;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.ExceptionHandling;
+using System.Web.Hosting;
 using Autofac;
 using Briretro.BLL.Context;
 using Briretro.BLL.Factories;
@@ -15,7 +16,11 @@ using Briretro.DAL.UnitOfWork;
 using BusinessApp.DAL.EF;
 using BusinessApp.DAL.UnitOfWork;
 using Newtonsoft.Json.Serialization;
+using Noticeboard.BLL.SearchSite;
+using Noticeboard.BLL.SearchSite.Actions;
+using Noticeboard.BLL.SharePointSync.Data;
 using Noticeboard.BLL.SharePointSync.Data.Database;
+using Noticeboard.BLL.SharePointSync.Data.SharePoint;
 using Noticeboard.IL;
 
 namespace GUI.Web
@@ -67,6 +72,25 @@ namespace GUI.Web
                 .As<ISyncChannelsDatabaseService>();
             builder.Register(c => { var uow = c.Resolve<IUnitOfWork>(); return new SyncNewsDatabaseService(uow, new SyncDatabaseService(uow), c.Resolve<IAppSettingsManager>(), c.Resolve<IConfigurationManager>()); })
                 .As<ISyncNewsDatabaseService>();
+            builder.RegisterType<SharePointStorage>().As<ISharePointStorage>();
+            // The Noticeboard's SharePoint objects (context, web, News list) are shared by the sync classes of a lifetime scope.
+            builder.RegisterType<NoticeboardDatastore>().As<INoticeboardDatastore>().InstancePerLifetimeScope();
+            // The search-center setup, in order: the publishing infrastructure (display templates are published), the display
+            // templates, the result redirect script, the search configuration of the search center's web and of the tenant.
+            builder.Register(c =>
+            {
+                var contextFactory = c.Resolve<ISharepointContextFactory>();
+                var logger = c.Resolve<ILogger>();
+                var folder = HostingEnvironment.MapPath("~/Modules/Noticeboard/SearchSite");
+                return new SearchSiteInstaller(logger, new ISearchSiteInstallationAction[]
+                {
+                    new ActivateSiteFeature(contextFactory, new Guid("f6924d36-2fa8-4f0b-b16d-06b7250180fa")),
+                    new AddDisplayTemplates(logger, contextFactory, folder),
+                    new SetResultRedirectUrl(contextFactory),
+                    new ImportSearchConfiguration(contextFactory, Path.Combine(folder, "SearchConfiguration.xml")),
+                    new ImportSearchConfigurationTenant(contextFactory, logger, Path.Combine(folder, "SearchConfiguration.xml"))
+                });
+            });
             return builder.Build();
         }
     }

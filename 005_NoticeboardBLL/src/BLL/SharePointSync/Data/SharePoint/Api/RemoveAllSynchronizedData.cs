@@ -1,5 +1,6 @@
 using Noticeboard.BLL;
 using Noticeboard.BLL.SharePointSync;
+using Microsoft.SharePoint.Client;
 
 namespace Noticeboard.BLL.SharePointSync.Data.SharePoint.Api
 {
