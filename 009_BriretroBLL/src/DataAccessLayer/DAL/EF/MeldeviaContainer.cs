@@ -29,6 +29,10 @@ namespace Briretro.DAL.EF.DAL
         public virtual DbSet<PL_UserCategory> PL_UserCategory { get; set; }
         public virtual DbSet<PL_ViewLinkDenied> PL_ViewLinkDenied { get; set; }
         public virtual DbSet<PL_CategoryOrder> PL_CategoryOrder { get; set; }
+        public virtual DbSet<Version_ModernSitecollections> Version_ModernSitecollections { get; set; }
+        public virtual DbSet<SitecollectionTaskQueue> SitecollectionTaskQueue { get; set; }
+        public virtual DbSet<MeldeviaWebApplication> MeldeviaWebApplication { get; set; }
+        public virtual DbSet<TimerJobInformation> TimerJobInformation { get; set; }
         public virtual DbSet<NB_Channel> NB_Channel { get; set; }
         public virtual DbSet<NB_ChannelRights> NB_ChannelRights { get; set; }
         public virtual DbSet<NB_ContentType> NB_ContentType { get; set; }
