@@ -4,10 +4,13 @@ using System.Xml.Linq;
 using Briretro.BLL.Context;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
+using Briretro.BLL.Objects;
 using Briretro.DAL.EF.DAL;
 using Noticeboard.BLL.SharePointSync.Data;
 using Noticeboard.BLL.SharePointSync.Data.Database;
 using Noticeboard.BLL.SiteTemplateActions;
+using GUI.Web;
+using Noticeboard.IL;
 using Xunit;
 
 namespace Backend.Tests
@@ -36,6 +39,34 @@ namespace Backend.Tests
                     Assert.All(channels, x => Assert.True(x.BreakRightsInherit && x.CanContainItems && x.ParentID == null && x.NB_ContentType.Any()));
                     Assert.Equal(channelIds.OrderBy(x => x), db.NB_ChannelSetMandatoryPrincipal.Where(x => x.ChannelSetID == channelSetId && x.PrincipalID == 1).Select(x => x.ChannelID).OrderBy(x => x));
                 }
+            }
+        }
+
+        [Fact]
+        public void Roles_update_of_a_web_replaces_the_rights_of_the_channels_that_target_it()
+        {
+            var webId = Guid.NewGuid();
+            var targeted = AddChannel("Project", webId: webId);
+            var other = AddChannel("Other", webId: Guid.NewGuid());
+            var principals = new[] { "adele", "megan", "alex" }.Select(x => Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = "i:0#.f|membership|" + x + "@meldevia.onmicrosoft.com", Type = PrincipalType.User })).ToList();
+            using (var db = new MeldeviaContainer())
+            {
+                db.NB_ChannelRights.Add(new NB_ChannelRights { ChannelID = targeted.ChannelID, PrincipalID = principals[2].PrincipalID, Level = RightLevel.Administrator });
+                db.NB_ChannelRights.Add(new NB_ChannelRights { ChannelID = other.ChannelID, PrincipalID = principals[2].PrincipalID, Level = RightLevel.Administrator });
+                db.SaveChanges();
+            }
+
+            using (Global.Start(Ioc.Container.BeginLifetimeScope()))
+            {
+                Ioc.Resolve<BusinessAppIntegration>().RolesUpdated(webId, principals.Take(2), principals.Skip(1).Take(1));
+            }
+
+            using (var db = new MeldeviaContainer())
+            {
+                var rights = db.NB_ChannelRights.Where(x => x.ChannelID == targeted.ChannelID).ToList();
+                Assert.Equal(new[] { (principals[0].PrincipalID, RightLevel.ReadItem), (principals[1].PrincipalID, RightLevel.ReadItem), (principals[1].PrincipalID, RightLevel.Administrator) }.OrderBy(x => x),
+                    rights.Select(x => (x.PrincipalID, x.Level)).OrderBy(x => x));
+                Assert.Equal(principals[2].PrincipalID, db.NB_ChannelRights.Single(x => x.ChannelID == other.ChannelID).PrincipalID);
             }
         }
 
@@ -124,11 +155,11 @@ namespace Backend.Tests
             return new StoredInSharePointResult { ActionResult = StoredInSharePointResultAction.Success, SharePointItemId = sharePointItemId, SyncTime = syncTime ?? DateTime.Now.AddMinutes(1) };
         }
 
-        private static NB_Channel AddChannel(string name, NB_Channel parent = null)
+        private static NB_Channel AddChannel(string name, NB_Channel parent = null, Guid? webId = null)
         {
             using (var db = new MeldeviaContainer())
             {
-                var channel = new NB_Channel { Name = name, ParentID = parent?.ChannelID, Modified = DateTime.Now };
+                var channel = new NB_Channel { Name = name, ParentID = parent?.ChannelID, Modified = DateTime.Now, PermissionTarget = webId?.ToString(), PermissionTargetType = webId == null ? 0 : (int)PermissionTargetType.Web };
                 db.NB_Channel.Add(channel);
                 db.SaveChanges();
                 return channel;

@@ -172,7 +172,7 @@ CREATE TABLE IF NOT EXISTS [NB_ChannelRights] (
     [ChannelID] INTEGER NOT NULL REFERENCES [NB_Channel] ([ChannelID]) ON DELETE CASCADE,
     [PrincipalID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
     [Level] INTEGER NOT NULL,
-    PRIMARY KEY ([ChannelID], [PrincipalID])
+    PRIMARY KEY ([ChannelID], [PrincipalID], [Level])
 );
 
 CREATE TABLE IF NOT EXISTS [NB_ContentType] (

@@ -48,6 +48,7 @@ namespace Briretro.DAL.EF.DAL
         public int ChannelID { get; set; }
         [Key, Column(Order = 1)]
         public int PrincipalID { get; set; }
+        [Key, Column(Order = 2)]
         public RightLevel Level { get; set; }
         public virtual Principal Principal { get; set; }
     }

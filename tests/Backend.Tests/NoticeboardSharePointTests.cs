@@ -1,0 +1,162 @@
+using System;
+using System.IO;
+using System.Linq;
+using Autofac;
+using Briretro.BLL.Datastore;
+using Briretro.BLL.IoC;
+using Briretro.BLL.Managers;
+using Briretro.BLL.Objects;
+using Briretro.DAL.EF.DAL;
+using Microsoft.SharePoint.Client;
+using Newtonsoft.Json.Linq;
+using Noticeboard.BLL.SharePointSync.Data;
+using Noticeboard.BLL.SharePointSync.Data.Database;
+using Noticeboard.BLL.SharePointSync.Data.SharePoint;
+using Xunit;
+
+namespace Backend.Tests
+{
+    [Collection("Site")]
+    public class NoticeboardSharePointTests : IDisposable
+    {
+        private const string NewsContentTypeId = "0x0100CAC32B6B87CA4EE3810C8BBB24F1875E";
+
+        public NoticeboardSharePointTests(SiteFixture site)
+        {
+        }
+
+        /// <summary>Leaves no data store saved, as the other tests find it.</summary>
+        public void Dispose()
+        {
+            var configurationManager = Ioc.Resolve<IConfigurationManager>();
+            var configuration = configurationManager.GetMeldeviaConfiguration(false, true);
+            configuration.Root.Element("Briretro")?.Element("DataStore")?.Remove();
+            configurationManager.SaveMeldeviaConfiguration(configuration);
+        }
+
+        [Fact]
+        public void First_use_of_the_storage_creates_the_web_content_type_fields_and_News_list_and_a_second_use_finds_them()
+        {
+            var path = UseNewDatastore();
+
+            using (var scope = Ioc.Container.BeginLifetimeScope())
+            {
+                Assert.Equal("News", scope.Resolve<INoticeboardDatastore>().List.EnsureProperty(x => x.Title));
+            }
+            using (var scope = Ioc.Container.BeginLifetimeScope())
+            {
+                Assert.Equal("News", scope.Resolve<INoticeboardDatastore>().List.EnsureProperty(x => x.Title));
+            }
+
+            var web = (JObject)Assert.Single(Web(path)["webs"]);
+            Assert.Equal(path + "/Noticeboard", (string)web["serverRelativeUrl"]);
+            var contentType = Assert.Single(web["contentTypes"], x => (string)x["id"] == NewsContentTypeId);
+            Assert.Equal(new[] { "W365_NoticeboardAuthor", "W365_NoticeboardChannels", "W365_NoticeboardComments", "W365_NoticeboardContent", "W365_NoticeboardHeading", "W365_NoticeboardId", "W365_NoticeboardLanguageCode", "W365_NoticeboardStartdate" },
+                web["fields"].Select(x => (string)x["internalName"]).OrderBy(x => x));
+            Assert.Equal(8, contentType["fieldLinks"].Count());
+            var list = Assert.Single(web["lists"], x => (string)x["title"] == "News");
+            Assert.True((bool)list["enableFolderCreation"] && (bool)list["hasUniqueRoleAssignments"]);
+            Assert.Contains(list["contentTypes"], x => ((string)x["id"]).StartsWith(NewsContentTypeId));
+            Assert.Contains(list["fields"], x => (string)x["internalName"] == "W365_NoticeboardLanguageCode");
+        }
+
+        [Fact]
+        public void Channels_are_mirrored_into_folders_with_their_titles_and_rights_moved_and_removed()
+        {
+            var path = UseNewDatastore();
+            var adele = Principal("adele");
+            var megan = Principal("megan");
+            int parentId, childId, otherParentId;
+            using (var db = new MeldeviaContainer())
+            {
+                var parent = db.NB_Channel.Add(new NB_Channel { Name = "Company", Modified = DateTime.Now });
+                var otherParent = db.NB_Channel.Add(new NB_Channel { Name = "Projects", Modified = DateTime.Now });
+                var child = db.NB_Channel.Add(new NB_Channel { Name = "Board", NB_ChannelParent = parent, BreakRightsInherit = true, Modified = DateTime.Now });
+                child.NB_ChannelRights.Add(new NB_ChannelRights { PrincipalID = adele.PrincipalID, Level = RightLevel.ReadWrite });
+                child.NB_ChannelRights.Add(new NB_ChannelRights { PrincipalID = megan.PrincipalID, Level = RightLevel.Administrator });
+                db.SaveChanges();
+                (parentId, childId, otherParentId) = (parent.ChannelID, child.ChannelID, otherParent.ChannelID);
+            }
+
+            StoredInSharePointResult parentResult, childResult, otherParentResult, movedResult;
+            using (var scope = Ioc.Container.BeginLifetimeScope())
+            {
+                var storage = scope.Resolve<ISharePointStorageChannels>();
+                var channels = scope.Resolve<ISyncChannelsDatabaseService>().GetChannelsToSync();
+                childResult = storage.Add(channels.Single(x => x.ChannelID == childId));
+                parentResult = storage.Add(channels.Single(x => x.ChannelID == parentId));
+                otherParentResult = storage.Add(channels.Single(x => x.ChannelID == otherParentId));
+            }
+            var folders = Items(path);
+            var parentFolder = folders.Single(x => (string)x["name"] == parentId.ToString());
+            var childFolder = folders.Single(x => (string)x["name"] == childId.ToString());
+            using (var db = new MeldeviaContainer())
+            {
+                db.NB_Channel.Find(childId).ParentID = otherParentId;
+                db.SaveChanges();
+                using (var scope = Ioc.Container.BeginLifetimeScope())
+                {
+                    movedResult = scope.Resolve<ISharePointStorageChannels>().Update(childResult.SharePointItemId, db.NB_Channel.Find(childId));
+                }
+            }
+            var moved = Items(path).Single(x => (string)x["name"] == childId.ToString());
+
+            Assert.All(new[] { parentResult, childResult, otherParentResult, movedResult }, x => Assert.Equal(StoredInSharePointResultAction.Success, x.ActionResult));
+            Assert.Equal(((int)parentFolder["id"], (int)childFolder["id"]), (parentResult.SharePointItemId, childResult.SharePointItemId));
+            Assert.Equal(("Company", "", false), ((string)parentFolder["values"]["Title"], (string)parentFolder["folder"], (bool)parentFolder["hasUniqueRoleAssignments"]));
+            Assert.Equal(("Board", parentId.ToString(), true), ((string)childFolder["values"]["Title"], (string)childFolder["folder"], (bool)childFolder["hasUniqueRoleAssignments"]));
+            var assignment = Assert.Single(childFolder["roleAssignments"]);
+            Assert.Equal("i:0#.f|membership|adele@meldevia.onmicrosoft.com", (string)Site(path)["users"].Single(x => (int)x["id"] == (int)assignment["principalId"])["loginName"]);
+            Assert.Equal(1073741826, (int)Assert.Single(assignment["roleDefinitionIds"]));
+            Assert.Equal((childResult.SharePointItemId, otherParentId.ToString()), (movedResult.SharePointItemId, (string)moved["folder"]));
+
+            using (var scope = Ioc.Container.BeginLifetimeScope())
+            {
+                scope.Resolve<ISharePointStorageChannels>().Remove(childResult.SharePointItemId);
+            }
+            Assert.DoesNotContain(Items(path), x => (string)x["name"] == childId.ToString());
+            using (var scope = Ioc.Container.BeginLifetimeScope())
+            {
+                scope.Resolve<ISharePointStorageChannels>().RemoveAll();
+            }
+            Assert.DoesNotContain(Web(path)["webs"][0]["lists"], x => (string)x["title"] == "News");
+        }
+
+        private static PrincipalDto Principal(string name)
+        {
+            return Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = "i:0#.f|membership|" + name + "@meldevia.onmicrosoft.com", Type = PrincipalType.User });
+        }
+
+        /// <summary>The items of the data store's News list.</summary>
+        private static JArray Items(string path)
+        {
+            return (JArray)Web(path)["webs"][0]["lists"].Single(x => (string)x["title"] == "News")["items"];
+        }
+
+        /// <summary>Seeds a new site collection and makes it the Meldevia data store; returns its server-relative path.</summary>
+        private static string UseNewDatastore()
+        {
+            var path = "/sites/data" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            SiteFixture.SeedSharePoint(state => ((JArray)state["sites"]).Add(new JObject
+            {
+                ["url"] = "https://meldevia.sharepoint.localhost" + path,
+                ["owner"] = "megan@meldevia.onmicrosoft.com",
+                ["rootWeb"] = new JObject { ["title"] = "Meldevia data" }
+            }));
+            Ioc.Resolve<IDatastoreConfiguration>().SaveNewUrl("https://meldevia.sharepoint.localhost" + path, "megan@meldevia.onmicrosoft.com");
+            return path;
+        }
+
+        /// <summary>The stand-in's stored site at the path.</summary>
+        private static JObject Site(string path)
+        {
+            var state = JObject.Parse(System.IO.File.ReadAllText(Path.Combine((string)AppDomain.CurrentDomain.GetData("DataDirectory"), "SharePoint.json")));
+            return (JObject)state["sites"].Single(x => ((string)x["url"]).EndsWith(path));
+        }
+
+        private static JObject Web(string path)
+        {
+            return (JObject)Site(path)["rootWeb"];
+        }
+    }
+}
