@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Linq;
 using Autofac;
 using Briretro.BLL.Datastore;
 using Briretro.BLL.IoC;
@@ -12,6 +14,7 @@ using Newtonsoft.Json.Linq;
 using Noticeboard.BLL.SharePointSync.Data;
 using Noticeboard.BLL.SharePointSync.Data.Database;
 using Noticeboard.BLL.SharePointSync.Data.SharePoint;
+using Noticeboard.BLL.SharePointSync.Data.SharePoint.News;
 using Xunit;
 
 namespace Backend.Tests
@@ -120,6 +123,83 @@ namespace Backend.Tests
                 scope.Resolve<ISharePointStorageChannels>().RemoveAll();
             }
             Assert.DoesNotContain(Web(path)["webs"][0]["lists"], x => (string)x["title"] == "News");
+        }
+
+        [Fact]
+        public void News_are_mirrored_into_list_items_per_channel_and_translation_with_comments_and_tags_and_replaced_on_update()
+        {
+            var path = UseNewDatastore();
+            var termId = Guid.NewGuid();
+            int itemId, undatedId;
+            using (var db = new MeldeviaContainer())
+            {
+                var channels = new[] { "Sales", "Staff" }.Select(x => db.NB_Channel.Add(new NB_Channel { Name = x, Modified = DateTime.Now })).ToList();
+                var now = DateTimeOffset.UtcNow;
+                var item = db.NB_Item.Add(new NB_Item
+                {
+                    Heading = "Record year", Content = "<p>Thanks all</p>", NB_AuthorID = Principal("adele").PrincipalID, Created = now, Modified = now,
+                    Startdate = now.AddDays(-1), Enddate = now.AddDays(7), NB_Channel = channels,
+                    TranslatedValues = "[{\"LanguageCode\":\"da\",\"TranslatedValues\":{\"heading\":\"Rekordår\"}},{\"LanguageCode\":\"de\",\"TranslatedValues\":{}}]"
+                });
+                var undatedItem = db.NB_Item.Add(new NB_Item { Heading = "Undated", NB_AuthorID = 1, Created = DateTimeOffset.MinValue, Startdate = now, Enddate = now, NB_Channel = channels.Take(1).ToList() });
+                db.SaveChanges();
+                db.Comment.Add(new Comment { Content = "Well done", TargetType = 1, ComputedNB_ItemId = item.ItemID, Status = 1, DatePosted = DateTime.Now });
+                db.Comment.Add(new Comment { Content = "Removed", TargetType = 1, ComputedNB_ItemId = item.ItemID, Status = 2, DatePosted = DateTime.Now });
+                db.SaveChanges();
+                db.Database.ExecuteSqlCommand("INSERT INTO NB_Tags (TermId, Labels, TermSetId) VALUES (@p0, @p1, @p2)", termId.ToString(), "[{\"Value\":\"Results\"}]", Guid.NewGuid().ToString());
+                db.Database.ExecuteSqlCommand("INSERT INTO NB_Item_Tags (NB_Item_ItemID, NB_Tags_TermId) VALUES (@p0, @p1)", item.ItemID, termId.ToString());
+                (itemId, undatedId) = (item.ItemID, undatedItem.ItemID);
+            }
+            using (var scope = Ioc.Container.BeginLifetimeScope())
+            {
+                scope.Resolve<INoticeboardDatastore>().List.EnsureProperty(x => x.Id);
+            }
+            SetTagging(true);
+
+            List<StoredInSharePointResult> added, undated, updated;
+            using (var scope = Ioc.Container.BeginLifetimeScope())
+            {
+                var news = scope.Resolve<ISyncNewsDatabaseService>();
+                foreach (var channel in news.GetNewsItem(itemId).NB_Channel)
+                {
+                    scope.Resolve<ISharePointStorageChannels>().Add(channel);
+                }
+                added = scope.Resolve<ISharePointStorageNews>().Add(news.GetNewsItem(itemId)).ToList();
+                undated = scope.Resolve<ISharePointStorageNews>().Add(news.GetNewsItem(undatedId)).ToList();
+            }
+            var addedItems = Items(path).Where(x => x["values"]["W365_NoticeboardId"] != null).ToList();
+            SetTagging(false);
+            using (var scope = Ioc.Container.BeginLifetimeScope())
+            {
+                updated = scope.Resolve<ISharePointStorageNews>().Update(added.Select(x => x.SharePointItemId), scope.Resolve<ISyncNewsDatabaseService>().GetNewsItem(itemId)).ToList();
+            }
+            var updatedItems = Items(path).Where(x => x["values"]["W365_NoticeboardId"] != null).ToList();
+
+            Assert.Equal(4, added.Count(x => x.ActionResult == StoredInSharePointResultAction.Success));
+            Assert.Equal(added.Select(x => x.SharePointItemId).OrderBy(x => x), addedItems.Select(x => (int)x["id"]).OrderBy(x => x));
+            var original = addedItems.First(x => x["values"]["W365_NoticeboardLanguageCode"] == null).Value<JObject>("values");
+            var translated = addedItems.First(x => (string)x["values"]["W365_NoticeboardLanguageCode"] == "da").Value<JObject>("values");
+            Assert.Equal(("Record year", itemId, "Sales, Staff", "<p>Thanks all</p>", "Well done"), ((string)original["W365_NoticeboardHeading"], (int)original["W365_NoticeboardId"],
+                (string)original["W365_NoticeboardChannels"], (string)original["W365_NoticeboardContent"], (string)original["W365_NoticeboardComments"]));
+            Assert.Equal(("Rekordår", "Rekordår", "<p>Thanks all</p>"), ((string)translated["Title"], (string)translated["W365_NoticeboardHeading"], (string)translated["W365_NoticeboardContent"]));
+            Assert.Equal("adele@meldevia.onmicrosoft.com", (string)original["W365_NoticeboardAuthor"]["email"]);
+            Assert.All(addedItems, x => Assert.Equal("-1;#Results|" + termId, (string)x["values"]["W365_NoticeboardTags"]));
+            Assert.Equal(2, addedItems.Select(x => (string)x["folder"]).Distinct().Count());
+            Assert.Contains("missing created timestamp", Assert.Single(undated, x => x.ActionResult == StoredInSharePointResultAction.Error).Message);
+            Assert.Equal(added.Select(x => x.SharePointItemId).OrderBy(x => x), updated.Where(x => x.ActionResult == StoredInSharePointResultAction.Deleted).Select(x => x.SharePointItemId).OrderBy(x => x));
+            Assert.Equal(updated.Where(x => x.ActionResult == StoredInSharePointResultAction.Success).Select(x => x.SharePointItemId).OrderBy(x => x), updatedItems.Select(x => (int)x["id"]).OrderBy(x => x));
+            Assert.Equal(4, updatedItems.Count);
+            Assert.All(updatedItems, x => Assert.Null(x["values"]["W365_NoticeboardTags"]));
+        }
+
+        private static void SetTagging(bool enabled)
+        {
+            var configurationManager = Ioc.Resolve<IConfigurationManager>();
+            var configuration = configurationManager.GetMeldeviaConfiguration(false, true);
+            configuration.Root.Elements("Noticeboard").Remove();
+            configuration.Root.Add(new XElement("Noticeboard", new XElement("TaggingFeature", new XElement("tagsEnabled", enabled),
+                new XElement("selectedTermSet", new XElement("termStoreId", Guid.NewGuid()), new XElement("termSetId", Guid.NewGuid())))));
+            configurationManager.SaveMeldeviaConfiguration(configuration);
         }
 
         private static PrincipalDto Principal(string name)

@@ -163,7 +163,10 @@ namespace Noticeboard.BLL.SharePointSync.Data.SharePoint.Api.News
                 var command = db.Database.Connection.CreateCommand();
                 command.Connection.Open();
                 command.CommandText = sql;
-                command.Parameters.Add(new SqlParameter("itemId", itemId));
+                var parameter = command.CreateParameter();
+                parameter.ParameterName = "itemId";
+                parameter.Value = itemId;
+                command.Parameters.Add(parameter);
                 var result = command.ExecuteReader();
                 while (result.Read())
                 {
