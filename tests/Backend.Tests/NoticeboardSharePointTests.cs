@@ -5,12 +5,15 @@ using System.Linq;
 using System.Xml.Linq;
 using Autofac;
 using Briretro.BLL.Datastore;
+using Briretro.BLL.Factories;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
 using Briretro.DAL.EF.DAL;
+using Microsoft.Online.SharePoint.TenantAdministration;
 using Microsoft.SharePoint.Client;
 using Newtonsoft.Json.Linq;
+using Noticeboard.BLL.SearchSite;
 using Noticeboard.BLL.SharePointSync.Data;
 using Noticeboard.BLL.SharePointSync.Data.Database;
 using Noticeboard.BLL.SharePointSync.Data.SharePoint;
@@ -23,6 +26,7 @@ namespace Backend.Tests
     public class NoticeboardSharePointTests : IDisposable
     {
         private const string NewsContentTypeId = "0x0100CAC32B6B87CA4EE3810C8BBB24F1875E";
+        private const string PublishingFeature = "f6924d36-2fa8-4f0b-b16d-06b7250180fa";
 
         public NoticeboardSharePointTests(SiteFixture site)
         {
@@ -192,6 +196,43 @@ namespace Backend.Tests
             Assert.All(updatedItems, x => Assert.Null(x["values"]["W365_NoticeboardTags"]));
         }
 
+        [Fact]
+        public void Search_site_installer_sets_up_the_search_center_rolls_back_when_an_action_fails_and_uninstall_removes_it()
+        {
+            var path = "/sites/search" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var options = new SearchSiteOptions { searchCenterUrl = "https://meldevia.sharepoint.localhost" + path, searchResultRedirectUrl = "https://meldevia.sharepoint.localhost/SitePages/News.aspx" };
+            using (var admin = Ioc.Resolve<ISharepointContextFactory>().GetAppOnlyAdminClientContext())
+            {
+                new Tenant(admin).CreateSite(new SiteCreationProperties { Url = options.searchCenterUrl, Owner = "megan@meldevia.onmicrosoft.com", Title = "Search", Template = "SRCHCEN#0" });
+                admin.ExecuteQueryRetry();
+            }
+            var withoutGallery = UseNewDatastore();
+            JObject installed;
+            using (new SignedInRequest("https://meldevia.sharepoint.localhost/?SPHostUrl=https://meldevia.sharepoint.localhost/", "Authorization: Bearer " + SignedInRequest.Token("adele@meldevia.onmicrosoft.com")))
+            {
+                Ioc.Resolve<SearchSiteInstaller>().Install(options);
+                installed = Site(path);
+                Assert.Equal("File Not Found.", Assert.Throws<ServerException>(() => Ioc.Resolve<SearchSiteInstaller>().Install(new SearchSiteOptions { searchCenterUrl = "https://meldevia.sharepoint.localhost" + withoutGallery })).Message);
+                Assert.Equal((string)State()["searchConfiguration"], (string)installed["rootWeb"]["searchConfiguration"]);
+                Ioc.Resolve<SearchSiteInstaller>().Uninstall(options);
+            }
+            var uninstalled = Site(path);
+
+            Assert.Contains(PublishingFeature, installed["features"].Values<string>());
+            var templates = installed["rootWeb"]["lists"].Single(x => (string)x["url"] == "_catalogs/masterpage")["items"].Where(x => (string)x["folder"] == "Display Templates/Search");
+            Assert.Equal(new[] { "Item_NoticeboardAppModel.html|1.0", "Item_NoticeboardAppModel_HoverPanel.html|1.0" },
+                templates.Select(x => (string)x["name"] + "|" + x["file"]["majorVersion"] + "." + x["file"]["minorVersion"]).OrderBy(x => x));
+            Assert.Equal("var briretro_noticeboard_display_item_path = 'https://meldevia.sharepoint.localhost/SitePages/News.aspx';",
+                (string)installed["rootWeb"]["userCustomActions"].Single(x => (string)x["name"] == "Meldevia.NoticeboardItemResultRedirectUrl")["scriptBlock"]);
+            Assert.Contains("Item_NoticeboardAppModel", (string)installed["rootWeb"]["searchConfiguration"]);
+            Assert.DoesNotContain(PublishingFeature, Site(withoutGallery)["features"].Values<string>());
+            Assert.DoesNotContain(PublishingFeature, uninstalled["features"].Values<string>());
+            Assert.DoesNotContain(uninstalled["rootWeb"]["lists"].Single(x => (string)x["url"] == "_catalogs/masterpage")["items"], x => ((string)x["name"]).EndsWith(".html"));
+            Assert.Empty(uninstalled["rootWeb"]["userCustomActions"]);
+            Assert.Null((string)uninstalled["rootWeb"]["searchConfiguration"]);
+            Assert.Null((string)State()["searchConfiguration"]);
+        }
+
         private static void SetTagging(bool enabled)
         {
             var configurationManager = Ioc.Resolve<IConfigurationManager>();
@@ -227,11 +268,15 @@ namespace Backend.Tests
             return path;
         }
 
+        private static JObject State()
+        {
+            return JObject.Parse(System.IO.File.ReadAllText(Path.Combine((string)AppDomain.CurrentDomain.GetData("DataDirectory"), "SharePoint.json")));
+        }
+
         /// <summary>The stand-in's stored site at the path.</summary>
         private static JObject Site(string path)
         {
-            var state = JObject.Parse(System.IO.File.ReadAllText(Path.Combine((string)AppDomain.CurrentDomain.GetData("DataDirectory"), "SharePoint.json")));
-            return (JObject)state["sites"].Single(x => ((string)x["url"]).EndsWith(path));
+            return (JObject)State()["sites"].Single(x => ((string)x["url"]).EndsWith(path));
         }
 
         private static JObject Web(string path)
