@@ -1,5 +1,6 @@
 // Stand-in for SharePoint Online CSOM (user profiles), kept in memory: the people manager and a person's profile.
 using System;
+using System.Collections.Generic;
 using Stubs.SharePoint;
 
 namespace Microsoft.SharePoint.Client.UserProfiles
@@ -47,6 +48,12 @@ namespace Microsoft.SharePoint.Client.UserProfiles
         public string PictureUrl
         {
             get { return Get((TenantUserData u) => u.PictureUrl); }
+        }
+
+        /// <summary>The profile's other properties by name (e.g. SPS-TimeZone, the user's regional settings).</summary>
+        public IDictionary<string, string> UserProfileProperties
+        {
+            get { return Get((TenantUserData u) => new Dictionary<string, string>(u.Properties)); }
         }
 
         /// <summary>The person's profile page on the my-site host.</summary>

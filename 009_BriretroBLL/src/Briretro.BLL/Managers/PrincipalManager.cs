@@ -69,7 +69,7 @@ namespace Briretro.BLL.Managers
                 Email = principal.Email,
                 GroupId = principal.GroupId,
                 Type = principal.Type,
-                LanguageTag = principal.LanguageTag
+                LanguageTag = principal.LanguageTag ?? "en-us"
             };
         }
     }

@@ -16,8 +16,13 @@ namespace Briretro.BLL.Managers
 
         public string Translate(string text, uint lcid, bool fallbackToText)
         {
+            return Translate(text, new CultureInfo((int)lcid).Name, fallbackToText);
+        }
+
+        public string Translate(string text, string languageTag, bool fallbackToText)
+        {
             var translations = JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(HostingEnvironment.MapPath(TranslationsFile)));
-            if (translations.TryGetValue(new CultureInfo((int)lcid).Name.ToLowerInvariant(), out var language) && language.TryGetValue(text, out var translation))
+            if (translations.TryGetValue(languageTag.ToLowerInvariant(), out var language) && language.TryGetValue(text, out var translation))
             {
                 return translation;
             }

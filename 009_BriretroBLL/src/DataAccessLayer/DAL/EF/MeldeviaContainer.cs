@@ -21,6 +21,7 @@ namespace Briretro.DAL.EF.DAL
         public virtual DbSet<Principal> Principal { get; set; }
         public virtual DbSet<PrincipalRole> PrincipalRole { get; set; }
         public virtual DbSet<Version_Sitecollections> Version_Sitecollections { get; set; }
+        public virtual DbSet<ManualPageRead> ManualPageRead { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {

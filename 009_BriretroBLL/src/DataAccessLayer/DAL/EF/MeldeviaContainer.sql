@@ -48,3 +48,12 @@ CREATE TABLE IF NOT EXISTS [Version_Sitecollections] (
     [Status] TEXT,
     [Message] TEXT
 );
+
+CREATE TABLE IF NOT EXISTS [ManualPageRead] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [PrincipalID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
+    [PageListId] TEXT NOT NULL,
+    [PageId] TEXT NOT NULL,
+    [PageVersion] INTEGER NOT NULL,
+    [Created] DATETIME NOT NULL
+);

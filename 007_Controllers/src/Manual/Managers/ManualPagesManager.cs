@@ -1,0 +1,256 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Entity;
+using System.Linq;
+using Briretro.BLL.Factories;
+using Briretro.BLL.Managers;
+using Briretro.DAL.EF.DAL;
+using Briretro.DAL.UnitOfWork;
+using Manual.Models;
+using Manual.Objects;
+using Microsoft.SharePoint.Client;
+using Microsoft.SharePoint.Client.Search.Query;
+
+namespace Manual.Managers
+{
+    /// <summary>
+    /// The policy manual's pages in SharePoint: who must read a page (the users and groups of its field
+    /// W365_ManualMustRead), the users' read marks of page versions (table ManualPageRead), page content and the
+    /// compliance report of who has not read the current major version of the must-read pages.
+    /// </summary>
+    public class ManualPagesManager
+    {
+        public const string MustReadField = "W365_ManualMustRead";
+        private const string UserLoginPrefix = "i:0#.f|membership|";
+        private const string ManualPagesQuery = "(contenttypeid:\"0x010100C568DB52D9D0A14D9B2FDCC96666E9F2007948130EC3DB064584E219954237AF3900E1A7B5EB4F6D4536ABA24236F66055A100543F47658363410F8DC099AA3188F089*\" OR contenttypeid:\"0x0101009D1CB255DA76424F860D91F20E6C41180077C2F34598E1437D8981D9B61DEB6DD100C73BD40873554BD294C3491242583F33*\")";
+
+        private readonly ISharepointContextFactory _sharepointContextFactory;
+        private readonly IUnitOfWork _unitOfWork;
+        private readonly IPrincipalManager _principalManager;
+        private readonly IUserInfo _userInfo;
+
+        public ManualPagesManager(ISharepointContextFactory sharepointContextFactory, IUnitOfWork unitOfWork, IPrincipalManager principalManager, IUserInfo userInfo)
+        {
+            _sharepointContextFactory = sharepointContextFactory;
+            _unitOfWork = unitOfWork;
+            _principalManager = principalManager;
+            _userInfo = userInfo;
+        }
+
+        /// <summary>Whether the signed-in user must read the page (named on it, or through a group) and has not read its current major version.</summary>
+        public bool CanMarkAsRead(ClientContext clientContext, string pageListId, string pageId, string webServerRelativeUrl, string SPHostUrl)
+        {
+            var web = OpenWeb(clientContext, webServerRelativeUrl, SPHostUrl);
+            var item = web.Lists.GetById(new Guid(pageListId)).GetItemById(pageId);
+            clientContext.Load(item, i => i[MustReadField], i => i["UniqueId"]);
+            clientContext.Load(item.File, f => f.MajorVersion);
+            clientContext.ExecuteQueryRetry();
+
+            var readers = MustReadUsers(clientContext, web, item);
+            var login = ToLoginName(_userInfo.LoginName);
+            if (!readers.ContainsKey(login))
+            {
+                return false;
+            }
+            var uniqueId = Convert.ToString(item["UniqueId"]).Trim('{', '}').ToLowerInvariant();
+            return !GetReadPages("").Exists(x => x.PageId == uniqueId && x.PageVersion >= item.File.MajorVersion);
+        }
+
+        /// <summary>Marks the page as read by the signed-in user at the major version of the page version given.</summary>
+        public void MarkPageAsRead(ClientContext clientContext, ManualDto manualDto)
+        {
+            var web = string.IsNullOrEmpty(manualDto.WebServerRelativeUrl) ? clientContext.Web : clientContext.Site.OpenWeb(manualDto.WebServerRelativeUrl);
+            var item = web.Lists.GetById(new Guid(manualDto.PageListId)).GetItemById(manualDto.PageId);
+            clientContext.Load(item, i => i["UniqueId"]);
+            clientContext.ExecuteQueryRetry();
+
+            var principal = _principalManager.GetCurrentPrincipal();
+            _unitOfWork.GetRepository<ManualPageRead>().Add(new ManualPageRead
+            {
+                PrincipalID = principal.PrincipalID,
+                PageListId = manualDto.PageListId.ToLowerInvariant(),
+                PageId = Convert.ToString(item["UniqueId"]).Trim('{', '}').ToLowerInvariant(),
+                PageVersion = int.Parse(manualDto.PageVersion.Replace("_", ".").Split('.')[0]),
+                Created = DateTime.UtcNow
+            });
+            _unitOfWork.SaveChanges();
+        }
+
+        /// <summary>The read marks of a user (login name; empty: the signed-in user): the page's unique id and the major version read.</summary>
+        public List<ManualPageRead> GetReadPages(string loginName)
+        {
+            var login = ToLoginName(string.IsNullOrEmpty(loginName) ? _userInfo.LoginName : loginName);
+            var principalIds = _unitOfWork.GetRepository<Principal>().Query().Where(x => x.LoginName == login).Select(x => x.PrincipalID);
+            return _unitOfWork.GetRepository<ManualPageRead>().Query().Where(x => principalIds.Contains(x.PrincipalID)).ToList();
+        }
+
+        /// <summary>
+        /// The names a page's must-read and relevant-for fields may give the user by: the user's login name, the
+        /// SharePoint groups of the user in the current site, the groups the user's principal is a member of, and everyone.
+        /// </summary>
+        public IEnumerable<string> GetUserGroups(string loginName)
+        {
+            var login = ToLoginName(loginName);
+            var names = new List<string> { login };
+            using (var clientContext = _sharepointContextFactory.GetClientContext())
+            {
+                var groups = clientContext.Web.EnsureUser(login).Groups;
+                clientContext.Load(groups, g => g.Include(x => x.LoginName));
+                clientContext.ExecuteQueryRetry();
+                names.AddRange(groups.Select(x => x.LoginName));
+            }
+            names.AddRange(_unitOfWork.GetRepository<Principal>().Query().Where(x => x.LoginName == login).SelectMany(x => x.Groups.Select(g => g.LoginName)).ToList());
+            names.Add(_principalManager.DefaultPrincipalLoginName);
+            return names.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        }
+
+        /// <summary>A policy page's title and content: the page content of a publishing page, else the canvas of a site page.</summary>
+        public ManualContent GetPolicyContent(string webUrl, string pageUrl)
+        {
+            using (var clientContext = _sharepointContextFactory.GetClientContext(webUrl))
+            {
+                var serverRelativeUrl = Uri.IsWellFormedUriString(pageUrl, UriKind.Absolute) ? new Uri(pageUrl).AbsolutePath : pageUrl;
+                var item = clientContext.Web.GetFileByServerRelativeUrl(Uri.UnescapeDataString(serverRelativeUrl)).ListItemAllFields;
+                clientContext.Load(item);
+                clientContext.ExecuteQueryRetry();
+                object content;
+                return new ManualContent
+                {
+                    Title = Convert.ToString(item["Title"]),
+                    Content = Convert.ToString(item.FieldValues.TryGetValue("PublishingPageContent", out content) && content != null ? content : item["CanvasContent1"])
+                };
+            }
+        }
+
+        /// <summary>
+        /// For each must-read page under the criteria's site: how many users must read it, and those who have not read
+        /// its current major version, with the reasons (the user or groups named on the page) and the version they read.
+        /// </summary>
+        public IEnumerable<ComplianceReportPageInfo> GetComplianceReport(ComplianceReportCriteria criteria)
+        {
+            var report = new List<ComplianceReportPageInfo>();
+            IEnumerable<IDictionary<string, object>> rows;
+            using (var clientContext = _sharepointContextFactory.GetAppOnlyClientContext())
+            {
+                var query = new KeywordQuery(clientContext)
+                {
+                    QueryText = (string.IsNullOrEmpty(criteria?.SiteUrl) ? "" : "path:\"" + criteria.SiteUrl.TrimEnd('/') + "/\" ") + ManualPagesQuery,
+                    RowLimit = 500,
+                    TrimDuplicates = false
+                };
+                foreach (var property in new[] { "Title", "Path", "SPWebUrl", "ListId", "ListItemID" })
+                {
+                    query.SelectProperties.Add(property);
+                }
+                var results = new SearchExecutor(clientContext).ExecuteQuery(query);
+                clientContext.ExecuteQueryRetry();
+                rows = results.Value[0].ResultRows;
+            }
+
+            var reads = _unitOfWork.GetRepository<ManualPageRead>().Query()
+                .Join(_unitOfWork.GetRepository<Principal>().Query(), r => r.PrincipalID, p => p.PrincipalID, (r, p) => new { p.LoginName, r.PageId, r.PageVersion })
+                .ToList();
+            foreach (var row in rows)
+            {
+                using (var clientContext = _sharepointContextFactory.GetAppOnlyClientContext((string)row["SPWebUrl"]))
+                {
+                    var web = clientContext.Web;
+                    var item = web.Lists.GetById(new Guid(Convert.ToString(row["ListId"]))).GetItemById(Convert.ToString(row["ListItemID"]));
+                    clientContext.Load(web, w => w.Title);
+                    clientContext.Load(item, i => i[MustReadField], i => i["UniqueId"], i => i["Title"]);
+                    clientContext.Load(item.File, f => f.Name, f => f.MajorVersion, f => f.MinorVersion, f => f.TimeLastModified);
+                    clientContext.ExecuteQueryRetry();
+
+                    var readers = MustReadUsers(clientContext, web, item);
+                    if (readers.Count == 0)
+                    {
+                        continue;
+                    }
+                    var uniqueId = Convert.ToString(item["UniqueId"]).Trim('{', '}').ToLowerInvariant();
+                    var page = new ComplianceReportPageInfo
+                    {
+                        WebTitle = web.Title,
+                        PageName = string.IsNullOrEmpty(Convert.ToString(item["Title"])) ? item.File.Name : Convert.ToString(item["Title"]),
+                        PageUrl = (string)row["Path"],
+                        PageVersion = item.File.MajorVersion + "." + item.File.MinorVersion,
+                        PageLastModified = item.File.TimeLastModified,
+                        NeedReadUsersCount = readers.Count
+                    };
+                    foreach (var reader in readers.Values.OrderBy(x => x.DisplayName))
+                    {
+                        reader.VersionRead = reads.Where(x => x.PageId == uniqueId && string.Equals(x.LoginName, reader.AccountName, StringComparison.OrdinalIgnoreCase))
+                            .Select(x => (int?)x.PageVersion).Max();
+                        if (reader.VersionRead == null || reader.VersionRead < item.File.MajorVersion)
+                        {
+                            page.NotReadUsers.Add(reader);
+                        }
+                    }
+                    report.Add(page);
+                }
+            }
+            return report;
+        }
+
+        /// <summary>
+        /// The users who must read a loaded page item, by login name, with the reasons: a user named on the page, the
+        /// SharePoint groups and the directory groups (principal groups) named on it that the user is a member of.
+        /// </summary>
+        private Dictionary<string, ComplianceReportUser> MustReadUsers(ClientContext clientContext, Web web, ListItem item)
+        {
+            var readers = new Dictionary<string, ComplianceReportUser>(StringComparer.OrdinalIgnoreCase);
+            var value = item[MustReadField];
+            var entries = value as FieldLookupValue[] ?? (value is FieldLookupValue single ? new[] { single } : new FieldLookupValue[0]);
+            var users = new List<KeyValuePair<string, UserCollection>>();
+            var named = new List<KeyValuePair<string, User>>();
+            foreach (var entry in entries)
+            {
+                var group = web.SiteGroups.GetById(entry.LookupId);
+                var user = web.SiteUsers.GetById(entry.LookupId);
+                clientContext.Load(group, g => g.Title);
+                clientContext.Load(group.Users, u => u.Include(x => x.LoginName, x => x.Title));
+                clientContext.Load(user, u => u.LoginName, u => u.Title);
+                users.Add(new KeyValuePair<string, UserCollection>(entry.LookupValue, group.Users));
+                named.Add(new KeyValuePair<string, User>(entry.LookupValue, user));
+            }
+            clientContext.ExecuteQueryRetry();
+
+            Action<string, string, string> add = (login, title, reason) =>
+            {
+                if (!readers.TryGetValue(login, out var reader))
+                {
+                    readers[login] = reader = new ComplianceReportUser { AccountName = login, DisplayName = title };
+                }
+                reader.Reasons.Add(reason);
+            };
+            foreach (var user in named.Where(x => x.Value.ServerObjectIsNull == false))
+            {
+                if (user.Value.LoginName.StartsWith(UserLoginPrefix, StringComparison.OrdinalIgnoreCase))
+                {
+                    add(user.Value.LoginName, user.Value.Title, user.Value.Title);
+                    continue;
+                }
+                var members = _unitOfWork.GetRepository<Principal>().Query().Where(x => x.LoginName == user.Value.LoginName)
+                    .SelectMany(x => x.Members).Where(x => x.Type == PrincipalType.User).ToList();
+                members.ForEach(x => add(x.LoginName, x.DisplayName, user.Key));
+            }
+            foreach (var group in users.Where(x => x.Value.ServerObjectIsNull == false))
+            {
+                foreach (var member in group.Value)
+                {
+                    add(member.LoginName, member.Title, group.Key);
+                }
+            }
+            return readers;
+        }
+
+        private static Web OpenWeb(ClientContext clientContext, string webServerRelativeUrl, string SPHostUrl)
+        {
+            return string.IsNullOrEmpty(webServerRelativeUrl) || SPHostUrl.IndexOf(webServerRelativeUrl) != -1 ? clientContext.Web : clientContext.Site.OpenWeb(webServerRelativeUrl);
+        }
+
+        private static string ToLoginName(string loginName)
+        {
+            return loginName.Contains("|") ? loginName : UserLoginPrefix + loginName.ToLowerInvariant();
+        }
+    }
+}
