@@ -10,6 +10,7 @@ namespace Microsoft.SharePoint.Client
     public class Group : Principal
     {
         private readonly LocalChanges<GroupData> _changes = new LocalChanges<GroupData>();
+        private UserCollection _users;
 
         internal Group(ClientRuntimeContext context, Func<SharePointState, object> resolve) : base(context, resolve)
         {
@@ -19,6 +20,20 @@ namespace Microsoft.SharePoint.Client
         {
             get { return _changes.Read(nameof(OnlyAllowMembersViewMembership), g => g.OnlyAllowMembersViewMembership, Get); }
             set { _changes.Set(nameof(OnlyAllowMembersViewMembership), g => g.OnlyAllowMembersViewMembership = value); }
+        }
+
+        /// <summary>The members: users of the group's site collection.</summary>
+        public UserCollection Users
+        {
+            get
+            {
+                return _users ?? (_users = new UserCollection(Context, state =>
+                {
+                    GroupData group = Resolve(state) as GroupData;
+                    SiteData site = group == null ? null : state.Sites.FirstOrDefault(s => s.Groups.Contains(group));
+                    return site == null ? null : group.Users.Select(login => state.FindSiteUser(site, login)).Where(u => u != null).ToList();
+                }));
+            }
         }
 
         public void Update()

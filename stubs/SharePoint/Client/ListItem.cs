@@ -201,6 +201,10 @@ namespace Microsoft.SharePoint.Client
                     return entry.Item.Type == FileSystemObjectType.Folder ? 1 : 0;
             }
             JToken token;
+            if (fieldName == "UniqueId" && !entry.Item.Values.ContainsKey(fieldName))
+            {
+                return SharePointState.UniqueIdOf(entry);
+            }
             if (!entry.Item.Values.TryGetValue(fieldName, out token))
             {
                 return null;

@@ -1,6 +1,7 @@
 // Stand-in for SharePoint Online CSOM, kept in memory: a site collection, its owner, its active features and its
 // user custom actions.
 using System;
+using System.Linq;
 using Stubs.SharePoint;
 
 namespace Microsoft.SharePoint.Client
@@ -71,6 +72,18 @@ namespace Microsoft.SharePoint.Client
                 return _userCustomActions
                     ?? (_userCustomActions = new UserCustomActionCollection(Context, state => (Resolve(state) as SiteData)?.UserCustomActions));
             }
+        }
+
+        /// <summary>The web of a server-relative url (or one relative to the site) in this site collection (ServerObjectIsNull when there is none).</summary>
+        public Web OpenWeb(string strUrl)
+        {
+            return new Web(Context, state =>
+            {
+                SiteData site = Resolve(state) as SiteData;
+                string path = strUrl.StartsWith("/") ? strUrl : site?.RootWeb.ServerRelativeUrl.TrimEnd('/') + "/" + strUrl;
+                return site == null ? null : SharePointState.AllWebs(site.RootWeb)
+                    .FirstOrDefault(w => string.Equals(w.ServerRelativeUrl.TrimEnd('/'), path.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
+            });
         }
     }
 }

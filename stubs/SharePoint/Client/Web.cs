@@ -204,6 +204,12 @@ namespace Microsoft.SharePoint.Client
             return user;
         }
 
+        /// <summary>The root folder's welcome page, relative to it (e.g. "SitePages/Home.aspx").</summary>
+        public string WelcomePage
+        {
+            get { return Get((WebData w) => w.WelcomePage); }
+        }
+
         public User GetUserById(int userId)
         {
             User user = new User(Context, state => SiteOf(state)?.Users.Find(u => u.Id == userId));

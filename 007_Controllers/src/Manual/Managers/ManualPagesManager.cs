@@ -22,6 +22,7 @@ namespace Manual.Managers
     {
         public const string MustReadField = "W365_ManualMustRead";
         private const string UserLoginPrefix = "i:0#.f|membership|";
+        private const string PublishingPageContentType = "0x010100C568DB52D9D0A14D9B2FDCC96666E9F2007948130EC3DB064584E219954237AF39";
         private const string ManualPagesQuery = "(contenttypeid:\"0x010100C568DB52D9D0A14D9B2FDCC96666E9F2007948130EC3DB064584E219954237AF3900E1A7B5EB4F6D4536ABA24236F66055A100543F47658363410F8DC099AA3188F089*\" OR contenttypeid:\"0x0101009D1CB255DA76424F860D91F20E6C41180077C2F34598E1437D8981D9B61DEB6DD100C73BD40873554BD294C3491242583F33*\")";
 
         private readonly ISharepointContextFactory _sharepointContextFactory;
@@ -94,10 +95,13 @@ namespace Manual.Managers
             var names = new List<string> { login };
             using (var clientContext = _sharepointContextFactory.GetClientContext())
             {
-                var groups = clientContext.Web.EnsureUser(login).Groups;
-                clientContext.Load(groups, g => g.Include(x => x.LoginName));
+                var groups = clientContext.Web.SiteGroups;
+                clientContext.Load(groups);
                 clientContext.ExecuteQueryRetry();
-                names.AddRange(groups.Select(x => x.LoginName));
+                var members = groups.ToDictionary(x => x.Title, x => x.Users);
+                members.Values.ToList().ForEach(x => clientContext.Load(x));
+                clientContext.ExecuteQueryRetry();
+                names.AddRange(members.Where(x => x.Value.Any(u => string.Equals(u.LoginName, login, StringComparison.OrdinalIgnoreCase))).Select(x => x.Key));
             }
             names.AddRange(_unitOfWork.GetRepository<Principal>().Query().Where(x => x.LoginName == login).SelectMany(x => x.Groups.Select(g => g.LoginName)).ToList());
             names.Add(_principalManager.DefaultPrincipalLoginName);
@@ -111,14 +115,12 @@ namespace Manual.Managers
             {
                 var serverRelativeUrl = Uri.IsWellFormedUriString(pageUrl, UriKind.Absolute) ? new Uri(pageUrl).AbsolutePath : pageUrl;
                 var item = clientContext.Web.GetFileByServerRelativeUrl(Uri.UnescapeDataString(serverRelativeUrl)).ListItemAllFields;
-                clientContext.Load(item);
+                clientContext.Load(item, i => i["Title"], i => i["ContentTypeId"]);
                 clientContext.ExecuteQueryRetry();
-                object content;
-                return new ManualContent
-                {
-                    Title = Convert.ToString(item["Title"]),
-                    Content = Convert.ToString(item.FieldValues.TryGetValue("PublishingPageContent", out content) && content != null ? content : item["CanvasContent1"])
-                };
+                var contentField = item["ContentTypeId"].ToString().StartsWith(PublishingPageContentType, StringComparison.OrdinalIgnoreCase) ? "PublishingPageContent" : "CanvasContent1";
+                clientContext.Load(item, i => i[contentField]);
+                clientContext.ExecuteQueryRetry();
+                return new ManualContent { Title = Convert.ToString(item["Title"]), Content = Convert.ToString(item[contentField]) };
             }
         }
 
@@ -200,16 +202,22 @@ namespace Manual.Managers
             var readers = new Dictionary<string, ComplianceReportUser>(StringComparer.OrdinalIgnoreCase);
             var value = item[MustReadField];
             var entries = value as FieldLookupValue[] ?? (value is FieldLookupValue single ? new[] { single } : new FieldLookupValue[0]);
-            var users = new List<KeyValuePair<string, UserCollection>>();
+            var groups = web.SiteGroups;
+            clientContext.Load(groups);
+            clientContext.ExecuteQueryRetry();
+            var groupMembers = new List<KeyValuePair<string, UserCollection>>();
             var named = new List<KeyValuePair<string, User>>();
             foreach (var entry in entries)
             {
-                var group = web.SiteGroups.GetById(entry.LookupId);
-                var user = web.SiteUsers.GetById(entry.LookupId);
-                clientContext.Load(group, g => g.Title);
-                clientContext.Load(group.Users, u => u.Include(x => x.LoginName, x => x.Title));
-                clientContext.Load(user, u => u.LoginName, u => u.Title);
-                users.Add(new KeyValuePair<string, UserCollection>(entry.LookupValue, group.Users));
+                var group = groups.FirstOrDefault(x => x.Id == entry.LookupId);
+                if (group != null)
+                {
+                    clientContext.Load(group.Users);
+                    groupMembers.Add(new KeyValuePair<string, UserCollection>(group.Title, group.Users));
+                    continue;
+                }
+                var user = web.GetUserById(entry.LookupId);
+                clientContext.Load(user);
                 named.Add(new KeyValuePair<string, User>(entry.LookupValue, user));
             }
             clientContext.ExecuteQueryRetry();
@@ -222,7 +230,7 @@ namespace Manual.Managers
                 }
                 reader.Reasons.Add(reason);
             };
-            foreach (var user in named.Where(x => x.Value.ServerObjectIsNull == false))
+            foreach (var user in named)
             {
                 if (user.Value.LoginName.StartsWith(UserLoginPrefix, StringComparison.OrdinalIgnoreCase))
                 {
@@ -233,7 +241,7 @@ namespace Manual.Managers
                     .SelectMany(x => x.Members).Where(x => x.Type == PrincipalType.User).ToList();
                 members.ForEach(x => add(x.LoginName, x.DisplayName, user.Key));
             }
-            foreach (var group in users.Where(x => x.Value.ServerObjectIsNull == false))
+            foreach (var group in groupMembers)
             {
                 foreach (var member in group.Value)
                 {
