@@ -10,6 +10,7 @@ using Manual.Models;
 using Manual.Objects;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Search.Query;
+using Principal = Briretro.DAL.EF.DAL.Principal;
 
 namespace Manual.Managers
 {
@@ -159,8 +160,8 @@ namespace Manual.Managers
                     var web = clientContext.Web;
                     var item = web.Lists.GetById(new Guid(Convert.ToString(row["ListId"]))).GetItemById(Convert.ToString(row["ListItemID"]));
                     clientContext.Load(web, w => w.Title);
-                    clientContext.Load(item, i => i[MustReadField], i => i["UniqueId"], i => i["Title"]);
-                    clientContext.Load(item.File, f => f.Name, f => f.MajorVersion, f => f.MinorVersion, f => f.TimeLastModified);
+                    clientContext.Load(item, i => i[MustReadField], i => i["UniqueId"], i => i["Title"], i => i["FileLeafRef"]);
+                    clientContext.Load(item.File, f => f.MajorVersion, f => f.MinorVersion, f => f.TimeLastModified);
                     clientContext.ExecuteQueryRetry();
 
                     var readers = MustReadUsers(clientContext, web, item);
@@ -172,7 +173,7 @@ namespace Manual.Managers
                     var page = new ComplianceReportPageInfo
                     {
                         WebTitle = web.Title,
-                        PageName = string.IsNullOrEmpty(Convert.ToString(item["Title"])) ? item.File.Name : Convert.ToString(item["Title"]),
+                        PageName = string.IsNullOrEmpty(Convert.ToString(item["Title"])) ? Convert.ToString(item["FileLeafRef"]) : Convert.ToString(item["Title"]),
                         PageUrl = (string)row["Path"],
                         PageVersion = item.File.MajorVersion + "." + item.File.MinorVersion,
                         PageLastModified = item.File.TimeLastModified,

@@ -50,7 +50,7 @@ namespace Briretro.BLL.Extensions.SharePoint
         /// <summary>A date as SharePoint gives it (UTC), to be shown in the user's time zone.</summary>
         public PersonDate ParseDate(string dateString)
         {
-            return new PersonDate(this, DateTime.Parse(dateString, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal));
+            return new PersonDate(this, DateTime.Parse(dateString, CultureInfo.CurrentCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal));
         }
     }
 
