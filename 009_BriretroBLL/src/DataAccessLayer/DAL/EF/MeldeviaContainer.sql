@@ -123,6 +123,8 @@ CREATE TABLE IF NOT EXISTS [PL_CategoryOrder] (
     [PrincipalID] INTEGER NOT NULL,
     [Order] TEXT,
     PRIMARY KEY ([ViewID], [PrincipalID])
+);
+
 CREATE TABLE IF NOT EXISTS [Version_ModernSitecollections] (
     [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
     [Url] TEXT NOT NULL,
