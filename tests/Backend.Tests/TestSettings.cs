@@ -25,5 +25,15 @@ namespace Backend.Tests
         {
             return _changed.TryGetValue(key, out var value) ? value : new AppSettingsManager().GetAppSetting(key);
         }
+
+        public IDictionary<string, string> GetAllClientSideFeatureToggleAppSettings()
+        {
+            var settings = new AppSettingsManager().GetAllClientSideFeatureToggleAppSettings();
+            foreach (var changed in _changed)
+            {
+                settings[changed.Key] = changed.Value;
+            }
+            return settings;
+        }
     }
 }

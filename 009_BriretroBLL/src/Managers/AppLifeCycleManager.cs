@@ -646,8 +646,14 @@ namespace Briretro.BLL.Managers
 	                    where SiteName != @sitename and status = 'active'
                     END
                     ";
-                    command.Parameters.Add(new System.Data.SqlClient.SqlParameter("sitename", siteName));
-                    databaseBelongsToAnotherSites = command.ExecuteReader().HasRows;
+                    var parameter = command.CreateParameter();
+                    parameter.ParameterName = "sitename";
+                    parameter.Value = siteName;
+                    command.Parameters.Add(parameter);
+                    using (var reader = System.Data.Entity.Infrastructure.Interception.DbInterception.Dispatch.Command.Reader(command, new System.Data.Entity.Infrastructure.Interception.DbCommandInterceptionContext()))
+                    {
+                        databaseBelongsToAnotherSites = reader.HasRows;
+                    }
                     command.Connection.Close();
                 }
             }

@@ -108,6 +108,8 @@ namespace Stubs.SharePoint
         public List<TenantUserData> Users { get; set; } = new List<TenantUserData>();
         public List<SiteData> Sites { get; set; } = new List<SiteData>();
         public TermStoreData TermStore { get; set; } = new TermStoreData();
+        /// <summary>Imported search configurations (XML) by owner: "SPSiteSubscription" for the tenant, else a site or web url.</summary>
+        public Dictionary<string, string> SearchConfigurations { get; set; } = new Dictionary<string, string>();
 
         /// <summary>Set by every write; the store saves the file when it is set.</summary>
         [JsonIgnore]
@@ -517,6 +519,8 @@ namespace Stubs.SharePoint
         /// <summary>The definition ids of the site collection scoped features that are active.</summary>
         public List<Guid> Features { get; set; } = new List<Guid>();
         public List<UserCustomActionData> UserCustomActions { get; set; } = new List<UserCustomActionData>();
+        /// <summary>Custom scripts are blocked on the site (a "no script" site): the tenant setting DenyAddAndCustomizePages.</summary>
+        public bool DenyAddAndCustomizePages { get; set; }
         public List<GroupData> Groups { get; set; } = new List<GroupData>();
         /// <summary>The permission levels (the six of SharePoint when none are given).</summary>
         public List<RoleDefinitionData> RoleDefinitions { get; set; } = new List<RoleDefinitionData>();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Configuration;
+using System.Linq;
 
 namespace Briretro.BLL.Managers
 {
@@ -24,6 +25,14 @@ namespace Briretro.BLL.Managers
         public string GetAppSetting(string key)
         {
             return AppSettings[key];
+        }
+
+        /// <summary>
+        /// The app settings whose key starts with "clientSideFeatureToggle", by key.
+        /// </summary>
+        public IDictionary<string, string> GetAllClientSideFeatureToggleAppSettings()
+        {
+            return AppSettings.AllKeys.Where(x => x.StartsWith("clientSideFeatureToggle")).ToDictionary(x => x, x => AppSettings[x]);
         }
     }
 }

@@ -9,5 +9,6 @@ namespace Briretro.BLL.Managers
         string ClientId { get; }
         IEnumerable<string> AllowedFileSizes { get; }
         string GetAppSetting(string key);
+        IDictionary<string, string> GetAllClientSideFeatureToggleAppSettings();
     }
 }

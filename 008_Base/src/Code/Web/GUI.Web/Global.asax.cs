@@ -32,6 +32,17 @@ namespace GUI.Web
         private static MeldeviaTimerJobRunner _timerJobRunner;
 
         /// <summary>
+        /// Signs in the user of a page request (the admin page and its page methods) by its bearer token, as the token filter does for the routes.
+        /// </summary>
+        protected void Application_AuthenticateRequest(object sender, EventArgs e)
+        {
+            if (Request.CurrentExecutionFilePathExtension == ".aspx" && !string.IsNullOrEmpty(Request.Headers["Authorization"]))
+            {
+                Ioc.Resolve<ISharepointContextFactory>().ValidateToken();
+            }
+        }
+
+        /// <summary>
         /// Starts the modules (ApplicationStart, then ApplicationReady) and the timer-job runner; returns the runner.
         /// </summary>
         public static MeldeviaTimerJobRunner Start(ILifetimeScope scope)

@@ -1,0 +1,6 @@
+namespace Briretro.BLL.Objects
+{
+    public class PartnerBundles
+    {
+    }
+}
