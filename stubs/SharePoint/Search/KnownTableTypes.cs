@@ -1,10 +1,10 @@
-// Stand-in for SharePoint Online CSOM (search), kept in memory. Only names so far: the search query and its
-// executor come with their callers.
+// Stand-in for SharePoint Online CSOM (search), kept in memory: the names of the tables a search returns.
 namespace Microsoft.SharePoint.Client.Search.Query
 {
     public static class KnownTableTypes
     {
         public const string RelevantResults = "RelevantResults";
+        public const string RefinementResults = "RefinementResults";
     }
 
     public enum SortDirection

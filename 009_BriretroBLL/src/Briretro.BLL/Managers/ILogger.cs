@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Briretro.BLL.Managers
 {
@@ -9,5 +10,6 @@ namespace Briretro.BLL.Managers
         void Error(string message);
         void Error(string message, Exception exception);
         void Error(string message, string details);
+        void Error(string message, Exception exception, IDictionary<string, string> properties, IDictionary<string, double> metrics);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 
 namespace Briretro.BLL.Managers
@@ -28,6 +29,11 @@ namespace Briretro.BLL.Managers
         public void Error(string message, string details)
         {
             Trace.TraceError(message + details);
+        }
+
+        public void Error(string message, Exception exception, IDictionary<string, string> properties, IDictionary<string, double> metrics)
+        {
+            Error(message, exception);
         }
     }
 }

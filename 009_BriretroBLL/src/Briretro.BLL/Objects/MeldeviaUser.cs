@@ -1,5 +1,8 @@
+using System;
+
 namespace Briretro.BLL.Objects
 {
+    [Serializable]
     public class MeldeviaUser
     {
         public string AccountName { get; set; }

@@ -59,7 +59,7 @@ namespace Briretro.BLL.Managers
 			var queryResult = queryResults.Value[0];
 			resultList.AddRange(queryResult.ResultRows);
 
-			if (queryResult.TotalRows > startRow + queryResult.RowCount)
+			if (queryResult.RowCount > 0 && queryResult.TotalRows > startRow + queryResult.RowCount)
 			{
 				resultList.AddRange(GetAllResultsByQuery(query, properties, clientContext, startRow + queryResult.RowCount, rowLimit, trimDuplicates));
 			}
@@ -267,7 +267,7 @@ namespace Briretro.BLL.Managers
 				keywordQuery.SourceId = new Guid(LocalPeopleResultsSourceId);
 			}
 
-			foreach (var property in selectProperties)
+			foreach (var property in selectProperties ?? Enumerable.Empty<string>())
 			{
 				if (!string.IsNullOrEmpty(property) && !property.StartsWith("$_"))
 				{

@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using Briretro.BLL.Factories;
+using Briretro.BLL.IoC;
+using Briretro.BLL.Managers;
+using Briretro.BLL.Objects.Search;
+using Microsoft.SharePoint.Client;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Backend.Tests
+{
+    [Collection("Site")]
+    public class SearchTests
+    {
+        private const string Site = "https://meldevia.sharepoint.localhost/";
+        private const string Domain = "@meldevia.onmicrosoft.com";
+        private static readonly string[] PersonProperties = { "PreferredName", "AccountName", "Department" };
+        private static bool _seeded;
+
+        public SearchTests(SiteFixture site)
+        {
+            if (!_seeded)
+            {
+                SiteFixture.SeedSharePoint(Seed);
+                _seeded = true;
+            }
+        }
+
+        private static void Seed(JObject state)
+        {
+            var today = DateTime.Now.Date;
+            Func<int, string> day = days => today.AddDays(days).ToString("yyyy-MM-dd");
+            var users = (JArray)state["users"];
+            users.First(u => (string)u["upn"] == "adele" + Domain)["properties"] = new JObject { ["Department"] = "Marketing", ["HireDate"] = day(-1) };
+            users.First(u => (string)u["upn"] == "megan" + Domain)["properties"] = new JObject { ["Department"] = "Marketing", ["HireDate"] = day(-400), ["SPS-Birthday"] = "2000-07-01" };
+            users.Add(Person("alexw", "Alex Wilber", new JObject { ["Department"] = "Sales", ["WorkPhone"] = "+45 3312 4455", ["HireDate"] = day(-3), ["SPS-Birthday"] = "2000-03-12" }));
+            users.Add(Person("isaiahl", "Isaiah Langer", new JObject { ["Department"] = "Sales", ["WorkPhone"] = "+45 3312 9999", ["HireDate"] = day(2), ["SPS-Birthday"] = "2000-03-18" }));
+            users.Add(Person("lynne_fabrikam.com#EXT#", "Lynne Robbins", new JObject { ["Department"] = "Sales" }));
+            users.Add(Person("reception", "Reception Desk", new JObject { ["Department"] = "Sales", ["SPS-HideFromAddressLists"] = "1" }));
+        }
+
+        private static JObject Person(string name, string displayName, JObject properties)
+        {
+            return new JObject { ["upn"] = name + Domain, ["displayName"] = displayName, ["email"] = name + Domain, ["properties"] = properties };
+        }
+
+        private static SignedInRequest SignedIn()
+        {
+            return new SignedInRequest(Site + "?SPHostUrl=" + Site, "Authorization: Bearer " + SignedInRequest.Token("adele" + Domain));
+        }
+
+        private static ClientContext UserContext()
+        {
+            return Ioc.Resolve<ISharepointContextFactory>().GetClientContext(Site);
+        }
+
+        private static IEnumerable<string> Names(IEnumerable<IDictionary<string, object>> rows)
+        {
+            return rows.Select(r => (string)r["PreferredName"]);
+        }
+
+        private static void SetPeoplePermissions(bool? allowExternalUsers, bool? addressListOnly)
+        {
+            var configurationManager = Ioc.Resolve<IConfigurationManager>();
+            var configuration = configurationManager.GetMeldeviaConfiguration(false, true);
+            configuration.Root.Elements("UDPPermissions").Remove();
+            configuration.Root.Add(new XElement("UDPPermissions",
+                allowExternalUsers == null ? null : new XElement("AllowExternalUsers", allowExternalUsers.ToString().ToLower()),
+                addressListOnly == null ? null : new XElement("AllowExternalUsersShowInAddressListOnly", addressListOnly.ToString().ToLower())));
+            configurationManager.SaveMeldeviaConfiguration(configuration);
+        }
+
+        [Fact]
+        public void People_search_pages_and_sorts_and_follows_the_external_user_and_address_list_settings()
+        {
+            using (SignedIn())
+            using (var context = UserContext())
+            {
+                var search = Ioc.Resolve<ISearchManager>();
+                var byName = new List<SearchOrder> { new SearchOrder { Property = "PreferredName", Direction = OrderDirection.Asc } };
+                try
+                {
+                    SetPeoplePermissions(null, null);
+                    var all = search.GetPersonsByQuery("Department:Sales", 0, 10, null, PersonProperties, context, byName);
+                    var page = search.GetPersonsByQuery("Department:Sales", 1, 2, null, PersonProperties, context, byName);
+                    SetPeoplePermissions(false, true);
+                    var membersOnly = search.GetPersonsByQuery("Department:Sales", 0, 10, null, PersonProperties, context, byName);
+                    SetPeoplePermissions(true, true);
+                    var addressList = search.GetPersonsByQuery("Department:Sales", 0, 10, null, PersonProperties, context, byName);
+
+                    Assert.Equal(new[] { "Alex Wilber", "Isaiah Langer", "Lynne Robbins", "Reception Desk" }, Names(all.ResultRows));
+                    Assert.Equal(4, page.TotalRows);
+                    Assert.Equal(new[] { "Isaiah Langer", "Lynne Robbins" }, Names(page.ResultRows));
+                    Assert.Equal(new[] { "Alex Wilber", "Isaiah Langer", "Reception Desk" }, Names(membersOnly.ResultRows));
+                    Assert.Equal(new[] { "Alex Wilber", "Isaiah Langer", "Lynne Robbins" }, Names(addressList.ResultRows));
+                }
+                finally
+                {
+                    SetPeoplePermissions(null, null);
+                }
+            }
+        }
+
+        [Fact]
+        public void People_search_finds_phone_numbers_and_name_prefixes()
+        {
+            using (SignedIn())
+            using (var context = UserContext())
+            {
+                var search = Ioc.Resolve<ISearchManager>();
+
+                Assert.Equal(new[] { "Alex Wilber", "Isaiah Langer" }, Names(search.GetPersonsByQuery("+45 3312", 10, null, PersonProperties, context)).OrderBy(x => x));
+                Assert.Equal(new[] { "Alex Wilber", "Adele Vance" }, Names(search.GetPersonsByQuery("Al* OR Ad*", 10, null, PersonProperties, context)));
+                Assert.Equal(new[] { "Megan Bowen" }, Names(search.GetPersonsByQuery("Department:Marketing -Adele", 10, null, PersonProperties, context)));
+            }
+        }
+
+        [Fact]
+        public void Birthdays_and_new_employees_come_by_date_range_in_order()
+        {
+            using (SignedIn())
+            using (var context = UserContext())
+            {
+                var search = Ioc.Resolve<ISearchManager>();
+                var properties = PersonProperties.ToList();
+
+                var birthdays = search.GetBirthdays("SPS-Birthday=2000-03-10..2000-03-20", "b09a7990-05ea-4af9-81ef-edfab16c4e31", "SPS-Birthday", properties, context);
+                var employees = search.GetEmployees("Department:Sales", properties, context, 7, 10, "HireDate");
+
+                Assert.Equal(new[] { "Alex Wilber", "Isaiah Langer" }, Names(birthdays));
+                Assert.Equal(new[] { "Isaiah Langer", "Alex Wilber" }, Names(employees));
+            }
+        }
+
+        [Fact]
+        public void Users_by_login_names_are_cached_the_second_time_and_custom_fields_are_not()
+        {
+            var logins = new[] { "isaiahl" + Domain, "alexw" + Domain };
+            using (SignedIn())
+            using (UserContext())
+            {
+                var search = Ioc.Resolve<ISearchManager>();
+                Ioc.Resolve<ICacheManager>().Remove("GetUsersByLoginNames:" + string.Join(", ", logins));
+
+                var first = search.GetUsers(logins, Site);
+                SiteFixture.SeedSharePoint(state => state["users"].First(u => (string)u["upn"] == "alexw" + Domain)["displayName"] = "Alex W. Wilber");
+                var second = search.GetUsers(logins, Site);
+                var custom = search.GetUsersCutomFieldSelect(logins, Site, new[] { "PreferredName", "AccountName", "Department", "HireDate" });
+                SiteFixture.SeedSharePoint(state => state["users"].First(u => (string)u["upn"] == "alexw" + Domain)["displayName"] = "Alex Wilber");
+
+                Assert.Equal(new[] { "Alex Wilber", "Isaiah Langer" }, first.Select(u => u.Name));
+                Assert.Equal(new[] { "Sales", "Sales" }, first.Select(u => u.Department));
+                Assert.Equal(new[] { "Alex Wilber", "Isaiah Langer" }, second.Select(u => u.Name));
+                Assert.Equal(new[] { "Alex W. Wilber", "Isaiah Langer" }, custom.Select(u => u.Name));
+                Assert.Equal(DateTime.Now.Date.AddDays(-3).ToString("yyyy-MM-dd"), custom[0].GetField("HireDate"));
+                Assert.Equal("i:0#.f|membership|alexw" + Domain, custom[0].AccountName);
+            }
+        }
+    }
+}
