@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Briretro.BLL.Objects;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
@@ -31,6 +33,22 @@ namespace Briretro.BLL.Managers
                 blob.DownloadToStream(stream);
                 return new StorageFile { Content = stream.ToArray() };
             }
+        }
+
+        public void SaveFile(string path, byte[] content)
+        {
+            GetContainer().GetBlockBlobReference(path).UploadFromByteArray(content, 0, content.Length);
+        }
+
+        public void DeleteFile(string path)
+        {
+            GetContainer().GetBlockBlobReference(path).DeleteIfExists();
+        }
+
+        /// <summary>The paths of the files in a folder and its sub-folders.</summary>
+        public IEnumerable<string> GetFilePaths(string folder)
+        {
+            return GetContainer().ListBlobs(folder.TrimEnd('/') + "/", true).OfType<CloudBlockBlob>().Select(x => x.Name).ToList();
         }
 
         private CloudBlobContainer GetContainer()

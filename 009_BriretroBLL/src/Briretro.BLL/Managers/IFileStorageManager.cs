@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Briretro.BLL.Objects;
 
 namespace Briretro.BLL.Managers
@@ -5,5 +6,8 @@ namespace Briretro.BLL.Managers
     public interface IFileStorageManager
     {
         StorageFile GetFile(string path);
+        void SaveFile(string path, byte[] content);
+        void DeleteFile(string path);
+        IEnumerable<string> GetFilePaths(string folder);
     }
 }
