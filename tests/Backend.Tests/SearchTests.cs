@@ -40,6 +40,21 @@ namespace Backend.Tests
             users.Add(Person("isaiahl", "Isaiah Langer", new JObject { ["Department"] = "Sales", ["WorkPhone"] = "+45 3312 9999", ["HireDate"] = day(2), ["SPS-Birthday"] = "2000-03-18" }));
             users.Add(Person("lynne_fabrikam.com#EXT#", "Lynne Robbins", new JObject { ["Department"] = "Sales" }));
             users.Add(Person("reception", "Reception Desk", new JObject { ["Department"] = "Sales", ["SPS-HideFromAddressLists"] = "1" }));
+            ((JArray)state["sites"]).Add(JObject.Parse(@"{ 'url': 'https://meldevia.sharepoint.localhost/sites/news', 'owner': 'adele@meldevia.onmicrosoft.com',
+                'rootWeb': { 'title': 'News', 'lists': [
+                  { 'title': 'Pages', 'templateType': 850, 'items': [" + Page(1, "Welcome", "Welcome to Meldevia", News, true, "2026-12-01", "adele", "V2VsY29tZQ==")
+                    + Page(2, "Canteen", "Canteen menu", News, true, "2026-12-05", "megan", "Q2FudGVlbg==") + Page(3, "Travel", "Travel policy", Policy, false, "2026-11-20", "adele", "VHJhdmVs")
+                    + Page(4, "Welcome-copy", "Welcome to Meldevia", News, false, "2026-11-01", "adele", "V2VsY29tZQ==") + @"] },
+                  { 'title': 'Documents', 'url': 'Shared Documents', 'templateType': 101, 'items': [ { 'id': 1, 'name': 'Budget.xlsx', 'values': { 'Title': 'Budget 2027' }, 'file': { 'content': 'QnVkZ2V0' } } ] } ] } }"));
+        }
+
+        private const string News = "0x0101009D1CB255DA76424F860D91F20E6C41180077C2F34598E1437D8981D9B61DEB6DD100AA01";
+        private const string Policy = "0x010100C568DB52D9D0A14D9B2FDCC96666E9F2007948130EC3DB064584E219954237AF3900BB02";
+
+        private static string Page(int id, string name, string title, string contentType, bool corporateNews, string modified, string author, string content)
+        {
+            return $"{{ 'id': {id}, 'name': '{name}.aspx', 'file': {{ 'content': '{content}' }}, 'values': {{ 'Title': '{title}', 'ContentTypeId': '{contentType}', "
+                + $"'CorporateNews': {corporateNews.ToString().ToLower()}, 'Modified': '{modified}T08:00:00Z', 'Author': {{ 'lookupId': {id}, 'lookupValue': '{author}', 'email': '{author}{Domain}' }} }} }},";
         }
 
         private static JObject Person(string name, string displayName, JObject properties)
@@ -157,6 +172,47 @@ namespace Backend.Tests
                 Assert.Equal(new[] { "Alex W. Wilber", "Isaiah Langer" }, custom.Select(u => u.Name));
                 Assert.Equal(DateTime.Now.Date.AddDays(-3).ToString("yyyy-MM-dd"), custom[0].GetField("HireDate"));
                 Assert.Equal("i:0#.f|membership|alexw" + Domain, custom[0].AccountName);
+            }
+        }
+
+        private static IEnumerable<string> Titles(IEnumerable<IDictionary<string, object>> rows)
+        {
+            return rows.Select(r => (string)r["Title"]);
+        }
+
+        [Fact]
+        public void Content_search_pages_through_all_results_and_trims_duplicates()
+        {
+            const string pages = "path:\"https://meldevia.sharepoint.localhost/sites/news/Pages\"";
+            var properties = new List<string> { "Title", "Path" };
+            using (SignedIn())
+            using (var context = UserContext())
+            {
+                var search = Ioc.Resolve<ISearchManager>();
+
+                Assert.Equal(new[] { "Welcome to Meldevia", "Canteen menu", "Travel policy" }, Titles(search.GetAllResultsByQuery(pages, properties, context, 0, 2)));
+                Assert.Equal(4, search.GetAllResultsByQuery(pages, properties, context, 0, 2, false).Count());
+                Assert.Equal(new[] { "Canteen menu" }, Titles(search.GetByQuery(pages, properties, context, 1, 1)));
+                Assert.Equal("https://meldevia.sharepoint.localhost/sites/news/Shared Documents/Budget.xlsx", search.GetByQuery("Budget", properties, context, 0, 10).Single()["Path"]);
+            }
+        }
+
+        [Fact]
+        public void Editor_pages_and_corporate_news_come_newest_first()
+        {
+            var properties = new List<string> { "Title", "LastModifiedTime" };
+            using (SignedIn())
+            using (var context = UserContext())
+            {
+                var search = Ioc.Resolve<ISearchManager>();
+
+                var editorPages = search.GetEditorPages("Author:adele ContentTypeId:0x0101009D1CB2*", properties, "LastModifiedTime", context, null);
+                var news = search.GetCorporateNews("CorporateNewsOWSBOOL:1", 10, properties, "LastModifiedTime", false, SearchCachingType.GroupCaching, null, context);
+                var oldest = search.GetCorporateNews("CorporateNewsOWSBOOL:1", 1, properties, "LastModifiedTime", true, SearchCachingType.None, null, context);
+
+                Assert.Equal(new[] { "2026-12-01", "2026-11-01" }, editorPages.Select(r => ((DateTime)r["LastModifiedTime"]).ToString("yyyy-MM-dd")));
+                Assert.Equal(new[] { "Canteen menu", "Welcome to Meldevia" }, Titles(news));
+                Assert.Equal(new[] { "Welcome to Meldevia" }, Titles(oldest));
             }
         }
     }
