@@ -101,6 +101,7 @@ namespace Backend.Tests
                     SetPeoplePermissions(null, null);
                     var all = search.GetPersonsByQuery("Department:Sales", 0, 10, null, PersonProperties, context, byName);
                     var page = search.GetPersonsByQuery("Department:Sales", 1, 2, null, PersonProperties, context, byName);
+                    var withoutSelect = search.GetPersonsByQuery("Department:Sales", 0, 10, null, null, context);
                     SetPeoplePermissions(false, true);
                     var membersOnly = search.GetPersonsByQuery("Department:Sales", 0, 10, null, PersonProperties, context, byName);
                     SetPeoplePermissions(true, true);
@@ -108,6 +109,7 @@ namespace Backend.Tests
 
                     Assert.Equal(new[] { "Alex Wilber", "Isaiah Langer", "Lynne Robbins", "Reception Desk" }, Names(all.ResultRows));
                     Assert.Equal(4, page.TotalRows);
+                    Assert.Equal(4, withoutSelect.TotalRows);
                     Assert.Equal(new[] { "Isaiah Langer", "Lynne Robbins" }, Names(page.ResultRows));
                     Assert.Equal(new[] { "Alex Wilber", "Isaiah Langer", "Reception Desk" }, Names(membersOnly.ResultRows));
                     Assert.Equal(new[] { "Alex Wilber", "Isaiah Langer", "Lynne Robbins" }, Names(addressList.ResultRows));
@@ -193,6 +195,7 @@ namespace Backend.Tests
                 Assert.Equal(new[] { "Welcome to Meldevia", "Canteen menu", "Travel policy" }, Titles(search.GetAllResultsByQuery(pages, properties, context, 0, 2)));
                 Assert.Equal(4, search.GetAllResultsByQuery(pages, properties, context, 0, 2, false).Count());
                 Assert.Equal(new[] { "Canteen menu" }, Titles(search.GetByQuery(pages, properties, context, 1, 1)));
+                Assert.Empty(search.GetAllResultsByQuery(pages, properties, context, 0, 0));
                 Assert.Equal("https://meldevia.sharepoint.localhost/sites/news/Shared Documents/Budget.xlsx", search.GetByQuery("Budget", properties, context, 0, 10).Single()["Path"]);
             }
         }
