@@ -95,6 +95,7 @@ namespace Stubs.SharePoint
                                 properties["UIVersionString"] = item.File.MajorVersion + "." + item.File.MinorVersion;
                                 itemDocument.DuplicateKey = Convert.ToBase64String(SHA1.Create().ComputeHash(item.File.Content ?? new byte[0]));
                             }
+                            state.AddManagedProperties(entry, properties);
                             yield return itemDocument;
                         }
                     }

@@ -1,11 +1,11 @@
 // Stand-in for SharePoint Online (CSOM), kept in memory: the unique id of an item whose state gives none, and the
-// managed properties of the list items (pages, documents) that search finds.
+// managed properties that search makes of an item beside its columns' values (the auto-made ones and the tenant's own).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using Newtonsoft.Json.Linq;
 
 namespace Stubs.SharePoint
 {
@@ -27,63 +27,28 @@ namespace Stubs.SharePoint
         }
 
         /// <summary>
-        /// The managed properties of the items of a web's lists: each column by its internal name less "_" (so that
-        /// "W365_ManualMustRead" answers to W365ManualMustReadOWSUSER), a user as "email | name | login name" and a group
-        /// by its title, a date in UTC as text, the tenant's own managed properties, and Title, Path, SPWebUrl, contentclass, ContentTypeId,
-        /// UniqueId, ListId, ListItemID, UIVersionString (a file's version) and Modified.
+        /// Adds to an item's search properties (its columns by internal name) those SharePoint makes of them: each column
+        /// by its name less "_" (W365_ManualMustRead answers to W365ManualMustReadOWSUSER), ModifiedOWSDATE as UTC text,
+        /// UniqueId, and the tenant's own managed properties.
         /// </summary>
-        internal IEnumerable<IDictionary<string, object>> ItemProperties(SiteData site, WebData web)
+        internal void AddManagedProperties(ItemEntry entry, IDictionary<string, object> properties)
         {
-            foreach (ListData list in web.Lists)
+            foreach (string name in properties.Keys.Where(k => k.Contains("_")).ToList())
             {
-                foreach (ListItemData item in list.Items.Where(i => i.Type != Microsoft.SharePoint.Client.FileSystemObjectType.Folder))
-                {
-                    ItemEntry entry = Entry(web, list, item);
-                    var properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                    foreach (KeyValuePair<string, JToken> value in item.Values)
-                    {
-                        properties[value.Key.Replace("_", "")] = SearchValue(site, value.Value);
-                    }
-                    foreach (KeyValuePair<string, string> managed in ManagedProperties.Where(m => item.Values.ContainsKey(m.Value)))
-                    {
-                        properties[managed.Key] = SearchValue(site, item.Values[managed.Value]);
-                    }
-                    Uri siteUri = new Uri(site.Url);
-                    properties["Path"] = siteUri.Scheme + "://" + siteUri.Authority + entry.Url;
-                    properties["SPWebUrl"] = WebUrl(web);
-                    properties["contentclass"] = list.TemplateType == 850 ? "STS_ListItem_850" : item.File != null ? "STS_ListItem_DocumentLibrary" : "STS_ListItem_" + list.TemplateType;
-                    properties["UniqueId"] = item.Values.ContainsKey("UniqueId") ? properties["UniqueId"] : "{" + UniqueIdOf(entry) + "}";
-                    properties["ListId"] = list.Id.ToString();
-                    properties["ListItemID"] = item.Id.ToString();
-                    if (item.File != null)
-                    {
-                        properties["UIVersionString"] = item.File.MajorVersion + "." + item.File.MinorVersion;
-                        properties["Modified"] = item.Values.ContainsKey("Modified") ? properties["Modified"] : SearchDate(item.File.TimeLastModified);
-                    }
-                    yield return properties;
-                }
+                properties[name.Replace("_", "")] = properties[name];
             }
-        }
-
-        /// <summary>A date as search gives it: UTC, ISO 8601.</summary>
-        private static string SearchDate(DateTime date)
-        {
-            return date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
-        }
-
-        private static object SearchValue(SiteData site, JToken value)
-        {
-            if (value is JArray array)
+            foreach (KeyValuePair<string, string> managed in ManagedProperties.Where(m => properties.ContainsKey(m.Value)))
             {
-                return array.Select(v => SearchValue(site, v)).ToList();
+                properties[managed.Key] = properties[managed.Value];
             }
-            if (value is JObject lookup && lookup["lookupId"] != null)
+            object uniqueId;
+            properties["UniqueId"] = "{" + (properties.TryGetValue("UniqueId", out uniqueId) && uniqueId != null ? uniqueId.ToString().Trim('{', '}') : UniqueIdOf(entry).ToString()) + "}";
+            object modified;
+            DateTime? lastModified = properties.TryGetValue("Modified", out modified) && modified is DateTime date ? date : entry.Item.File?.TimeLastModified;
+            if (lastModified != null)
             {
-                int id = (int)lookup["lookupId"];
-                SiteUserData user = site.Users.Find(u => u.Id == id);
-                return user == null ? (string)lookup["lookupValue"] : (string)lookup["email"] + " | " + (string)lookup["lookupValue"] + " | " + user.LoginName;
+                properties["ModifiedOWSDATE"] = lastModified.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
             }
-            return value.Type == JTokenType.Date ? SearchDate(value.Value<DateTime>()) : value.ToString();
         }
     }
 }

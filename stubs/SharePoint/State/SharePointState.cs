@@ -94,6 +94,8 @@ namespace Stubs.SharePoint
     ///   object without unique role assignments inherits its parent's.
     /// - termStore: the one term store (default site collection and keywords store). A term's path (PathOfTerm) is
     ///   made from its parents; a group with "siteCollectionId" is that site collection's group.
+    /// - managedProperties: the tenant's own managed properties of search, by name, each the internal name of the column
+    ///   whose values it holds (SharePointState.Pages.cs).
     /// </summary>
     public partial class SharePointState
     {

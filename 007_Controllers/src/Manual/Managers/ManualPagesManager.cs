@@ -87,26 +87,31 @@ namespace Manual.Managers
         }
 
         /// <summary>
-        /// The names a page's must-read and relevant-for fields may give the user by: the user's login name, the
-        /// SharePoint groups of the user in the current site, the groups the user's principal is a member of, and everyone.
+        /// The names by which a page's must-read and relevant-for columns may name the user, as search gives them: the
+        /// user's e-mail, the titles of the user's SharePoint groups in the current site, and the names of the groups the
+        /// user's principal is a member of and of the default principal (everyone).
         /// </summary>
         public IEnumerable<string> GetUserGroups(string loginName)
         {
             var login = ToLoginName(loginName);
-            var names = new List<string> { login };
+            var names = new List<string>();
             using (var clientContext = _sharepointContextFactory.GetClientContext())
             {
+                var user = clientContext.Web.EnsureUser(login);
                 var groups = clientContext.Web.SiteGroups;
+                clientContext.Load(user, u => u.Email);
                 clientContext.Load(groups);
                 clientContext.ExecuteQueryRetry();
                 var members = groups.ToDictionary(x => x.Title, x => x.Users);
                 members.Values.ToList().ForEach(x => clientContext.Load(x));
                 clientContext.ExecuteQueryRetry();
+                names.Add(user.Email);
                 names.AddRange(members.Where(x => x.Value.Any(u => string.Equals(u.LoginName, login, StringComparison.OrdinalIgnoreCase))).Select(x => x.Key));
             }
-            names.AddRange(_unitOfWork.GetRepository<Principal>().Query().Where(x => x.LoginName == login).SelectMany(x => x.Groups.Select(g => g.LoginName)).ToList());
-            names.Add(_principalManager.DefaultPrincipalLoginName);
-            return names.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var principals = _unitOfWork.GetRepository<Principal>().Query();
+            names.AddRange(principals.Where(x => x.LoginName == login).SelectMany(x => x.Groups.Select(g => g.DisplayName)).ToList());
+            names.AddRange(principals.Where(x => x.PrincipalID == _principalManager.DefaultPrincipalId).Select(x => x.DisplayName).ToList());
+            return names.Where(x => !string.IsNullOrEmpty(x)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         /// <summary>A policy page's title and content: the page content of a publishing page, else the canvas of a site page.</summary>
