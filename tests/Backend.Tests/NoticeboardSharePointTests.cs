@@ -207,13 +207,13 @@ namespace Backend.Tests
                 admin.ExecuteQueryRetry();
             }
             var withoutGallery = UseNewDatastore();
-            JObject installed;
+            JObject installed, configurations;
             using (new SignedInRequest("https://meldevia.sharepoint.localhost/?SPHostUrl=https://meldevia.sharepoint.localhost/", "Authorization: Bearer " + SignedInRequest.Token("adele@meldevia.onmicrosoft.com")))
             {
                 Ioc.Resolve<SearchSiteInstaller>().Install(options);
                 installed = Site(path);
+                configurations = (JObject)State()["searchConfigurations"];
                 Assert.Equal("File Not Found.", Assert.Throws<ServerException>(() => Ioc.Resolve<SearchSiteInstaller>().Install(new SearchSiteOptions { searchCenterUrl = "https://meldevia.sharepoint.localhost" + withoutGallery })).Message);
-                Assert.Equal((string)State()["searchConfiguration"], (string)installed["rootWeb"]["searchConfiguration"]);
                 Ioc.Resolve<SearchSiteInstaller>().Uninstall(options);
             }
             var uninstalled = Site(path);
@@ -224,13 +224,14 @@ namespace Backend.Tests
                 templates.Select(x => (string)x["name"] + "|" + x["file"]["majorVersion"] + "." + x["file"]["minorVersion"]).OrderBy(x => x));
             Assert.Equal("var briretro_noticeboard_display_item_path = 'https://meldevia.sharepoint.localhost/SitePages/News.aspx';",
                 (string)installed["rootWeb"]["userCustomActions"].Single(x => (string)x["name"] == "Meldevia.NoticeboardItemResultRedirectUrl")["scriptBlock"]);
-            Assert.Contains("Item_NoticeboardAppModel", (string)installed["rootWeb"]["searchConfiguration"]);
+            Assert.Contains("Item_NoticeboardAppModel", (string)configurations[options.searchCenterUrl]);
+            Assert.Equal((string)configurations[options.searchCenterUrl], (string)configurations["SPSiteSubscription"]);
             Assert.DoesNotContain(PublishingFeature, Site(withoutGallery)["features"].Values<string>());
             Assert.DoesNotContain(PublishingFeature, uninstalled["features"].Values<string>());
             Assert.DoesNotContain(uninstalled["rootWeb"]["lists"].Single(x => (string)x["url"] == "_catalogs/masterpage")["items"], x => ((string)x["name"]).EndsWith(".html"));
             Assert.Empty(uninstalled["rootWeb"]["userCustomActions"]);
-            Assert.Null((string)uninstalled["rootWeb"]["searchConfiguration"]);
-            Assert.Null((string)State()["searchConfiguration"]);
+            Assert.Null(State()["searchConfigurations"][options.searchCenterUrl]);
+            Assert.Null(State()["searchConfigurations"]["SPSiteSubscription"]);
         }
 
         private static void SetTagging(bool enabled)

@@ -53,16 +53,6 @@ namespace Microsoft.SharePoint.Client
             }
         }
 
-        /// <summary>A web of the site collection by its url relative to the site (or server-relative); the request fails when there is none.</summary>
-        public Web OpenWeb(string strUrl)
-        {
-            Web web = new Web(Context, state => Resolve(state) is SiteData site
-                ? SharePointState.AllWebs(site.RootWeb).FirstOrDefault(w => string.Equals(SharePointState.Below(site.RootWeb.ServerRelativeUrl, w.ServerRelativeUrl), strUrl.Trim('/'), StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(w.ServerRelativeUrl.TrimEnd('/'), strUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
-                : null);
-            return FailWhenMissing(web, "System.IO.FileNotFoundException", "File Not Found.");
-        }
-
         /// <summary>The gallery of the root web with the template type (e.g. 113, the web part gallery).</summary>
         public List GetCatalog(int typeCatalog)
         {
@@ -82,6 +72,18 @@ namespace Microsoft.SharePoint.Client
                 return _userCustomActions
                     ?? (_userCustomActions = new UserCustomActionCollection(Context, state => (Resolve(state) as SiteData)?.UserCustomActions));
             }
+        }
+
+        /// <summary>The web of a server-relative url (or one relative to the site) in this site collection; the request fails when there is none.</summary>
+        public Web OpenWeb(string strUrl)
+        {
+            return FailWhenMissing(new Web(Context, state =>
+            {
+                SiteData site = Resolve(state) as SiteData;
+                string path = strUrl.StartsWith("/") ? strUrl : site?.RootWeb.ServerRelativeUrl.TrimEnd('/') + "/" + strUrl;
+                return site == null ? null : SharePointState.AllWebs(site.RootWeb)
+                    .FirstOrDefault(w => string.Equals(w.ServerRelativeUrl.TrimEnd('/'), path.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
+            }), "System.IO.FileNotFoundException", "File Not Found.");
         }
     }
 }

@@ -1,47 +1,40 @@
-// Stand-in for SharePoint Online CSOM (search configuration import and removal), kept in memory: the configuration
-// XML (a SearchConfigurationSettings document) is kept at its owner, the web's or the tenant's "searchConfiguration".
-using System.Xml;
+// Stand-in for SharePoint Online CSOM (search settings export and import), kept in memory: an imported search
+// configuration (the XML of an exported one) is kept in the state's "searchConfigurations", by owner.
 using System.Xml.Linq;
 using Microsoft.SharePoint.Client.Search.Administration;
-using Stubs.SharePoint;
 
 namespace Microsoft.SharePoint.Client.Search.Portability
 {
     public class SearchConfigurationPortability : ClientObject
     {
-        public SearchConfigurationPortability(ClientRuntimeContext context) : base(context, state => state)
+        public SearchConfigurationPortability(ClientRuntimeContext context) : base(context, state => null)
         {
         }
 
-        /// <summary>Imports the configuration at the owner (replacing what was imported there); the request fails for XML that is not a search configuration.</summary>
+        /// <summary>Imports the configuration at the next ExecuteQuery; the request fails when it is not XML.</summary>
         public void ImportSearchConfiguration(SearchObjectOwner owner, string searchConfiguration)
         {
             Context.Enqueue(state =>
             {
-                XDocument document;
                 try
                 {
-                    document = XDocument.Parse(searchConfiguration);
+                    XDocument.Parse(searchConfiguration);
                 }
-                catch (XmlException ex)
+                catch (System.Xml.XmlException e)
                 {
-                    throw new ServerException("The search configuration is not valid XML: " + ex.Message, "System.Xml.XmlException");
+                    throw new ServerException(e.Message, "System.Xml.XmlException");
                 }
-                if (document.Root.Name.LocalName != "SearchConfigurationSettings")
-                {
-                    throw new ServerException("The search configuration is not valid.", "System.ArgumentException");
-                }
-                owner.Configuration(state, old => searchConfiguration);
+                state.SearchConfigurations[owner.Key] = searchConfiguration;
                 state.Changed = true;
             });
         }
 
-        /// <summary>Removes the configuration imported at the owner.</summary>
+        /// <summary>Removes the configuration imported at the owner, at the next ExecuteQuery.</summary>
         public void DeleteSearchConfiguration(SearchObjectOwner owner, string searchConfiguration)
         {
             Context.Enqueue(state =>
             {
-                owner.Configuration(state, old => null);
+                state.SearchConfigurations.Remove(owner.Key);
                 state.Changed = true;
             });
         }

@@ -94,6 +94,8 @@ namespace Stubs.SharePoint
     ///   object without unique role assignments inherits its parent's.
     /// - termStore: the one term store (default site collection and keywords store). A term's path (PathOfTerm) is
     ///   made from its parents; a group with "siteCollectionId" is that site collection's group.
+    /// - managedProperties: the tenant's own managed properties of search, by name, each the internal name of the column
+    ///   whose values it holds (SharePointState.Pages.cs).
     /// </summary>
     public partial class SharePointState
     {
@@ -108,8 +110,8 @@ namespace Stubs.SharePoint
         public List<TenantUserData> Users { get; set; } = new List<TenantUserData>();
         public List<SiteData> Sites { get; set; } = new List<SiteData>();
         public TermStoreData TermStore { get; set; } = new TermStoreData();
-        /// <summary>The search configuration XML imported at the tenant (SearchConfigurationPortability).</summary>
-        public string SearchConfiguration { get; set; }
+        /// <summary>Imported search configurations (XML) by owner: "SPSiteSubscription" for the tenant, else a site or web url.</summary>
+        public Dictionary<string, string> SearchConfigurations { get; set; } = new Dictionary<string, string>();
 
         /// <summary>Set by every write; the store saves the file when it is set.</summary>
         [JsonIgnore]
@@ -519,6 +521,8 @@ namespace Stubs.SharePoint
         /// <summary>The definition ids of the site collection scoped features that are active.</summary>
         public List<Guid> Features { get; set; } = new List<Guid>();
         public List<UserCustomActionData> UserCustomActions { get; set; } = new List<UserCustomActionData>();
+        /// <summary>Custom scripts are blocked on the site (a "no script" site): the tenant setting DenyAddAndCustomizePages.</summary>
+        public bool DenyAddAndCustomizePages { get; set; }
         public List<GroupData> Groups { get; set; } = new List<GroupData>();
         /// <summary>The permission levels (the six of SharePoint when none are given).</summary>
         public List<RoleDefinitionData> RoleDefinitions { get; set; } = new List<RoleDefinitionData>();
@@ -560,8 +564,6 @@ namespace Stubs.SharePoint
         public string WelcomePage { get; set; }
         public bool HasUniqueRoleAssignments { get; set; }
         public List<RoleAssignmentData> RoleAssignments { get; set; } = new List<RoleAssignmentData>();
-        /// <summary>The search configuration XML imported at the web (SearchConfigurationPortability).</summary>
-        public string SearchConfiguration { get; set; }
     }
 
     public class UserCustomActionData

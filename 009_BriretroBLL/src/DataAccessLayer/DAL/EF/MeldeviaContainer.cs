@@ -33,6 +33,7 @@ namespace Briretro.DAL.EF.DAL
         public virtual DbSet<SitecollectionTaskQueue> SitecollectionTaskQueue { get; set; }
         public virtual DbSet<MeldeviaWebApplication> MeldeviaWebApplication { get; set; }
         public virtual DbSet<TimerJobInformation> TimerJobInformation { get; set; }
+        public virtual DbSet<ManualPageRead> ManualPageRead { get; set; }
         public virtual DbSet<NB_Channel> NB_Channel { get; set; }
         public virtual DbSet<NB_ChannelRights> NB_ChannelRights { get; set; }
         public virtual DbSet<NB_ContentType> NB_ContentType { get; set; }

@@ -156,6 +156,15 @@ CREATE TABLE IF NOT EXISTS [TimerJobInformation] (
     [Message] TEXT
 );
 
+CREATE TABLE IF NOT EXISTS [ManualPageRead] (
+    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
+    [PrincipalID] INTEGER NOT NULL REFERENCES [Principal] ([PrincipalID]),
+    [PageListId] TEXT NOT NULL,
+    [PageId] TEXT NOT NULL,
+    [PageVersion] INTEGER NOT NULL,
+    [Created] DATETIME NOT NULL
+);
+
 CREATE TABLE IF NOT EXISTS [NB_Channel] (
     [ChannelID] INTEGER PRIMARY KEY AUTOINCREMENT,
     [Name] TEXT NOT NULL,
