@@ -6,10 +6,10 @@ using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
 using Briretro.DAL.EF.DAL;
+using GUI.Web;
 using Noticeboard.BLL.SharePointSync.Data;
 using Noticeboard.BLL.SharePointSync.Data.Database;
 using Noticeboard.BLL.SiteTemplateActions;
-using GUI.Web;
 using Noticeboard.IL;
 using Xunit;
 
@@ -56,7 +56,8 @@ namespace Backend.Tests
                 db.SaveChanges();
             }
 
-            using (Global.Start(Ioc.Container.BeginLifetimeScope()))
+            using (var scope = Ioc.Container.BeginLifetimeScope())
+            using (Global.Start(scope))
             {
                 Ioc.Resolve<BusinessAppIntegration>().RolesUpdated(webId, principals.Take(2), principals.Skip(1).Take(1));
             }
