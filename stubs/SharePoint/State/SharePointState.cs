@@ -95,6 +95,8 @@ namespace Stubs.SharePoint
     ///   object without unique role assignments inherits its parent's.
     /// - termStore: the one term store (default site collection and keywords store). A term's path (PathOfTerm) is
     ///   made from its parents; a group with "siteCollectionId" is that site collection's group.
+    /// - managedProperties: the tenant's own managed properties of search, by name, each the internal name of the column
+    ///   whose values it holds (SharePointState.Pages.cs).
     /// </summary>
     public partial class SharePointState
     {
@@ -109,6 +111,8 @@ namespace Stubs.SharePoint
         public List<TenantUserData> Users { get; set; } = new List<TenantUserData>();
         public List<SiteData> Sites { get; set; } = new List<SiteData>();
         public TermStoreData TermStore { get; set; } = new TermStoreData();
+        /// <summary>Imported search configurations (XML) by owner: "SPSiteSubscription" for the tenant, else a site or web url.</summary>
+        public Dictionary<string, string> SearchConfigurations { get; set; } = new Dictionary<string, string>();
 
         /// <summary>Set by every write; the store saves the file when it is set.</summary>
         [JsonIgnore]
@@ -520,6 +524,8 @@ namespace Stubs.SharePoint
         public List<UserCustomActionData> UserCustomActions { get; set; } = new List<UserCustomActionData>();
         /// <summary>Who the site's content may be shared with outside the tenant (SiteProperties.SharingCapability).</summary>
         public SharingCapabilities SharingCapability { get; set; }
+        /// <summary>Custom scripts are blocked on the site (a "no script" site): the tenant setting DenyAddAndCustomizePages.</summary>
+        public bool DenyAddAndCustomizePages { get; set; }
         public List<GroupData> Groups { get; set; } = new List<GroupData>();
         /// <summary>The permission levels (the six of SharePoint when none are given).</summary>
         public List<RoleDefinitionData> RoleDefinitions { get; set; } = new List<RoleDefinitionData>();

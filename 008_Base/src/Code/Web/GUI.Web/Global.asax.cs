@@ -5,6 +5,7 @@ using System.Linq;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.ExceptionHandling;
+using System.Web.Hosting;
 using Autofac;
 using Briretro.BLL.Configuration;
 using Briretro.BLL.Context;
@@ -18,6 +19,12 @@ using Briretro.DAL.UnitOfWork;
 using BusinessApp.DAL.EF;
 using BusinessApp.DAL.UnitOfWork;
 using Newtonsoft.Json.Serialization;
+using Noticeboard.BLL.SearchSite;
+using Noticeboard.BLL.SearchSite.Actions;
+using Noticeboard.BLL.SharePointSync.Data;
+using Noticeboard.BLL.SharePointSync.Data.Database;
+using Noticeboard.BLL.SharePointSync.Data.SharePoint;
+using Noticeboard.IL;
 
 namespace GUI.Web
 {
@@ -30,6 +37,17 @@ namespace GUI.Web
         }
 
         private static MeldeviaTimerJobRunner _timerJobRunner;
+
+        /// <summary>
+        /// Signs in the user of a page request (the admin page and its page methods) by its bearer token, as the token filter does for the routes.
+        /// </summary>
+        protected void Application_AuthenticateRequest(object sender, EventArgs e)
+        {
+            if (Request.CurrentExecutionFilePathExtension == ".aspx" && !string.IsNullOrEmpty(Request.Headers["Authorization"]))
+            {
+                Ioc.Resolve<ISharepointContextFactory>().ValidateToken();
+            }
+        }
 
         /// <summary>
         /// Starts the modules (ApplicationStart, then ApplicationReady) and the timer-job runner; returns the runner.
@@ -77,6 +95,32 @@ namespace GUI.Web
             builder.RegisterType<AzureSaaSCacheManager>().As<ICacheManager>();
             builder.RegisterType<SharepointContextFactoryAutoSelect>().As<ISharepointContextFactory>();
             builder.RegisterType<OnPremAdManager>().As<IADManager>();
+            builder.RegisterType<BusinessAppIntegration>().SingleInstance();
+            builder.RegisterType<SyncDatabaseService>().As<ISyncDatabaseService>();
+            // The sync-state services and the service they decorate share one unit of work.
+            builder.Register(c => { var uow = c.Resolve<IUnitOfWork>(); return new SyncChannelsDatabaseService(uow, new SyncDatabaseService(uow)); })
+                .As<ISyncChannelsDatabaseService>();
+            builder.Register(c => { var uow = c.Resolve<IUnitOfWork>(); return new SyncNewsDatabaseService(uow, new SyncDatabaseService(uow), c.Resolve<IAppSettingsManager>(), c.Resolve<IConfigurationManager>()); })
+                .As<ISyncNewsDatabaseService>();
+            builder.RegisterType<SharePointStorage>().As<ISharePointStorage>();
+            // The Noticeboard's SharePoint objects (context, web, News list) are shared by the sync classes of a lifetime scope.
+            builder.RegisterType<NoticeboardDatastore>().As<INoticeboardDatastore>().InstancePerLifetimeScope();
+            // The search-center setup, in order: the publishing infrastructure (display templates are published), the display
+            // templates, the result redirect script, the search configuration of the search center's web and of the tenant.
+            builder.Register(c =>
+            {
+                var contextFactory = c.Resolve<ISharepointContextFactory>();
+                var logger = c.Resolve<ILogger>();
+                var folder = HostingEnvironment.MapPath("~/Modules/Noticeboard/SearchSite");
+                return new SearchSiteInstaller(logger, new ISearchSiteInstallationAction[]
+                {
+                    new ActivateSiteFeature(contextFactory, new Guid("f6924d36-2fa8-4f0b-b16d-06b7250180fa")),
+                    new AddDisplayTemplates(logger, contextFactory, folder),
+                    new SetResultRedirectUrl(contextFactory),
+                    new ImportSearchConfiguration(contextFactory, Path.Combine(folder, "SearchConfiguration.xml")),
+                    new ImportSearchConfigurationTenant(contextFactory, logger, Path.Combine(folder, "SearchConfiguration.xml"))
+                });
+            });
             return builder.Build();
         }
     }

@@ -35,6 +35,17 @@ namespace Briretro.DAL.EF.DAL
         public virtual DbSet<SitecollectionTaskQueue> SitecollectionTaskQueue { get; set; }
         public virtual DbSet<MeldeviaWebApplication> MeldeviaWebApplication { get; set; }
         public virtual DbSet<TimerJobInformation> TimerJobInformation { get; set; }
+        public virtual DbSet<ManualPageRead> ManualPageRead { get; set; }
+        public virtual DbSet<NB_Channel> NB_Channel { get; set; }
+        public virtual DbSet<NB_ChannelRights> NB_ChannelRights { get; set; }
+        public virtual DbSet<NB_ContentType> NB_ContentType { get; set; }
+        public virtual DbSet<NB_ChannelSet> NB_ChannelSet { get; set; }
+        public virtual DbSet<NB_View> NB_View { get; set; }
+        public virtual DbSet<NB_ChannelSetChannel> NB_ChannelSetChannel { get; set; }
+        public virtual DbSet<NB_ChannelSetMandatoryPrincipal> NB_ChannelSetMandatoryPrincipal { get; set; }
+        public virtual DbSet<NB_Item> NB_Item { get; set; }
+        public virtual DbSet<NB_SyncItem> NB_SyncItems { get; set; }
+        public virtual DbSet<Comment> Comment { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
@@ -53,6 +64,10 @@ namespace Briretro.DAL.EF.DAL
             modelBuilder.Entity<PL_LinkOrder>().HasMany(x => x.PL_ViewLink).WithMany()
                 .Map(x => x.ToTable("PL_LinkOrderLink").MapLeftKey("LinkOrderId").MapRightKey("LinkID"));
             modelBuilder.Entity<PL_UserCategory>().HasMany(x => x.PL_LinkOrder).WithRequired().HasForeignKey(x => x.UserCategoryId);
+            modelBuilder.Entity<NB_Channel>().HasMany(x => x.NB_ContentType).WithMany()
+                .Map(x => x.ToTable("NB_ChannelNB_ContentType").MapLeftKey("NB_Channel_ChannelID").MapRightKey("NB_ContentType_ContentTypeID"));
+            modelBuilder.Entity<NB_Item>().HasMany(x => x.NB_Channel).WithMany()
+                .Map(x => x.ToTable("NB_ItemNB_Channel").MapLeftKey("NB_Item_ItemID").MapRightKey("NB_Channel_ChannelID"));
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 
@@ -14,5 +15,6 @@ namespace Briretro.DAL.Repository
         void AddOrUpdate(T entity);
         void Delete(T entity);
         void Delete(object key);
+        IEnumerable<T> SqlQuery(string sql, params object[] parameters);
     }
 }

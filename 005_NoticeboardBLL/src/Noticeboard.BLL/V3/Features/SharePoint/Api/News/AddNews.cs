@@ -68,13 +68,13 @@ namespace Noticeboard.BLL.SharePointSync.Data.SharePoint.Api.News
             var item = _noticeboardDatastore.List.AddItem(newItem);
             item["ContentTypeId"] = contentType.Id;
             item["Title"] = newsItem.Heading;
-            item["GALREFEN_NoticeboardHeading"] = newsItem.Heading;
-            item["GALREFEN_NoticeboardId"] = newsItem.ItemID;
-            item["GALREFEN_NoticeboardStartdate"] = newsItem.Startdate.UtcDateTime;
-            item["GALREFEN_NoticeboardAuthor"] = authorUser;
-            item["GALREFEN_NoticeboardChannels"] = newsItem.NB_Channel.Select(x => x.Name).Aggregate((a, b) => a + ", " + b);
-            item["GALREFEN_NoticeboardContent"] = newsItem.Content;
-            item["GALREFEN_NoticeboardComments"] = commentsConcatenated;
+            item["W365_NoticeboardHeading"] = newsItem.Heading;
+            item["W365_NoticeboardId"] = newsItem.ItemID;
+            item["W365_NoticeboardStartdate"] = newsItem.Startdate.UtcDateTime;
+            item["W365_NoticeboardAuthor"] = authorUser;
+            item["W365_NoticeboardChannels"] = newsItem.NB_Channel.Select(x => x.Name).Aggregate((a, b) => a + ", " + b);
+            item["W365_NoticeboardContent"] = newsItem.Content;
+            item["W365_NoticeboardComments"] = commentsConcatenated;
             item["Author"] = authorUser;
             item["Editor"] = authorUser;
             item["Created"] = newsItem.Created.UtcDateTime;
@@ -97,14 +97,14 @@ namespace Noticeboard.BLL.SharePointSync.Data.SharePoint.Api.News
                         item = _noticeboardDatastore.List.AddItem(newItem);
                         item["ContentTypeId"] = contentType.Id;
                         item["Title"] = translation.TranslatedValues.ContainsKey("heading") ? translation.TranslatedValues["heading"] : newsItem.Heading;
-                        item["GALREFEN_NoticeboardHeading"] = translation.TranslatedValues.ContainsKey("heading") ? translation.TranslatedValues["heading"] : newsItem.Heading;
-                        item["GALREFEN_NoticeboardId"] = newsItem.ItemID;
-                        item["GALREFEN_NoticeboardStartdate"] = newsItem.Startdate.UtcDateTime;
-                        item["GALREFEN_NoticeboardAuthor"] = authorUser;
-                        item["GALREFEN_NoticeboardChannels"] = newsItem.NB_Channel.Select(x => x.Name).Aggregate((a, b) => a + ", " + b);
-                        item["GALREFEN_NoticeboardContent"] = translation.TranslatedValues.ContainsKey("content") ? translation.TranslatedValues["content"] : newsItem.Content;
-                        item["GALREFEN_NoticeboardComments"] = commentsConcatenated;
-                        item["GALREFEN_NoticeboardLanguageCode"] = translation.LanguageCode;
+                        item["W365_NoticeboardHeading"] = translation.TranslatedValues.ContainsKey("heading") ? translation.TranslatedValues["heading"] : newsItem.Heading;
+                        item["W365_NoticeboardId"] = newsItem.ItemID;
+                        item["W365_NoticeboardStartdate"] = newsItem.Startdate.UtcDateTime;
+                        item["W365_NoticeboardAuthor"] = authorUser;
+                        item["W365_NoticeboardChannels"] = newsItem.NB_Channel.Select(x => x.Name).Aggregate((a, b) => a + ", " + b);
+                        item["W365_NoticeboardContent"] = translation.TranslatedValues.ContainsKey("content") ? translation.TranslatedValues["content"] : newsItem.Content;
+                        item["W365_NoticeboardComments"] = commentsConcatenated;
+                        item["W365_NoticeboardLanguageCode"] = translation.LanguageCode;
                         item["Author"] = authorUser;
                         item["Editor"] = authorUser;
                         item["Created"] = newsItem.Created.UtcDateTime;
@@ -163,7 +163,10 @@ namespace Noticeboard.BLL.SharePointSync.Data.SharePoint.Api.News
                 var command = db.Database.Connection.CreateCommand();
                 command.Connection.Open();
                 command.CommandText = sql;
-                command.Parameters.Add(new SqlParameter("itemId", itemId));
+                var parameter = command.CreateParameter();
+                parameter.ParameterName = "itemId";
+                parameter.Value = itemId;
+                command.Parameters.Add(parameter);
                 var result = command.ExecuteReader();
                 while (result.Read())
                 {
