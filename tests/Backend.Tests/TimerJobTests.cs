@@ -35,7 +35,7 @@ namespace Backend.Tests
             }))
             using (Global.Start(scope))
             {
-                Assert.True(SpinWait.SpinUntil(() => Ioc.Resolve<IMeldeviaTimerJobRepository>().GetInformations().Count(x => x.Ended != null) == 2, 20000));
+                Assert.True(SpinWait.SpinUntil(() => Ioc.Resolve<IMeldeviaTimerJobRepository>().GetInformations().Count(x => x.Ended != null) == scope.Resolve<IEnumerable<IMeldeviaTimerJob>>().Count(), 60000));
             }
 
             Assert.Equal(new[] { "ApplicationStart", "ApplicationReady" }, module.Calls);

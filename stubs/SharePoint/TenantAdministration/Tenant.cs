@@ -44,6 +44,7 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
                 SiteData admin = Require<SiteData>(state);
                 SiteData site = NewSite(state, RootSiteUrlOf(admin), properties);
                 state.Sites.Add(site);
+                state.Normalize();
                 state.Changed = true;
                 operation.Complete(site.Url);
             });

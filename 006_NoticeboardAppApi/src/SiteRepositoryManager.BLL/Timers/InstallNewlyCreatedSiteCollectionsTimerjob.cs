@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Briretro.BLL;
+using Briretro.BLL.Common.Extensions;
 using Briretro.BLL.Events;
 using Briretro.BLL.Extensions.SharePoint;
 using Briretro.BLL.Factories;
