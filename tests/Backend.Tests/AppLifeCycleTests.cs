@@ -108,7 +108,7 @@ namespace Backend.Tests
                         var request = await webhooks.GetContextAsync();
                         var body = new StreamReader(request.Request.InputStream).ReadToEnd();
                         request.Response.Close();
-                        if (body.Contains("\"EventName\":\"MeldeviaInstalledEvent\""))
+                        if (body.Contains("\"EventName\":\"MeldeviaInstalledEvent\"") && body.Contains("\"Url\":\"" + url + "\""))
                         {
                             return body;
                         }
