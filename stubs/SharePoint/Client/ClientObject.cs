@@ -170,6 +170,11 @@ namespace Microsoft.SharePoint.Client
                 if (member.Expression == parameter)
                 {
                     _loaded.Add(member.Member.Name);
+                    // A client object property (w => w.ParentWeb) is loaded too: whether it exists.
+                    if ((member.Member as PropertyInfo)?.GetValue(this) is ClientObject child)
+                    {
+                        child.ServerObjectIsNull = child.Resolve(state) == null;
+                    }
                     return;
                 }
                 // A chain (s => s.RootWeb.Id): load the member on the object the rest of the chain reaches.

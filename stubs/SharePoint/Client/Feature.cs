@@ -39,14 +39,19 @@ namespace Microsoft.SharePoint.Client
 
         /// <summary>
         /// Activates a feature. The request fails when it is already active and force is false, as SharePoint
-        /// does; with force it is activated again (it stays active). The scope (where the definition is
-        /// installed) is not checked.
+        /// does; with force it is activated again (it stays active). It fails too when the state lists the farm's
+        /// feature definitions ("featureDefinitions") without this one. The scope (where the definition is installed) is not checked.
         /// </summary>
         public Feature Add(Guid featureId, bool force, FeatureDefinitionScope featdefScope)
         {
             Context.Enqueue(state =>
             {
                 List<Guid> features = Owner(state);
+                if (state.FeatureDefinitions?.Count > 0 && !state.FeatureDefinitions.Contains(featureId))
+                {
+                    throw new ServerException("Feature with Id '" + featureId + "' is not installed in this farm, and cannot be added to this scope.",
+                        "System.InvalidOperationException");
+                }
                 if (features.Contains(featureId))
                 {
                     if (!force)

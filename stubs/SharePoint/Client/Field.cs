@@ -24,9 +24,28 @@ namespace Microsoft.SharePoint.Client
             get { return Get((FieldData f) => f.InternalName); }
         }
 
+        /// <summary>The changes set on the client; Update saves them.</summary>
+        internal List<Action<FieldData>> Changes { get; } = new List<Action<FieldData>>();
+
         public string Title
         {
             get { return Get((FieldData f) => f.Title); }
+            set { Changes.Add(f => f.Title = value); }
+        }
+
+        public void Update()
+        {
+            Action<FieldData>[] changes = Changes.ToArray();
+            Changes.Clear();
+            Context.Enqueue(state =>
+            {
+                FieldData field = Require<FieldData>(state);
+                foreach (Action<FieldData> change in changes)
+                {
+                    change(field);
+                }
+                state.Changed = true;
+            });
         }
 
         public string TypeAsString

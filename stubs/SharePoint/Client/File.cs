@@ -81,6 +81,12 @@ namespace Microsoft.SharePoint.Client
             return result;
         }
 
+        /// <summary>The web parts of the page.</summary>
+        public WebParts.LimitedWebPartManager GetLimitedWebPartManager(WebParts.PersonalizationScope scope)
+        {
+            return new WebParts.LimitedWebPartManager(Context, state => Resolve(state) as ItemEntry);
+        }
+
         /// <summary>Checks the file out to the caller; the request fails when it is checked out already.</summary>
         public void CheckOut()
         {

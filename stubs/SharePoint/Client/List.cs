@@ -98,6 +98,11 @@ namespace Microsoft.SharePoint.Client
         }
 
         /// <summary>A new item (a folder when creationInformation says so), made at its first Update.</summary>
+        public Workflow.WorkflowAssociationCollection WorkflowAssociations
+        {
+            get { return new Workflow.WorkflowAssociationCollection(Context, state => Resolve(state) as ListData); }
+        }
+
         public ListItem AddItem(ListItemCreationInformation parameters)
         {
             return ListItem.New(Context, state => Resolve(state) as ListData, parameters);

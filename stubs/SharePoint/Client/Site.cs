@@ -1,6 +1,7 @@
 // Stand-in for SharePoint Online CSOM, kept in memory: a site collection, its owner, its active features and its
 // user custom actions.
 using System;
+using System.Linq;
 using Stubs.SharePoint;
 
 namespace Microsoft.SharePoint.Client
@@ -50,6 +51,13 @@ namespace Microsoft.SharePoint.Client
                     return site == null ? null : state.SiteOwner(site);
                 }));
             }
+        }
+
+        /// <summary>The web of the site collection with the id; a Load of it fails the request when there is none.</summary>
+        public Web OpenWebById(Guid gWebId)
+        {
+            Web web = new Web(Context, state => Resolve(state) is SiteData s ? SharePointState.AllWebs(s.RootWeb).FirstOrDefault(w => w.Id == gWebId) : null);
+            return FailLoadWhenMissing(web, "System.IO.FileNotFoundException", "The system cannot find the file specified.");
         }
 
         /// <summary>The gallery of the root web with the template type (e.g. 113, the web part gallery).</summary>

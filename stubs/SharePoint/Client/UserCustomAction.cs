@@ -86,6 +86,42 @@ namespace Microsoft.SharePoint.Client
             }
         }
 
+        public string CommandUIExtension
+        {
+            get { return Read(nameof(CommandUIExtension), a => a.CommandUIExtension); }
+            set { Set(nameof(CommandUIExtension), a => a.CommandUIExtension = value); }
+        }
+
+        public string Group
+        {
+            get { return Read(nameof(Group), a => a.Group); }
+            set { Set(nameof(Group), a => a.Group = value); }
+        }
+
+        public string ImageUrl
+        {
+            get { return Read(nameof(ImageUrl), a => a.ImageUrl); }
+            set { Set(nameof(ImageUrl), a => a.ImageUrl = value); }
+        }
+
+        public Guid ClientSideComponentId
+        {
+            get { return Read(nameof(ClientSideComponentId), a => a.ClientSideComponentId); }
+            set { Set(nameof(ClientSideComponentId), a => a.ClientSideComponentId = value); }
+        }
+
+        public string ClientSideComponentProperties
+        {
+            get { return Read(nameof(ClientSideComponentProperties), a => a.ClientSideComponentProperties); }
+            set { Set(nameof(ClientSideComponentProperties), a => a.ClientSideComponentProperties = value); }
+        }
+
+        public UserCustomActionRegistrationType RegistrationType
+        {
+            get { return Read(nameof(RegistrationType), a => a.RegistrationType); }
+            set { Set(nameof(RegistrationType), a => a.RegistrationType = value); }
+        }
+
         /// <summary>Saves the values set so far (a new action is added to its collection then).</summary>
         public void Update()
         {
@@ -181,5 +217,14 @@ namespace Microsoft.SharePoint.Client
         Site = 2,
         Web = 3,
         List = 4
+    }
+
+    public enum UserCustomActionRegistrationType
+    {
+        None,
+        List,
+        ContentType,
+        ProgId,
+        FileType
     }
 }

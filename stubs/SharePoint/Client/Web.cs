@@ -22,6 +22,8 @@ namespace Microsoft.SharePoint.Client
         private RoleDefinitionCollection _roleDefinitions;
         private RoleAssignmentCollection _roleAssignments;
         private PropertyValues _allProperties;
+        private WebInformation _parentWeb;
+        private WebCollection _webs;
 
         internal Web(ClientRuntimeContext context, Func<SharePointState, object> resolve) : base(context, resolve)
         {
@@ -132,6 +134,34 @@ namespace Microsoft.SharePoint.Client
             get { return _allProperties ?? (_allProperties = new PropertyValues(Context, state => (Resolve(state) as WebData)?.AllProperties)); }
         }
 
+        /// <summary>The web above this one; ServerObjectIsNull is true for a root web.</summary>
+        public WebInformation ParentWeb
+        {
+            get { return _parentWeb ?? (_parentWeb = new WebInformation(Context, state => Resolve(state) is WebData w ? state.ParentOf(w) : null)); }
+        }
+
+        public WebCollection Webs
+        {
+            get { return _webs ?? (_webs = new WebCollection(Context, state => Resolve(state) as WebData)); }
+        }
+
+        /// <summary>Applies the theme of the color palette (and font scheme, background image) files; the request fails when the palette is missing.</summary>
+        public void ApplyTheme(string colorPaletteUrl, string fontSchemeUrl, string backgroundImageUrl, bool shareGenerated)
+        {
+            Context.Enqueue(state =>
+            {
+                WebData web = Require<WebData>(state);
+                if (state.FindFile(state.SiteOfWeb(web), SharePointState.ServerRelative(colorPaletteUrl)) == null)
+                {
+                    throw new ServerException("File Not Found.", "System.IO.FileNotFoundException");
+                }
+                web.ColorPaletteUrl = colorPaletteUrl;
+                web.FontSchemeUrl = fontSchemeUrl;
+                web.BackgroundImageUrl = backgroundImageUrl;
+                state.Changed = true;
+            });
+        }
+
         /// <summary>Gives the web its own role assignments (a copy of its parent's when copyRoleAssignments).</summary>
         public void BreakRoleInheritance(bool copyRoleAssignments, bool clearSubscopes)
         {
@@ -168,9 +198,17 @@ namespace Microsoft.SharePoint.Client
             return FailWhenMissing(list, "System.ArgumentException", "Specified argument was out of the range of valid values.");
         }
 
-        /// <summary>A file of the site collection; a Load of it (or a method) fails the request when there is none.</summary>
+        /// <summary>
+        /// A file of the site collection (a url without a leading slash is below this web, as SharePoint takes it); a
+        /// Load of it (or a method) fails the request when there is none.
+        /// </summary>
         public File GetFileByServerRelativeUrl(string serverRelativeUrl)
         {
+            if (!serverRelativeUrl.StartsWith("/") && !serverRelativeUrl.Contains("://"))
+            {
+                return new File(Context, state => Resolve(state) is WebData w
+                    ? state.FindFile(state.SiteOfWeb(w), SharePointState.Combine(w.ServerRelativeUrl, serverRelativeUrl)) : null);
+            }
             return FileCollection.ByUrl(Context, serverRelativeUrl);
         }
 

@@ -442,6 +442,7 @@ namespace Stubs.SharePoint
         public List<string> UniqueContentTypeOrder { get; set; } = new List<string>();
         public List<ViewData> Views { get; set; } = new List<ViewData>();
         public List<ListItemData> Items { get; set; } = new List<ListItemData>();
+        public List<WorkflowAssociationData> WorkflowAssociations { get; set; } = new List<WorkflowAssociationData>();
         /// <summary>The highest item id given so far (ids are not used again).</summary>
         public int LastItemId { get; set; }
         public bool HasUniqueRoleAssignments { get; set; }
@@ -479,6 +480,7 @@ namespace Stubs.SharePoint
         public DateTime TimeLastModified { get; set; }
         /// <summary>The earlier versions, oldest first.</summary>
         public List<FileVersionData> Versions { get; set; } = new List<FileVersionData>();
+        public List<WebPartData> WebParts { get; set; } = new List<WebPartData>();
     }
 
     public class FileVersionData

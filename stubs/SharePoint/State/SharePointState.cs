@@ -94,6 +94,10 @@ namespace Stubs.SharePoint
     ///   object without unique role assignments inherits its parent's.
     /// - termStore: the one term store (default site collection and keywords store). A term's path (PathOfTerm) is
     ///   made from its parents; a group with "siteCollectionId" is that site collection's group.
+    /// - provisioning: a file's "webParts" (id, zoneId, zoneIndex, properties by name); a list's "workflowAssociations"
+    ///   (id, name); a site's "imageRenditions" (id, name, width, height); a web's "globalNavigationSource" and
+    ///   "currentNavigationSource" (StandardNavigationSource names), and its theme ("colorPaletteUrl", "fontSchemeUrl",
+    ///   "backgroundImageUrl").
     /// </summary>
     public partial class SharePointState
     {
@@ -108,6 +112,8 @@ namespace Stubs.SharePoint
         public List<TenantUserData> Users { get; set; } = new List<TenantUserData>();
         public List<SiteData> Sites { get; set; } = new List<SiteData>();
         public TermStoreData TermStore { get; set; } = new TermStoreData();
+        /// <summary>The ids of the feature definitions installed in the farm (none listed: any feature can be activated).</summary>
+        public List<Guid> FeatureDefinitions { get; set; } = new List<Guid>();
 
         /// <summary>Set by every write; the store saves the file when it is set.</summary>
         [JsonIgnore]
@@ -520,6 +526,7 @@ namespace Stubs.SharePoint
         public List<GroupData> Groups { get; set; } = new List<GroupData>();
         /// <summary>The permission levels (the six of SharePoint when none are given).</summary>
         public List<RoleDefinitionData> RoleDefinitions { get; set; } = new List<RoleDefinitionData>();
+        public List<Microsoft.SharePoint.Client.Publishing.ImageRendition> ImageRenditions { get; set; } = new List<Microsoft.SharePoint.Client.Publishing.ImageRendition>();
     }
 
     public class SiteUserData
@@ -558,6 +565,14 @@ namespace Stubs.SharePoint
         public string WelcomePage { get; set; }
         public bool HasUniqueRoleAssignments { get; set; }
         public List<RoleAssignmentData> RoleAssignments { get; set; } = new List<RoleAssignmentData>();
+        [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
+        public Microsoft.SharePoint.Client.Publishing.Navigation.StandardNavigationSource? GlobalNavigationSource { get; set; }
+        [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
+        public Microsoft.SharePoint.Client.Publishing.Navigation.StandardNavigationSource? CurrentNavigationSource { get; set; }
+        /// <summary>The theme applied (Web.ApplyTheme): the server-relative urls of its color palette, font scheme and background image.</summary>
+        public string ColorPaletteUrl { get; set; }
+        public string FontSchemeUrl { get; set; }
+        public string BackgroundImageUrl { get; set; }
     }
 
     public class UserCustomActionData
@@ -571,6 +586,13 @@ namespace Stubs.SharePoint
         public string ScriptBlock { get; set; }
         public string ScriptSrc { get; set; }
         public int Sequence { get; set; }
+        public string CommandUIExtension { get; set; }
+        public string Group { get; set; }
+        public string ImageUrl { get; set; }
+        public Guid ClientSideComponentId { get; set; }
+        public string ClientSideComponentProperties { get; set; }
+        [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
+        public Microsoft.SharePoint.Client.UserCustomActionRegistrationType RegistrationType { get; set; }
     }
 
     public class FieldData

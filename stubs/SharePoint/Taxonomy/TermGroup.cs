@@ -28,6 +28,24 @@ namespace Microsoft.SharePoint.Client.Taxonomy
         {
             get { return _termSets ?? (_termSets = new TermSetCollection(Context, state => (Resolve(state) as TermGroupData)?.TermSets)); }
         }
+
+        /// <summary>Adds a term set to the group; the request fails when the group has one with the name or the store one with the id.</summary>
+        public TermSet CreateTermSet(string name, Guid newTermSetId, int lcid)
+        {
+            Guid id = newTermSetId == Guid.Empty ? Guid.NewGuid() : newTermSetId;
+            Context.Enqueue(state =>
+            {
+                TermGroupData group = Require<TermGroupData>(state);
+                if (state.AllTermSets().Any(t => t.Id == id) || group.TermSets.Any(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)))
+                {
+                    throw new ServerException("A term set with the name '" + name + "' or the id " + id + " already exists.",
+                        "Microsoft.SharePoint.Taxonomy.TermStoreOperationException");
+                }
+                group.TermSets.Add(new TermSetData { Id = id, Name = name });
+                state.Changed = true;
+            });
+            return new TermSet(Context, state => state.AllTermSets().FirstOrDefault(t => t.Id == id));
+        }
     }
 
     public class TermGroupCollection : ClientObjectCollection<TermGroup>
@@ -55,6 +73,12 @@ namespace Microsoft.SharePoint.Client.Taxonomy
         {
             return Find((TermSetData s) => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase),
                 "System.ArgumentOutOfRangeException", "Specified argument was out of the range of valid values.\r\nParameter name: name");
+        }
+
+        /// <summary>The term set with the id; the request fails when there is none.</summary>
+        public TermSet GetById(Guid id)
+        {
+            return Find((TermSetData s) => s.Id == id, "System.ArgumentOutOfRangeException", "Specified argument was out of the range of valid values.\r\nParameter name: id");
         }
 
         private static Func<SharePointState, object> ById(Guid id)

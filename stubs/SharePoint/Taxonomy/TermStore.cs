@@ -96,5 +96,11 @@ namespace Microsoft.SharePoint.Client.Taxonomy
             });
             return group;
         }
+
+        /// <summary>Commits the changes of the request (the in-memory store keeps each change at its ExecuteQuery).</summary>
+        public void CommitAll()
+        {
+            Context.Enqueue(state => Require<TermStoreData>(state));
+        }
     }
 }

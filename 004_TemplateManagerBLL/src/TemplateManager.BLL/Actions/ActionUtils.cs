@@ -1,4 +1,6 @@
+using Briretro.BLL.Factories;
 using Briretro.BLL.Managers;
+using Briretro.BLL.Strategi;
 using Microsoft.SharePoint.Client;
 
 namespace TemplateManager.BLL.Actions
@@ -9,15 +11,29 @@ namespace TemplateManager.BLL.Actions
     /// </summary>
     public class ActionUtils
     {
-        public ActionUtils(ILogger logger)
+        public ActionUtils(ILogger logger, IFileStorageManager fileStorageManager, IFeatureToggleManager featureToggleManager,
+            ISharepointContextFactory sharepointContextFactory, IAppSettingsManager appSettingsManager, SetValueForCultureStrategy setValueForCultureStrategy)
         {
             Logger = logger;
+            FileStorageManager = fileStorageManager;
+            FeatureToggleManager = featureToggleManager;
+            SharepointContextFactory = sharepointContextFactory;
+            AppSettingsManager = appSettingsManager;
+            SetValueForCultureStrategy = setValueForCultureStrategy;
         }
 
         public ClientContext Context { get; set; }
         public Web Web { get; set; }
         public string TemplateRoot { get; set; }
         public ILogger Logger { get; }
+        public IFileStorageManager FileStorageManager { get; }
+        public IFeatureToggleManager FeatureToggleManager { get; }
+        public ISharepointContextFactory SharepointContextFactory { get; }
+        public IAppSettingsManager AppSettingsManager { get; }
+        public SetValueForCultureStrategy SetValueForCultureStrategy { get; }
+
+        /// <summary>How the template is applied: whether the urls of deployed files have their variables replaced.</summary>
+        public ActionEnvironment Env { get; } = new ActionEnvironment();
 
         /// <summary>
         /// Replaces the template variables in the text: {Web.FullUrl} is the absolute URL of the web.
@@ -30,5 +46,27 @@ namespace TemplateManager.BLL.Actions
             }
             return value.Replace("{Web.FullUrl}", Web.EnsureProperty(w => w.Url));
         }
+
+        /// <summary>Asks for a new token for the context's next requests when the current one is near its end.</summary>
+        public void RefreshToken()
+        {
+            Context.ExecuteQueryRetry();
+        }
+
+        /// <summary>The unique id of the page layout file with the (site-relative or server-relative) url in the master page gallery.</summary>
+        public string GetGuidForPageLayout(string url)
+        {
+            var site = Context.Site;
+            var path = url.StartsWith("/") ? url : site.EnsureProperty(s => s.ServerRelativeUrl).TrimEnd('/') + "/" + url;
+            var item = site.RootWeb.GetFileByServerRelativeUrl(path).ListItemAllFields;
+            Context.Load(item, i => i["UniqueId"]);
+            Context.ExecuteQueryRetry();
+            return item["UniqueId"]?.ToString();
+        }
+    }
+
+    public class ActionEnvironment
+    {
+        public bool ReplaceInLocalFiles { get; set; }
     }
 }

@@ -53,7 +53,7 @@ namespace TemplateManager.BLL.Actions
                 {
                     try
                     {
-                        List listSet = actionUtils.Web.GetList(actionUtils.ReplaceVariables(this.ListUrl));
+                        List listSet = actionUtils.Web.GetList(actionUtils.ReplaceVariables(this.ListUrl).Replace("//","/"));
                         actionUtils.Context.Load(listSet, l => l.ContentTypes);
                         actionUtils.Context.ExecuteQueryRetry();
 

@@ -70,7 +70,7 @@ namespace TemplateManager.BLL.Actions
         private Folder EnsureFoldersOnDestination(ActionUtils actionUtils, Web scopedWeb)
         {
             //remove last part (file name) of url
-            var folders = actionUtils.ReplaceVariables(Dest).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Reverse().Skip(1).Reverse();
+            var folders = actionUtils.ReplaceVariables(Dest).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).AsEnumerable().Reverse().Skip(1).Reverse();
 
             var currentFolder = scopedWeb.RootFolder;
             foreach (var subFolder in folders)

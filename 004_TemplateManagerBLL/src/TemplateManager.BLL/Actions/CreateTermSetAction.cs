@@ -56,7 +56,7 @@ namespace TemplateManager.BLL.Actions
             }
             else if (Scope == ActionScope.Tenant)
             {
-                group = WIZ.Utilities.GetMeldeviaGlobalTermGroup(actionUtils.Context, termStore);
+                group = WIZ.Utilities.GetMeldeviaGlobalTermGroup(scopedCtx, termStore);
             }
 
             //Check if a term set with the same ID exists

@@ -73,11 +73,12 @@ namespace TemplateManager.BLL.Actions
             var methodParameters = this.GetMethodParameters(actionUtils);
             try
             {
-                if (methodInfo.ReturnType.Name == "Task")
+                if (typeof(Task).IsAssignableFrom(methodInfo.ReturnType))
                 {
                     var ctx = Briretro.BLL.IoC.Ioc.Resolve<Briretro.BLL.Context.IContextData>();
                     ctx.SetHttpContext(System.Web.HttpContext.Current);
-
+                    try
+                    {
                     Task
                       .Run(() =>
                       {
@@ -85,7 +86,11 @@ namespace TemplateManager.BLL.Actions
                       }
                       )
                       .Wait();
+                    }
+                    finally
+                    {
                     ctx.SetHttpContext(null);
+                    }
                 }
                 else
                 {

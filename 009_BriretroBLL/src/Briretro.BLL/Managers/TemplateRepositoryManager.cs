@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Web.Hosting;
 using Microsoft.SharePoint.Client;
@@ -12,10 +13,12 @@ namespace Briretro.BLL.Managers
     public class TemplateRepositoryManager : ITemplateRepositoryManager
     {
         private readonly ILogger _logger;
+        private readonly Func<ActionUtils> _actionUtils;
 
-        public TemplateRepositoryManager(ILogger logger)
+        public TemplateRepositoryManager(ILogger logger, Func<ActionUtils> actionUtils)
         {
             _logger = logger;
+            _actionUtils = actionUtils;
         }
 
         public void ApplyTemplate(string templateName, ClientContext clientContext, Site site, Web web)
@@ -23,7 +26,7 @@ namespace Briretro.BLL.Managers
             var templateRoot = HostingEnvironment.MapPath("~/Templates");
             var actionSet = ActionSet.Load(Path.Combine(templateRoot, templateName + ".xml"));
             _logger.Info($"Applying template {templateName} to {clientContext.Url}");
-            actionSet.Deploy(clientContext, web, templateRoot, new ActionUtils(_logger));
+            actionSet.Deploy(clientContext, web, templateRoot, _actionUtils());
         }
     }
 }

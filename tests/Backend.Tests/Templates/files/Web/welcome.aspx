@@ -1,0 +1,1 @@
+<html><body><a href="{Web.FullUrl}">Welcome</a></body></html>
