@@ -47,7 +47,7 @@ namespace TemplateManager.BLL.Actions
             return value.Replace("{Web.FullUrl}", Web.EnsureProperty(w => w.Url));
         }
 
-        /// <summary>Asks for a new token for the context's next requests when the current one is near its end.</summary>
+        /// <summary>Sends the context's pending requests, so the next one goes with the token its request handler gives then.</summary>
         public void RefreshToken()
         {
             Context.ExecuteQueryRetry();
