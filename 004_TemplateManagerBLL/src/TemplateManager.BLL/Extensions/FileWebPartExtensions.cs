@@ -17,7 +17,7 @@ namespace TemplateManager.BLL
             var manager = file.GetLimitedWebPartManager(PersonalizationScope.Shared);
             var definition = manager.AddWebPart(manager.ImportWebPart(webPartXml).WebPart, "Main", 0);
             file.Context.Load(definition, d => d.ZoneId, d => d.WebPart.ZoneIndex);
-            file.Context.ExecuteQuery();
+            file.Context.ExecuteQueryRetry();
             return new ImportedWebPartDefinition(definition);
         }
     }

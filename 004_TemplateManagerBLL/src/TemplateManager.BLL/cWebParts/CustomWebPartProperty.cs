@@ -1,4 +1,5 @@
 using System;
+using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.WebParts;
 
 namespace TemplateManager.BLL.cWebParts
@@ -27,7 +28,7 @@ namespace TemplateManager.BLL.cWebParts
         {
             _definition.WebPart.Properties[_name] = _value;
             _definition.SaveWebPartChanges();
-            _definition.Context.ExecuteQuery();
+            _definition.Context.ExecuteQueryRetry();
         }
     }
 }
