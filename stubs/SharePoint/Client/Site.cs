@@ -80,5 +80,17 @@ namespace Microsoft.SharePoint.Client
                     ?? (_userCustomActions = new UserCustomActionCollection(Context, state => (Resolve(state) as SiteData)?.UserCustomActions));
             }
         }
+
+        /// <summary>The web of a server-relative url (or one relative to the site) in this site collection (ServerObjectIsNull when there is none).</summary>
+        public Web OpenWeb(string strUrl)
+        {
+            return new Web(Context, state =>
+            {
+                SiteData site = Resolve(state) as SiteData;
+                string path = strUrl.StartsWith("/") ? strUrl : site?.RootWeb.ServerRelativeUrl.TrimEnd('/') + "/" + strUrl;
+                return site == null ? null : SharePointState.AllWebs(site.RootWeb)
+                    .FirstOrDefault(w => string.Equals(w.ServerRelativeUrl.TrimEnd('/'), path.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
+            });
+        }
     }
 }

@@ -98,6 +98,8 @@ namespace Stubs.SharePoint
     ///   (id, name); a site's "imageRenditions" (id, name, width, height); a web's "globalNavigationSource" and
     ///   "currentNavigationSource" (StandardNavigationSource names), and its theme ("colorPaletteUrl", "fontSchemeUrl",
     ///   "backgroundImageUrl").
+    /// - managedProperties: the tenant's own managed properties of search, by name, each the internal name of the column
+    ///   whose values it holds (SharePointState.Pages.cs).
     /// </summary>
     public partial class SharePointState
     {

@@ -33,6 +33,7 @@ namespace Briretro.DAL.EF.DAL
         public virtual DbSet<SitecollectionTaskQueue> SitecollectionTaskQueue { get; set; }
         public virtual DbSet<MeldeviaWebApplication> MeldeviaWebApplication { get; set; }
         public virtual DbSet<TimerJobInformation> TimerJobInformation { get; set; }
+        public virtual DbSet<ManualPageRead> ManualPageRead { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
