@@ -81,16 +81,16 @@ namespace Microsoft.SharePoint.Client
             }
         }
 
-        /// <summary>The web of a server-relative url (or one relative to the site) in this site collection (ServerObjectIsNull when there is none).</summary>
+        /// <summary>The web of a server-relative url (or one relative to the site) in this site collection; the request fails when there is none.</summary>
         public Web OpenWeb(string strUrl)
         {
-            return new Web(Context, state =>
+            return FailWhenMissing(new Web(Context, state =>
             {
                 SiteData site = Resolve(state) as SiteData;
                 string path = strUrl.StartsWith("/") ? strUrl : site?.RootWeb.ServerRelativeUrl.TrimEnd('/') + "/" + strUrl;
                 return site == null ? null : SharePointState.AllWebs(site.RootWeb)
                     .FirstOrDefault(w => string.Equals(w.ServerRelativeUrl.TrimEnd('/'), path.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
-            });
+            }), "System.IO.FileNotFoundException", "File Not Found.");
         }
     }
 }

@@ -140,11 +140,6 @@ namespace Microsoft.SharePoint.Client
             get { return _parentWeb ?? (_parentWeb = new WebInformation(Context, state => Resolve(state) is WebData w ? state.ParentOf(w) : null)); }
         }
 
-        public WebCollection Webs
-        {
-            get { return _webs ?? (_webs = new WebCollection(Context, state => Resolve(state) as WebData)); }
-        }
-
         /// <summary>Applies the theme of the color palette (and font scheme, background image) files; the request fails when the palette is missing.</summary>
         public void ApplyTheme(string colorPaletteUrl, string fontSchemeUrl, string backgroundImageUrl, bool shareGenerated)
         {
@@ -184,6 +179,12 @@ namespace Microsoft.SharePoint.Client
         }
 
         /// <summary>The list whose root folder has the (absolute or server-relative) url; the request fails when there is none.</summary>
+        /// <summary>The web's sub-webs.</summary>
+        public WebCollection Webs
+        {
+            get { return _webs ?? (_webs = new WebCollection(Context, state => Resolve(state) as WebData)); }
+        }
+
         public List GetList(string strUrl)
         {
             List list = new List(Context, state => Resolve(state) is WebData w

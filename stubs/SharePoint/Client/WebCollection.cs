@@ -1,4 +1,4 @@
-// Stand-in for SharePoint Online CSOM, kept in memory: the sub-webs of a web; Add makes one with the lists SharePoint makes.
+// Stand-in for SharePoint Online CSOM, kept in memory: the sub-webs of a web (the state's "webs" of a web).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,44 +16,39 @@ namespace Microsoft.SharePoint.Client
             _parent = parent;
         }
 
-        /// <summary>Adds a sub-web at parent url + "/" + Url; the request fails when one is there.</summary>
+        /// <summary>
+        /// Makes a sub-web at the parent's url + "/" + Url, with the parent's language and the standard lists; it has
+        /// its own (empty) role assignments unless it uses the parent's permissions. The request fails when the url is taken.
+        /// </summary>
         public Web Add(WebCreationInformation parameters)
         {
-            Guid id = Guid.NewGuid();
+            string url = parameters.Url.Trim('/');
+            string title = parameters.Title;
+            string template = parameters.WebTemplate;
+            bool uniquePermissions = !parameters.UseSamePermissionsAsParentSite;
+            Func<SharePointState, string> path = state => SharePointState.Combine(_parent(state)?.ServerRelativeUrl ?? "", url);
             Context.Enqueue(state =>
             {
-                WebData parent = _parent(state) ?? throw new ServerException("The object does not exist.", "Microsoft.SharePoint.Client.ResourceNotFoundException");
-                string url = parent.ServerRelativeUrl.TrimEnd('/') + "/" + parameters.Url.Trim('/');
-                if (parent.Webs.Any(w => string.Equals(w.ServerRelativeUrl, url, StringComparison.OrdinalIgnoreCase)))
+                Require<object>(state);
+                WebData parent = _parent(state);
+                if (parent.Webs.Any(w => string.Equals(w.ServerRelativeUrl, path(state), StringComparison.OrdinalIgnoreCase)))
                 {
-                    throw new ServerException("The Web site address \"" + url + "\" is already in use.", "Microsoft.SharePoint.SPException");
+                    throw new ServerException("The Web site address \"" + path(state) + "\" is already in use.", "Microsoft.SharePoint.SPException");
                 }
-                WebData web = new WebData
+                parent.Webs.Add(new WebData
                 {
-                    Id = id,
-                    Title = parameters.Title,
-                    Language = parameters.Language == 0 ? parent.Language : (uint)parameters.Language,
+                    Id = Guid.NewGuid(),
+                    Title = title,
+                    Language = parent.Language,
                     TimeZoneId = parent.TimeZoneId,
-                    Template = parameters.WebTemplate,
-                    ServerRelativeUrl = url,
+                    Template = template,
+                    ServerRelativeUrl = path(state),
                     Lists = ListCollection.StandardLists(),
-                    HasUniqueRoleAssignments = !parameters.UseSamePermissionsAsParentSite
-                };
-                parent.Webs.Add(web);
-                state.Normalize();
+                    HasUniqueRoleAssignments = uniquePermissions
+                });
                 state.Changed = true;
             });
-            return new Web(Context, state => _parent(state)?.Webs.Find(w => w.Id == id));
+            return new Web(Context, state => _parent(state)?.Webs.Find(w => string.Equals(w.ServerRelativeUrl, path(state), StringComparison.OrdinalIgnoreCase)));
         }
-    }
-
-    public class WebCreationInformation
-    {
-        public string Title { get; set; }
-        public string Description { get; set; }
-        public string Url { get; set; }
-        public string WebTemplate { get; set; }
-        public int Language { get; set; }
-        public bool UseSamePermissionsAsParentSite { get; set; }
     }
 }

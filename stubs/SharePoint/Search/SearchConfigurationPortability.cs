@@ -28,5 +28,15 @@ namespace Microsoft.SharePoint.Client.Search.Portability
                 state.Changed = true;
             });
         }
+
+        /// <summary>Removes the configuration imported at the owner, at the next ExecuteQuery.</summary>
+        public void DeleteSearchConfiguration(SearchObjectOwner owner, string searchConfiguration)
+        {
+            Context.Enqueue(state =>
+            {
+                state.SearchConfigurations.Remove(owner.Key);
+                state.Changed = true;
+            });
+        }
     }
 }
