@@ -53,6 +53,13 @@ namespace Microsoft.SharePoint.Client
             }
         }
 
+        /// <summary>The web of the site collection with the id; a Load of it fails the request when there is none.</summary>
+        public Web OpenWebById(Guid gWebId)
+        {
+            Web web = new Web(Context, state => Resolve(state) is SiteData s ? SharePointState.AllWebs(s.RootWeb).FirstOrDefault(w => w.Id == gWebId) : null);
+            return FailLoadWhenMissing(web, "System.IO.FileNotFoundException", "The system cannot find the file specified.");
+        }
+
         /// <summary>The gallery of the root web with the template type (e.g. 113, the web part gallery).</summary>
         public List GetCatalog(int typeCatalog)
         {
