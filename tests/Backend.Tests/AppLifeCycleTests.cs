@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Security.Claims;
 using System.Security.Principal;
 using System.Threading;
@@ -33,8 +32,7 @@ namespace Backend.Tests
         static AppLifeCycleTests()
         {
             // What the host gives the application: a site name and the host that runs background work items.
-            var host = typeof(HostingEnvironment).GetField("Host", BindingFlags.NonPublic | BindingFlags.Static);
-            host.SetValue(null, Activator.CreateInstance(host.FieldType, true));
+            Stubs.MonoHost.BackgroundWorkHost.Register();
             typeof(HostingEnvironment).GetProperty("SiteName").SetValue(null, "Meldevia tests");
         }
 

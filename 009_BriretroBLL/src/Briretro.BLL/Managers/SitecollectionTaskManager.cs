@@ -35,8 +35,12 @@ namespace Briretro.BLL.Managers
                     sitecollection = dal.Version_Sitecollections.Add(new Version_Sitecollections { Url = url, Status = "new", Message = "" });
                     dal.SaveChanges();
                 }
-                task = dal.SitecollectionTaskQueue.Add(new SitecollectionTaskQueue { SitecollectionID = sitecollection.Id, Total = 100, Message = "Queued", Queued = DateTime.UtcNow });
-                dal.SaveChanges();
+                task = dal.SitecollectionTaskQueue.FirstOrDefault(x => x.SitecollectionID == sitecollection.Id && x.Started == null);
+                if (task == null)
+                {
+                    task = dal.SitecollectionTaskQueue.Add(new SitecollectionTaskQueue { SitecollectionID = sitecollection.Id, Total = 100, Message = "Queued", Queued = DateTime.UtcNow });
+                    dal.SaveChanges();
+                }
             }
             Utilities.Utilities.QueueBackgroundWorkItem(ct => ProcessTaskQueue());
             return task;
@@ -47,15 +51,15 @@ namespace Briretro.BLL.Managers
         /// </summary>
         public SitecollectionTaskQueue ProcessTaskQueueBlocking(string url)
         {
-            foreach (var id in GetQueuedTaskIds(url))
-            {
-                if (Claim(id))
-                {
-                    RunTask(id);
-                }
-            }
             while (true)
             {
+                foreach (var id in GetQueuedTaskIds(url))
+                {
+                    if (Claim(id))
+                    {
+                        RunTask(id);
+                    }
+                }
                 using (var dal = new MeldeviaContainer())
                 {
                     var task = (from t in dal.SitecollectionTaskQueue
@@ -114,6 +118,7 @@ namespace Briretro.BLL.Managers
             Task.WaitAll(queue);
         }
 
+        /// <summary>The tasks waiting, the first of each site whose install is not running already.</summary>
         private static List<int> GetQueuedTaskIds(string url)
         {
             using (var dal = new MeldeviaContainer())
@@ -121,8 +126,9 @@ namespace Briretro.BLL.Managers
                 return (from t in dal.SitecollectionTaskQueue
                         join s in dal.Version_Sitecollections on t.SitecollectionID equals s.Id
                         where t.Started == null && (url == null || s.Url == url)
-                        orderby t.Id
-                        select t.Id).ToList();
+                            && !dal.SitecollectionTaskQueue.Any(r => r.SitecollectionID == t.SitecollectionID && r.Started != null && r.Ended == null)
+                        group t by t.SitecollectionID into site
+                        select site.Min(x => x.Id)).ToList();
             }
         }
 

@@ -25,6 +25,7 @@ namespace GUI.Web
     {
         protected void Application_Start(object sender, EventArgs e)
         {
+            Stubs.MonoHost.BackgroundWorkHost.Register();
             GlobalConfiguration.Configure(Register);
             _timerJobRunner = Start(Ioc.Container);
         }
