@@ -205,15 +205,15 @@ namespace Backend.Tests
                 .With("clientSideFeatureToggle:CDNType-Local-Bundles", "local");
             using (var scope = Ioc.Container.BeginLifetimeScope(x => x.RegisterInstance<IAppSettingsManager>(settings)))
             {
-                Assert.Equal(new[] { "\"Bundles\" : \"cdn\"", "\"Fonts\" : \"cdn\"", "\"NewSearch\" : \"true\"" }, scope.Resolve<IAppLifeCycleManager>().GetClientSideFeatureToggles().OrderBy(x => x));
+                Assert.Equal(new[] { "\"Bundles\" : \"cdn\"", "\"Fonts\" : \"cdn\"", "\"NewSearch\" : \"true\"" }, scope.Resolve<AppLifeCycleManager>().GetClientSideFeatureToggles().OrderBy(x => x));
                 settings.With("clientSideFeatureToggle:CDNType", "Local");
-                Assert.Equal(new[] { "\"Bundles\" : \"local\"", "\"CDNType\" : \"Local\"", "\"Fonts\" : \"cdn\"", "\"NewSearch\" : \"true\"" }, scope.Resolve<IAppLifeCycleManager>().GetClientSideFeatureToggles().OrderBy(x => x));
+                Assert.Equal(new[] { "\"Bundles\" : \"local\"", "\"CDNType\" : \"Local\"", "\"Fonts\" : \"cdn\"", "\"NewSearch\" : \"true\"" }, scope.Resolve<AppLifeCycleManager>().GetClientSideFeatureToggles().OrderBy(x => x));
 
                 var url = SeedSite("enable", false);
                 using (new SignedInRequest("http://127.0.0.1:8080/"))
                 {
-                    Assert.True(scope.Resolve<IAppLifeCycleManager>().EnableApp(url, new System.Collections.Generic.Dictionary<string, object> { { "Theme", "Dark" } }));
-                    Assert.False(scope.Resolve<IAppLifeCycleManager>().EnableApp(Tenant + "/sites/missing", null));
+                    Assert.True(scope.Resolve<AppLifeCycleManager>().EnableApp(url, new System.Collections.Generic.Dictionary<string, object> { { "Theme", "Dark" } }));
+                    Assert.False(scope.Resolve<AppLifeCycleManager>().EnableApp(Tenant + "/sites/missing", null));
                 }
                 var script = InSite(url, c => Scriptloader(c).ScriptBlock);
                 Assert.StartsWith("var MeldeviaScriptLoaderVars = {\"Theme\":\"Dark\"};", script);
@@ -237,6 +237,7 @@ namespace Backend.Tests
             Thread.CurrentPrincipal = principal;
             Assert.Null(cache.Get("Faq:View:1"));
             Assert.Null(cache.Get("Faq:View:2"));
+            Thread.CurrentPrincipal = null;
         }
 
         [Fact]
