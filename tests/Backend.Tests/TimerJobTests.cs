@@ -57,8 +57,10 @@ namespace Backend.Tests
             public virtual string Name => "Test job";
             public int TimeoutAfterHoursDefaultValue => 1;
             public int DefaultIntervalInMinutes => 1;
+            /// <summary>Reads a site file as the install job does (MapPath outside a request).</summary>
             public virtual void Execute()
             {
+                System.IO.File.ReadAllText(System.Web.Hosting.HostingEnvironment.MapPath("~/Templates/BriretroBase.xml"));
             }
         }
 

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Web;
+using System.Web.Hosting;
 using Autofac;
 using Briretro.BLL.Managers;
 
@@ -38,28 +41,42 @@ namespace Briretro.BLL.Timerjobs
 
         private void Run(Type type)
         {
-            using (var scope = _scope.BeginLifetimeScope())
+            // A job runs outside any request; Mono's HostingEnvironment.MapPath, which IIS answers without one, needs a
+            // request of the application: the run gets one of the application's root.
+            HttpContext.Current = new HttpContext(new SimpleWorkerRequest(string.Empty, string.Empty, TextWriter.Null));
+            try
             {
-                var job = (IMeldeviaTimerJob)scope.Resolve(type);
-                lock (_running)
+                using (var scope = _scope.BeginLifetimeScope())
                 {
-                    if (_running.TryGetValue(type, out var started) && DateTime.UtcNow - started < TimeSpan.FromHours(job.TimeoutAfterHoursDefaultValue))
-                    {
-                        return;
-                    }
-                    _running[type] = DateTime.UtcNow;
-                }
-                try
-                {
-                    Run(job, scope.Resolve<IMeldeviaTimerJobRepository>());
-                }
-                finally
-                {
+                    var job = (IMeldeviaTimerJob)scope.Resolve(type);
                     lock (_running)
                     {
-                        _running.Remove(type);
+                        if (_running.TryGetValue(type, out var started) && DateTime.UtcNow - started < TimeSpan.FromHours(job.TimeoutAfterHoursDefaultValue))
+                        {
+                            return;
+                        }
+                        _running[type] = DateTime.UtcNow;
+                    }
+                    try
+                    {
+                        Run(job, scope.Resolve<IMeldeviaTimerJobRepository>());
+                    }
+                    finally
+                    {
+                        lock (_running)
+                        {
+                            _running.Remove(type);
+                        }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                _logger.Error($"Timer job {type.FullName} could not be started", ex);
+            }
+            finally
+            {
+                HttpContext.Current = null;
             }
         }
 
