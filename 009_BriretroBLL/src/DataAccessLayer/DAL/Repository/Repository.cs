@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 using System.Data.Entity.Migrations;
@@ -66,6 +67,14 @@ namespace Briretro.DAL.Repository
         {
             var entityType = ((IObjectContextAdapter)_context).ObjectContext.CreateObjectSet<T>().EntitySet.ElementType;
             return entityType.KeyMembers.Select(x => typeof(T).GetProperty(x.Name).GetValue(entity)).ToArray();
+        }
+
+        /// <summary>
+        /// Runs the query at once; the entities it returns are tracked by the context.
+        /// </summary>
+        public IEnumerable<T> SqlQuery(string sql, params object[] parameters)
+        {
+            return _context.Set<T>().SqlQuery(sql, parameters).ToList();
         }
     }
 }
