@@ -42,7 +42,19 @@ namespace Briretro.BLL.Managers
                     dal.SaveChanges();
                 }
             }
-            Utilities.Utilities.QueueBackgroundWorkItem(ct => ProcessTaskQueue());
+            Utilities.Utilities.QueueBackgroundWorkItem(ct =>
+            {
+                try
+                {
+                    ProcessTaskQueue();
+                }
+                finally
+                {
+                    // The pool thread goes back without the request it was lent.
+                    HttpContext.Current = null;
+                    Thread.CurrentPrincipal = null;
+                }
+            });
             return task;
         }
 
@@ -111,7 +123,14 @@ namespace Briretro.BLL.Managers
                     queue[slot] = Task.Run(() =>
                     {
                         HttpContext.Current = httpContext;
-                        RunTask(id);
+                        try
+                        {
+                            RunTask(id);
+                        }
+                        finally
+                        {
+                            HttpContext.Current = null;
+                        }
                     });
                 }
             }
