@@ -43,7 +43,7 @@ namespace Microsoft.SharePoint.Client.Taxonomy
         public Guid AnchorId { get; set; }
 
         /// <summary>Saves the term set, term store and multiple-values settings set on the object.</summary>
-        public void Update()
+        public new void Update()
         {
             Guid? termSetId = _termSetId, sspId = _sspId;
             bool? allowMultipleValues = _allowMultipleValues;
@@ -58,6 +58,12 @@ namespace Microsoft.SharePoint.Client.Taxonomy
                 }
                 state.Changed = true;
             });
+        }
+
+        /// <summary>Saves the changes (the lists' copies of a site column are the column itself here).</summary>
+        public void UpdateAndPushChanges(bool pushChangesToLists)
+        {
+            Update();
         }
     }
 }
