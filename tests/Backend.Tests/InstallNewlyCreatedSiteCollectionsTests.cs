@@ -27,8 +27,8 @@ namespace Backend.Tests
 
         static InstallNewlyCreatedSiteCollectionsTests()
         {
-            var host = typeof(System.Web.Hosting.HostingEnvironment).GetField("Host", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            host.SetValue(null, Activator.CreateInstance(host.FieldType, true));
+            // What the host gives the application: a site name and the host that runs background work items.
+            Stubs.MonoHost.BackgroundWorkHost.Register();
             typeof(System.Web.Hosting.HostingEnvironment).GetProperty("SiteName").SetValue(null, "Meldevia tests");
         }
 
