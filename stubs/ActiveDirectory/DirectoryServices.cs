@@ -69,7 +69,19 @@ namespace System.DirectoryServices
 
         internal void Bind()
         {
-            Connect().Disconnect();
+            Disconnect(Connect());
+        }
+
+        private static void Disconnect(LdapConnection connection)
+        {
+            try
+            {
+                connection.Disconnect();
+            }
+            catch (NullReferenceException)
+            {
+                // Mono's LDAP client sometimes fails in its own shutdown of a connection whose work is done.
+            }
         }
 
         private LdapConnection Connect()
@@ -108,7 +120,7 @@ namespace System.DirectoryServices
             }
             finally
             {
-                connection.Disconnect();
+                Disconnect(connection);
             }
         }
     }
