@@ -58,11 +58,18 @@ namespace Briretro.BLL.Managers
             }
         }
 
-        // Deletes whatever version the entity has now: the ETag read with it is not sent back.
+        // Deletes whatever version the entity has now: the ETag read with it is not sent back. Gone already (404) is
+        // deleted too: the client retries a request whose answer was lost, and the first try may have deleted it.
         private static void Delete(CloudTable table, ITableEntity entity)
         {
             entity.ETag = "*";
-            table.Execute(TableOperation.Delete(entity));
+            try
+            {
+                table.Execute(TableOperation.Delete(entity));
+            }
+            catch (StorageException ex) when (ex.RequestInformation.HttpStatusCode == 404)
+            {
+            }
         }
 
         private static string PartitionKeyIs(string partitionKey)
