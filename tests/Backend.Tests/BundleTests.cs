@@ -196,12 +196,7 @@ namespace Backend.Tests
         [Fact]
         public void Css_routes_add_change_and_remove_configurations_that_the_css_page_serves_to_module_managers_only()
         {
-            using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
-            {
-                var designer = Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = "i:0#.f|membership|cssdesigner@meldevia.onmicrosoft.com", Type = PrincipalType.User });
-                unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = designer.PrincipalID, Role = nameof(MeldeviaRole.Modules_Global_Any) });
-                unitOfWork.SaveChanges();
-            }
+            SiteFixture.TokenWithRole("cssdesigner@meldevia.onmicrosoft.com", MeldeviaRole.Modules_Global_Any);
             Configure(Css(null, "black"), Css("/sites/hr/", "red"));
             const string black = ":root {\n    --PrimaryColor: black;\n}\n", red = ":root {\n    --PrimaryColor: red;\n}\n";
 

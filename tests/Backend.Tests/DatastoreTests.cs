@@ -25,20 +25,6 @@ namespace Backend.Tests
             _site = site;
         }
 
-        private static string AdminToken()
-        {
-            using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
-            {
-                var megan = Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = "i:0#.f|membership|megan@meldevia.onmicrosoft.com", Type = PrincipalType.User });
-                if (!unitOfWork.GetRepository<PrincipalRole>().Query().Any(x => x.PrincipalID == megan.PrincipalID && x.Role == "Admin_Sitecollections_Admin"))
-                {
-                    unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = megan.PrincipalID, Role = nameof(MeldeviaRole.Admin_Sitecollections_Admin) });
-                    unitOfWork.SaveChanges();
-                }
-            }
-            return SignedInRequest.Token("megan@meldevia.onmicrosoft.com");
-        }
-
         private static string SiteTitle(string url)
         {
             using (var context = Ioc.Resolve<ISharepointContextFactory>().GetAppOnlyClientContext(url))
@@ -62,7 +48,7 @@ namespace Backend.Tests
             Assert.Equal("MeldeviaData", SiteTitle("https://meldevia.sharepoint.localhost/sites/MeldeviaData"));
             Assert.Equal("https://meldevia.sharepoint.localhost/sites/MeldeviaData", Ioc.Resolve<IDatastoreConfiguration>().GetSavedUrl());
 
-            var created = await _site.Send(HttpMethod.Post, "api/meldevia/365/datastore/create?url=https://meldevia.sharepoint.localhost/sites/MeldeviaData2&ownerLogin=megan@meldevia.onmicrosoft.com", AdminToken());
+            var created = await _site.Send(HttpMethod.Post, "api/meldevia/365/datastore/create?url=https://meldevia.sharepoint.localhost/sites/MeldeviaData2&ownerLogin=megan@meldevia.onmicrosoft.com", SiteFixture.TokenWithRole("megan@meldevia.onmicrosoft.com", MeldeviaRole.Admin_Sitecollections_Admin));
 
             Assert.Equal(HttpStatusCode.NoContent, created.Status);
 
@@ -76,7 +62,7 @@ namespace Backend.Tests
         [Fact]
         public async Task Datastore_url_must_be_http()
         {
-            var refused = await _site.Send(HttpMethod.Post, "api/meldevia/365/datastore/create?url=meldevia.sharepoint.localhost/sites/x", AdminToken());
+            var refused = await _site.Send(HttpMethod.Post, "api/meldevia/365/datastore/create?url=meldevia.sharepoint.localhost/sites/x", SiteFixture.TokenWithRole("megan@meldevia.onmicrosoft.com", MeldeviaRole.Admin_Sitecollections_Admin));
 
             Assert.Equal("System.ArgumentOutOfRangeException", (string)refused.Body["ExceptionType"]);
         }

@@ -23,20 +23,6 @@ namespace Backend.Tests
             _site = site;
         }
 
-        private static string OwnerToken()
-        {
-            using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
-            {
-                var adele = Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = "i:0#.f|membership|adele@meldevia.onmicrosoft.com", Type = PrincipalType.User });
-                if (!unitOfWork.GetRepository<PrincipalRole>().Query().Any(x => x.PrincipalID == adele.PrincipalID && x.Role == "OrganizationOwner"))
-                {
-                    unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = adele.PrincipalID, Role = nameof(MeldeviaRole.OrganizationOwner) });
-                    unitOfWork.SaveChanges();
-                }
-            }
-            return SignedInRequest.Token("adele@meldevia.onmicrosoft.com");
-        }
-
         private Task<(HttpStatusCode Status, JToken Body)> Send(HttpMethod method, string route, string token, object body = null)
         {
             return _site.Send(method, "api/meldevia/faq/" + route, token, body);
@@ -63,7 +49,7 @@ namespace Backend.Tests
         [Fact]
         public async Task Sets_and_views_are_created_read_listed_and_deleted_as_json()
         {
-            var token = OwnerToken();
+            var token = SiteFixture.TokenWithRole("adele@meldevia.onmicrosoft.com", MeldeviaRole.OrganizationOwner);
             var global = await Send(HttpMethod.Post, "sets", token, NewSet("Onboarding " + Guid.NewGuid(), true, "IT", "HR"));
             Assert.Equal(HttpStatusCode.OK, global.Status);
             var id = (string)global.Body["Id"];
@@ -89,7 +75,7 @@ namespace Backend.Tests
         [Fact]
         public async Task Mistakes_answer_as_written()
         {
-            var token = OwnerToken();
+            var token = SiteFixture.TokenWithRole("adele@meldevia.onmicrosoft.com", MeldeviaRole.OrganizationOwner);
             var set = (await Send(HttpMethod.Post, "sets", token, NewSet("Local " + Guid.NewGuid(), false, "IT"))).Body;
             set["IsGlobal"] = true;
 

@@ -57,12 +57,7 @@ namespace Backend.Tests
         [Fact]
         public void Only_members_of_the_roles_pass()
         {
-            using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
-            {
-                var megan = Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = "i:0#.f|membership|megan@meldevia.onmicrosoft.com", Type = PrincipalType.User });
-                unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = megan.PrincipalID, Role = nameof(MeldeviaRole.Admin_Global_Admin) });
-                unitOfWork.SaveChanges();
-            }
+            SiteFixture.TokenWithRole("megan@meldevia.onmicrosoft.com", MeldeviaRole.Admin_Global_Admin);
 
             Assert.Null(AuthorizeAs("megan@meldevia.onmicrosoft.com", MeldeviaRole.Admin_Global_Admin));
             Assert.Equal(HttpStatusCode.Forbidden, AuthorizeAs("megan@meldevia.onmicrosoft.com", MeldeviaRole.Admin_Sitecollections_Admin).StatusCode);

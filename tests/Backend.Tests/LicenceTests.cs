@@ -31,24 +31,10 @@ namespace Backend.Tests
             Assert.Contains("licence is not valid: Invalid", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["Message"]);
         }
 
-        private static string AdminToken()
-        {
-            using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
-            {
-                var adele = Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = "i:0#.f|membership|adele@meldevia.onmicrosoft.com", Type = PrincipalType.User });
-                if (!unitOfWork.GetRepository<PrincipalRole>().Query().Any(x => x.PrincipalID == adele.PrincipalID && x.Role == "Admin_Global_Admin"))
-                {
-                    unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = adele.PrincipalID, Role = nameof(MeldeviaRole.Admin_Global_Admin) });
-                    unitOfWork.SaveChanges();
-                }
-            }
-            return SignedInRequest.Token("adele@meldevia.onmicrosoft.com");
-        }
-
         [Fact]
         public async Task Omnia_routes_report_the_portal_refusal()
         {
-            var token = AdminToken();
+            var token = SiteFixture.TokenWithRole("adele@meldevia.onmicrosoft.com", MeldeviaRole.Admin_Global_Admin);
 
             Assert.Contains("consent link", (string)(await _site.Send(HttpMethod.Get, "api/meldevia/365/omnia/consent", token)).Body["ExceptionMessage"]);
             Assert.Contains("Omnia installation failed", (string)(await _site.Send(HttpMethod.Post, "api/meldevia/365/omnia/install?region=WestEurope", token)).Body["ExceptionMessage"]);
@@ -64,7 +50,7 @@ namespace Backend.Tests
                 unitOfWork.SaveChanges();
             }
 
-            var tenant = (await _site.Send(HttpMethod.Get, "api/meldevia/365/omnia/tenant", AdminToken())).Body;
+            var tenant = (await _site.Send(HttpMethod.Get, "api/meldevia/365/omnia/tenant", SiteFixture.TokenWithRole("adele@meldevia.onmicrosoft.com", MeldeviaRole.Admin_Global_Admin))).Body;
 
             Assert.Equal("https://omnia.localhost/admin", (string)tenant["AdminUrl"]);
             Assert.Equal("https://omnia.localhost/setup", (string)tenant["SetupWizardUrl"]);

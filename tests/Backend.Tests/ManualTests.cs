@@ -174,13 +174,7 @@ namespace Backend.Tests
         {
             var criteria = new { SiteUrl = _siteUrl };
             Assert.Equal(HttpStatusCode.Forbidden, (await Send(HttpMethod.Post, "compliancereport", SignedInRequest.Token("megan@meldevia.onmicrosoft.com"), criteria)).Status);
-            using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
-            {
-                var megan = Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = "i:0#.f|membership|megan@meldevia.onmicrosoft.com", Type = PrincipalType.User });
-                unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = megan.PrincipalID, Role = nameof(MeldeviaRole.Manager) });
-                unitOfWork.SaveChanges();
-            }
-            var manager = SignedInRequest.Token("megan@meldevia.onmicrosoft.com");
+            var manager = SiteFixture.TokenWithRole("megan@meldevia.onmicrosoft.com", MeldeviaRole.Manager);
             var report = (await Send(HttpMethod.Post, "compliancereport", manager, criteria)).Body;
             var travel = report.Single(x => (string)x["PageName"] == "Travel policy");
             Assert.Equal(1, (int)travel["NeedReadUsersCount"]);

@@ -35,20 +35,6 @@ namespace Backend.Tests
             });
         }
 
-        private static string AdminToken()
-        {
-            using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
-            {
-                var admin = Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = "i:0#.f|membership|deployadmin@meldevia.onmicrosoft.com", Type = PrincipalType.User });
-                if (!unitOfWork.GetRepository<PrincipalRole>().Query().Any(x => x.PrincipalID == admin.PrincipalID))
-                {
-                    unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = admin.PrincipalID, Role = nameof(MeldeviaRole.Admin_Global_Admin) });
-                    unitOfWork.SaveChanges();
-                }
-            }
-            return SignedInRequest.Token("deployadmin@meldevia.onmicrosoft.com");
-        }
-
         [Fact]
         public void Modern_packages_are_deployed_to_the_tenant_app_catalog_by_global_admins_only()
         {
@@ -60,7 +46,7 @@ namespace Backend.Tests
             }
 
             Assert.Equal(HttpStatusCode.Forbidden, _site.Send(HttpMethod.Post, "api/meldevia/365/ClassicModernDeploy/DeployModernPackages", SignedInRequest.Token("deployreader@meldevia.onmicrosoft.com")).Result.Status);
-            var deployed = _site.Send(HttpMethod.Post, "api/meldevia/365/ClassicModernDeploy/DeployModernPackages", AdminToken()).Result;
+            var deployed = _site.Send(HttpMethod.Post, "api/meldevia/365/ClassicModernDeploy/DeployModernPackages", SiteFixture.TokenWithRole("deployadmin@meldevia.onmicrosoft.com", MeldeviaRole.Admin_Global_Admin)).Result;
 
             Assert.Equal(HttpStatusCode.OK, deployed.Status);
             Assert.Equal("Meldevia Modern", (string)deployed.Body.Single()["Title"]);
@@ -83,7 +69,7 @@ namespace Backend.Tests
             };
 
             Assert.Equal(HttpStatusCode.Forbidden, associate(SignedInRequest.Token("deployreader@meldevia.onmicrosoft.com")));
-            Assert.Equal(HttpStatusCode.OK, associate(AdminToken()));
+            Assert.Equal(HttpStatusCode.OK, associate(SiteFixture.TokenWithRole("deployadmin@meldevia.onmicrosoft.com", MeldeviaRole.Admin_Global_Admin)));
             using (var context = Ioc.Resolve<ISharepointContextFactory>().GetAppOnlyClientContext(AppCatalog))
             {
                 var appUrl = context.Web.GetStorageEntity("MeldeviaAppUrl");

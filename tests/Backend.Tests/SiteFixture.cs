@@ -10,7 +10,12 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
+using Briretro.BLL.IoC;
+using Briretro.BLL.Managers;
+using Briretro.BLL.Objects;
 using Briretro.BLL.WebApiFilters;
+using Briretro.DAL.EF.DAL;
+using Briretro.DAL.UnitOfWork;
 using GUI.Web;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -22,6 +27,8 @@ namespace Backend.Tests
     /// </summary>
     public class SiteFixture
     {
+        private const string SharePointLoginPrefix = "i:0#.f|membership|";
+
         public SiteFixture()
         {
             // Mono's System.Web puts its own configuration system in place when the first HttpContext is made, and outside a
@@ -66,6 +73,21 @@ namespace Backend.Tests
             var response = await Licensed.SendAsync(request);
             var text = response.Content == null ? "" : await response.Content.ReadAsStringAsync();
             return (response.StatusCode, text.Length == 0 ? null : JToken.Parse(text));
+        }
+
+        /// <summary>Gives the user (its principal made when missing) the Meldevia role, and returns a token of the user.</summary>
+        public static string TokenWithRole(string upn, MeldeviaRole role)
+        {
+            using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
+            {
+                var principal = Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = SharePointLoginPrefix + upn, Type = PrincipalType.User });
+                if (!unitOfWork.GetRepository<PrincipalRole>().Query().Any(x => x.PrincipalID == principal.PrincipalID && x.Role == role.ToString()))
+                {
+                    unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = principal.PrincipalID, Role = role.ToString() });
+                    unitOfWork.SaveChanges();
+                }
+            }
+            return SignedInRequest.Token(upn);
         }
 
         /// <summary>Changes the SharePoint stand-in's state file (seeding sites, users, lists...); the stand-in reloads it.</summary>

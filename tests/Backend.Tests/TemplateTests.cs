@@ -26,20 +26,6 @@ namespace Backend.Tests
             _site = site;
         }
 
-        private static string DesignerToken()
-        {
-            using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
-            {
-                var designer = Ioc.Resolve<PrincipalManager>().EnsurePrincipal(new PrincipalDto { LoginName = "i:0#.f|membership|templatedesigner@meldevia.onmicrosoft.com", Type = PrincipalType.User });
-                if (!unitOfWork.GetRepository<PrincipalRole>().Query().Any(x => x.PrincipalID == designer.PrincipalID))
-                {
-                    unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = designer.PrincipalID, Role = nameof(MeldeviaRole.Modules_Global_Any) });
-                    unitOfWork.SaveChanges();
-                }
-            }
-            return SignedInRequest.Token("templatedesigner@meldevia.onmicrosoft.com");
-        }
-
         /// <summary>Runs the bundle page on a request from a page of the site.</summary>
         private static string Open(Page page, string referrerPath)
         {
@@ -59,7 +45,7 @@ namespace Backend.Tests
         public async Task Templates_are_saved_and_bundled_per_configuration_into_the_file_the_bundle_page_serves(string route, string configurationElement)
         {
             Func<string, string> bundle = path => Open(route == "scripttemplates" ? new CustomScripts() : (Page)new CustomStyles(), path);
-            var token = DesignerToken();
+            var token = SiteFixture.TokenWithRole("templatedesigner@meldevia.onmicrosoft.com", MeldeviaRole.Modules_Global_Any);
             var id = Guid.NewGuid().ToString("N");
             var filter = "/sites/" + id + "/";
             var common = "/* common " + id + " */";
