@@ -132,7 +132,7 @@ start) start ;;
 site)
     [ -f "$SITE/Web.config" ] || { echo "no Web.config in $SITE (build first)" >&2; exit 1; }
     start
-    run fastcgi 9000 fastcgi-mono-server4 "/applications=/:$SITE/" /socket=tcp:127.0.0.1:9000 /printlog /loglevels=Standard
+    run fastcgi 9000 env MONO_TRACE_LISTENER=Console.Out fastcgi-mono-server4 "/applications=/:$SITE/" /socket=tcp:127.0.0.1:9000 /printlog /loglevels=Standard
     ;;
 stop)
     n=${2:-0}

@@ -222,6 +222,18 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void Tenant_search_configuration_is_imported_from_the_sites_file()
+        {
+            using (new SignedInRequest("http://127.0.0.1:8080/"))
+            {
+                Ioc.Resolve<AppLifeCycleManager>().ImportSearchConfiguration();
+            }
+
+            var state = JObject.Parse(System.IO.File.ReadAllText(Path.Combine((string)AppDomain.CurrentDomain.GetData("DataDirectory"), "SharePoint.json")));
+            Assert.Contains("<d3p1:Name>W365ValidTo</d3p1:Name>", (string)state["searchConfigurations"]["SPSiteSubscription"]);
+        }
+
+        [Fact]
         public void Admin_page_redirects_to_the_tenant_site_and_clears_the_cache()
         {
             Assert.Equal("http://127.0.0.1:8080/Base/Pages/Briretro.aspx?SPHostUrl=https%3a%2f%2fmeldevia.sharepoint.localhost%2f", OpenPage(""));

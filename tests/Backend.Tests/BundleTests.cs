@@ -107,6 +107,13 @@ namespace Backend.Tests
             Assert.Equal(":root {\n    --PrimaryColor: red;\n    --BackgroundColor: #000;\n}\n", hr.Body);
             Assert.Equal(":root {\n    --PrimaryColor: blue;\n}\n", sites.Body);
             Assert.Equal(":root {\n    --PrimaryColor: black;\n}\n", other.Body);
+
+            var configurationManager = Ioc.Resolve<IConfigurationManager>();
+            var configuration = configurationManager.GetMeldeviaConfiguration(false, true);
+            configuration.Root.Elements("CssGenerator").Remove();
+            configurationManager.SaveMeldeviaConfiguration(configuration);
+            var unconfigured = Open(new CssGenerator(), "http://127.0.0.1:8080/Base/Bundles/CssGenerator.aspx", Referer("/teams/x/"));
+            Assert.Equal(("text/css", ""), (unconfigured.ContentType, unconfigured.Body));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -192,6 +193,30 @@ namespace Backend.Tests
             Assert.Equal(RepositoryStatus.InstallingSitecollection, Repository(url).Status);
             Execute();
             Assert.Equal(RepositoryStatus.Installed, Repository(url).Status);
+        }
+
+        [Fact]
+        public void Webhook_that_cannot_be_delivered_is_logged_and_the_site_installed()
+        {
+            var url = NewUrl();
+            CreateSiteCollection(url);
+            AddRepository(url, RepositoryStatus.CreatingSiteCollection, new RepositoryConfig { LCID = 1033 });
+            AddSite(url, DateTime.Now);
+            var log = new StringWriter();
+            var listener = new TextWriterTraceListener(log);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                Execute();
+                Execute();
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+            }
+
+            Assert.Equal(RepositoryStatus.Installed, Repository(url).Status);
+            Assert.Contains("could not be delivered to 'http://127.0.0.1:8092/webhooks'", log.ToString());
         }
 
         [Fact]

@@ -154,10 +154,6 @@ namespace Backend.Tests
                 db.Database.ExecuteSqlCommand("INSERT INTO NB_Item_Tags (NB_Item_ItemID, NB_Tags_TermId) VALUES (@p0, @p1)", item.ItemID, termId.ToString());
                 (itemId, undatedId) = (item.ItemID, undatedItem.ItemID);
             }
-            using (var scope = Ioc.Container.BeginLifetimeScope())
-            {
-                scope.Resolve<INoticeboardDatastore>().List.EnsureProperty(x => x.Id);
-            }
             SetTagging(true);
 
             List<StoredInSharePointResult> added, undated, updated;

@@ -53,7 +53,10 @@ namespace Backend.Tests
         private static HttpRequestMessage Request(string accountName, string token)
         {
             var request = new HttpRequestMessage(HttpMethod.Get, "api/meldevia/365/profileimage?accountName=" + Uri.EscapeDataString(accountName) + "&spHostUrl=https://meldevia.sharepoint.localhost/");
-            request.Headers.Add("Authorization", "Bearer " + token);
+            if (token != null)
+            {
+                request.Headers.Add("Authorization", "Bearer " + token);
+            }
             return request;
         }
 
@@ -69,17 +72,18 @@ namespace Backend.Tests
                     Ioc.Resolve<ICacheManager>().Remove("ProfilePicture:i:0#.f|membership|" + account + Domain);
                 }
             }
-            Func<string, byte[]> image = account =>
+            Func<string, string, byte[]> image = (account, bearer) =>
             {
-                var response = _site.Licensed.SendAsync(Request(account, token)).Result;
+                var response = _site.Licensed.SendAsync(Request(account, bearer)).Result;
                 Assert.Equal("image/jpg", response.Content.Headers.ContentType.MediaType);
                 return response.Content.ReadAsByteArrayAsync().Result;
             };
 
-            Assert.Equal(Photo, image("pattif" + Domain));
-            Assert.Equal(Resource("Group.png"), image("group"));
-            Assert.Equal(Resource("ProfilePictureMissing.png"), image("nobody" + Domain));
-            Assert.Equal(Resource("ProfilePictureMissing.png"), image("lidiah" + Domain));
+            Assert.Equal(Photo, image("pattif" + Domain, token));
+            Assert.Equal(Photo, image("pattif" + Domain, null));
+            Assert.Equal(Resource("Group.png"), image("group", token));
+            Assert.Equal(Resource("ProfilePictureMissing.png"), image("nobody" + Domain, token));
+            Assert.Equal(Resource("ProfilePictureMissing.png"), image("lidiah" + Domain, token));
             Assert.Equal(HttpStatusCode.Forbidden, _site.Client.SendAsync(Request("pattif" + Domain, token)).Result.StatusCode);
         }
     }

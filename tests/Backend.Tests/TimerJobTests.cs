@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using Autofac;
 using Briretro.BLL;
@@ -43,6 +46,28 @@ namespace Backend.Tests
             Assert.Equal("Succeeded", informations["Test job"]);
             Assert.Equal("Failed: job broke", informations["Failing test job"]);
             Assert.Equal(EnvironmentValidationStatus.Success, validation.Run(false).Status);
+        }
+
+        [Fact]
+        public void Started_site_writes_the_programs_log_lines_to_its_log()
+        {
+            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+            Action<string> services = arguments => Process.Start(new ProcessStartInfo("bash", "stubs/services.sh " + arguments) { WorkingDirectory = root, UseShellExecute = false }).WaitForExit();
+            var started = File.ReadAllLines(Path.Combine(root, ".local/started")).Length;
+            try
+            {
+                services("site");
+                using (var client = new HttpClient())
+                {
+                    client.GetAsync("http://127.0.0.1:8080/api/meldevia/365/health").Wait();
+                }
+                var log = Path.Combine(root, ".local/logs/fastcgi.log");
+                Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(log).Contains("Timer job 'BusinessApp Install newly created sitecollections' runs every"), 60000));
+            }
+            finally
+            {
+                services("stop " + started);
+            }
         }
 
         private class Module : IMeldeviaModule

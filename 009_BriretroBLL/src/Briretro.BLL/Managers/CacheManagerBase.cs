@@ -54,6 +54,11 @@ namespace Briretro.BLL.Managers
 
         public T ExecuteCached<T>(Func<T> func, CacheDuration.CacheTimeSpan firstLevelDuration, CacheDuration.CacheTimeSpan secondLevelDuration, string key)
         {
+            if (TenantId == null)
+            {
+                // A request without a token has no tenant to cache for: the value is computed.
+                return func();
+            }
             if (FirstLevel.Get(FirstLevelKey(key)) is T firstLevelValue)
             {
                 return firstLevelValue;
@@ -85,9 +90,11 @@ namespace Briretro.BLL.Managers
             }
         }
 
+        private static string TenantId => ClaimsPrincipal.Current?.FindFirst("http://schemas.microsoft.com/identity/claims/tenantid")?.Value;
+
         private static string FirstLevelKey(string key)
         {
-            return ClaimsPrincipal.Current?.FindFirst("http://schemas.microsoft.com/identity/claims/tenantid")?.Value + ":" + key;
+            return TenantId + ":" + key;
         }
     }
 }

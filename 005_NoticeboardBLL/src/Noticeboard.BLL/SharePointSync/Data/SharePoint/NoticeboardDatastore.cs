@@ -140,6 +140,7 @@ namespace Noticeboard.BLL.SharePointSync.Data.SharePoint
                             contentType.FieldLinks.Add(new FieldLinkCreationInformation { Field = commentsField });
                             contentType.Update(true);
                             Context.ExecuteQueryRetry();
+                            EnsureNewFields();
                         }
                     }
                 }

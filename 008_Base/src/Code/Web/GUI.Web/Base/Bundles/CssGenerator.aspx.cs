@@ -45,7 +45,7 @@ namespace GUI.Web.Base.Bundles
 
             if (cssGenerator == null)
             {
-                cssGenerator = cssGeneratorList.First();
+                cssGenerator = cssGeneratorList.FirstOrDefault();
             }
 
             string meldeviaThemeName = cssGenerator?.XPathSelectElement("SelectedTheme")?.Value;
