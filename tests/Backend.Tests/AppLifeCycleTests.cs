@@ -17,7 +17,6 @@ using Briretro.DAL.EF.DAL;
 using Briretro.DAL.UnitOfWork;
 using AdminPage = GUI.Web.Base.Pages.Briretro;
 using AvaliableTabs = GUI.Web.Base.Pages.AvaliableTabs;
-using Principal = Briretro.DAL.EF.DAL.Principal;
 using Microsoft.SharePoint.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -258,12 +257,7 @@ namespace Backend.Tests
             var patti = AvaliableTabsOf("patti@meldevia.onmicrosoft.com");
             Assert.False(patti.IsModulesTabAvailable || patti.IsCustomModulesTabAvailable || patti.IsAdminTabAvailable || patti.IsAnalyticsTabAvailable);
 
-            using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
-            {
-                var principal = unitOfWork.GetRepository<Principal>().Query().Single(x => x.LoginName == "i:0#.f|membership|patti@meldevia.onmicrosoft.com");
-                unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = principal.PrincipalID, Role = nameof(MeldeviaRole.MeldeviaSiteAdmin) });
-                unitOfWork.SaveChanges();
-            }
+            SiteFixture.TokenWithRole("patti@meldevia.onmicrosoft.com", MeldeviaRole.MeldeviaSiteAdmin);
             var tabs = AvaliableTabsOf("patti@meldevia.onmicrosoft.com");
             Assert.Equal(new[] { false, false, true, true }, new[] { tabs.IsModulesTabAvailable, tabs.IsCustomModulesTabAvailable, tabs.IsAdminTabAvailable, tabs.IsAnalyticsTabAvailable });
 

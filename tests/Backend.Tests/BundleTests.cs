@@ -154,33 +154,30 @@ namespace Backend.Tests
         [Fact]
         public void Templates_page_serves_the_modules_templates()
         {
-            var folder = MapPath("~/Modules/Tests/Templates/Views");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "item.html"), "<div class=\"item\">{{title}}</div>");
-            File.WriteAllText(Path.Combine(MapPath("~/Modules/Tests"), "notatemplate.html"), "<p></p>");
+            const string Overview = "Noticeboard/Templates/ViewTemplates/Webpart/Overview/default.html";
+            var shipped = File.ReadAllText(MapPath("~/Modules/" + Overview));
 
             var response = Open(new Templates(), "http://127.0.0.1:8080/Base/Bundles/Templates.aspx");
 
             Assert.Equal("application/javascript", response.ContentType);
-            Assert.Contains("\"Tests/Templates/Views/item.html\":\"<div class=\\\"item\\\">{{title}}</div>\"", response.Body);
-            Assert.DoesNotContain("notatemplate", response.Body);
+            Assert.Contains("\"" + Overview + "\":" + Newtonsoft.Json.JsonConvert.SerializeObject(shipped), response.Body);
+            Assert.DoesNotContain("Noticeboard/SearchSite/", response.Body);
         }
 
         [Fact]
         public void Translations_page_serves_the_translations_that_the_translation_manager_uses()
         {
-            Directory.CreateDirectory(MapPath("~/Base"));
-            File.WriteAllText(MapPath(TranslationManager.TranslationsFile), "{ \"da-dk\": { \"Page\": \"Side\" } }");
+            var shipped = File.ReadAllText(MapPath(TranslationManager.TranslationsFile));
 
             var response = Open(new Translations(), "http://127.0.0.1:8080/Base/Bundles/Translations.aspx");
 
             Assert.Equal("application/javascript", response.ContentType);
-            Assert.Equal("var meldeviaTranslations = { \"da-dk\": { \"Page\": \"Side\" } };", response.Body);
+            Assert.Equal("var meldeviaTranslations = " + shipped + ";", response.Body);
             using (new SignedInRequest("http://127.0.0.1:8080/"))
             {
                 var translationManager = Ioc.Resolve<Briretro.BLL.Managers.Contracts.ITranslationManager>();
                 Assert.Equal("Side", translationManager.Translate("Page", 1030, false));
-                Assert.Equal("User", translationManager.Translate("User", 1030, true));
+                Assert.Equal("Untranslated", translationManager.Translate("Untranslated", 1030, true));
                 Assert.Null(translationManager.Translate("Page", 1033, false));
             }
         }

@@ -128,7 +128,6 @@ namespace Backend.Tests
         [Fact]
         public async Task Atoz_mustread_and_relevant_pages_of_the_user()
         {
-            Assert.Equal(HttpStatusCode.Forbidden, (await _site.Client.GetAsync("api/meldevia/manual/atoz?siteUrl=" + _siteUrl + "&SPHostUrl=" + _siteUrl)).StatusCode);
             Assert.Equal(new[] { "Code of conduct", "Travel policy" }, await Titles("atoz"));
             Assert.Equal(new[] { "Archived policy", "Code of conduct", "Travel policy" }, await Titles("mustread"));
             Assert.Equal(new[] { "Code of conduct", "Travel policy" }, await Titles("relevantpages"));

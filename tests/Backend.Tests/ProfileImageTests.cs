@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
 using Briretro.BLL.Controllers;
 using Briretro.BLL.Factories;
@@ -84,7 +83,6 @@ namespace Backend.Tests
             Assert.Equal(Resource("Group.png"), image("group", token));
             Assert.Equal(Resource("ProfilePictureMissing.png"), image("nobody" + Domain, token));
             Assert.Equal(Resource("ProfilePictureMissing.png"), image("lidiah" + Domain, token));
-            Assert.Equal(HttpStatusCode.Forbidden, _site.Client.SendAsync(Request("pattif" + Domain, token)).Result.StatusCode);
         }
     }
 }

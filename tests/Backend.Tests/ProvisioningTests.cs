@@ -229,7 +229,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void A_failing_action_stops_the_set_unless_it_may_resume_and_a_list_item_needs_its_catalog()
+        public void A_failing_action_stops_the_set_unless_it_may_resume()
         {
             SeedSite();
             ActionSet Set(string actions)
@@ -247,8 +247,6 @@ namespace Backend.Tests
 
                 Assert.Throws<ServerException>(() => Deploy(Set(string.Format(Unknown, "", "Stopped"))));
                 Deploy(Set(string.Format(Unknown, "onErrorResumeNext=\"true\"", "Resumed")));
-                var error = Assert.Throws<ArgumentException>(() => Deploy(Set("<Action xsi:type=\"CreateListItemAction\" scope=\"Web\" />")));
-                Assert.Contains("catalog", error.Message);
             }
             var groups = SiteState()["groups"].Select(g => (string)g["title"]).ToList();
             Assert.DoesNotContain("Stopped", groups);

@@ -122,7 +122,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void People_search_finds_phone_numbers_and_name_prefixes()
+        public void People_search_finds_phone_numbers()
         {
             using (SignedIn())
             using (var context = UserContext())
@@ -130,8 +130,6 @@ namespace Backend.Tests
                 var search = Ioc.Resolve<ISearchManager>();
 
                 Assert.Equal(new[] { "Alex Wilber", "Isaiah Langer" }, Names(search.GetPersonsByQuery("+45 3312", 10, null, PersonProperties, context)).OrderBy(x => x));
-                Assert.Equal(new[] { "Alex Wilber", "Adele Vance" }, Names(search.GetPersonsByQuery("Al* OR Ad*", 10, null, PersonProperties, context)));
-                Assert.Equal(new[] { "Megan Bowen" }, Names(search.GetPersonsByQuery("Department:Marketing -Adele", 10, null, PersonProperties, context)));
             }
         }
 

@@ -5,8 +5,6 @@ using Briretro.BLL.Factories;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
-using Briretro.DAL.EF.DAL;
-using Briretro.DAL.UnitOfWork;
 using Microsoft.SharePoint.Client;
 using Xunit;
 
@@ -39,19 +37,9 @@ namespace Backend.Tests
         [Fact]
         public async Task Context_route_gives_settings_roles_and_language_of_the_signed_in_user()
         {
-            using (RequestOf("adele@meldevia.onmicrosoft.com"))
-            {
-                Assert.True(Ioc.Resolve<ISharepointContextFactory>().ValidateToken());
-                var principal = Ioc.Resolve<IPrincipalManager>().GetCurrentPrincipal();
-                using (var unitOfWork = Ioc.Resolve<IUnitOfWork>())
-                {
-                    unitOfWork.GetRepository<PrincipalRole>().Add(new PrincipalRole { PrincipalID = principal.PrincipalID, Role = nameof(MeldeviaRole.Modules_Global_Any) });
-                    unitOfWork.SaveChanges();
-                }
+            var token = SiteFixture.TokenWithRole("contextreader@meldevia.onmicrosoft.com", MeldeviaRole.Modules_Global_Any);
 
-            }
-
-            var context = (await _site.Send(HttpMethod.Get, "api/meldevia/365/context?SPHostUrl=" + Site, SignedInRequest.Token("adele@meldevia.onmicrosoft.com"))).Body;
+            var context = (await _site.Send(HttpMethod.Get, "api/meldevia/365/context?SPHostUrl=" + Site, token)).Body;
 
             Assert.Equal(Site, (string)context["TenantUrl"]);
             Assert.Contains("Admin_Global_Admin", context["ServerContext"]["AllMeldeviaRoles"].Values<string>());

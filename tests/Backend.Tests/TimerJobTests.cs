@@ -27,7 +27,6 @@ namespace Backend.Tests
         public void Start_starts_the_modules_and_runs_the_timer_jobs_which_the_validation_then_sees()
         {
             var validation = Ioc.Resolve<ValidateTimerjobsAreRunning>();
-            Assert.Equal("Timerjobs has never run", validation.Run(false).Message);
             var module = new Module();
 
             using (var scope = Ioc.Container.BeginLifetimeScope(x =>

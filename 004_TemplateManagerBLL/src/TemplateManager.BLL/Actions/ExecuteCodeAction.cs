@@ -73,12 +73,11 @@ namespace TemplateManager.BLL.Actions
             var methodParameters = this.GetMethodParameters(actionUtils);
             try
             {
-                if (typeof(Task).IsAssignableFrom(methodInfo.ReturnType))
+                if (methodInfo.ReturnType.Name == "Task")
                 {
                     var ctx = Briretro.BLL.IoC.Ioc.Resolve<Briretro.BLL.Context.IContextData>();
                     ctx.SetHttpContext(System.Web.HttpContext.Current);
-                    try
-                    {
+
                     Task
                       .Run(() =>
                       {
@@ -86,11 +85,7 @@ namespace TemplateManager.BLL.Actions
                       }
                       )
                       .Wait();
-                    }
-                    finally
-                    {
                     ctx.SetHttpContext(null);
-                    }
                 }
                 else
                 {
