@@ -57,12 +57,16 @@ namespace Backend.Tests
         }
 
         /// <summary>Runs the admin page on a request of the site, as the host does; its status, or where it redirects.</summary>
-        private static string OpenPage(string query, IPrincipal user = null)
+        private static string OpenPage(string query, IPrincipal user = null, string token = null)
         {
             var output = new StringWriter();
-            using (new SignedInRequest(output, "http://127.0.0.1:8080/Base/Pages/Briretro.aspx" + query))
+            using (new SignedInRequest(output, "http://127.0.0.1:8080/Base/Pages/Briretro.aspx" + query, token == null ? new string[0] : new[] { "Authorization: Bearer " + token }))
             {
                 Thread.CurrentPrincipal = user;
+                if (token != null)
+                {
+                    Ioc.Resolve<ISharepointContextFactory>().ValidateToken(); // as Global.Application_AuthenticateRequest
+                }
                 var context = HttpContext.Current;
                 context.ApplicationInstance = new HttpApplication();
                 new AdminPage().ProcessRequest(context);
@@ -93,6 +97,7 @@ namespace Backend.Tests
         public void Install_from_the_admin_page_runs_to_the_end_and_uninstall_removes_it()
         {
             var url = SeedSite("install", false);
+            var admin = SiteFixture.TokenWithRole("adele@meldevia.onmicrosoft.com", MeldeviaRole.Admin_Global_Admin);
             string webhook;
             using (var webhooks = new HttpListener())
             {
@@ -112,7 +117,7 @@ namespace Backend.Tests
                     }
                 });
 
-                Assert.StartsWith("200", OpenPage("?SPHostUrl=" + HttpUtility.UrlEncode(url) + "&installOrUpgrade=true"));
+                Assert.StartsWith("200", OpenPage("?SPHostUrl=" + HttpUtility.UrlEncode(url) + "&installOrUpgrade=true", token: admin));
                 SitecollectionTaskQueue task;
                 using (new SignedInRequest("http://127.0.0.1:8080/"))
                 {
@@ -123,13 +128,14 @@ namespace Backend.Tests
                 Assert.True(received.Wait(30000));
                 webhook = received.Result;
             }
+            Assert.StartsWith("403", OpenPage("?SPHostUrl=" + HttpUtility.UrlEncode(url) + "&uninstall=true"));
             Assert.Contains("\"Url\":\"" + url + "\"", webhook);
             Assert.Contains("meldeviaInject(", InSite(url, c => Scriptloader(c).ScriptBlock));
             Assert.True(InSite(url, c => RootWebHasFeature(c, "00bfea71-d8fe-4fec-8dad-01c19a6e4053")));
             Assert.False(InSite(url, c => RootWebHasFeature(c, "94c94ca6-b32f-4da9-a9e3-1f3d343d7ecb")));
             Assert.Equal("new", Ioc.Resolve<AppLifeCycleManager>().GetAllSitecollections().Single(x => x.Url == url).Status);
 
-            Assert.StartsWith("200", OpenPage("?SPHostUrl=" + HttpUtility.UrlEncode(url) + "&uninstall=true"));
+            Assert.StartsWith("200", OpenPage("?SPHostUrl=" + HttpUtility.UrlEncode(url) + "&uninstall=true", token: admin));
 
             Assert.Null(InSite(url, Scriptloader));
             Assert.DoesNotContain(Ioc.Resolve<AppLifeCycleManager>().GetAllSitecollections(), x => x.Url == url);
@@ -237,7 +243,8 @@ namespace Backend.Tests
         {
             Assert.Equal("http://127.0.0.1:8080/Base/Pages/Briretro.aspx?SPHostUrl=https%3a%2f%2fmeldevia.sharepoint.localhost%2f", OpenPage(""));
 
-            var principal = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("http://schemas.microsoft.com/identity/claims/tenantid", Guid.NewGuid().ToString()) }, "test"));
+            var principal = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("http://schemas.microsoft.com/identity/claims/tenantid", Guid.NewGuid().ToString()), new Claim(ClaimTypes.Upn, "adele@meldevia.onmicrosoft.com") }, "test"));
+            SiteFixture.TokenWithRole("adele@meldevia.onmicrosoft.com", MeldeviaRole.Admin_Global_Admin);
             Thread.CurrentPrincipal = principal;
             var cache = Ioc.Resolve<ICacheManager>();
             cache.AddOrUpdate("Faq:View:1", "a", TimeSpan.FromMinutes(5));

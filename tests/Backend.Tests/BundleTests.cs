@@ -120,13 +120,14 @@ namespace Backend.Tests
         public void Custom_script_and_style_pages_serve_the_file_of_the_longest_matching_filter()
         {
             Configure(new XElement("CustomJs", new XAttribute("configFilter", "/sites/")), new XElement("CustomJs", new XAttribute("configFilter", "/sites/hr/")),
-                new XElement("CustomStyling", new XAttribute("configFilter", "/sites/hr/")));
+                new XElement("CustomStyling", new XAttribute("configFilter", "/sites/hr/")), Css(null, "black"), Css("/sites/", "blue"));
             var container = CloudStorageAccount.Parse("UseDevelopmentStorage=true").CreateCloudBlobClient().GetContainerReference(FileStorageManager.ContainerName);
             container.CreateIfNotExists(BlobContainerPublicAccessType.Blob);
             container.GetBlockBlobReference("CustomJavascript/customscripts" + HttpUtility.UrlEncode("/sites/") + ".js").UploadText("sites();");
             container.GetBlockBlobReference("CustomJavascript/customscripts" + HttpUtility.UrlEncode("/sites/hr/") + ".js").UploadText("hr();");
             container.GetBlockBlobReference("CustomStyles/customstyles" + HttpUtility.UrlEncode("/sites/hr/") + ".css").UploadText("h1 { color: red; }");
             container.GetBlockBlobReference("CustomStyles/customstyles.css").DeleteIfExists();
+            container.GetBlockBlobReference("CustomJavascript/customscripts.js").UploadText("all();");
 
             var hrScripts = Open(new CustomScripts(), "http://127.0.0.1:8080/Base/Bundles/CustomScripts.aspx", Referer("/sites/hr/"));
             var salesScripts = Open(new CustomScripts(), "http://127.0.0.1:8080/Base/Bundles/CustomScripts.aspx", Referer("/sites/sales/"));
@@ -139,6 +140,11 @@ namespace Backend.Tests
             Assert.Equal("text/css", hrStyles.ContentType);
             Assert.Equal("h1 { color: red; }", hrStyles.Body);
             Assert.Equal("", otherStyles.Body);
+
+            // Without a referrer (a direct load) the three pages serve what has no filter.
+            Assert.Equal(":root {\n    --PrimaryColor: black;\n}\n", Open(new CssGenerator(), "http://127.0.0.1:8080/Base/Bundles/CssGenerator.aspx").Body);
+            Assert.Equal("all();", Open(new CustomScripts(), "http://127.0.0.1:8080/Base/Bundles/CustomScripts.aspx").Body);
+            Assert.Equal("", Open(new CustomStyles(), "http://127.0.0.1:8080/Base/Bundles/CustomStyling.aspx").Body);
         }
 
         [Fact]

@@ -34,7 +34,7 @@ namespace GUI.Web.Base.Bundles
             int bestConfigFilterLength = 0;
             foreach (var configFilter in cssGeneratorList.Attributes("configFilter"))
             {
-                if (configFilter.Value.Length > bestConfigFilterLength && Regex.IsMatch(Request.UrlReferrer.ToString(), configFilter.Value, RegexOptions.IgnoreCase))
+                if (configFilter.Value.Length > bestConfigFilterLength && Request.UrlReferrer != null && Regex.IsMatch(Request.UrlReferrer.ToString(), configFilter.Value, RegexOptions.IgnoreCase))
                 {
                     cssGenerator = configFilter.Parent;
                     bestConfigFilterLength = configFilter.Value.Length;

@@ -38,7 +38,7 @@ namespace GUI.Web.Base.Bundles
             int bestConfigFilterLength = 0;
             foreach (var configFilter in cssGeneratorList.Attributes("configFilter"))
             {
-                if (configFilter.Value.Length > bestConfigFilterLength && Regex.IsMatch(Request.UrlReferrer.ToString(), configFilter.Value, RegexOptions.IgnoreCase))
+                if (configFilter.Value.Length > bestConfigFilterLength && Request.UrlReferrer != null && Regex.IsMatch(Request.UrlReferrer.ToString(), configFilter.Value, RegexOptions.IgnoreCase))
                 {
                     fileName = HttpUtility.UrlEncode(configFilter.Value);
                     bestConfigFilterLength = configFilter.Value.Length;

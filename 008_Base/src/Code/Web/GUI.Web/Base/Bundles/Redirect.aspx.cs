@@ -23,7 +23,7 @@ namespace GUI.Web.Base.Bundles
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            if (Request.QueryString["redirTo"].ToLower() == "wizdomsuccess")
+            if (Request.QueryString["redirTo"]?.ToLower() == "wizdomsuccess")
             {
                 if (_featureToggleManager.IsActive("UserSpecificSuccessCenter"))
                 {

@@ -238,6 +238,13 @@ namespace GUI.Web.Base.Pages
                 {
                     Response.Clear();
                     Response.ContentType = "application/json";
+                    if (!_rightsManager.IsCurrentUserInAnyMeldeviaRole(Permissions.GetMeldeviaAdminRoles().ToArray()))
+                    {
+                        Response.StatusCode = 403;
+                        Response.Write(JsonConvert.SerializeObject(new ActionResult(false, "Only Meldevia administrators may do this")));
+                        Response.End();
+                        return;
+                    }
                     var result = Actions[key].Invoke();
                     if (!result.Success)
                     {
@@ -311,6 +318,13 @@ namespace GUI.Web.Base.Pages
             {
                 Response.Clear();
                 Response.ContentType = "application/json";
+                if (!_rightsManager.IsCurrentUserInAnyMeldeviaRole(Permissions.GetMeldeviaAdminRoles().ToArray()))
+                {
+                    Response.StatusCode = 403;
+                    Response.Write(JsonConvert.SerializeObject(new ActionResult(false, "Only Meldevia administrators may do this")));
+                    Response.End();
+                    return;
+                }
                 var result = Actions[key].Invoke();
                 if (!result.Success)
                 {
