@@ -677,7 +677,8 @@ namespace PersonalLink.BLL.Managers.Implementation
                 FontColor = dblink.FontColor,
                 IconName = dblink.IconName,
                 IsRound = dblink.IsRound,
-                UseIcon = dblink.UseIcon
+                UseIcon = dblink.UseIcon,
+                IsSystemLink = dblink.IsSystemLink
             };
         }
 
