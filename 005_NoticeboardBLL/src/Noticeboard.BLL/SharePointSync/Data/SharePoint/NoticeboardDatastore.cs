@@ -54,8 +54,9 @@ namespace Noticeboard.BLL.SharePointSync.Data.SharePoint
                     {
                         Context.Load(Web, w => w.Url); // web.Url is needed below.
                         Context.ExecuteQueryRetry();
-                        _list = Web.GetList(_web.Url + "/lists/" + NewsListUrl);
+                        var list = Web.GetList(_web.Url + "/lists/" + NewsListUrl);
                         Context.ExecuteQueryRetry();
+                        _list = list;
                     }
                     catch (ServerException ex)
                     {   // bad idea to look at servertypname instead of officialerrorcode
@@ -99,7 +100,7 @@ namespace Noticeboard.BLL.SharePointSync.Data.SharePoint
                         // Add new fields only if needed
                         EnsureNewFields();
                     }
-                    catch (Exception)
+                    catch (ServerException ex) when (ex.ServerErrorTypeName.Equals("System.IO.FileNotFoundException"))
                     {   // if web does not exist, create it.
                         _web = Context.Web.Webs.Add(new WebCreationInformation {Title = NoticeboardStorageWeb , Description = "Storage site for Noticeboard" , Url = NoticeboardStorageWeb , UseSamePermissionsAsParentSite = true , WebTemplate = NoticeboardStorageWebTemplate});
                         Context.Load(_web.ContentTypes);
