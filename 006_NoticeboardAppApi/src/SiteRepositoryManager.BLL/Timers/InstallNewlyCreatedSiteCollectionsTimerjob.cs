@@ -110,7 +110,7 @@ namespace SiteRepositoryManager.BLL.Timers
                                             {
                                                 clientContextElevated.Site.EnablePublishingInfrastructure();
                                             }
-                                        });
+                                        }).ContinueWith(t => _logger.Error($"Failed to activate feature SharePoint Server Publishing Infrastructure on Sitecollection '{siteRepository.Url}'", t.Exception), TaskContinuationOptions.OnlyOnFaulted);
                                     }
                                     else
                                     {
@@ -273,6 +273,7 @@ namespace SiteRepositoryManager.BLL.Timers
                         _logger.Info(message);
                         site.Url = string.Empty;
                         site.SetStatus(SiteStatus.Error, requestedByPrincipal, message);
+                        _buow.SaveChanges();
 
                         // Email about the failed creation
                         _emailSender.SendCreationFailed(site, GetPrincipalDto(requestedByPrincipal.PrincipalId), "SharePoint Sitecollection creation timed out. Please retry the site creation.", Convert.ToUInt32(siteRepository?.RepositoryConfig?.LCID ?? 1033));
