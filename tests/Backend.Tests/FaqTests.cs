@@ -64,6 +64,10 @@ namespace Backend.Tests
             var saved = (await Send(HttpMethod.Get, "view/" + webpartId, token)).Body;
             Assert.Equal("Local " + webpartId, (string)saved["FaqSet"]["Title"]);
             Assert.Equal("Map", (string)saved["FaqSet"]["Categories"][1]["Questions"][1]["ModernIcon"]["Name"]);
+            Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Put, "sets/" + saved["FaqSet"]["Id"] + "/makeGlobal", token)).Status);
+            saved["UseGlobalSet"] = true;
+            Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Post, "view", token, saved)).Status);
+            Assert.Contains((await Send(HttpMethod.Get, "sets/global", token)).Body, x => (string)x["Id"] == (string)saved["FaqSet"]["Id"]);
 
             var all = (await Send(HttpMethod.Get, "sets", token)).Body.Select(x => (string)x["Id"]).ToList();
             Assert.Contains(id, all);
@@ -80,6 +84,8 @@ namespace Backend.Tests
             set["IsGlobal"] = true;
 
             Assert.Equal(HttpStatusCode.InternalServerError, (await Send(HttpMethod.Put, "sets", token, set)).Status);
+            var contributor = SiteFixture.TokenWithRole("megan@meldevia.onmicrosoft.com", MeldeviaRole.OrganizationContributor);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Send(HttpMethod.Put, "sets/" + set["Id"] + "/makeGlobal", contributor)).Status);
             Assert.Equal(HttpStatusCode.Unauthorized, (await Send(HttpMethod.Post, "sets", SignedInRequest.Token("megan@meldevia.onmicrosoft.com"), NewSet("Global", true, "IT"))).Status);
             Assert.Equal(HttpStatusCode.BadRequest, (await Send(HttpMethod.Get, "view/not-a-guid", token)).Status);
             Assert.Equal(HttpStatusCode.Unauthorized, (await Send(HttpMethod.Get, "sets/global", null)).Status);

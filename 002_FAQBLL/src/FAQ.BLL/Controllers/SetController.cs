@@ -73,6 +73,10 @@ namespace FAQ.BLL.Controllers
         [HttpPut]
         public IHttpActionResult MakeGlobal(Guid id)
         {
+            if (!UserHasAccessToGlobalSets())
+            {
+                return Unauthorized();
+            }
             _faqManager.SetFAQSetAsGlobal(id);
             return Ok();
         }

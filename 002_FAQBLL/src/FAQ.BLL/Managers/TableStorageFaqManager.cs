@@ -84,6 +84,10 @@ namespace FAQ.BLL.Managers
             }
 
 
+            foreach (var c in _tableStorageManager.GetEntitiesByPartitionKey<CategoryDao>(model.Id.ToString(), tableName).ToList())
+            {
+                _tableStorageManager.DeleteEntitiesByPartitionKey<QuestionDao>(c.RowKey, tableName);
+            }
             _tableStorageManager.DeleteEntitiesByPartitionKey<CategoryDao>(model.Id.ToString() , tableName);
 
             var index=0;
@@ -226,6 +230,7 @@ namespace FAQ.BLL.Managers
                     view.UseGlobalSet = true;
                     _tableStorageManager.InsertOrUpdate(view, tableName);
                 }
+                _cacheManager.RemoveAll(ViewCacheKey);
             }
         }
 
