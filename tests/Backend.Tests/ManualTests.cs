@@ -131,6 +131,25 @@ namespace Backend.Tests
             Assert.Equal(new[] { "Code of conduct", "Travel policy" }, await Titles("atoz"));
             Assert.Equal(new[] { "Archived policy", "Code of conduct", "Travel policy" }, await Titles("mustread"));
             Assert.Equal(new[] { "Code of conduct", "Travel policy" }, await Titles("relevantpages"));
+
+            // Over 500 results for Adele in over 99 groups: the search pages by 500 and asks for 99 groups at a time.
+            SiteFixture.SeedSharePoint(state =>
+            {
+                var site = state["sites"].Single(x => (string)x["url"] == _siteUrl);
+                var readers = new[] { new { lookupId = 20, lookupValue = "Policy readers" }, new { lookupId = 199, lookupValue = "Team 199" } };
+                foreach (var i in Enumerable.Range(100, 100))
+                {
+                    ((JArray)site["groups"]).Add(JObject.FromObject(new { id = i, title = "Team " + i, users = new[] { "i:0#.f|membership|adele@meldevia.onmicrosoft.com" } }));
+                }
+                foreach (var i in Enumerable.Range(3, 500))
+                {
+                    ((JArray)site["rootWeb"]["lists"][0]["items"]).Add(JObject.FromObject(new { id = i, name = i + ".aspx", values = new { Title = "Page " + i, ContentTypeId = PublishingPage, W365_ManualMustRead = readers, W365_ManualRelevantFor = readers }, file = new { majorVersion = 1, minorVersion = 0 } }));
+                }
+            });
+            Assert.Equal(HttpStatusCode.NoContent, (await Send(HttpMethod.Get, "clearcache", _adele)).Status);
+            var mustRead = await Titles("mustread");
+            var relevant = await Titles("relevantpages");
+            Assert.Equal(new[] { 503, 503, 502, 502 }, new[] { mustRead.Length, mustRead.Distinct().Count(), relevant.Length, relevant.Distinct().Count() });
         }
 
         [Fact]

@@ -361,7 +361,7 @@ namespace Manual.Controllers
             {
                 return Func();
             }
-            return _cacheManager.ExecuteCached(Func, CacheDuration.Persist, cacheKey);
+            return _cacheManager.ExecuteCached(Func, CacheDuration.Custom(DateTime.Today.AddDays(1) - DateTime.Now), cacheKey); // the flag may change at midnight
         }
 
         [HttpGet]
@@ -737,7 +737,7 @@ namespace Manual.Controllers
                             {
                                 var partUserGroups = userGroups.GetRange(i, Math.Min(iSize, userGroups.Count - i));
 
-                                results.AddRange(GetPartialResultMustReadPages(startRow, resultRows, siteUrl, partUserGroups, resultSource, additionalProps));
+                                results.AddRange(GetPartialResultMustReadPages(startRow, resultRows, siteUrl, partUserGroups, resultSource, additionalProps).Where(r => !results.Any(x => Equals(x["UniqueId"], r["UniqueId"]))));
                             }
                             return results;
                         }
@@ -771,7 +771,7 @@ namespace Manual.Controllers
                         {
                             var partUserGroups = userGroups.GetRange(i, Math.Min(iSize, userGroups.Count - i));
 
-                            results.AddRange(GetPartialResultRelevantPages(startRow, resultRows, siteUrl, partUserGroups, resultSource, additionalProps));
+                            results.AddRange(GetPartialResultRelevantPages(startRow, resultRows, siteUrl, partUserGroups, resultSource, additionalProps).Where(r => !results.Any(x => Equals(x["UniqueId"], r["UniqueId"]))));
                         }
                         return results;
                     }
@@ -947,7 +947,7 @@ namespace Manual.Controllers
 
                     resultRows = resultRows.Concat(results.Value[0].ResultRows);
 
-                    return results.Value[0].TotalRows > startRow + 500 ? SearchForMustReadPages(startRow + 500, resultRows, siteUrl, resultSource, additionalProps).ToList() : resultRows.ToList();
+                    return results.Value[0].TotalRows > startRow + 500 ? GetPartialResultMustReadPages(startRow + 500, resultRows, siteUrl, userGroups, resultSource, additionalProps) : resultRows.ToList();
                 }
             }
             catch (Exception ex)
@@ -1037,7 +1037,7 @@ namespace Manual.Controllers
                     
                     resultRows = resultRows.Concat(results.Value[0].ResultRows);
 
-                    return results.Value[0].TotalRows > startRow + 500 ? SearchForRelevantPages(startRow + 500, resultRows, siteUrl, resultSource, additionalProps).ToList() : resultRows.ToList();
+                    return results.Value[0].TotalRows > startRow + 500 ? GetPartialResultRelevantPages(startRow + 500, resultRows, siteUrl, userGroups, resultSource, additionalProps) : resultRows.ToList();
                 }
             }
             catch (Exception ex)
