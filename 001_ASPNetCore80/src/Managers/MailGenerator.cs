@@ -206,7 +206,7 @@ namespace CourseManagement.BLL.Managers
                 else
                     templatePath = customTemplatePath;
             }
-            HtmlTemplate cm = _htmlTemplateManager.GetTemplates(true, "CourseManagement/Templates/EmailTemplates/", true, true).FirstOrDefault(x => x.Name.ToLowerInvariant() == Path.GetFileName(templatePath).ToLowerInvariant());
+            HtmlTemplate cm = _htmlTemplateManager.GetTemplates(true, "CourseManagement/Templates/EmailTemplates/", true, true).FirstOrDefault(x => x.Name.ToLowerInvariant() == Path.GetFileName(templatePath)?.ToLowerInvariant());
             if (cm == null)
             {
                 throw new Exception("Unknown template specified. emailTemplate:" + emailTemplate + " templatePath:" + templatePath);

@@ -17,7 +17,7 @@ namespace CourseManagement.BLL.Attributes
             {
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(String.Format(actionExecutedContext.Exception.Message))
+                    Content = new StringContent(actionExecutedContext.Exception.Message)
                 });
             }
 
