@@ -1,6 +1,11 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Security.Claims;
+using System.Threading;
 using System.Threading.Tasks;
+using Briretro.BLL.Cache;
 using Briretro.BLL.Factories;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
@@ -73,6 +78,38 @@ namespace Backend.Tests
             }
         }
 
+        [Theory]
+        [InlineData("Authorization: Bearer ")]
+        [InlineData("MeldeviaSPToken: ")]
+        public void Token_is_sent_to_the_tenants_hosts_only(string header)
+        {
+            using (new SignedInRequest(Site + "?SPHostUrl=https://meldevia.sharepoint.localhost.other/", header + SignedInRequest.Token("adele@meldevia.onmicrosoft.com")))
+            {
+                var factory = Ioc.Resolve<ISharepointContextFactory>();
+
+                Assert.Throws<ArgumentException>(() => factory.GetClientContext());
+                Assert.Equal("https://meldevia-my.sharepoint.localhost/", factory.GetClientContext("https://meldevia-my.sharepoint.localhost/").Url);
+            }
+        }
+
+        [Fact]
+        public void Tenant_id_that_could_not_be_read_is_read_again()
+        {
+            var name = Guid.NewGuid() + ".onmicrosoft.com";
+            var www = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../.local/signin/www/");
+            Assert.Equal("", Briretro.BLL.Utilities.Utilities.GetTenantID(name));
+            try
+            {
+                Directory.CreateDirectory(www + name + "/.well-known");
+                System.IO.File.Copy(www + "meldevia.onmicrosoft.com/.well-known/openid-configuration", www + name + "/.well-known/openid-configuration");
+                Assert.Equal("7d3c5a1e-2b4f-4e8a-9c6d-0f1e2d3c4b5a", Briretro.BLL.Utilities.Utilities.GetTenantID(name));
+            }
+            finally
+            {
+                Directory.Delete(www + name, true);
+            }
+        }
+
         [Fact]
         public void Provided_sharepoint_token_is_used_without_checking_the_user_token_unless_disabled()
         {
@@ -113,8 +150,32 @@ namespace Backend.Tests
                 Assert.False(tokens.isTokenVaid("adele@meldevia.onmicrosoft.com", "session-2"));
                 Assert.False(tokens.isTokenVaid("adele@meldevia.onmicrosoft.com", "session-3"));
                 tokens.setNewContextToken(SignedInRequest.Token("adele@meldevia.onmicrosoft.com"));
+                tokens.setNewToken(SignedInRequest.Token("adele@meldevia.onmicrosoft.com"));
                 Assert.True(tokens.validateToken("adele@meldevia.onmicrosoft.com").IsTokenValid);
+                Assert.True(tokens.isTokenVaid("adele@meldevia.onmicrosoft.com"));
             }
+        }
+
+        [Fact]
+        public void App_v4_user_context_is_found_for_its_own_session_only()
+        {
+            var v4 = Ioc.Resolve<SharepointContextFactorySPAppV4>();
+            var tenant = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("http://schemas.microsoft.com/identity/claims/tenantid", Guid.NewGuid().ToString()) }, "test"));
+            Func<string, Func<object>, object> inRequest = (query, read) =>
+            {
+                using (new SignedInRequest(Site + "?SPHostUrl=" + Site + "&sessionId=" + query))
+                {
+                    Thread.CurrentPrincipal = tenant;
+                    return read();
+                }
+            };
+
+            Assert.Null(inRequest("s1", () => v4.GetCurrentUserToken()));
+            Assert.Null(inRequest("s1&userLoginName=adele", () => v4.Token));
+            Assert.Null(inRequest("s1&userLoginName=adele", () => v4.TokenValidTo));
+            inRequest("s1", () => { Ioc.Resolve<ICacheManager>().AddOrUpdate("SPContextKey." + Site + ".adele.s1", new SharePointAcsSerializableContext { _contextToken = "adele's", _contextTokenValidTo = DateTime.UtcNow.AddHours(1) }, TimeSpan.FromMinutes(5)); return null; });
+            Assert.Equal("adele's", inRequest("s1&userLoginName=Adele", () => v4.GetCurrentUserToken()));
+            Assert.Null(inRequest("s2&userLoginName=Adele", () => v4.GetCurrentUserToken()));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -25,7 +26,7 @@ namespace Briretro.BLL.Utilities
     
     public static class Utilities
     {
-        private static Dictionary<string, string> _tenantCache = new Dictionary<string, string>();
+        private static ConcurrentDictionary<string, string> _tenantCache = new ConcurrentDictionary<string, string>();
         private const string DefaultLocale = "en-us";
         private const uint DefaultCulture = 1033;
         public const string MeldeviaGlobalTermGroupName = "Meldevia Global";
@@ -56,8 +57,8 @@ namespace Briretro.BLL.Utilities
             if (string.IsNullOrEmpty(azureTenantname))
                 return "";
 
-            if (_tenantCache.ContainsKey(azureTenantname))
-                return _tenantCache[azureTenantname];
+            if (_tenantCache.TryGetValue(azureTenantname, out var cachedTenant))
+                return cachedTenant;
 
             string tenant = "";
             try
@@ -72,8 +73,9 @@ namespace Briretro.BLL.Utilities
             {
             }
 
-            _tenantCache.Remove(azureTenantname);
-            _tenantCache.Add(azureTenantname, tenant);
+            // A failed download is not kept: the next call tries again
+            if (!string.IsNullOrEmpty(tenant))
+                _tenantCache[azureTenantname] = tenant;
 
             return tenant;
         }
@@ -176,8 +178,8 @@ namespace Briretro.BLL.Utilities
             //Remove underscore at the start of the value
             safe = Regex.Replace(safe, "^_*", "");
 
-            //Remove invalid chars - only allow A-z, 0-9 and -
-            Regex rex = new Regex("[^A-z0-9-]", RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
+            //Remove invalid chars - only allow A-Z, a-z, 0-9 and -
+            Regex rex = new Regex("[^A-Za-z0-9-]", RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
 
             //Replace invalid url with underscore
             return rex.Replace(safe, "_");
@@ -734,10 +736,11 @@ namespace Briretro.BLL.Utilities
 
             foreach (var size in appSettingsManager.AllowedFileSizes)
             {
-                string[] splitOriginalPath = originalPath.Substring(originalPath.LastIndexOf("/") + 1).Split('.');
+                string fileName = originalPath.Substring(originalPath.LastIndexOf("/") + 1);
+                int extensionStart = fileName.LastIndexOf('.') < 0 ? fileName.Length : fileName.LastIndexOf('.');
 
                 //Creating the image url that tells the api what size we want.
-                string imageVariantPath = splitOriginalPath[0] + "_" + size + "." + splitOriginalPath[1];
+                string imageVariantPath = fileName.Insert(extensionStart, "_" + size);
 
                 string imageUrl = originalPath.Remove(originalPath.LastIndexOf("/") + 1) + imageVariantPath;
                 urlList.Add(imageUrl);

@@ -83,7 +83,7 @@ namespace Briretro.BLL.Factories
                     return null;
                 }
 
-                return "SPContextKey." + _contextData.GetHttpContext().Request.QueryString["SPHostUrl"]+"."+_contextData.GetHttpContext().Request.QueryString["userLoginName"].ToLower() + "." + SessionId;
+                return "SPContextKey." + _contextData.GetHttpContext().Request.QueryString["SPHostUrl"]+"."+_contextData.GetHttpContext().Request.QueryString["userLoginName"]?.ToLower() + "." + SessionId;
             }
         }
         private string SPContextKeyNoSessionId
@@ -94,14 +94,14 @@ namespace Briretro.BLL.Factories
                 {
                     return null;
                 }
-                return "SPContextKey." + (_contextData.GetHttpContext().Request.QueryString["SPHostUrl"] == "undefined" ? _appSettingsManager.GetAppSetting("tenantsiteurl") : _contextData.GetHttpContext().Request.QueryString["SPHostUrl"]) + "." + _contextData.GetHttpContext().Request.QueryString["userLoginName"].ToLower();
+                return "SPContextKey." + (_contextData.GetHttpContext().Request.QueryString["SPHostUrl"] == "undefined" ? _appSettingsManager.GetAppSetting("tenantsiteurl") : _contextData.GetHttpContext().Request.QueryString["SPHostUrl"]) + "." + _contextData.GetHttpContext().Request.QueryString["userLoginName"]?.ToLower();
             }
         }
         public DateTime? TokenValidTo
         {
             get
             {
-                return  TryLoadSpContext()._contextTokenValidTo;
+                return  TryLoadSpContext()?._contextTokenValidTo;
         }
         }
         public string Token
@@ -109,7 +109,7 @@ namespace Briretro.BLL.Factories
             get
             {
 
-                return TryLoadSpContext().userAccessTokenForSPHost.Item1;
+                return TryLoadSpContext()?.userAccessTokenForSPHost.Item1;
             }
 
         }
@@ -178,10 +178,10 @@ namespace Briretro.BLL.Factories
             {
                 var spacontent = _cacheManager.Get(SPContextKey)?.DeserializeValue<SharePointAcsSerializableContext>();
 
-                //new registered site
+                //new registered site: this session's context, with an "undefined" SPHostUrl the tenant site's
                 if (spacontent == null)
                 {
-                    var spcontentArray = _cacheManager.GetAllKeys(SPContextKeyNoSessionId);
+                    var spcontentArray = new[] { SPContextKeyNoSessionId + "." + SessionId };
                     foreach (string key in spcontentArray)
                     {
                         spacontent = _cacheManager.Get(key ?? "")?.DeserializeValue<SharePointAcsSerializableContext>();

@@ -55,7 +55,7 @@ namespace Briretro.BLL.Factories
 
         public string GetCurrentUserToken(string spHostUrl = null)
         {
-            return HttpContext.Current.Request.Headers["Authorization"].Replace("Bearer ", "");
+            return HttpContext.Current.Request.Headers["Authorization"]?.Replace("Bearer ", "");
         }
 
         public string GetSpHostUrl()
@@ -87,7 +87,27 @@ namespace Briretro.BLL.Factories
             var auth = HttpContext.Current.Request.Headers["Authorization"];
             AuthenticationHeaderValue authvalue = null;
             AuthenticationHeaderValue.TryParse(auth, out authvalue);
-            return GetClientContextWithAccessToken(url, authvalue.Parameter);
+            return GetClientContextWithAccessToken(EnsureTenantUrl(url), authvalue.Parameter);
+        }
+
+        // The url when it is on one of the tenant's hosts (that of TenantSiteUrl, or its "-my" or "-admin" host), the only
+        // hosts that the request's token or app password may be sent to
+        public string EnsureTenantUrl(string url)
+        {
+            var feature = HttpContext.Current?.Request.Headers["x-meldevia-rest"];
+            foreach (var tenantSiteUrl in new[] { appSettingsManager.GetAppSetting("TenantSiteUrl"), GetAppSettingOrDefault("TenantSiteUrl", feature) })
+            {
+                Uri uri, tenantUri;
+                if (Uri.TryCreate(url, UriKind.Absolute, out uri) && Uri.TryCreate(tenantSiteUrl, UriKind.Absolute, out tenantUri) && uri.Scheme == tenantUri.Scheme && uri.Port == tenantUri.Port)
+                {
+                    var tenantName = tenantUri.Host.Split('.')[0];
+                    if (new[] { "", "-my", "-admin" }.Any(x => uri.Host.Equals(tenantName + x + tenantUri.Host.Substring(tenantName.Length), StringComparison.OrdinalIgnoreCase)))
+                    {
+                        return url;
+                    }
+                }
+            }
+            throw new ArgumentException($"{url} is not a SharePoint site of the tenant");
         }
 
         public static ClientContext GetClientContextWithAccessToken(string targetUrl, string accessToken)
@@ -142,7 +162,7 @@ namespace Briretro.BLL.Factories
             AuthenticationHeaderValue authvalue = null;
             AuthenticationHeaderValue.TryParse(auth, out authvalue);
             
-            return GetClientContextWithAccessToken(url, authvalue.Parameter);
+            return GetClientContextWithAccessToken(EnsureTenantUrl(url), authvalue.Parameter);
         }
 
         public ClientContext GetClientContext()

@@ -155,7 +155,7 @@ namespace Briretro.BLL.Factories
         {
             if (UseProvidedMeldeviaSPToken())
             {
-                return SharepointContextV4.TokenHelper.GetClientContextWithAccessToken(GetSPHostUrl(), GetMeldeviaSPToken());
+                return SharepointContextV4.TokenHelper.GetClientContextWithAccessToken(_sharepointContextFactoryAAD.EnsureTenantUrl(GetSPHostUrl()), GetMeldeviaSPToken());
             }
             return (GetCurrentUserContextFactory()).GetClientContext();
         }
@@ -164,7 +164,7 @@ namespace Briretro.BLL.Factories
         {
             if (UseProvidedMeldeviaSPToken())
             {
-                return SharepointContextV4.TokenHelper.GetClientContextWithAccessToken(url, GetMeldeviaSPToken());
+                return SharepointContextV4.TokenHelper.GetClientContextWithAccessToken(_sharepointContextFactoryAAD.EnsureTenantUrl(url), GetMeldeviaSPToken());
             }
             return (GetCurrentUserContextFactory()).GetClientContext(url);
         }

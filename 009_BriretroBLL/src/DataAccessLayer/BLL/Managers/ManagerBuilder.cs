@@ -190,6 +190,7 @@ namespace Briretro.BLL.Managers
         private readonly Factories.ISharepointContextFactory _sharepointContextFactory;
 
         const string userAppTokenKey = "userAppToken.";
+        const string userContextTokenKey = "userContextToken.";
         public TokenManager(ICacheManager cacheManager, IUserInfo userInfo, Factories.ISharepointContextFactory sharepointContextFactory)
         {
             _cacheManager = cacheManager;
@@ -239,7 +240,7 @@ namespace Briretro.BLL.Managers
         {
             var jwtToken = decodedToken(token);
             var userName = jwtToken.Claims.FirstOrDefault(c => c.Type == "unique_name").Value;
-            var key = userAppTokenKey + userName;
+            var key = userContextTokenKey + userName;
             var contextToken = new ContextToken(token)
             {
                 IsTokenValid = true,
@@ -296,11 +297,11 @@ namespace Briretro.BLL.Managers
             string key;
             if (!string.IsNullOrEmpty(sessionId))
             {
-                key = userAppTokenKey + "." + sessionId + "." + userName;
+                key = userContextTokenKey + "." + sessionId + "." + userName;
             }
             else
             {
-                key = userAppTokenKey + userName;
+                key = userContextTokenKey + userName;
             }
             return _cacheManager.Get(key)?.DeserializeValue<ContextToken>();
         }
