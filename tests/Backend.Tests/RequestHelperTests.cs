@@ -36,6 +36,9 @@ namespace Backend.Tests
             Assert.Equal(TimeSpan.FromHours(2), cacheControl.MaxAge);
             Assert.Equal(TimeSpan.FromDays(1), Executed(new ClientCacheAttribute { Hours = 2, AllowClientsToDecide = true }, "http://127.0.0.1:8080/api/x?browserCacheDays=1&browserCacheHours=0").Headers.CacheControl.MaxAge);
             Assert.Null(Executed(new ClientCacheAttribute { Hours = 2 }, "http://127.0.0.1:8080/api/x?noBrowserCache=true").Headers.CacheControl);
+            var shared = new ClientCacheAttribute { Hours = 2, AllowClientsToDecide = true };
+            Executed(shared, "http://127.0.0.1:8080/api/x?browserCacheDays=1&browserCacheHours=0");
+            Assert.Equal(TimeSpan.FromHours(2), Executed(shared, "http://127.0.0.1:8080/api/x").Headers.CacheControl.MaxAge);
         }
 
         [Fact]
@@ -61,6 +64,9 @@ namespace Backend.Tests
             using (new SignedInRequest("http://127.0.0.1:8080/api/x?sessionId=from-query,2"))
             {
                 Assert.Equal("from-query", contextData.GetSessionId());
+                contextData.SetSessionCookie("session", "a");
+                contextData.SetPersistantCookie("persistent", "b", DateTime.UtcNow.AddDays(1));
+                Assert.Equal(new[] { "a", "b" }, new[] { System.Web.HttpContext.Current.Response.Cookies["session"].Value, System.Web.HttpContext.Current.Response.Cookies["persistent"].Value });
             }
         }
     }

@@ -37,7 +37,7 @@ namespace Briretro.BLL.Context
         {
             var cookie = new HttpCookie(key, value);
             var context = GetHttpContext();
-            context?.Request.Cookies.Add(cookie);
+            context?.Response.Cookies.Add(cookie);
         }
 
         public void SetPersistantCookie(string key, string value, DateTime expires)
@@ -45,7 +45,7 @@ namespace Briretro.BLL.Context
             var cookie = new HttpCookie(key, value);
             cookie.Expires = expires;
             var context = GetHttpContext();
-            context?.Request.Cookies.Add(cookie);
+            context?.Response.Cookies.Add(cookie);
         }
 
         public void SetSessionStateBehavior(SessionStateBehavior behavior)

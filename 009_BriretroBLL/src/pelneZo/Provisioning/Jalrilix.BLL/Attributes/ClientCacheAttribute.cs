@@ -23,27 +23,29 @@ namespace Briretro.BLL.Attributes
       if (actionExecutedContext.Response != null && actionExecutedContext.Response.IsSuccessStatusCode
         && !actionExecutedContext.Request.RequestUri.AbsoluteUri.Contains("noBrowserCache"))
       {
+        // The attribute is shared by all requests: a request's own durations are kept in locals
+        int days = Days, hours = Hours, minutes = Minutes, value;
         if (AllowClientsToDecide)
         {
           var querystring = HttpUtility.ParseQueryString(actionExecutedContext.Request.RequestUri.Query);
-          if (querystring.AllKeys.Contains("browserCacheDays"))
+          if (int.TryParse(querystring["browserCacheDays"], out value))
           {
-            Days = int.Parse(querystring["browserCacheDays"]);
+            days = value;
           }
-          if (querystring.AllKeys.Contains("browserCacheHours"))
+          if (int.TryParse(querystring["browserCacheHours"], out value))
           {
-            Hours = int.Parse(querystring["browserCacheHours"]);
+            hours = value;
           }
-          if (querystring.AllKeys.Contains("browserCacheMinutes"))
+          if (int.TryParse(querystring["browserCacheMinutes"], out value))
           {
-            Minutes = int.Parse(querystring["browserCacheMinutes"]);
+            minutes = value;
           }
         }
         actionExecutedContext.Response.Headers.CacheControl =
           new System.Net.Http.Headers.CacheControlHeaderValue
           {
             Private = true,
-            MaxAge = new TimeSpan(Days, Hours, Minutes, Seconds)
+            MaxAge = new TimeSpan(days, hours, minutes, Seconds)
           };
       }
 
