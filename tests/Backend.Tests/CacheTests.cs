@@ -65,6 +65,9 @@ namespace Backend.Tests
             Assert.Null(cache.Get("Faq:View:1"));
             Assert.Equal("context", cache.Get("SPContextKey.site.user").DeserializeValue<string>());
             Assert.Equal(2, cache.GetCacheCount());
+            var suffixed = new AzureSaaSCacheManager(Ioc.Resolve<Briretro.BLL.Context.IContextData>(), new TestSettings().With("RedisCacheSuffix", ":sfx"), Ioc.Resolve<ILogger>());
+            suffixed.AddOrUpdate("Faq:View:3", "c", TimeSpan.FromMinutes(5));
+            Assert.Equal(1, suffixed.GetCacheCount());
             cache.RemoveAll();
             Assert.Equal(new[] { "MeldeviaTranslationsCache", "SPContextKey.site.user" }, cache.GetAllKeys("").Select(x => x.Substring(x.IndexOf(':') + 1)).OrderBy(x => x));
             SignInToTenant(otherTenant);

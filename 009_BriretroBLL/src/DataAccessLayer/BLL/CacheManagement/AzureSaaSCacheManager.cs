@@ -62,8 +62,8 @@ namespace Briretro.BLL.Managers
                         var multiplexer = ConnectionMultiplexer.Connect(option);
                         tenantConnections.Add(TenantId, multiplexer);
                     }
+                    return tenantConnections[TenantId];
                 }
-                return tenantConnections[TenantId];
             }
             throw new Exception("Unable to create ConnectionMultiplexer for AzureCache, due to missing TenantId");
         }
@@ -207,6 +207,7 @@ namespace Briretro.BLL.Managers
             catch (Exception e)
             {
                 _logger.Error($"Error removing all with pattern: {pattern}", e);
+                throw;
             }
 
             // Invoke web web-hook to indicate cache was cleared.
@@ -232,7 +233,7 @@ namespace Briretro.BLL.Managers
 
         public override int GetCacheCount()
         {
-            var key = ModifyKeyWithSuffix(string.Empty);
+            var key = ModifyKeyWithSuffix("*");
             if (!key.StartsWith(TenantId + ":"))
             {
                 key = TenantId + ":" + key;
