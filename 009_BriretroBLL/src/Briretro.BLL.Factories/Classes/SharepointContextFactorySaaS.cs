@@ -125,9 +125,11 @@ namespace Briretro.BLL.Factories
                 certPath = HttpContext.Current.Server.MapPath("~/PartnerModules/BrasaLio.pfx");
             if (!string.IsNullOrEmpty(certPath))
             {
-                FileStream certStream = System.IO.File.OpenRead(certPath);
-                certRawData = new byte[certStream.Length];
-                certStream.Read(certRawData, 0, (int)certStream.Length);
+                using (FileStream certStream = System.IO.File.OpenRead(certPath))
+                {
+                    certRawData = new byte[certStream.Length];
+                    certStream.Read(certRawData, 0, (int)certStream.Length);
+                }
                 cert = new X509Certificate2(certRawData, certPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
             }
 
