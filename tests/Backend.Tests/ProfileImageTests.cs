@@ -30,11 +30,11 @@ namespace Backend.Tests
                 ((JArray)state["sites"]).Add(new JObject
                 {
                     ["url"] = "https://meldevia-my.sharepoint.localhost/",
-                    ["rootWeb"] = JObject.Parse("{ 'title': 'My Site', 'lists': [ { 'title': 'User Photos', 'templateType': 109, 'items': [ { 'id': 1, 'folder': 'Profile Pictures', 'name': 'pattif_MThumb.jpg', 'file': { 'content': '" + Convert.ToBase64String(Photo) + "' } } ] } ] }")
+                    ["rootWeb"] = JObject.Parse("{ 'title': 'My Site', 'lists': [ { 'title': 'User Photos', 'templateType': 109, 'items': [ { 'id': 1, 'folder': 'Profile Pictures', 'name': 'pattif_MThumb.jpg', 'file': { 'content': '" + Convert.ToBase64String(Photo) + "' } } ] }, { 'title': 'Documents', 'url': 'Shared Documents', 'templateType': 101, 'items': [ { 'id': 1, 'name': 'joniS.jpg', 'file': { 'content': 'AQID' } } ] } ] }")
                 });
-                foreach (var name in new[] { "pattif", "lidiah" })
+                foreach (var name in new[] { "pattif", "lidiah", "jonis" })
                 {
-                    ((JArray)state["users"]).Add(new JObject { ["upn"] = name + Domain, ["displayName"] = name, ["pictureUrl"] = "https://meldevia-my.sharepoint.localhost/User%20Photos/Profile%20Pictures/" + name + "_MThumb.jpg" });
+                    ((JArray)state["users"]).Add(new JObject { ["upn"] = name + Domain, ["displayName"] = name, ["pictureUrl"] = "https://meldevia-my.sharepoint.localhost/" + (name == "jonis" ? "Shared%20Documents/joniS.jpg" : "User%20Photos/Profile%20Pictures/" + name + "_MThumb.jpg") });
                 }
             });
         }
@@ -66,7 +66,7 @@ namespace Backend.Tests
             using (new SignedInRequest("https://meldevia.sharepoint.localhost/", "Authorization: Bearer " + token))
             {
                 Assert.True(Ioc.Resolve<ISharepointContextFactory>().ValidateToken());
-                foreach (var account in new[] { "pattif", "lidiah", "nobody" })
+                foreach (var account in new[] { "pattif", "lidiah", "nobody", "jonis" })
                 {
                     Ioc.Resolve<ICacheManager>().Remove("ProfilePicture:i:0#.f|membership|" + account + Domain);
                 }
@@ -83,6 +83,7 @@ namespace Backend.Tests
             Assert.Equal(Resource("Group.png"), image("group", token));
             Assert.Equal(Resource("ProfilePictureMissing.png"), image("nobody" + Domain, token));
             Assert.Equal(Resource("ProfilePictureMissing.png"), image("lidiah" + Domain, token));
+            Assert.Equal(Resource("ProfilePictureMissing.png"), image("jonis" + Domain, null));
         }
     }
 }

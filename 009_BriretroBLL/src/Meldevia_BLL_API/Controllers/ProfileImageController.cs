@@ -126,22 +126,24 @@ namespace Briretro.BLL.Controllers
         private byte[] GetImage(string url, bool attemptToUseWebClient = false)
         {
             var uri = new Uri(url);
-            Microsoft.SharePoint.Client.ClientContext context = _sharepointContextFactory.GetAppOnlyClientContext(uri.GetLeftPart(UriPartial.Authority));
-
-            if (!uri.PathAndQuery.StartsWith("/User%20Photos/", StringComparison.CurrentCultureIgnoreCase) &&
-                    uri.PathAndQuery.IndexOf("thumb", StringComparison.CurrentCultureIgnoreCase) > 0)
+            using (Microsoft.SharePoint.Client.ClientContext context = _sharepointContextFactory.GetAppOnlyClientContext(uri.GetLeftPart(UriPartial.Authority)))
             {
-                throw new Exception($"Invalid url specified '{url}'");
-            }
+                var path = Uri.UnescapeDataString(uri.PathAndQuery);
+                if (!path.StartsWith("/User Photos/", StringComparison.CurrentCultureIgnoreCase) || path.Contains("..") ||
+                        path.IndexOf("thumb", StringComparison.CurrentCultureIgnoreCase) < 0)
+                {
+                    throw new Exception($"Invalid url specified '{url}'");
+                }
 
-            var fileInfo = context.Web.GetFileByServerRelativeUrl(uri.PathAndQuery).OpenBinaryStream();
-            context.ExecuteQueryRetry();
-            using (MemoryStream streamResult = new MemoryStream())
-            {
-                fileInfo.Value.CopyTo(streamResult);
-                context.Dispose();
-                fileInfo.Value.Close();
-                return streamResult.ToArray();
+                var fileInfo = context.Web.GetFileByServerRelativeUrl(uri.PathAndQuery).OpenBinaryStream();
+                context.ExecuteQueryRetry();
+                using (MemoryStream streamResult = new MemoryStream())
+                {
+                    fileInfo.Value.CopyTo(streamResult);
+                    context.Dispose();
+                    fileInfo.Value.Close();
+                    return streamResult.ToArray();
+                }
             }
         }
     }
