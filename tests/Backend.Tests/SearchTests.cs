@@ -172,6 +172,7 @@ namespace Backend.Tests
                 Assert.Equal(new[] { "Alex W. Wilber", "Isaiah Langer" }, custom.Select(u => u.Name));
                 Assert.Equal(DateTime.Now.Date.AddDays(-3).ToString("yyyy-MM-dd"), custom[0].GetField("HireDate"));
                 Assert.Equal("i:0#.f|membership|alexw" + Domain, custom[0].AccountName);
+                Assert.Equal(new[] { "Alex Wilber", "Isaiah Langer" }, search.GetUsersCutomFieldSelect(logins, Site, new[] { "PreferredName" }).Select(u => u.Name));
             }
         }
 

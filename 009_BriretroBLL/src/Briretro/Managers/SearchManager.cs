@@ -508,7 +508,7 @@ namespace Briretro.BLL.Managers
 				{
 					foreach (var resultRow in queryResult.ResultRows)
 					{
-						var accountName = resultRow["AccountName"] as string;
+						var accountName = TryGetValue(resultRow, "AccountName");
                         users.Add(new MeldeviaUserFieldSelected()
                         {
                             Name = TryGetValue(resultRow, "PreferredName"),
