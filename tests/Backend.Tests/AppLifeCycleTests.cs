@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Security.Claims;
 using System.Security.Principal;
 using System.Threading;
@@ -9,6 +10,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Hosting;
 using Autofac;
+using Briretro.BLL.Extensions.SharePoint;
 using Briretro.BLL.Factories;
 using Briretro.BLL.IoC;
 using Briretro.BLL.Managers;
@@ -136,6 +138,35 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void An_install_queued_while_the_sites_install_runs_is_carried_out_after_it()
+        {
+            var url = SeedSite("twice", false);
+            var tasks = Ioc.Resolve<ISitecollectionTaskManager>();
+            Func<int, SitecollectionTaskQueue> read = id =>
+            {
+                using (var dal = new MeldeviaContainer())
+                {
+                    return dal.SitecollectionTaskQueue.Find(id);
+                }
+            };
+            using (new SignedInRequest("http://127.0.0.1:8080/"))
+            {
+                var first = tasks.EnqueueInstall(url).Id;
+                SpinWait.SpinUntil(() => { Thread.Sleep(10); return read(first).Started != null; }, 30000);
+                int second;
+                lock (typeof(ClientContext).Assembly.GetType("Stubs.SharePoint.SharePointStore").GetField("Lock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
+                {
+                    // The first install waits for SharePoint while the queue's worker finds the second.
+                    second = tasks.EnqueueInstall(url).Id;
+                    Thread.Sleep(2000);
+                }
+
+                Assert.True(SpinWait.SpinUntil(() => { Thread.Sleep(200); return read(second).Ended != null; }, 60000));
+                Assert.Equal(100, read(second).Progress);
+            }
+        }
+
+        [Fact]
         public void Publishing_site_gets_the_publishing_template_and_the_web_parts()
         {
             var url = SeedSite("publishing", true);
@@ -159,11 +190,15 @@ namespace Backend.Tests
                 {
                     c.Load(x.ListItemAllFields);
                     c.ExecuteQueryRetry();
-                    return (string)x.ListItemAllFields["Group"];
+                    return x.ListItemAllFields["Group"] + " " + x.ListItemAllFields["QuickAddGroups"];
                 });
             });
-            Assert.Equal("Meldevia", gallery["/sites/publishing/_catalogs/wp/MeldeviaFaq.webpart"]);
-            Assert.Equal("Meldevia", gallery["/sites/publishing/_catalogs/wp/MeldeviaNoticeboard.webpart"]);
+            Assert.Equal("Meldevia ;#Meldevia;#", gallery["/sites/publishing/_catalogs/wp/MeldeviaFaq.webpart"]);
+            Assert.Equal("Meldevia ;#Meldevia;#", gallery["/sites/publishing/_catalogs/wp/MeldeviaNoticeboard.webpart"]);
+
+            var publishing = new Guid("f6924d36-2fa8-4f0b-b16d-06b7250180fa");
+            InSite(url, c => { c.Site.DisableFeature(publishing); return 0; });
+            Assert.False(InSite(url, c => c.Site.EnsureProperty(s => s.Features).Any(f => f.DefinitionId == publishing)));
         }
 
         [Fact]

@@ -337,7 +337,7 @@ namespace Briretro.BLL.Managers
 
                     if (webpart.QuickAddGroups != null && webpart.QuickAddGroups.Any())
                     {
-                        addWebpart.ListItemAllFields["QuickAddGroups"] = webpart.QuickAddGroups.Select(g => _translationManager.Translate(g, language, true)).Aggregate(";#", (a, b) => a + ";#" + b);
+                        addWebpart.ListItemAllFields["QuickAddGroups"] = webpart.QuickAddGroups.Select(g => _translationManager.Translate(g, language, true)).Aggregate(";#", (a, b) => a + b + ";#");
                     }
                     addWebpart.ListItemAllFields.Update();
 
@@ -403,8 +403,9 @@ namespace Briretro.BLL.Managers
                     clientContext.ExecuteQueryRetry();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.Error("Importing the search configuration failed", ex);
             }
         }
 
@@ -564,7 +565,10 @@ namespace Briretro.BLL.Managers
 
         public IEnumerable<Version_Sitecollections> GetAllSitecollections()
         {
-            return new MeldeviaContainer().Version_Sitecollections.ToList();
+            using (var dal = new MeldeviaContainer())
+            {
+                return dal.Version_Sitecollections.ToList();
+            }
         }
 
         public IEnumerable<Version_ModernSitecollections> GetModernSitecollections(string siteType = null)

@@ -104,7 +104,8 @@ namespace Briretro.BLL.Managers
         }
 
         /// <summary>
-        /// Runs the queued tasks, NumberOfSiteCollectionsToUpgradeSimultaneous at a time, until none is left.
+        /// Runs the queued tasks, NumberOfSiteCollectionsToUpgradeSimultaneous at a time, until none is left (a task
+        /// queued for a site while its install ran is taken after it).
         /// </summary>
         public void ProcessTaskQueue()
         {
@@ -135,6 +136,10 @@ namespace Briretro.BLL.Managers
                 }
             }
             Task.WaitAll(queue);
+            if (GetQueuedTaskIds(null).Any())
+            {
+                ProcessTaskQueue();
+            }
         }
 
         /// <summary>The tasks waiting, the first of each site whose install is not running already.</summary>

@@ -47,7 +47,7 @@ namespace Briretro.BLL.Extensions.SharePoint
 		{
 			try
 			{
-				DoEnableFeature(site, featureId, force);
+				DoDisableFeature(site, featureId, force);
 			}
 			catch (Exception ex)
 			{
@@ -69,7 +69,7 @@ namespace Briretro.BLL.Extensions.SharePoint
 					}
 
 					// when our dependent feature has been enabled then we retry the original featureId
-					DoEnableFeature(site, featureId, force);
+					DoDisableFeature(site, featureId, force);
 				}
 				else
 				{
@@ -91,6 +91,17 @@ namespace Briretro.BLL.Extensions.SharePoint
 				site.Context.ExecuteQueryRetry();
 
 				site.Context.RequestTimeout = originalTimeOut;
+			}
+		}
+
+		private static void DoDisableFeature(this Site site, Guid featureId, bool force)
+		{
+			site.EnsureProperties(s => s.Features);
+
+			if (site.Features.Any(f => f.DefinitionId == featureId))
+			{
+				site.Features.Remove(featureId, force);
+				site.Context.ExecuteQueryRetry();
 			}
 		}
 
