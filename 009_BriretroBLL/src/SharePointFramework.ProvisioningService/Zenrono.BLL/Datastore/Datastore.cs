@@ -80,6 +80,7 @@ namespace Briretro.BLL.Datastore
                             if (operation.HasTimedout)
                             {
                                 _logger.Warn("Meldevia DataSite creation timedout");
+                                return;
                             }
                         }
                     }
