@@ -44,19 +44,23 @@ namespace Briretro.DAL.UnitOfWork
             _context.Dispose();
         }
 
-        // Parameters are made again by the connection's own provider, whichever provider the caller built them for.
+        // Input parameters are made again by the connection's own provider, whichever provider the caller built them for;
+        // output and return-value parameters go as they are, so that the caller's own receive their values.
         private object[] ToConnectionParameters(object[] parameters)
         {
             return parameters.Select(x =>
             {
-                if (!(x is DbParameter parameter))
+                if (!(x is DbParameter parameter) || parameter.Direction != ParameterDirection.Input)
                 {
                     return x;
                 }
-                var connectionParameter = _context.Database.Connection.CreateCommand().CreateParameter();
-                connectionParameter.ParameterName = parameter.ParameterName;
-                connectionParameter.Value = parameter.Value;
-                return connectionParameter;
+                using (var command = _context.Database.Connection.CreateCommand())
+                {
+                    var connectionParameter = command.CreateParameter();
+                    connectionParameter.ParameterName = parameter.ParameterName;
+                    connectionParameter.Value = parameter.Value;
+                    return connectionParameter;
+                }
             }).ToArray();
         }
     }
