@@ -189,7 +189,7 @@ namespace Backend.Tests
         [Fact]
         public async Task Valid_to_is_shown_in_the_users_time_zone_unless_UseUserTimeZone()
         {
-            SiteFixture.SeedSharePoint(state => state["users"].Single(x => (string)x["upn"] == "adele@meldevia.onmicrosoft.com")["properties"] = new JObject { ["SPS-TimeZone"] = "(UTC+02:00) Athens, Bucharest" });
+            SiteFixture.SeedSharePoint(state => state["users"].Single(x => (string)x["upn"] == "adele@meldevia.onmicrosoft.com")["properties"] = new JObject { ["SPS-TimeZone"] = "(UTC+01:00) Amsterdam, Berlin, Bern, Rome, Stockholm, Vienna" });
             Func<Task<JToken>> validTo = async () => (await Send(HttpMethod.Get, "relevantpages?siteUrl=" + _siteUrl, _adele)).Body["ManualPages"][0]["Properties"]["W365ValidTo"];
             Assert.Equal("2030-07-01", (string)await validTo());
 

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.UserProfiles;
@@ -30,7 +31,7 @@ namespace Briretro.BLL.Extensions.SharePoint
             _properties = properties;
         }
 
-        /// <summary>The user's offset from UTC (none when the profile names no time zone).</summary>
+        /// <summary>The user's standard offset from UTC (none when the profile names no time zone).</summary>
         public TimeSpan Offset
         {
             get
@@ -45,6 +46,22 @@ namespace Briretro.BLL.Extensions.SharePoint
                 var offset = new TimeSpan(int.Parse(match.Groups["hours"].Value), int.Parse(match.Groups["minutes"].Value), 0);
                 return match.Groups["sign"].Value == "-" ? offset.Negate() : offset;
             }
+        }
+
+        /// <summary>
+        /// The user's offset from UTC at a time, with daylight saving time: that of the system's time zone named by the
+        /// profile (its display name, or an id ending in its first city, e.g. Europe/Amsterdam), else the offset above.
+        /// </summary>
+        public TimeSpan OffsetAt(DateTime utc)
+        {
+            string timeZone;
+            var name = _properties.IsPropertyAvailable("UserProfileProperties") && _properties.UserProfileProperties.TryGetValue("SPS-TimeZone", out timeZone)
+                ? timeZone ?? "" : "";
+            var city = "/" + UtcOffset.Replace(name, "").Split(',')[0].Trim().Replace(' ', '_');
+            var offset = Offset;
+            var zone = name == "" ? null : TimeZoneInfo.GetSystemTimeZones().FirstOrDefault(z => z.BaseUtcOffset == offset
+                && (z.DisplayName == name || z.Id.EndsWith(city, StringComparison.OrdinalIgnoreCase)));
+            return zone != null ? zone.GetUtcOffset(utc) : offset;
         }
 
         /// <summary>A date as SharePoint gives it (UTC), to be shown in the user's time zone.</summary>
@@ -69,7 +86,7 @@ namespace Briretro.BLL.Extensions.SharePoint
         /// <summary>The date in the user's time zone, as yyyy-MM-dd.</summary>
         public string ToDateString()
         {
-            return Utc.Add(_timeZone.Offset).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            return Utc.Add(_timeZone.OffsetAt(Utc)).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
     }
 }
