@@ -8,6 +8,7 @@ using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
 using Briretro.DAL.EF.DAL;
 using Briretro.DAL.UnitOfWork;
+using Microsoft.WindowsAzure.Storage.Table;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -70,6 +71,13 @@ namespace Backend.Tests
             Assert.Contains((string)saved["FaqSet"]["Id"], all);
             Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Delete, "sets/" + id, token)).Status);
             Assert.DoesNotContain((await Send(HttpMethod.Get, "sets", token)).Body, x => (string)x["Id"] == id);
+
+            var storage = Ioc.Resolve<ITableStorageManager>();
+            var day = new DateTime(2024, 3, 1, 0, 0, 0, DateTimeKind.Utc);
+            var typed = new DynamicTableEntity("typed", webpartId) { Properties = { ["Count"] = new EntityProperty(3), ["Day"] = new EntityProperty(day) } };
+            storage.InsertOrUpdate(typed, "TypedProperties");
+            Assert.Contains(storage.GetEntitiesByParitionKeyAndProperty<DynamicTableEntity>("typed", "Count", 3, "TypedProperties"), x => x.RowKey == webpartId);
+            Assert.Contains(storage.GetEntitiesByParitionKeyAndProperty<DynamicTableEntity>("typed", "Day", day, "TypedProperties"), x => x.RowKey == webpartId);
         }
 
         [Fact]

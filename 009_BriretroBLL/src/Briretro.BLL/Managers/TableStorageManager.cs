@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.WindowsAzure.Storage;
@@ -31,6 +32,12 @@ namespace Briretro.BLL.Managers
         {
             var property = value is bool
                 ? TableQuery.GenerateFilterConditionForBool(propertyName, QueryComparisons.Equal, (bool)value)
+                : value is int ? TableQuery.GenerateFilterConditionForInt(propertyName, QueryComparisons.Equal, (int)value)
+                : value is long ? TableQuery.GenerateFilterConditionForLong(propertyName, QueryComparisons.Equal, (long)value)
+                : value is double ? TableQuery.GenerateFilterConditionForDouble(propertyName, QueryComparisons.Equal, (double)value)
+                : value is DateTime ? TableQuery.GenerateFilterConditionForDate(propertyName, QueryComparisons.Equal, (DateTime)value)
+                : value is DateTimeOffset ? TableQuery.GenerateFilterConditionForDate(propertyName, QueryComparisons.Equal, (DateTimeOffset)value)
+                : value is Guid ? TableQuery.GenerateFilterConditionForGuid(propertyName, QueryComparisons.Equal, (Guid)value)
                 : TableQuery.GenerateFilterCondition(propertyName, QueryComparisons.Equal, value.ToString());
             return Query<T>(tableName, TableQuery.CombineFilters(PartitionKeyIs(partitionKey), TableOperators.And, property));
         }
