@@ -29,8 +29,10 @@ namespace Briretro.BLL.EnvironmentValidation
         {
             try
             {
-                WebClient MyWebClient = new WebClient();
-                var resp = MyWebClient.DownloadString(_appSettingsManager.GetAppSetting("DocumentationHostUrl"));
+                using (WebClient MyWebClient = new WebClient())
+                {
+                    var resp = MyWebClient.DownloadString(_appSettingsManager.GetAppSetting("DocumentationHostUrl"));
+                }
             }
             catch (WebException ex)
             {

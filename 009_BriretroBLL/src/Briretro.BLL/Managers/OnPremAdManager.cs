@@ -30,14 +30,15 @@ namespace Briretro.BLL.Managers
       {
         if (_DomainConnections == null && AdDomain.Any())
         {
-          _DomainConnections = new List<DirectoryEntry>();
+          var connections = new List<DirectoryEntry>();
           foreach (var domain in AdDomain)
           {
             if (string.IsNullOrWhiteSpace(AdUsername))
-              _DomainConnections.Add(new DirectoryEntry("LDAP://" + domain));
+              connections.Add(new DirectoryEntry("LDAP://" + domain));
             else
-              _DomainConnections.Add(new DirectoryEntry("LDAP://" + domain, AdUsername, AdPassword));
+              connections.Add(new DirectoryEntry("LDAP://" + domain, AdUsername, AdPassword));
           }
+          _DomainConnections = connections;
         }
         return _DomainConnections;
       }
@@ -47,11 +48,12 @@ namespace Briretro.BLL.Managers
       }
     }
     private static List<PrincipalContext> _contexts = new List<PrincipalContext>();
+    private static readonly object _contextsLock = new object();
     public List<PrincipalContext> ServerContexts
     {
       get
       {
-        lock (_contexts)
+        lock (_contextsLock)
         {
           if (!_contexts.Any() && AdDomain.Any())
           {

@@ -49,13 +49,14 @@ namespace Briretro.BLL.Timerjobs
                 using (var scope = _scope.BeginLifetimeScope())
                 {
                     var job = (IMeldeviaTimerJob)scope.Resolve(type);
+                    var runStarted = DateTime.UtcNow;
                     lock (_running)
                     {
                         if (_running.TryGetValue(type, out var started) && DateTime.UtcNow - started < TimeSpan.FromHours(job.TimeoutAfterHoursDefaultValue))
                         {
                             return;
                         }
-                        _running[type] = DateTime.UtcNow;
+                        _running[type] = runStarted;
                     }
                     try
                     {
@@ -65,7 +66,10 @@ namespace Briretro.BLL.Timerjobs
                     {
                         lock (_running)
                         {
-                            _running.Remove(type);
+                            if (_running.TryGetValue(type, out var current) && current == runStarted)
+                            {
+                                _running.Remove(type);
+                            }
                         }
                     }
                 }
