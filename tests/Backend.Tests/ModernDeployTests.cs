@@ -53,8 +53,15 @@ namespace Backend.Tests
             using (var context = Ioc.Resolve<ISharepointContextFactory>().GetAppOnlyClientContext(AppCatalog))
             {
                 var app = new AppManager(context).GetAvailable().Single();
-                Assert.Equal(new Guid("5b1f3c2e-8a47-4d0e-9c61-2f7e4b8d9a10"), app.Id);
+                Assert.Equal(new Guid("5b1f3c2e-8a47-4d0e-9c61-2f7e4b8d9a10"), app.ProductId);
                 Assert.True(app.Deployed);
+                using (new SignedInRequest("http://127.0.0.1:8080/"))
+                {
+                    // deleteFirst removes the catalog's app of the package's ProductID, so it is added anew
+                    var again = Ioc.Resolve<IModernDeployManager>().DeployModernPackages(overwrite: false, deleteFirst: true).Single();
+                    Assert.NotEqual(app.Id, again.Id);
+                    Assert.Equal(again.Id, new AppManager(context).GetAvailable().Single().Id);
+                }
             }
         }
 

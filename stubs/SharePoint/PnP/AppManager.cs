@@ -1,6 +1,7 @@
 // Stand-in for PnP.Framework's application lifecycle management, kept in memory: packages (*.sppkg) in the "Apps for
 // SharePoint" library (AppCatalog, made when missing) of the tenant app catalog, with the ProductID, Title and Version
-// of their AppManifest.xml, deployed or not. Each call is a request of its own, by an app or a tenant admin.
+// of their AppManifest.xml, deployed or not; an app's Id is its catalog item's UniqueId. Each call is a request of its
+// own, by an app or a tenant admin.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +23,7 @@ namespace PnP.Framework.ALM
     public class AppMetadata
     {
         public Guid Id { get; set; }
+        public Guid ProductId { get; set; }
         public string Title { get; set; }
         public Version AppCatalogVersion { get; set; }
         public bool Deployed { get; set; }
@@ -53,7 +55,11 @@ namespace PnP.Framework.ALM
                 {
                     throw new ServerException("A file with the name " + fileName + " already exists.", "Microsoft.SharePoint.SPFileAlreadyExistsException");
                 }
-                item = item ?? state.AddItem(web, list, "", fileName, FileSystemObjectType.File, null);
+                if (item == null)
+                {
+                    item = state.AddItem(web, list, "", fileName, FileSystemObjectType.File, null);
+                    item.Values["UniqueId"] = Guid.NewGuid().ToString();
+                }
                 item.Name = fileName;
                 item.File = new FileData { Content = file, TimeCreated = DateTime.UtcNow, TimeLastModified = DateTime.UtcNow };
                 item.Values["Title"] = manifest.Elements().Where(e => e.Name.LocalName == "Properties").Elements().FirstOrDefault(e => e.Name.LocalName == "Title")?.Value;
@@ -70,7 +76,7 @@ namespace PnP.Framework.ALM
         {
             return Catalog((state, web, list) =>
             {
-                var item = list.Items.FirstOrDefault(i => ProductId(i) == appId);
+                var item = list.Items.FirstOrDefault(i => AppId(i) == appId);
                 if (item != null)
                 {
                     item.Values["IsAppPackageEnabled"] = true;
@@ -84,7 +90,7 @@ namespace PnP.Framework.ALM
         {
             return Catalog((state, web, list) =>
             {
-                var removed = list.Items.RemoveAll(i => ProductId(i) == appId) > 0;
+                var removed = list.Items.RemoveAll(i => AppId(i) == appId) > 0;
                 state.Changed |= removed;
                 return removed;
             });
@@ -123,16 +129,27 @@ namespace PnP.Framework.ALM
 
         private static Guid ProductId(ListItemData item)
         {
+            return GuidValue(item, "AppProductID");
+        }
+
+        private static Guid AppId(ListItemData item)
+        {
+            return GuidValue(item, "UniqueId");
+        }
+
+        private static Guid GuidValue(ListItemData item, string field)
+        {
             JToken value;
             Guid id;
-            return item.Values.TryGetValue("AppProductID", out value) && Guid.TryParse((string)value, out id) ? id : Guid.Empty;
+            return item.Values.TryGetValue(field, out value) && Guid.TryParse((string)value, out id) ? id : Guid.Empty;
         }
 
         private static AppMetadata Metadata(ListItemData item)
         {
             return new AppMetadata
             {
-                Id = ProductId(item),
+                Id = AppId(item),
+                ProductId = ProductId(item),
                 Title = (string)item.Values["Title"],
                 AppCatalogVersion = Version.Parse((string)item.Values["AppVersion"]),
                 Deployed = (bool)item.Values["IsAppPackageEnabled"],

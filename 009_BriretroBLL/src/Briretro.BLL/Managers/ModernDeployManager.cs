@@ -40,7 +40,8 @@ namespace Briretro.BLL.Managers
                     var content = System.IO.File.ReadAllBytes(package);
                     if (deleteFirst)
                     {
-                        appManager.Remove(ProductId(content));
+                        // the app of the same ProductID, by its catalog id, when the catalog has it
+                        appManager.GetAvailable().Where(x => x.ProductId == ProductId(content)).ToList().ForEach(x => appManager.Remove(x.Id));
                     }
                     var app = appManager.Add(content, Path.GetFileName(package), overwrite);
                     appManager.Deploy(app.Id);
