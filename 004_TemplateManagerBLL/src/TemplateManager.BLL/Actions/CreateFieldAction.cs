@@ -54,11 +54,19 @@ namespace TemplateManager.BLL.Actions
             if (this.FieldXML.HasAttributes == false)
                 throw new ArgumentException();
 
-            if (string.IsNullOrWhiteSpace(this.FieldXML.Attribute("ID").Value))
+            if (string.IsNullOrWhiteSpace(this.FieldXML.Attribute("ID")?.Value))
                 throw new ArgumentException("Required attribute 'ID' cannot be null or empty.");
 
-            if (string.IsNullOrWhiteSpace(this.FieldXML.Attribute("Name").Value))
+            if (string.IsNullOrWhiteSpace(this.FieldXML.Attribute("Name")?.Value))
                 throw new ArgumentException("Required attribute 'Name' cannot be null or empty.");
+
+            //Return the field if it is there already
+            scopedWeb.EnsureProperties(w => w.Fields);
+            var existingField = scopedWeb.Fields.FirstOrDefault(f => f.Id == Guid.Parse(this.FieldXML.Attribute("ID").Value));
+            if (existingField != null)
+            {
+                return existingField;
+            }
 
             //Replace variables in fieldXML
             string fieldXmlString = actionUtils.ReplaceVariables(this.FieldXML.ToString());
