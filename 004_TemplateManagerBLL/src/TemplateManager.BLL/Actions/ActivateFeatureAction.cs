@@ -12,7 +12,7 @@ namespace TemplateManager.BLL.Actions
         public ActionScope Scope { get; set; }
 
         [XmlAttribute("definitionScope")]
-        public FeatureDefinitionScope DefinitionScope { get; set; }
+        public FeatureDefinitionScope DefinitionScope { get; set; } = FeatureDefinitionScope.Farm;
 
         [XmlAttribute("featureId")]
         public Guid FeatureId { get; set; }
@@ -38,7 +38,7 @@ namespace TemplateManager.BLL.Actions
                     actionUtils.Web.EnsureProperties(w => w.Features);
                     if (!actionUtils.Web.Features.Any(f => f.IsPropertyAvailable("DefinitionId") && f.DefinitionId == this.FeatureId))
                     {
-                        actionUtils.Web.Features.Add(FeatureId, false, FeatureDefinitionScope.Farm);
+                        actionUtils.Web.Features.Add(FeatureId, false, this.DefinitionScope);
                         actionUtils.Context.Load(actionUtils.Web, w => w.Features);
                         actionUtils.Context.ExecuteQueryRetry();
                     }
@@ -49,7 +49,7 @@ namespace TemplateManager.BLL.Actions
                     actionUtils.Context.Site.EnsureProperties(s => s.Features);
                     if (!actionUtils.Context.Site.Features.Any(f => f.IsPropertyAvailable("DefinitionId") && f.DefinitionId == this.FeatureId))
                     {
-                        actionUtils.Context.Site.Features.Add(FeatureId, false, FeatureDefinitionScope.Farm);
+                        actionUtils.Context.Site.Features.Add(FeatureId, false, this.DefinitionScope);
                         actionUtils.Context.Load(actionUtils.Context.Site, s => s.Features);
                         actionUtils.Context.ExecuteQueryRetry();
                     }

@@ -43,14 +43,20 @@ namespace TemplateManager.BLL.Actions
                     this.DeactivateFeature(actionUtils);
                 }
             }
+            else
+            {
+                actionUtils.Context.Site.EnsureProperties(s => s.Features);
+                this.DeactivateFeature(actionUtils);
+            }
             return null;
         }
 
         private void DeactivateFeature(ActionUtils actionUtils)
         {
-            if (actionUtils.Web.Features.Any(f => f.DefinitionId == this.FeatureId))
+            FeatureCollection features = Scope == ActionScope.Site ? actionUtils.Context.Site.Features : actionUtils.Web.Features;
+            if (features.Any(f => f.DefinitionId == this.FeatureId))
             {
-                actionUtils.Web.Features.Remove(this.FeatureId, false);
+                features.Remove(this.FeatureId, false);
                 actionUtils.Context.Web.Update();
                 actionUtils.Context.Load(actionUtils.Web, w => w.Features);
                 actionUtils.Context.ExecuteQueryRetry();

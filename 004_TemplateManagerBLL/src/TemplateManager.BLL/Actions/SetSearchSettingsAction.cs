@@ -25,14 +25,14 @@ namespace TemplateManager.BLL.Actions
             Web web = this.Scope == ActionScope.Site ? actionUtils.Context.Site.RootWeb : actionUtils.Web;
             web.EnsureProperties(w => w.AllProperties);
 
-            if (!string.IsNullOrEmpty(this.SearchCenterUrl) && this.Scope == ActionScope.Web)
+            if (!string.IsNullOrEmpty(this.SearchCenterUrl))
             {
-                web.AllProperties["SRCH_ENH_FTR_URL_WEB"] = this.SearchCenterUrl;
+                web.AllProperties[this.Scope == ActionScope.Site ? "SRCH_ENH_FTR_URL_SITE" : "SRCH_ENH_FTR_URL_WEB"] = this.SearchCenterUrl;
             }
 
-            if (!string.IsNullOrEmpty(this.UserDefinedResultPageUrl) && this.Scope == ActionScope.Web)
+            if (!string.IsNullOrEmpty(this.UserDefinedResultPageUrl))
             {
-                web.AllProperties["SRCH_SB_SET_WEB"] = $"{{\"Inherit\":false,\"ResultsPageAddress\":\"{this.UserDefinedResultPageUrl.Trim().TrimEnd('/')}\",\"ShowNavigation\":false}}";
+                web.AllProperties[this.Scope == ActionScope.Site ? "SRCH_SB_SET_SITE" : "SRCH_SB_SET_WEB"] = $"{{\"Inherit\":false,\"ResultsPageAddress\":\"{this.UserDefinedResultPageUrl.Trim().TrimEnd('/')}\",\"ShowNavigation\":false}}";
             }
 
             web.Update();
