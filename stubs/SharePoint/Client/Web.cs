@@ -10,6 +10,7 @@ namespace Microsoft.SharePoint.Client
     public class Web : ClientObject
     {
         private FieldCollection _fields;
+        private FieldCollection _availableFields;
         private User _currentUser;
         private FeatureCollection _features;
         private UserCustomActionCollection _userCustomActions;
@@ -63,6 +64,12 @@ namespace Microsoft.SharePoint.Client
         public FieldCollection Fields
         {
             get { return _fields ?? (_fields = new FieldCollection(Context, state => (Resolve(state) as WebData)?.Fields)); }
+        }
+
+        /// <summary>The fields of the web and of the webs above it.</summary>
+        public FieldCollection AvailableFields
+        {
+            get { return _availableFields ?? (_availableFields = new FieldCollection(Context, state => Resolve(state) is WebData w ? ContentTypeCollection.AvailableFields(state, w) : null)); }
         }
 
         /// <summary>The web scoped features that are active.</summary>

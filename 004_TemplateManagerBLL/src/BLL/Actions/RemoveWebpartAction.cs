@@ -89,8 +89,8 @@ namespace TemplateManager.BLL.Actions
 		protected override object Execute(ActionUtils actionUtils)
 		{
 			var web = GetScopedWeb(actionUtils);
-			var relativeFilePath = actionUtils.Web.ServerRelativeUrl.TrimEnd('/') + "/" + actionUtils.ReplaceVariables(Src);
-			var file = actionUtils.Web.GetFileByServerRelativeUrl(relativeFilePath);
+			var relativeFilePath = web.EnsureProperty(w => w.ServerRelativeUrl).TrimEnd('/') + "/" + actionUtils.ReplaceVariables(Src);
+			var file = web.GetFileByServerRelativeUrl(relativeFilePath);
 			actionUtils.Context.ExecuteQueryRetry();
 
 			var webpart = GetWebpartDefinition(actionUtils, file);

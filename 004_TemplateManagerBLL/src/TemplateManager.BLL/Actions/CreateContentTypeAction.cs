@@ -79,7 +79,7 @@ namespace TemplateManager.BLL.Actions
                     var fieldId = Guid.Parse(fieldRef.Id);
 
                     // Add the site column link to the content type
-                    var fieldLink = newContentType.FieldLinks.Add(new FieldLinkCreationInformation { Field = scopedWeb.Fields.GetById(fieldId) });
+                    var fieldLink = newContentType.FieldLinks.Add(new FieldLinkCreationInformation { Field = scopedWeb.AvailableFields.GetById(fieldId) });
                     if (!string.IsNullOrEmpty(fieldRef.Required))
                     {
                         fieldLink.Required = fieldRef.Required.ToLower().Equals("true");
