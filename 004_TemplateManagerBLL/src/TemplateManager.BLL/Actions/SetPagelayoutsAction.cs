@@ -36,14 +36,14 @@ namespace TemplateManager.BLL.Actions
 
             WebInformation parentWeb = web.ParentWeb.ServerObjectIsNull != true ? web.ParentWeb : null;
             Guid parentWebid = parentWeb?.Id ?? Guid.Empty;
-            var pagelayouts = web.AllProperties["__PageLayouts"].ToString();
+            var pagelayouts = web.AllProperties.FieldValues.ContainsKey("__PageLayouts") ? web.AllProperties["__PageLayouts"].ToString() : "";
             if (parentWebid != Guid.Empty && !string.IsNullOrEmpty(pagelayouts) && pagelayouts.ToString() == "__inherit")
             {
                 return getNotInheritedParentPageLayouts(context, parentWebid);
             }
             else
             {
-                return web.AllProperties["__PageLayouts"].ToString();
+                return pagelayouts;
             }
         }
 
@@ -64,7 +64,7 @@ namespace TemplateManager.BLL.Actions
             {
                 actionUtils.Web.AllProperties["__PageLayouts"] = "__inherit";
             }
-            else if (this.Pagelayouts.Any())
+            else if (this.Pagelayouts?.Any() == true)
             {
                 if (replace)
                 {
@@ -81,7 +81,7 @@ namespace TemplateManager.BLL.Actions
                     if (actionUtils.Web.AllProperties.FieldValues.ContainsKey("__PageLayouts"))
                     {
                         string oldPageLayoutsString = actionUtils.Web.AllProperties["__PageLayouts"].ToString();
-                        if (!string.IsNullOrEmpty(oldPageLayoutsString) && parentWebid != Guid.Empty)
+                        if (!string.IsNullOrEmpty(oldPageLayoutsString) && (parentWebid != Guid.Empty || oldPageLayoutsString != "__inherit"))
                         {
                             string oldPageLayoutsStringParentWeb = oldPageLayoutsString == "__inherit" ? getNotInheritedParentPageLayouts(actionUtils.Context, parentWebid) : oldPageLayoutsString;
                             if (!string.IsNullOrEmpty(oldPageLayoutsStringParentWeb))
