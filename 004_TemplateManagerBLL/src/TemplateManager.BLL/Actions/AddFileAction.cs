@@ -43,6 +43,7 @@ namespace TemplateManager.BLL.Actions
 
             var scopedWeb = GetScopedWeb(actionUtils);
             var currentFolder = EnsureFoldersOnDestination(actionUtils, scopedWeb);
+            var checkedOut = false;
 
             if (AllowOverwrite)
             {
@@ -54,6 +55,7 @@ namespace TemplateManager.BLL.Actions
                     if (currentFile.CheckOutType == CheckOutType.None)
                     {
                         currentFile.CheckOut();
+                        checkedOut = true;
                         actionUtils.Context.Load(currentFile);
                         actionUtils.Context.ExecuteQueryRetry();
                     }
@@ -63,6 +65,10 @@ namespace TemplateManager.BLL.Actions
             var url = scopedWeb.ServerRelativeUrl.TrimEnd('/') + "/" + actionUtils.ReplaceVariables(Dest);
             var createInf = new FileCreationInformation { Url = url, Overwrite = AllowOverwrite, Content = fileContent };
             var returnFile = currentFolder.Files.Add(createInf);
+            if (checkedOut)
+            {
+                returnFile.CheckIn("", CheckinType.MajorCheckIn);
+            }
             actionUtils.Context.ExecuteQueryRetry();
             return returnFile;
         }

@@ -57,6 +57,10 @@ namespace TemplateManager.BLL.Actions
             {
                 catalog = Scope == ActionScope.Web ? actionUtils.Web.GetCatalog(this.Catalog) : actionUtils.Context.Site.GetCatalog(this.Catalog);
             }
+            else
+            {
+                throw new ArgumentException("The attribute 'catalog' (the list template type of the list) is required.");
+            }
 
             var itemCreateInfo = new ListItemCreationInformation();
             var itemadd = catalog.AddItem(itemCreateInfo);

@@ -126,7 +126,7 @@ namespace TemplateManager.BLL.Actions
                 }
 
                 // Metadaten setzen
-                var targetProps = this.Properties.Select(prop => new { prop = prop, name = prop.Name })
+                var targetProps = (this.Properties ?? new PropertyValue[0]).Select(prop => new { prop = prop, name = prop.Name })
                     .Where(a => !a.name.Equals("ContentTypeId", StringComparison.CurrentCultureIgnoreCase)).Select(w => new { fullvalue = w, translatedValue = w.prop.Translation != null ? actionUtils.SetValueForCultureStrategy.GetTranslationValue(scopedWeb, w.prop.Translation) : w.prop.Value })
                             .Select(x => new { fullvalue = x, value = actionUtils.ReplaceVariables(x.translatedValue) })
                             .Select(a => new { name = a.fullvalue.fullvalue.name, value = a.value }).ToList();

@@ -73,7 +73,7 @@ namespace TemplateManager.BLL.Actions
             var methodParameters = this.GetMethodParameters(actionUtils);
             try
             {
-                if (methodInfo.ReturnType.Name == "Task")
+                if (typeof(Task).IsAssignableFrom(methodInfo.ReturnType))
                 {
                     var ctx = Briretro.BLL.IoC.Ioc.Resolve<Briretro.BLL.Context.IContextData>();
                     ctx.SetHttpContext(System.Web.HttpContext.Current);
@@ -111,7 +111,7 @@ namespace TemplateManager.BLL.Actions
 
         private IEnumerable<object> GetMethodParameters(ActionUtils actionUtils)
         {
-            foreach (var prm in this.parameters)
+            foreach (var prm in this.parameters ?? new Parameter[0])
             {
                 var type = Type.GetType(prm.type);
                 if (type == null)

@@ -31,6 +31,7 @@ namespace TemplateManager.BLL
             {
                 var stream = existing.OpenBinaryStream();
                 web.Context.ExecuteQueryRetry();
+                using (stream.Value)
                 using (var current = new MemoryStream())
                 {
                     stream.Value.CopyTo(current);
