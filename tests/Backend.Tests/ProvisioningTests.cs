@@ -49,6 +49,7 @@ namespace Backend.Tests
                 {
                     url = Site,
                     owner = "adele@meldevia.onmicrosoft.com",
+                    features = new[] { "b50e3104-6812-424f-a011-cc90e6327318" },
                     rootWeb = new
                     {
                         title = "Provisioning",
@@ -155,6 +156,7 @@ namespace Backend.Tests
             // files: one from the template's files (variables replaced), one copied from the site
             Assert.Contains("href=\"" + Site + "\"", Encoding.UTF8.GetString((byte[])Item("Pages", "welcome.aspx")["file"]["content"]));
             Assert.Contains(List("Archive")["items"], i => (string)i["name"] == "home-copy.aspx" && (string)i["folder"] == "Policies");
+            Assert.Equal("Notes\n", Encoding.UTF8.GetString((byte[])Item("Pages", "notes.aspx")["file"]["content"]));
             // the deployed page: two web parts (one moved, with its preview image; the list view's fields set), its title, published and approved
             var article = Item("Pages", "article.aspx");
             Assert.Equal("Article", (string)article["values"]["Title"]);
@@ -191,6 +193,7 @@ namespace Backend.Tests
             Assert.Equal("False", (string)properties["__InheritCurrentNavigation"]);
             Assert.Equal("PortalProvider", (string)web["globalNavigationSource"]);
             Assert.Equal("https://meldevia.sharepoint.localhost/search/Pages", (string)properties["SRCH_ENH_FTR_URL_WEB"]);
+            Assert.Equal("https://meldevia.sharepoint.localhost/search", (string)properties["SRCH_ENH_FTR_URL_SITE"]);
             Assert.Contains("\"ResultsPageAddress\":\"https://meldevia.sharepoint.localhost/search/Pages/results.aspx\"", (string)properties["SRCH_SB_SET_WEB"]);
             Assert.Equal("/sites/provisioning/_catalogs/theme/15/palette011.spcolor", (string)web["colorPaletteUrl"]);
             Assert.Equal(new[] { "Teaser:400x225", "Thumbnail:120x120" }, site["imageRenditions"].Select(r => r["name"] + ":" + r["width"] + "x" + r["height"]));
@@ -200,6 +203,7 @@ namespace Backend.Tests
             var projects = web["webs"].Single();
             Assert.Equal("/sites/provisioning/projects", (string)projects["serverRelativeUrl"]);
             Assert.Contains(projects["lists"], l => (string)l["title"] == "Milestones");
+            Assert.Equal("Subtitle", (string)projects["contentTypes"].Single()["fieldLinks"].Single()["name"]);
             Assert.Equal(3, System.Xml.Linq.XElement.Parse((string)projects["allProperties"]["__PageLayouts"]).Elements("layout").Count());
             // code run through the container, and the endpoint called with the user's token and the application's url
             Assert.Equal(Site, applied.ContextItem);
@@ -207,15 +211,11 @@ namespace Backend.Tests
             Assert.False(string.IsNullOrEmpty(applied.Token));
             Assert.Equal(Ioc.Resolve<IAppSettingsManager>().AppUrl, applied.AppUrl);
 
-            // again, less the fields (CreateFieldAction has no guard: SharePoint refuses a field that is there)
-            Apply(context =>
-            {
-                var templates = HostingEnvironment.MapPath("~/Templates");
-                var set = ActionSet.Load(Path.Combine(templates, "Provisioning.xml"));
-                set.Actions.RemoveAll(a => a is CreateFieldAction);
-                set.Deploy(context, context.Web, templates, Ioc.Resolve<ActionUtils>());
-            });
+            // again
+            Apply(context => Ioc.Resolve<ITemplateRepositoryManager>().ApplyTemplate("Provisioning", context, context.Site, context.Web));
             var again = SiteState();
+            lists = (JArray)again["rootWeb"]["lists"];
+            Assert.Equal("None", (string)Item("Pages", "welcome.aspx")["file"]["checkOutType"]);
             string Count(JToken s) => string.Join(",", new[]
             {
                 s["groups"], s["roleDefinitions"], s["rootWeb"]["fields"], s["rootWeb"]["contentTypes"], s["rootWeb"]["lists"], s["rootWeb"]["webs"],
@@ -247,6 +247,9 @@ namespace Backend.Tests
 
                 Assert.Throws<ServerException>(() => Deploy(Set(string.Format(Unknown, "", "Stopped"))));
                 Deploy(Set(string.Format(Unknown, "onErrorResumeNext=\"true\"", "Resumed")));
+                // a sub-web's page layouts merged with those inherited from a root web that has none
+                Deploy(Set("<Action xsi:type=\"CreateSubWebAction\"><Url>team</Url><SubWebActions><Actions><Action xsi:type=\"SetPagelayoutsAction\">inherit</Action>"
+                    + "<Action xsi:type=\"SetPagelayoutsAction\" replace=\"false\"><Pagelayout guid=\"1\">x</Pagelayout></Action></Actions></SubWebActions></Action>"));
             }
             var groups = SiteState()["groups"].Select(g => (string)g["title"]).ToList();
             Assert.DoesNotContain("Stopped", groups);
