@@ -203,7 +203,7 @@ namespace Backend.Tests
             var projects = web["webs"].Single();
             Assert.Equal("/sites/provisioning/projects", (string)projects["serverRelativeUrl"]);
             Assert.Contains(projects["lists"], l => (string)l["title"] == "Milestones");
-            Assert.Equal("Subtitle", (string)projects["contentTypes"].Single()["fieldLinks"].Single()["name"]);
+            Assert.Equal(new[] { "Subtitle", "Department" }, projects["contentTypes"].Single()["fieldLinks"].Select(l => (string)l["name"]));
             Assert.Equal(3, System.Xml.Linq.XElement.Parse((string)projects["allProperties"]["__PageLayouts"]).Elements("layout").Count());
             // code run through the container, and the endpoint called with the user's token and the application's url
             Assert.Equal(Site, applied.ContextItem);

@@ -37,7 +37,7 @@ namespace TemplateManager.BLL.Actions
 			web.Context.Load(contentType.FieldLinks);
 			web.Context.ExecuteQueryRetry();
 
-			var field = web.Fields.GetById(new Guid(fieldID));
+			var field = web.AvailableFields.GetById(new Guid(fieldID));
 
 			AddFieldToContentType(web, contentType, field, required, hidden);
 		}

@@ -21,9 +21,9 @@ namespace TemplateManager.BLL.Actions
             {
                 var scopedWeb = GetScopedWeb(actionUtils);
 
-                var currentfileUrl = actionUtils.Web.ServerRelativeUrl.TrimEnd('/') + "/" +
+                var currentfileUrl = scopedWeb.EnsureProperty(w => w.ServerRelativeUrl).TrimEnd('/') + "/" +
                                      actionUtils.ReplaceVariables(Src);
-                var currentFile = actionUtils.Web.GetFileByServerRelativeUrl(currentfileUrl);
+                var currentFile = scopedWeb.GetFileByServerRelativeUrl(currentfileUrl);
                 actionUtils.Context.ExecuteQueryRetry();
                 AddWebpart(actionUtils, scopedWeb, currentFile);
 
