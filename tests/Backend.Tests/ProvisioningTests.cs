@@ -174,7 +174,8 @@ namespace Backend.Tests
             var view = List("News")["views"].Single(v => (string)v["id"] == (string)news["id"]);
             Assert.Equal(new[] { "Title", "Subtitle" }, view["viewFields"].Values<string>());
             Assert.Equal("None", (string)view["toolbar"]);
-            Assert.Empty(Item("Pages", "welcome.aspx")["file"]["webParts"]);
+            // the welcome page's web parts all removed, then one added from the sub-web
+            Assert.Equal("Script", (string)Item("Pages", "welcome.aspx")["file"]["webParts"].Single()["properties"]["Title"]);
             // the home page: checked out, its content type and title set, checked in as a minor version and published
             var home = Item("Pages", "home.aspx");
             Assert.StartsWith(ContentTypeId + "00", (string)home["values"]["ContentTypeId"]);
