@@ -3,7 +3,7 @@
 #   Redis over TLS :6380 (password local-redis-password), Azurite blob :10000 and table :10002,
 #   licence-portal stand-in :8091 (always 403), the sign-in stand-in's files over https :8443 (.local/signin/www),
 #   slapd :3389 (Active Directory's place, seeded from stubs/ActiveDirectory/directory.ldif),
-#   and the site: nginx :8080 -> fastcgi-mono-server4 :9000 for 008_Base/src/Code/Web/GUI.Web/.
+#   and the site: nginx :8080 -> fastcgi-mono-server4 :9000 for GUI/Web/.
 # TLS certificates come from a local CA in .local/pki/ (made once, trusted by the system and by Mono).
 # State (pids, logs, data, generated configs) lives in .local/ at the repo root.
 # Usage: stubs/services.sh install   Debian packages, azurite (npm), local CA and its trust (root)
@@ -14,7 +14,7 @@ set -euo pipefail
 R=$(cd "$(dirname "$0")/.." && pwd)
 S=$R/.local
 PKI=$S/pki
-SITE=${SITE:-$R/008_Base/src/Code/Web/GUI.Web}
+SITE=${SITE:-$R/GUI/Web}
 CA_SYS=/usr/local/share/ca-certificates/meldevia-local-ca.crt
 PKGS="mono-devel mono-fastcgi-server4 nginx-light redis-server libsqlite3-dev openssl xxd ca-certificates-mono slapd ldap-utils libmono-ldap4.0-cil"
 AD=$R/stubs/ActiveDirectory

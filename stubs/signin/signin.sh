@@ -115,7 +115,7 @@ setup() {
 
 displayname() { # displayname UPN: the user's displayName in the SharePoint stand-in's state (the tenant's directory)
     local f
-    for f in "${SHAREPOINT_STATE:-}" "$R/008_Base/src/Code/Web/GUI.Web/App_Data/SharePoint.json" "$R/tests/Backend.Tests/SharePoint.json"; do
+    for f in "${SHAREPOINT_STATE:-}" "$R/GUI/Web/App_Data/SharePoint.json" "$R/tests/Backend.Tests/SharePoint.json"; do
         [ -s "$f" ] || continue
         node -e 'const u = (JSON.parse(require("fs").readFileSync(process.argv[1], "utf8")).users || [])
             .find(x => (x.upn || "").toLowerCase() === process.argv[2].toLowerCase()); if (u && u.displayName) console.log(u.displayName)' \
