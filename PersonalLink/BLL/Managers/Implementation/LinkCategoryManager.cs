@@ -535,7 +535,7 @@ namespace PersonalLink.BLL.Managers.Implementation
                             visibleLinkIds.Add(linkId);
                             continue;
                         }
-                        bool isMatched = receiverIds.Any(pid => pid == 1 || pid == viwerId || viwerId == 1);
+                        bool isMatched = receiverIds.Any(pid => pid == _principalManager.DefaultPrincipalId || pid == viwerId || viwerId == _principalManager.DefaultPrincipalId);
 
                         if (!isMatched)
                         {
