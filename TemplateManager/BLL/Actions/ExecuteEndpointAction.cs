@@ -36,11 +36,9 @@ namespace TemplateManager.BLL.Actions
 
             Url = actionUtils.ReplaceVariables(Url);
 
-            var sharepointContextFactory = actionUtils.SharepointContextFactory;
-            var appSettingsManager = actionUtils.AppSettingsManager;
             var client = new ExecuteEndpointWebClient();
-            client.Headers.Add("MeldeviaSPToken", sharepointContextFactory.GetCurrentUserToken(actionUtils.Context.Site.EnsureProperty(s => s.Url)));
-            client.Headers.Add("x-meldevia-appurl", appSettingsManager.AppUrl);
+            client.Headers.Add("MeldeviaSPToken", actionUtils.SharepointContextFactory.GetCurrentUserToken(actionUtils.Context.Site.EnsureProperty(s => s.Url)));
+            client.Headers.Add("x-meldevia-appurl", actionUtils.AppSettingsManager.AppUrl);
             client.Headers.Add("Cache-Control", "no-cache");
 
             try
