@@ -75,7 +75,7 @@ namespace Noticeboard.BLL.SharePointSync.Data.Database
         public IList<Comment> GetItemComments(int itemId)
         {
             return _uow.GetRepository<Comment>().Query()
-                .Where(x => (int)x.TargetType == 1 && x.ComputedNB_ItemId == itemId && (int)x.Status != 2).ToList();
+                .Where(x => x.TargetType == 1 && x.ComputedNB_ItemId == itemId && x.Status != 2).ToList();
         }
     }
 }
