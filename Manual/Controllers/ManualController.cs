@@ -399,7 +399,7 @@ namespace Manual.Controllers
                             if (oItem["W365_ManualPrimaryResponsible"] != null)
                             {
                                 var primaryUser = (FieldUserValue)oItem["W365_ManualPrimaryResponsible"];
-                                result.PrimaryMeldeviaUser = MeldeviaCommon.GetWizdomuser(((FieldLookupValue)primaryUser).LookupId,
+                                result.PrimaryMeldeviaUser = MeldeviaCommon.GetWizdomuser(primaryUser.LookupId,
                                     cc, _profilePictureManager);
 
                             }
@@ -407,7 +407,7 @@ namespace Manual.Controllers
                             if (oItem["W365_ManualSecondaryResponsible"] != null)
                             {
                                 var secondaryUser = (FieldUserValue)oItem["W365_ManualSecondaryResponsible"];
-                                result.SecondaryMeldeviaUser = MeldeviaCommon.GetWizdomuser(((FieldLookupValue)secondaryUser).LookupId,
+                                result.SecondaryMeldeviaUser = MeldeviaCommon.GetWizdomuser(secondaryUser.LookupId,
                                     cc, _profilePictureManager);
                             }
 
