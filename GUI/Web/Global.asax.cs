@@ -7,6 +7,7 @@ using System.Web.Http;
 using System.Web.Http.ExceptionHandling;
 using System.Web.Hosting;
 using Autofac;
+using Briretro.BLL.Common.Extensions;
 using Briretro.BLL.Configuration;
 using Briretro.BLL.Context;
 using Briretro.BLL.Factories;
@@ -115,7 +116,7 @@ namespace GUI.Web
                 var folder = HostingEnvironment.MapPath("~/Modules/Noticeboard/SearchSite");
                 return new SearchSiteInstaller(logger, new ISearchSiteInstallationAction[]
                 {
-                    new ActivateSiteFeature(contextFactory, new Guid("f6924d36-2fa8-4f0b-b16d-06b7250180fa")),
+                    new ActivateSiteFeature(contextFactory, PublishingExtensions.PublishingInfrastructureFeatureId),
                     new AddDisplayTemplates(logger, contextFactory, folder),
                     new SetResultRedirectUrl(contextFactory),
                     new ImportSearchConfiguration(contextFactory, Path.Combine(folder, "SearchConfiguration.xml")),
