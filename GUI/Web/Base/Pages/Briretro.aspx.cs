@@ -274,9 +274,8 @@ namespace GUI.Web.Base.Pages
                             var spPeopleManager = new PeopleManager(clientContext);
 
                             var personProperties = spPeopleManager.GetMyProperties();
-                            Microsoft.SharePoint.Client.ClientContext ctx = clientContext;
-                            ctx.Load(personProperties, p => p.DisplayName, p => p.Email, p => p.AccountName);
-                            ctx.Load(clientContext.Web.CurrentUser);
+                            clientContext.Load(personProperties, p => p.DisplayName, p => p.Email, p => p.AccountName);
+                            clientContext.Load(clientContext.Web.CurrentUser);
                             clientContext.ExecuteQueryRetry();
                             Username = personProperties.DisplayName;
                             UserPictureUrl = _profilePictureManager.GetProxyUrl(personProperties.AccountName, Request.QueryString["SPHostUrl"]);
