@@ -333,7 +333,7 @@ namespace Briretro.BLL.Managers
                     var addWebpart = DeployFile(clientContext, wpDir, fileName, "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + webpart.ToXml(_translationManager, language)?.ToString());
 
                     addWebpart.EnsureProperties(f => f.ListItemAllFields);
-                    addWebpart.ListItemAllFields["Group"] = (object)_translationManager.Translate(webpart.Group, language, true);
+                    addWebpart.ListItemAllFields["Group"] = _translationManager.Translate(webpart.Group, language, true);
 
                     if (webpart.QuickAddGroups != null && webpart.QuickAddGroups.Any())
                     {
