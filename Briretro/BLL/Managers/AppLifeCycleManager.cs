@@ -490,9 +490,7 @@ namespace Briretro.BLL.Managers
 
         public IEnumerable<string> GetClientSideFeatureToggles()
         {
-            var cdnConfigProvider = _appSettingsManager;
-
-            var allAppSettings = cdnConfigProvider.GetAllClientSideFeatureToggleAppSettings();
+            var allAppSettings = _appSettingsManager.GetAllClientSideFeatureToggleAppSettings();
 
             var globalToggles = allAppSettings
                 .Where(kvp =>

@@ -163,8 +163,7 @@ namespace Briretro.BLL.Managers
         {
             var parameters = new[] { new System.Data.SqlClient.SqlParameter("@Key", key) };
             var query = @"SELECT TOP (1) [Key], [Value], [Date] FROM [Settings] WHERE [Key] = @Key ORDER BY [Date] DESC";
-            var result = _unitOfWork.SqlQuery<Setting>(query, parameters).FirstOrDefault();
-            return result;
+            return _unitOfWork.SqlQuery<Setting>(query, parameters).FirstOrDefault();
         }
 
         public void RemoveSettings(string key)

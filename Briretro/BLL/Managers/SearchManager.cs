@@ -316,8 +316,7 @@ namespace Briretro.BLL.Managers
 		private string AlternativeQuery(string queryText)
 		{
 			var queryElements = queryText.Split();
-			var puncutationRemovedQuery = string.Join(" AND ", queryElements);
-			return puncutationRemovedQuery;
+			return string.Join(" AND ", queryElements);
 		}
 
 		public IEnumerable<IDictionary<string, object>> GetEmployees(string query, List<string> properties, ClientContext clientContext, int days, int numUsers, string field)
