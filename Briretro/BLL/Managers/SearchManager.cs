@@ -415,7 +415,7 @@ namespace Briretro.BLL.Managers
 					keywordQuery.SelectProperties.Add("Department");
 					keywordQuery.SelectProperties.Add("WorkPhone");
 					keywordQuery.SelectProperties.Add("Location");
-					keywordQuery.SourceId = new Guid("b09a7990-05ea-4af9-81ef-edfab16c4e31");
+					keywordQuery.SourceId = new Guid(LocalPeopleResultsSourceId);
 
 					var searchExecutor = new SearchExecutor(clientContext);
 					var queryResults = searchExecutor.ExecuteQuery(keywordQuery);
@@ -496,7 +496,7 @@ namespace Briretro.BLL.Managers
 				{
                     keywordQuery.SelectProperties.Add(item);
                 }
-				keywordQuery.SourceId = new Guid("b09a7990-05ea-4af9-81ef-edfab16c4e31");
+				keywordQuery.SourceId = new Guid(LocalPeopleResultsSourceId);
 
 				var searchExecutor = new SearchExecutor(clientContext);
 				var queryResults = searchExecutor.ExecuteQuery(keywordQuery);
