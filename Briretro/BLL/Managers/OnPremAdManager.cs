@@ -348,7 +348,7 @@ namespace Briretro.BLL.Managers
       }, CacheDuration.Long, CacheDuration.Medium, "GetUser:" + upn);
     }
 
-    private string subStrAfterDot(string contextName)
+    private string subStrBeforeDot(string contextName)
     {
       return contextName.IndexOf('.') >= 0 ? contextName.Substring(0, contextName.IndexOf('.')) : contextName;
     }
@@ -359,7 +359,7 @@ namespace Briretro.BLL.Managers
       foreach (var ctx in ServerContexts)
       {
         try {
-          var contextName = subStrAfterDot(ctx.Name);
+          var contextName = subStrBeforeDot(ctx.Name);
           var user = UserPrincipal.FindByIdentity(ctx, upn);
           if (user != null)
           {
