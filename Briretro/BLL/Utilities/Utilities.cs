@@ -208,9 +208,7 @@ namespace Briretro.BLL.Utilities
         {
             Regex rex = new Regex(@"((?![\p{L}\p{M}\p{N}]+).)", RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
 
-            string safe = urlPart;  // Some characters are not allowed as SPSite name e.g. '&','Ð' so these are replaced with the underscore character '_'.
-
-            return rex.Replace(safe, "_");
+            return rex.Replace(urlPart, "_");  // Some characters are not allowed as SPSite name e.g. '&','Ð' so these are replaced with the underscore character '_'.
         }
 
         #endregion
