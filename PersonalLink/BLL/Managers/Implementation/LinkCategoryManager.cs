@@ -616,8 +616,7 @@ namespace PersonalLink.BLL.Managers.Implementation
                         }
                     }
 
-                    var itemsToRemove = adminLinkIds.Except(otherDeletedLinks).ToList();
-                    return itemsToRemove;
+                    return adminLinkIds.Except(otherDeletedLinks).ToList();
                 }
             }
             catch (Exception)
