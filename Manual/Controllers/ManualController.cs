@@ -227,7 +227,7 @@ namespace Manual.Controllers
                     if (searchResult == null)
                         return result;
 
-                    var t = _manualManager.GetReadPages("");
+                    var readPages = _manualManager.GetReadPages("");
 
                     foreach (var r in searchResult)
                     {
@@ -243,7 +243,7 @@ namespace Manual.Controllers
 
                         var version = r["UIVersionStringOWSTEXT"].ToString();
                         var majorVersion = Convert.ToInt32(version.Substring(0, version.IndexOf('.')));
-                        if (!t.Exists(page => r["UniqueId"].ToString().ToLower().Contains(page.PageId.ToLower()) && Convert.ToInt32(page.PageVersion) >= majorVersion))
+                        if (!readPages.Exists(page => r["UniqueId"].ToString().ToLower().Contains(page.PageId.ToLower()) && Convert.ToInt32(page.PageVersion) >= majorVersion))
                         {
                             try
                             {
@@ -281,13 +281,13 @@ namespace Manual.Controllers
                 if (searchResult == null)
                     return result;
 
-                var t = _manualManager.GetReadPages("");
+                var readPages = _manualManager.GetReadPages("");
 
                 foreach (var r in searchResult)
                 {
                     var version = r["UIVersionStringOWSTEXT"].ToString();
                     var majorVersion = Convert.ToInt32(version.Substring(0, version.IndexOf('.')));
-                    if (!t.Exists(page => r["UniqueId"].ToString().ToLower().Contains(page.PageId.ToLower()) && Convert.ToInt32(page.PageVersion) >= majorVersion))
+                    if (!readPages.Exists(page => r["UniqueId"].ToString().ToLower().Contains(page.PageId.ToLower()) && Convert.ToInt32(page.PageVersion) >= majorVersion))
                     {
                         try
                         {
