@@ -34,9 +34,9 @@ namespace GUI.Web.Base.Bundles
             Response.ContentType = "text/javascript";
             var doc = _configurationManager.GetMeldeviaConfiguration(true);
             string fileName = string.Empty;
-            var cssGeneratorList = doc?.XPathSelectElements("/Config/CustomJs");
+            var customJsList = doc?.XPathSelectElements("/Config/CustomJs");
             int bestConfigFilterLength = 0;
-            foreach (var configFilter in cssGeneratorList.Attributes("configFilter"))
+            foreach (var configFilter in customJsList.Attributes("configFilter"))
             {
                 if (configFilter.Value.Length > bestConfigFilterLength && Request.UrlReferrer != null && Regex.IsMatch(Request.UrlReferrer.ToString(), configFilter.Value, RegexOptions.IgnoreCase))
                 {

@@ -33,9 +33,9 @@ namespace GUI.Web.Base.Bundles
             Response.ContentType = "text/css";
             var doc = _configurationManager.GetMeldeviaConfiguration(true);
             string fileName = string.Empty;
-            var cssGeneratorList = doc?.XPathSelectElements("/Config/CustomStyling");
+            var customStylingList = doc?.XPathSelectElements("/Config/CustomStyling");
             int bestConfigFilterLength = 0;
-            foreach (var configFilter in cssGeneratorList.Attributes("configFilter"))
+            foreach (var configFilter in customStylingList.Attributes("configFilter"))
             {
                 if (configFilter.Value.Length > bestConfigFilterLength && Request.UrlReferrer != null && Regex.IsMatch(Request.UrlReferrer.ToString(), configFilter.Value, RegexOptions.IgnoreCase))
                 {
