@@ -453,8 +453,8 @@ namespace Briretro.BLL.Managers
                                                                  }));
 
             var isOnPrem = (!String.IsNullOrEmpty(_appSettingsManager.GetAppSetting("ClientSigningCertificatePath"))).ToString().ToLower();
-            var var = $"var {JavascriptVariableName} = " + JsonConvert.SerializeObject(variables) + ";" + Environment.NewLine;
-            var += System.IO.File.ReadAllText(System.Web.Hosting.HostingEnvironment.MapPath("~/Base/Scriptloader.js"));
+            var script = $"var {JavascriptVariableName} = " + JsonConvert.SerializeObject(variables) + ";" + Environment.NewLine;
+            script += System.IO.File.ReadAllText(System.Web.Hosting.HostingEnvironment.MapPath("~/Base/Scriptloader.js"));
             
             var clientSideFeatureTogglesKVPs = GetClientSideFeatureToggles();
             bool quickAddButtonDisabled = false;
@@ -468,10 +468,10 @@ namespace Briretro.BLL.Managers
             allowInjectionOnBlockedSites = true;
             if (clientSideFeatureTogglesKVPs.Any())
             {
-                var += "meldeviaClientSideFeatureToggles = {" + clientSideFeatureTogglesKVPs.Aggregate((a, b) => a + ", " + b) + "};";
+                script += "meldeviaClientSideFeatureToggles = {" + clientSideFeatureTogglesKVPs.Aggregate((a, b) => a + ", " + b) + "};";
             }
 
-            var += "meldeviaInject(" +
+            script += "meldeviaInject(" +
                 $"\"{currentVersion ?? new Version(0, 0)}\"," +
                 "\"" + appUrl + "\", " +
                 blobUrl + ", null, null, true, " +
@@ -483,7 +483,7 @@ namespace Briretro.BLL.Managers
                 "\"" + _appSettingsManager.ClientId + "\"," +
                 allowInjectionOnBlockedSites.ToString().ToLower() + ");";
 
-            clientContext.Site.AddOrUpdateCustomActionScriptBlock("ScriptLink", ACTIONNAME, var, 100);
+            clientContext.Site.AddOrUpdateCustomActionScriptBlock("ScriptLink", ACTIONNAME, script, 100);
             clientContext.Site.RemoveCustomAction( CustomActionName);
             clientContext.ExecuteQueryRetry();
         }
