@@ -92,7 +92,7 @@ namespace Backend.Tests
         {
             var folder = HostingEnvironment.MapPath("~/Modules/CourseManagement/Templates/EmailTemplates");
             Directory.CreateDirectory(folder);
-            var shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../GUI/Web/Modules/CourseManagement/Templates/EmailTemplates");
+            var shipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../GUI/Web/Modules/CourseManagement/Templates/EmailTemplates");
             foreach (var file in Directory.GetFiles(shipped))
             {
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);

@@ -105,7 +105,7 @@ namespace Backend.Tests
 
         private static string Mail(string siteName)
         {
-            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../.local/mail");
+            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../.local/mail");
             return Directory.GetFiles(folder, "*.eml").Select(System.IO.File.ReadAllText).SingleOrDefault(x => x.Contains(siteName));
         }
 

@@ -42,7 +42,7 @@ namespace Backend.Tests
             {
                 var modules = HostingEnvironment.MapPath("~/Modules");
                 Directory.CreateDirectory(modules);
-                System.IO.File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../GUI/Web/Modules/Meldevia.Modern.sppkg"), Path.Combine(modules, "Meldevia.Modern.sppkg"), true);
+                System.IO.File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../GUI/Web/Modules/Meldevia.Modern.sppkg"), Path.Combine(modules, "Meldevia.Modern.sppkg"), true);
             }
 
             Assert.Equal(HttpStatusCode.Forbidden, _site.Send(HttpMethod.Post, "api/meldevia/365/ClassicModernDeploy/DeployModernPackages", SignedInRequest.Token("deployreader@meldevia.onmicrosoft.com")).Result.Status);

@@ -96,7 +96,7 @@ namespace Backend.Tests
         public void Tenant_id_that_could_not_be_read_is_read_again()
         {
             var name = Guid.NewGuid() + ".onmicrosoft.com";
-            var www = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../.local/signin/www/");
+            var www = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../.local/signin/www/");
             Assert.Equal("", Briretro.BLL.Utilities.Utilities.GetTenantID(name));
             try
             {

@@ -38,7 +38,7 @@ namespace Backend.Tests
         /// </summary>
         public static string Token(string arguments)
         {
-            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../.."));
             var process = Process.Start(new ProcessStartInfo("bash", $"stubs/signin/signin.sh token {arguments}")
             {
                 WorkingDirectory = root,

@@ -50,7 +50,7 @@ namespace Backend.Tests
         [Fact]
         public void Started_site_writes_the_programs_log_lines_to_its_log()
         {
-            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../.."));
             Action<string> services = arguments => Process.Start(new ProcessStartInfo("bash", "stubs/services.sh " + arguments) { WorkingDirectory = root, UseShellExecute = false }).WaitForExit();
             var started = File.ReadAllLines(Path.Combine(root, ".local/started")).Length;
             try
