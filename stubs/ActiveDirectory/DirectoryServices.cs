@@ -2,8 +2,9 @@
 // DirectorySearcher, SearchResult), over Mono's LDAP client (Novell.Directory.Ldap). Mono's own System.DirectoryServices
 // hands every value over as a string; here objectGUID and tokenGroups come as byte[], as on Windows, and found entries'
 // DNs have their attribute types in upper case (CN=...,DC=...), as Active Directory writes them.
-// Paths are LDAP://host[:port][/DN]; each operation connects, binds with the entry's credentials (anonymously without),
-// and disconnects.
+// Paths are LDAP://host[:port][/DN]. One connection per server and credentials, bound with them (anonymous without), is
+// made on first use and kept for every later operation: Mono's LDAP client can end the process when connections are made
+// and dropped one after another.
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
@@ -15,6 +16,7 @@ namespace System.DirectoryServices
     public class DirectoryEntry : IDisposable
     {
         private static readonly string[] BinaryAttributes = { "objectGUID", "tokenGroups" };
+        private static readonly Dictionary<string, LdapConnection> Connections = new Dictionary<string, LdapConnection>();
 
         public DirectoryEntry(string path) : this(path, null, null)
         {
@@ -69,18 +71,20 @@ namespace System.DirectoryServices
 
         internal void Bind()
         {
-            Disconnect(Connect());
+            Connection();
         }
 
-        private static void Disconnect(LdapConnection connection)
+        /// <summary>The kept connection for this entry's server and credentials, made anew when there is none or it was lost.</summary>
+        private LdapConnection Connection()
         {
-            try
+            lock (Connections)
             {
-                connection.Disconnect();
-            }
-            catch (NullReferenceException)
-            {
-                // Mono's LDAP client sometimes fails in its own shutdown of a connection whose work is done.
+                var key = Server + "\n" + Username + "\n" + Password;
+                if (!Connections.TryGetValue(key, out var connection) || !connection.Connected)
+                {
+                    Connections[key] = connection = Connect();
+                }
+                return connection;
             }
         }
 
@@ -98,8 +102,8 @@ namespace System.DirectoryServices
 
         private List<SearchResult> Search(string searchBase, int scope, string filter, string[] attributes)
         {
-            var connection = Connect();
-            try
+            var connection = Connection();
+            lock (connection)
             {
                 var results = new List<SearchResult>();
                 var entries = connection.Search(searchBase, scope, filter, attributes, false);
@@ -117,10 +121,6 @@ namespace System.DirectoryServices
                     results.Add(result);
                 }
                 return results;
-            }
-            finally
-            {
-                Disconnect(connection);
             }
         }
     }
